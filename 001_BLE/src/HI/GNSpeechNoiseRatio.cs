@@ -1,0 +1,29 @@
+namespace BLE.HI
+{
+    /// <summary>
+    /// Byte 0 is this instrument and byte 1 is the other; any length but 2 gives 0 for both.
+    /// </summary>
+    public class GNSpeechNoiseRatio : PlatformProperty
+    {
+        public byte GetOwnSpeechNoiseRatio()
+        {
+            if (Data != null && Data.Length == 2)
+            return Data[0];
+
+            return 0;
+        }
+
+        public byte GetOtherSpeechNoiseRatio()
+        {
+            if (Data != null && Data.Length == 2)
+                return Data[1];
+
+            return 0;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("Own   HI: {0,3}\nOther HI: {1,3}", GetOwnSpeechNoiseRatio(), GetOtherSpeechNoiseRatio());
+        }
+    }
+}

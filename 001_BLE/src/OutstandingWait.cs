@@ -1,0 +1,13 @@
+using System.Threading;
+
+
+namespace BLE
+{
+    public class OutstandingWait
+    {
+        public bool Success { get; set; }
+        public string ErrorMessage { get; set; }
+        public byte[] Result { get; set; } = new byte[0];
+        public EventWaitHandle Handle { get; } = new EventWaitHandle(false, EventResetMode.ManualReset);
+    }
+}

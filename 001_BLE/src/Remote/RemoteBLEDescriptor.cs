@@ -1,0 +1,6 @@
+namespace BLE.Remote
+{
+    class RemoteBLEDescriptor 
+    {
+    }
+}

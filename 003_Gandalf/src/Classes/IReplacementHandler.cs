@@ -1,0 +1,7 @@
+namespace Gandalf.Classes
+{
+    public interface IReplacementHandler<T>
+    {
+        T Replace(T replacement);
+    }
+}

@@ -1,0 +1,52 @@
+using Gandalf.ViewModels;
+using Model.Consent;
+
+namespace Gandalf.Consent.States
+{
+    /// <summary>
+    /// Sends the user's consent again and passes the result on to the next state.
+    /// </summary>
+    public class RetryState : ConsentState
+    {
+        public RetryState(ConsentContext consentContext) : base(consentContext)
+        {
+        }
+
+        public override void Exit()
+        {
+        }
+
+        /// <summary>
+        /// async void, so Enter returns before the result is handled, and exceptions from the save
+        /// are not seen by the caller.
+        /// </summary>
+        public async override void Enter()
+        {
+            await _consentContext.ShowConsentProgressDialog();
+
+            var response = CreateConsentResponse();
+
+            var success = await _consentManager.PersistUserConsent(response);
+
+            HandleConsentResult(success);
+        }
+
+        private void HandleConsentResult(ConsentResult result)
+        {
+            // Stored so the next state's dialog can pick its text.
+            _consentContext.ConsentResult = result;
+
+            switch (result)
+            {
+                case ConsentResult.Success:
+                case ConsentResult.NoCloudAccess:
+                case ConsentResult.NoNetworkConnection:
+                    _consentContext.ChangeState(_consentContext.Failed);
+                    break;
+                default:
+                    _consentContext.ChangeState(_consentContext.Done);
+                    break;
+            }
+        }
+    }
+}

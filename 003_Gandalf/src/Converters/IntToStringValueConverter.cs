@@ -1,0 +1,21 @@
+using System;
+using MvvmCross.Platform.Converters;
+using System.Globalization;
+using Gandalf.Resources;
+
+namespace Gandalf.Converters
+{
+    /// <summary>
+    /// Formats with the current thread culture from ToString(), not with the binding's culture
+    /// argument.
+    /// </summary>
+    public class IntToStringValueConverter : MvxValueConverter<int, string>
+    {
+        protected override string Convert(int value, Type targetType, object parameter, CultureInfo culture)
+        {
+            string result = value.ToString();
+
+            return result;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Gandalf.ROS
+{
+    public interface IApplicationStateReporter
+    {
+        bool IsApplicationActive { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Gandalf.ROS
+{
+    public interface IStreamingModeChecker
+    {
+        Task<bool> IsInStreamingModeAsync();
+    }
+}

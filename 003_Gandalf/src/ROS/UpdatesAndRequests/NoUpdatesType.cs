@@ -1,0 +1,8 @@
+namespace Gandalf.ROS.UpdatesAndRequests
+{
+    public enum NoUpdatesType
+    {
+        NoOpenUpdatesAndRequests,
+        NoClosedUpdatesAndRequests,
+    }
+}

@@ -1,0 +1,10 @@
+namespace Gandalf.TargetBindings
+{
+    /// <summary>
+    /// Empty class with no members.
+    /// </summary>
+    public class GandalfTargetBinding
+    {
+
+    }
+}

@@ -1,0 +1,9 @@
+namespace Gandalf.ViewModels.Common
+{
+	public enum ToolbarButtonType
+	{
+		Standard,
+		Navigation,
+		Cancel
+	}
+}

@@ -1,0 +1,7 @@
+namespace Gandalf.ViewModels.EntryFlow
+{
+    interface Closable
+    {
+        void Close();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Gandalf.ViewModels.EntryFlow.Elements
+{
+    public enum ConnectionSide
+    {
+        Left,
+        Right
+    }
+}

@@ -1,0 +1,11 @@
+namespace Gandalf.ViewModels.EntryFlow.Elements
+{
+    public enum ConnectionStatus
+    {
+        NotAvailable,
+        Connecting,
+        ConnectionSucceeded,
+        ConnectionProgress,
+        ConnectionFailed
+    }
+}

@@ -1,0 +1,9 @@
+namespace Gandalf.ViewModels.FineTuning
+{
+	public enum TSGFrequenceSide
+	{
+		Left,
+		Right,
+		Both
+	}
+}

@@ -1,0 +1,9 @@
+namespace Gandalf.ViewModels.FittingRating
+{
+	public enum FittingRatingCompareEnums
+	{
+		Worse,
+		Same,
+		Better
+	}
+}

@@ -1,0 +1,8 @@
+namespace Gandalf.ViewModels
+{
+	public enum GNOrientation
+	{
+		Horizontal,
+		Vertical
+	}
+}

@@ -1,0 +1,9 @@
+namespace Gandalf.ViewModels
+{
+	public enum GainType
+	{
+		Treble,
+		Middle,
+		Bass
+	}
+}

@@ -1,0 +1,9 @@
+namespace Gandalf.ViewModels.Nudging
+{
+	public enum NudgingChoice
+	{
+		Beginner,
+		Intermediate,
+		Expert
+	}
+}

@@ -1,0 +1,8 @@
+namespace Gandalf.ViewModels.Nudging
+{
+	public enum NudgingRestartChoice
+	{
+		ContinueFromWhereYouLeft,
+		StartFromTheBeginning
+	}
+}

@@ -1,0 +1,23 @@
+using System.Linq.Expressions;
+using CyveZo.XPlatform.CloudCommonData.GeofenceTraining;
+using Gandalf.ROS.Common;
+using Gandalf.ViewModels.Common;
+using Resources;
+using Gandalf.ViewModels.Common.Pages;
+using Gandalf.Gdi;
+using Persistence;
+using MvvmCross.Platform;
+
+namespace Gandalf.ViewModels.Nudging
+{
+	/// <summary>
+	/// Same intro page, as a separate type so it can be navigated to on its own.
+	/// </summary>
+	public class NudgingRestartIntroViewModel : AbstractNudgingIntroViewModel
+	{
+		public NudgingRestartIntroViewModel() : base()
+		{
+				
+		}
+	}
+}

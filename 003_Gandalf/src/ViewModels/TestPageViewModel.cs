@@ -1,0 +1,21 @@
+using MvvmCross.Core.ViewModels;
+
+namespace Gandalf.ViewModels
+{
+	/// <summary>
+	/// Container that only holds the four test page view models for binding; it has no behavior of
+	/// its own.
+	/// </summary>
+	public class TestPageViewModel
+		: MvxViewModel
+	{
+		public TestPage1ViewModel TestPage1ViewModel { get; set; }
+		public TestPage2ViewModel TestPage2ViewModel { get; set; }
+		public TestPage3ViewModel TestPage3ViewModel { get; set; }
+		public TestPage4ViewModel TestPage4ViewModel { get; set; }
+
+		public TestPageViewModel()
+		{
+		}
+	}
+}

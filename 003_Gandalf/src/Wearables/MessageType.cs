@@ -1,0 +1,14 @@
+namespace Gandalf.Wearables
+{
+	public enum MessageType
+	{
+		CompleteModel,
+		PartialModel,
+		Action,
+		/// <summary>
+		/// Unknown is the last member, the fallback for unrecognized types.
+		/// </summary>
+		Unknown
+	}
+
+}

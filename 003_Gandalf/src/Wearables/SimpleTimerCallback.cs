@@ -1,0 +1,4 @@
+namespace Gandalf.Wearables
+{
+	delegate void SimpleTimerCallback(object state);
+}

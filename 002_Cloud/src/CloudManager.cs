@@ -1478,7 +1478,7 @@ namespace Cloud
         private async Task LogException(Exception ex, string title)
         {
             var lm = await Singleton.Get<LogManager>();
-            lm.LogError(ex, MessageLevel.High, LogSource.Warning, title);
+            lm.LogError(ex, MessageLevel.Error, LogSource.Cloud, title);
         }
 
         /// <summary>

@@ -234,7 +234,7 @@ namespace Gandalf
         private async System.Threading.Tasks.Task LogError(string message, Exception error)
         {
             var lm = await Singleton.Get<LogManager>();
-            lm.LogError(error, MessageLevel.Warning, LogSource.BLEDevice | LogSource.Cloud | LogSource.File, message);
+            lm.LogError(error, MessageLevel.Warn, LogSource.BLEDevice | LogSource.Cloud | LogSource.File, message);
         }
 
         void ResetTimer(Timer oldTimer, TimeSpan interval)

@@ -1129,7 +1129,7 @@ namespace Model
           if (TrustedBondRequired == null)
           {
             // for backwards compatibility
-            logManager.PresentMessage(MessageLevel.Message, LogSource.HearingModelConnectionManager, "Reboot Hearing Instrument(s)", 
+            logManager.PresentMessage(MessageLevel.Information, LogSource.HearingModelConnectionManager, "Reboot Hearing Instrument(s)", 
               "Please flip the battery on the hearing instrument(s) to complete the trusted bond.", null, null);
           }
         }

@@ -53,7 +53,7 @@ namespace Common.ErrorHandling
             LogError(ex, messageLevel, source, title);
         }
 
-        public void PresentMessage(MessageLevel level, LogSource source, string title, string message, IEnumerable<IResponseOption> responseOptions, IMessagePresenter presenter)
+        public void PresentMessage(MessageLevel level, LogSource source, string title, string message, IEnumerable<IResponseOption> responseOptions = null, IMessagePresenter presenter = null)
         {
             // A presenter passed in for this call overrides the default one for this message only.
             IMessagePresenter pres = presenter ?? defaultPresenter;

@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using Common;
-using CDF.HelperAPI.Customizations.Domain.Features;
-using CDF.Session.Domain.Features;
-using CDF.Session.Domain;
 
 namespace Model
 {

@@ -6,7 +6,7 @@ using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
 
-using CyveZo.XPlatform.BleIdentifier;
+using ReSound.XPlatform.BleIdentifier;
 
 using BLE;
 using BLE.HI;
@@ -579,7 +579,7 @@ namespace Model
 
           break;
 
-        case DiscoveryAbortReason.ErrorReadingProperty:
+        case DiscoveryAbortReason.Other:
         case DiscoveryAbortReason.SharedIndexNotSupported:
         default:
           DiscoverIdleStatus = ConnectionManagerDiscoverIdleStatus.FailedUnexpectedError;

@@ -1,6 +1,5 @@
 using System;
 using Common;
-using HI;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Linq;

@@ -1,7 +1,6 @@
 using System;
 using BLE;
 using Common;
-using Model.Base;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
 
@@ -88,7 +87,7 @@ namespace Model
             // return clears the wait flag, so a later single device waits again.
             if (!(connectionManager.AppIsActive && bleManager.State == BLEState.PoweredOn && 
                     !hearingModel.DemoMode && !connectionManager.DiscoverySuspended())
-                || hearingModel.LiveHearingSystem.GetHearingSystemConfiguration() != HearingSystemConfiguration.Uninitialized)
+                || hearingModel.LiveHearingSystem.GetHearingSystemConfiguration() != HearingSystemConfiguration.None)
             {
                 awaitingMoreConnectedPeripherals = false;
                 return;

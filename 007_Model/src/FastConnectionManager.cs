@@ -6,14 +6,9 @@ using System.Threading.Tasks;
 using BLE;
 using Common;
 using BLE.HI;
-using Common.Logging;
-using Model.Exceptions;
-using Model.Interface;
 using ReSound.XPlatform.BleIdentifier;
-using Model.Model;
-using ReSound.XPlatform.CloudCommonData.RulesAPI;
 using System.Collections.Concurrent;
-using HearingInstrumentCheckerJSON;
+using static Model.HearingInstrumentCheckerJSON;
 using Persistence;
 using ReSound.XPlatform.CloudCommonData;
 using Nito.AsyncEx;
@@ -261,7 +256,7 @@ namespace Model
             // A stored lock-in id is turned into a device object, and its progress starts at 0.01
             // so it shows as started. A side with no lock-in is marked NotUsed.
             var hiInstance = instrument as HearingInstrument;
-            string lockInInstrument = instrument.Side == Side.Left ?
+            string lockInInstrument = instrument.Side == HearingInstrumentSide.Left ?
                 persistenceManager.LockInLeftInstrument() :
                 persistenceManager.LockInRightInstrument();
             if (!string.IsNullOrEmpty(lockInInstrument))
@@ -613,7 +608,7 @@ namespace Model
                 // reading the instrument.
                 if (HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.IsNativeBrandHIsSupported)
                 {
-                    if (HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.ProductInformationBrand != Brand.Undecided)
+                    if (HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.ProductInformationBrand != ProductInformationBrand.None)
                     {
                         var brand = await GetProductInformation(platform);
                         if (brand.Brand == HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.ProductInformationBrand)
@@ -956,10 +951,10 @@ namespace Model
             {
                 case HIPlatformConnectionState.Disconnected:
                 case HIPlatformConnectionState.Unknown:
-                    TrustedBondPhase = platform.InTrustedBondCreation ? ConnectionManagerTrustedBondPhase.NotTrustedNotConnected : ConnectionManagerTrustedBondPhase.TrustedDisconnected;
+                    TrustedBondPhase = platform.InTrustedBondCreation ? ConnectionManagerTrustedBondPhase.BootingDisconnected : ConnectionManagerTrustedBondPhase.None;
                     break;
                 case HIPlatformConnectionState.GettingProperties:
-                    TrustedBondPhase = platform.InTrustedBondCreation ? ConnectionManagerTrustedBondPhase.NotTrustedDisconnected : ConnectionManagerTrustedBondPhase.TrustedConnecting;
+                    TrustedBondPhase = platform.InTrustedBondCreation ? ConnectionManagerTrustedBondPhase.BootingNotTrustedConnected : ConnectionManagerTrustedBondPhase.Connecting;
                     break;
                 case HIPlatformConnectionState.Connected:
                     TrustedBondPhase = ConnectionManagerTrustedBondPhase.StartingTrustedBond;

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using Common.Cancellation;
 
 namespace Model
 {

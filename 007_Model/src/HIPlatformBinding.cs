@@ -854,7 +854,7 @@ namespace Model
       
       // After detach, the instrument goes to Paired if a hearing system configuration exists,
       // otherwise to NotUsed. The same rule applies on disconnect.
-      if (hearingModel.LiveHearingSystem.GetHearingSystemConfiguration() != HearingSystemConfiguration.NotPaired)
+      if (hearingModel.LiveHearingSystem.GetHearingSystemConfiguration() != HearingSystemConfiguration.None)
       {
 				ApplyHearingInstrumentState(HearingInstrumentState.Paired);
       }
@@ -1485,7 +1485,7 @@ namespace Model
           if (hiPlatformConnectionState != HIPlatformConnectionState.Disconnected)
           {
             RemoveHIPlatformPropertyListerners();
-            if (hearingModel.LiveHearingSystem.GetHearingSystemConfiguration() != HearingSystemConfiguration.NotPaired)
+            if (hearingModel.LiveHearingSystem.GetHearingSystemConfiguration() != HearingSystemConfiguration.None)
             {
               ApplyHearingInstrumentState(HearingInstrumentState.Paired);
             }

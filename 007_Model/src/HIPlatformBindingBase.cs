@@ -300,7 +300,7 @@ namespace Model
 			HIMixInState mixInState = HIMixInState.NoMixIn;
 			if (streamType == StreamType.Iphone)
 			{
-				mixInState = HIMixInState.iPhoneMixIn;
+				mixInState = HIMixInState.IPhoneMixIn;
 			}
 			else if (streamType == StreamType.BTB)
 			{

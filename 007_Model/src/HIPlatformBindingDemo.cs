@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using Common.Platform;
-using Model;
-using Persistence.Files;
 using BLE.HI;
 using Common;
 
@@ -75,7 +72,7 @@ namespace Model
 			// A fixed UUID per side marks the instrument as already filled by demo mode. When the
 			// UUID already matches, the persisted values (info, programs, volumes, flags) are kept
 			// and only the runtime state below is refreshed.
-			string demoUUID = hearingInstrument.Side == HISide.Left ? "12345678-1234-1234-1234-000000000000" : "12345678-1234-1234-1234-111111111111";
+			string demoUUID = hearingInstrument.Side == HearingInstrumentSide.Left ? "12345678-1234-1234-1234-000000000000" : "12345678-1234-1234-1234-111111111111";
 			bool overwritePersistedProperties = (hearingInstrument.UUID != demoUUID);
 			if (overwritePersistedProperties)
 			{
@@ -90,11 +87,11 @@ namespace Model
 			if (overwritePersistedProperties)
 			{
 				HearingInstrumentInfo demoHearingInstrumentInfo = HearingInstrumentInfo.Default();
-				demoHearingInstrumentInfo.BluetoothAddress = hearingInstrument.Side == HISide.Left ? (ulong)0x7CA15D2C0000 : 0x7CA15D2C0001;
-				demoHearingInstrumentInfo.HIID = hearingInstrument.Side == HISide.Left ? new byte[] { 0x8C, 0x76, 0xF5, 0x4B, 0xB6, 0xF4, 0x43, 0x08, 0xAA, 0x11, 0x91, 0xD8, 0x1C, 0xEE, 0xBB, 0x24, 0x00, 0x00, 0x00, 0x00 } : new byte[] { 0x52, 0xB4, 0xBE, 0x39, 0x50, 0xB6, 0xE8, 0x2C, 0xB2, 0x9C, 0xEE, 0xBD, 0x0C, 0xBF, 0x05, 0xAA, 0x00, 0x00, 0x00, 0x01 };
+				demoHearingInstrumentInfo.BluetoothAddress = hearingInstrument.Side == HearingInstrumentSide.Left ? (ulong)0x7CA15D2C0000 : 0x7CA15D2C0001;
+				demoHearingInstrumentInfo.HIID = hearingInstrument.Side == HearingInstrumentSide.Left ? new byte[] { 0x8C, 0x76, 0xF5, 0x4B, 0xB6, 0xF4, 0x43, 0x08, 0xAA, 0x11, 0x91, 0xD8, 0x1C, 0xEE, 0xBB, 0x24, 0x00, 0x00, 0x00, 0x00 } : new byte[] { 0x52, 0xB4, 0xBE, 0x39, 0x50, 0xB6, 0xE8, 0x2C, 0xB2, 0x9C, 0xEE, 0xBD, 0x0C, 0xBF, 0x05, 0xAA, 0x00, 0x00, 0x00, 0x01 };
 				demoHearingInstrumentInfo.FirmwareRevision = "L674P674C40";
 				demoHearingInstrumentInfo.ModelNumber = demoHearingInstrumentDescriptor.ModelNumber;
-				demoHearingInstrumentInfo.SerialNumber = hearingInstrument.Side == HISide.Left ? "1600800000" : "1600800001";
+				demoHearingInstrumentInfo.SerialNumber = hearingInstrument.Side == HearingInstrumentSide.Left ? "1600800000" : "1600800001";
 				demoHearingInstrumentInfo.OwnId = "OwnId";
 				demoHearingInstrumentInfo.OtherId = "OtherId";
 				demoHearingInstrumentInfo.DeviceId = demoHearingInstrumentDescriptor.DeviceId;
@@ -124,7 +121,7 @@ namespace Model
 				{
 					// P1 to P5 (indices 0 to 4) are always available. P7 to P9 are available only
 					// when fitted.
-					availablePrograms[i] = ((i >= 0 && i <= (int)ProgramIndex.P4) || (i >= (int)ProgramIndex.P7 && i <= (int)ProgramIndex.P9 && (fittedPrograms[i])) ? true : false);
+					availablePrograms[i] = ((i >= 0 && i <= (int)ProgramIndex.Fourth) || (i >= (int)ProgramIndex.StreamerA && i <= (int)ProgramIndex.StreamerC && (fittedPrograms[i])) ? true : false);
 				}
 				ApplyProgramIsAvailable(availablePrograms);
 
@@ -135,8 +132,8 @@ namespace Model
 				{
 					environmentIds[(int)HearingGlobals.PresetIndexFromProgramIndex((ProgramIndex)i)] = demoProgramDescriptors[i].EnvironmentId;
 				}
-				environmentIds[(int)PresetIndex.PRESET2] = 5;
-				environmentIds[(int)PresetIndex.CALLCENTER] = 10;
+				environmentIds[(int)PresetIndex.AutoPhone] = 5;
+				environmentIds[(int)PresetIndex.Streamer] = 10;
 				environmentIds[(int)PresetIndex.MOBILEPHONE] = 11;
 				ApplyProgramEnvironmentIds(environmentIds);
 
@@ -152,11 +149,11 @@ namespace Model
 				ApplyProgramInputModes(inputModes);
 
 				var categories = demoProgramDescriptors.Select(p => p.Category).ToList();
-				categories[(int)ProgramIndex.P7] = ProgramCategory.DeviceStreamer;
-				categories[(int)ProgramIndex.P8] = ProgramCategory.DeviceStreamer;
-				categories[(int)ProgramIndex.P9] = ProgramCategory.DeviceStreamer;
-				categories[(int)ProgramIndex.P10] = ProgramCategory.NoDevice;
-				categories[(int)ProgramIndex.P11] = ProgramCategory.DeviceStreamer;
+				categories[(int)ProgramIndex.StreamerA] = ProgramCategory.DeviceStreamer;
+				categories[(int)ProgramIndex.StreamerB] = ProgramCategory.DeviceStreamer;
+				categories[(int)ProgramIndex.StreamerC] = ProgramCategory.DeviceStreamer;
+				categories[(int)ProgramIndex.IPhone] = ProgramCategory.NoDevice;
+				categories[(int)ProgramIndex.BTB] = ProgramCategory.DeviceStreamer;
 				ApplyProgramCategories(categories);
 
 				// Accessory info
@@ -173,7 +170,7 @@ namespace Model
 				ApplyProgramStandardFeatures(standardFeaturesDescriptorList);
 				hearingInstrument.AvailableProgramsVersion = 7;
 				hearingInstrument.LastFittedId = 1481678200;
-				hearingInstrument.SelectedProgramIndex = ProgramIndex.P1;
+				hearingInstrument.SelectedProgramIndex = ProgramIndex.First;
 				Volume defaultVolume = Volume.Default();
 				defaultVolume.CurrentVolume = demoHearingInstrumentDescriptor.DefaultAttenuation;
 				hearingInstrument.DefaultMicrophoneVolume = defaultVolume;

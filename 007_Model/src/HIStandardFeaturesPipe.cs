@@ -1,9 +1,7 @@
-using BLE.Client.BluetoothStackInterface;
 using Common;
 using ReSound.XPlatform.BleIdentifier;
 using System;
 using System.Threading.Tasks;
-using BLE.HI.LL;
 using BLE.HI;
 
 namespace Model
@@ -138,7 +136,7 @@ namespace Model
             // Any stream type other than Stream1 or Stream2 falls through to NoMixIn.
             HIMixInState mixin = HIMixInState.NoMixIn;
             if (st == StreamType.Stream1)
-                mixin = HIMixInState.iPhoneMixIn;
+                mixin = HIMixInState.IPhoneMixIn;
             else if (st == StreamType.Stream2)
                 mixin = HIMixInState.BTBMixIn;
 

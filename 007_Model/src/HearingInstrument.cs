@@ -11,8 +11,6 @@ using Newtonsoft.Json;
 using Nito.AsyncEx;
 using BLE.HI;
 using BLE;
-using BLE.Platform.Abstractions.Attributes;
-using BLE.Platform.Abstractions.Interfaces;
 
 namespace Model
 {
@@ -29,7 +27,7 @@ namespace Model
 
 		private const UInt64 DefaultLastFittedId = 0;
 
-		private const ProgramIndex DefaultSelectedProgramIndex = ProgramIndex.P1;
+		private const ProgramIndex DefaultSelectedProgramIndex = ProgramIndex.First;
 
 		private const HIMixInState DefaultMixInState = HIMixInState.NoMixIn;
 
@@ -442,10 +440,10 @@ namespace Model
 			// requires exactly 11 entries.
 			allPrograms = new List<Program>
 			{
-				new Program(Side, ProgramIndex.P1, DefaultUUID, DefaultAvailableProgramsVersion, ProgramCategory.NoDevice, ProgramInputMode.NoInputMode),
-				new Program(Side, ProgramIndex.P2, DefaultUUID, DefaultAvailableProgramsVersion, ProgramCategory.NoDevice, ProgramInputMode.NoInputMode),
-				new Program(Side, ProgramIndex.P3, DefaultUUID, DefaultAvailableProgramsVersion, ProgramCategory.NoDevice, ProgramInputMode.NoInputMode),
-				new Program(Side, ProgramIndex.P4, DefaultUUID, DefaultAvailableProgramsVersion, ProgramCategory.NoDevice, ProgramInputMode.NoInputMode),
+				new Program(Side, ProgramIndex.First, DefaultUUID, DefaultAvailableProgramsVersion, ProgramCategory.NoDevice, ProgramInputMode.NoInputMode),
+				new Program(Side, ProgramIndex.Second, DefaultUUID, DefaultAvailableProgramsVersion, ProgramCategory.NoDevice, ProgramInputMode.NoInputMode),
+				new Program(Side, ProgramIndex.Third, DefaultUUID, DefaultAvailableProgramsVersion, ProgramCategory.NoDevice, ProgramInputMode.NoInputMode),
+				new Program(Side, ProgramIndex.Fourth, DefaultUUID, DefaultAvailableProgramsVersion, ProgramCategory.NoDevice, ProgramInputMode.NoInputMode),
 				new Program(Side, ProgramIndex.NotUsed, DefaultUUID, DefaultAvailableProgramsVersion, ProgramCategory.NoDevice, ProgramInputMode.NoInputMode),
 				new Program(Side, ProgramIndex.AutoPhone, DefaultUUID, DefaultAvailableProgramsVersion, ProgramCategory.NoDevice, ProgramInputMode.NoInputMode),
 				new Program(Side, ProgramIndex.StreamerA, DefaultUUID, DefaultAvailableProgramsVersion, ProgramCategory.NoDevice, ProgramInputMode.NoInputMode),
@@ -902,7 +900,7 @@ namespace Model
 					return false;
 				// Streaming while iPhone audio is mixed in counts as connected. Any other mix-in
 				// counts as not connected.
-				if (MixInState == HIMixInState.iPhoneMixIn && GetSelectedProgram().Category == ProgramCategory.DeviceStreamer) 
+				if (MixInState == HIMixInState.IPhoneMixIn && GetSelectedProgram().Category == ProgramCategory.DeviceStreamer) 
 					return true;
 				if (MixInState != HIMixInState.NoMixIn)
 					return false;
@@ -1411,7 +1409,7 @@ namespace Model
 		    // The layout is P1-P4 at slots 0-3, then AutoPhone, StreamerA and BTB at slots 4-6.
 		    // The loop relies on P1..P4 having enum values 0..3.
 		    uint[] nativeEnvIds = new uint[7];
-		    for (int idx = (int) ProgramIndex.P1; idx <= (int) ProgramIndex.P4; idx++)
+		    for (int idx = (int) ProgramIndex.First; idx <= (int) ProgramIndex.Fourth; idx++)
 		    {
 			    nativeEnvIds[idx] = allPrograms[idx].NativeEnvironmentId;
 		    }
@@ -1435,7 +1433,7 @@ namespace Model
 			if (nbOfFeatures == 9)
 				programCount = (byte) ProgramIndex.StreamerC + 1;
 			else
-				programCount = (byte) ProgramIndex.P4 + 1;
+				programCount = (byte) ProgramIndex.Fourth + 1;
 		    byte[] finalArray = new byte[programCount * nbOfFeatures];
 		    foreach (Program pvm in AllPrograms)
 		    {

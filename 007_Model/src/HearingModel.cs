@@ -202,7 +202,7 @@ namespace Model
 				{
 					HearingInstrument hearingInstrument = new HearingInstrument(side);
 					HIPlatformBindingDemo hiPlatformTestBinding = new HIPlatformBindingDemo(DemoModeConfigurationJSON);
-                    await hiPlatformTestBinding.AttachHearingInstrumentToHIPlatform(hearingInstrument, null);
+                    await hiPlatformTestBinding.AttachHearingInstrumentToHIPlatform(hearingInstrument, null, false, null, null);
 					// The UUID is set after attaching to the platform binding, so the fixed demo
 					// UUIDs are the ones persisted.
 					hearingInstrument.UUID = side == HearingInstrumentSide.Left ? HearingModel.LeftHIDemoModeUUID : HearingModel.RightHIDemoModeUUID;

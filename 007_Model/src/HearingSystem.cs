@@ -184,7 +184,7 @@ namespace Model
             return HearingInstruments.FirstOrDefault(hi => HearingInstrumentInfo.CompareHIIDs(hi.Info.HIID, hiid));
         }
 
-        public bool AnyPairedHearingInstruments() { return HearingInstruments.Any(hi => hi.State != HearingInstrumentState.NotPaired); }
+        public bool AnyPairedHearingInstruments() { return HearingInstruments.Any(hi => hi.State != HearingInstrumentState.NotUsed); }
         public bool AnyConnectingHearingInstruments() { return HearingInstruments.Any(hi => hi.State == HearingInstrumentState.Connecting); }
         public bool AnyConnectedHearingInstruments() { return HearingInstruments.Any(hi => hi.State == HearingInstrumentState.Connected); }
         /// <summary>
@@ -203,14 +203,14 @@ namespace Model
             else if (configuration == HearingSystemConfiguration.MonauralLeft)
                 return hiLeft.State == HearingInstrumentState.Connected && hiRight.State == HearingInstrumentState.NotUsed;
             else
-                return hiLeft.State == HearingInstrumentState.NotPaired && hiRight.State == HearingInstrumentState.Connected;
+                return hiLeft.State == HearingInstrumentState.NotUsed && hiRight.State == HearingInstrumentState.Connected;
         }
 
-        public IHearingInstrument GetPairedHearingInstrument() { return HearingInstruments.FirstOrDefault(hi => hi.State != HearingInstrumentState.NotPaired); }
+        public IHearingInstrument GetPairedHearingInstrument() { return HearingInstruments.FirstOrDefault(hi => hi.State != HearingInstrumentState.NotUsed); }
         public IReadOnlyList<IHearingInstrument> GetPairedHearingInstruments()
         {
             IEnumerable<IHearingInstrument> query = from hearingInstrument in HearingInstruments
-                                                    where hearingInstrument.State != HearingInstrumentState.NotPaired
+                                                    where hearingInstrument.State != HearingInstrumentState.NotUsed
                                                     select hearingInstrument;
             return query.ToList();
         }
@@ -262,7 +262,7 @@ namespace Model
         {
             // Reports an issue when nothing is paired, a paired side is not Connected, or a
             // connected instrument has a device that is not connected.
-            return !AnyPairedHearingInstruments() || HearingInstruments.Any(hi => hi.State != HearingInstrumentState.NotPaired && hi.State != HearingInstrumentState.Connected) ||
+            return !AnyPairedHearingInstruments() || HearingInstruments.Any(hi => hi.State != HearingInstrumentState.NotUsed && hi.State != HearingInstrumentState.Connected) ||
                 HearingInstruments.Any(hi => hi.State == HearingInstrumentState.Connected && hi.HasDevice && !hi.IsDeviceConnected);
         }
 
@@ -866,7 +866,7 @@ namespace Model
                     !aligningIsAutoDAIManualProgram)
                 {
                     HearingInstrument other = hearingInstrument.Side == HearingInstrumentSide.Left ? hiRight : hiLeft;
-                    if (other.State != HearingInstrumentState.NotPaired)
+                    if (other.State != HearingInstrumentState.NotUsed)
                     {
                         Program otherProgram = other.AllPrograms[(int)program.Index] as Program;
                         // Only a fitted program with UnifiedEnvironmentId 9 is copied to the other

@@ -21,13 +21,13 @@ namespace Model
         bool TSGEnabled { get; }
         bool AnyEnabledTinnitusManagerFeatures();
         bool RequiredNoiseWithSoundVariationTinnitusManagerFeaturesEnabled();
-        bool RequiredNatureSoundsTinnitusManagerFeaturesEnabled();
+        bool RequiredNatucyveZosTinnitusManagerFeaturesEnabled();
         bool AnyEnabledHighLevelTinnitusManagerFeatures();
         /// <summary>
         /// The two names are combined into a single index for the speech focus feature.
         /// </summary>
         int DeriveIndexOfSpeechFocusFeatureValue(string beamwidthLevelFeatureValueName, string bandsplitLevelFeatureValueName); //Note none of the names include "directional"
-        int DeriveIndexOfNatureSoundsUnifiedFeatureValue(string natureSoundsFeatureValueName);
+        int DeriveIndexOfNatucyveZosUnifiedFeatureValue(string natucyveZosFeatureValueName);
 
         event DefaultFeatureValuesChanged DefaultFeatureValuesChanged;
 

@@ -1,5 +1,7 @@
 using System;
+using System.Threading.Tasks;
 using BLE.HI;
+using Common;
 
 namespace Model
 {
@@ -40,6 +42,49 @@ namespace Model
         M = 0x0C,
         N = 0x0D,
         O = 0x0E
+    }
+
+    /// <summary>
+    /// Three-letter price point codes, matched by name (case-sensitive). Each family's codes stay
+    /// together in this order: GetPricePointFamily picks the family by range.
+    /// </summary>
+    internal enum PricePointToken
+    {
+        None,
+        Top, Prp, Pls, Prm, Bas, Bst, Bsp, Bsl, Bsb, Bdg, Bdt, Bdp, Bdb, Bdl,
+        TST, TSP, TSB, TBT, TBP, TBL, TBB, TSL, TGT, TGP, TGB, TGL,
+        PDT, PDP, PDB, PBT, PBP, PBL, PBB, PDL, PGT, PGP, PGB, PGL,
+        STO, SPL, SBA, SBT, SBP, SBL, SBB, SBG, SGT, SGP, SGB, SGL,
+        STT, STP, STB, STH, STM, STL, STV, STG, SHT, SMT, SLT, SVT,
+        SPT, SPP, SPB, PSH, PSM, PSL, PSV, SPG, SHP, SMP, SLP, SVP
+    }
+
+    /// <summary>
+    /// Two-letter project codes; the values are those of ProductInformationProject.
+    /// </summary>
+    internal enum ProjectToken
+    {
+        None = ProductInformationProject.None,
+        Be = ProductInformationProject.Be
+    }
+
+    /// <summary>
+    /// One-letter codes; the values are those of ProductInformationMicrophoneConfiguration.
+    /// </summary>
+    internal enum MicrophoneConfigurationToken
+    {
+        None = ProductInformationMicrophoneConfiguration.None,
+        S = ProductInformationMicrophoneConfiguration.Single,
+        D = ProductInformationMicrophoneConfiguration.Dual
+    }
+
+    /// <summary>
+    /// One-letter codes; the values are those of ProductInformationWirelessConfiguration.
+    /// </summary>
+    internal enum WirelessConfigurationToken
+    {
+        None = ProductInformationWirelessConfiguration.None,
+        W = ProductInformationWirelessConfiguration.Wireless
     }
 
     /// <summary>
@@ -643,7 +688,7 @@ namespace Model
         /// <summary>
         /// MixIn feature by iOS streaming device.
         /// </summary>
-        iPhoneMixIn = 1,
+        IPhoneMixIn = 1,
 
         /// <summary>
         /// Basic pairing with none iOS streaming device.
@@ -789,6 +834,7 @@ namespace Model
         HearingSystemConfiguration,
         Disconnected,
         Timeout,
+        SharedIndexNotSupported,
         Other
     }
 
@@ -823,5 +869,128 @@ namespace Model
         /// Max value of progress.
         /// </summary>
         public const double ProgressMax = 1.0f;
+    }
+
+    /// <summary>
+    /// discoverIdleStatus is NotIdle until discoverState reaches Idle.
+    /// </summary>
+    public delegate void DiscoverStateChanged(ConnectionManagerDiscoverState discoverState, ConnectionManagerDiscoverIdleStatus discoverIdleStatus);
+    public delegate void DiscoverProgressChanged(double discoverProgress);
+
+    public delegate void TrustedBondPhaseChanged(ConnectionManagerTrustedBondPhase trustedBondPhase);
+
+    /// <summary>
+    /// Internal only, so the abort reason does not leave the assembly.
+    /// </summary>
+    internal delegate void DiscoveryAbortedDuringReconnect(DiscoveryAbortReason abortReason);
+
+    /// <summary>
+    /// Manager to connect to and manage communication with hearing systems.
+    /// </summary>
+    public interface IConnectionManager : IManager
+    {
+        event DiscoverStateChanged DiscoverStateChanged;
+
+        event DiscoverProgressChanged DiscoverProgressChanged;
+
+        event TrustedBondPhaseChanged TrustedBondPhaseChanged;
+
+        event TrustedBondRequired TrustedBondRequired;
+
+        /// <summary>
+        /// The current discover search.
+        /// </summary>
+        /// <value>The state of the discover.</value>
+        ConnectionManagerDiscoverState DiscoverState { get; }
+
+        /// <summary>
+        /// The status of the finished discovery.
+        /// </summary>
+        ConnectionManagerDiscoverIdleStatus DiscoverIdleStatus { get; }
+
+        /// <summary>
+        /// The current discover progress.
+        /// </summary>
+        /// <value>The discover progress.</value>
+        double DiscoverProgress { get; }
+
+        /// <summary>
+        /// The actual discovered HearingSystemDescriptor.
+        /// </summary>
+        HearingSystemDescriptor HearingSystemDescriptor { get; }
+
+        /// <summary>
+        /// The phase of trusted boot
+        /// </summary>
+        ConnectionManagerTrustedBondPhase TrustedBondPhase { get; }
+
+        /// <summary>
+        /// Checks OS-level Bluetooth pairing, which is separate from discovery state.
+        /// </summary>
+        bool AnyHearingInstrumentsPairedAtOSLevel();
+
+
+        /// <summary>
+        /// SuspendDiscovery and ResumeDiscovery toggle what DiscoverySuspended reports.
+        /// </summary>
+        bool DiscoverySuspended();
+        void SuspendDiscovery();
+        void ResumeDiscovery();
+
+        /// <summary>
+        /// Clears the actual HearingSystemDescriptor and set all connected hearing instruments to NotUsed state. Additionaly sets discover to NotIdle.
+        /// The Reset method waits for all hearing instruments to be disconnected.
+        /// </summary>
+        Task Reset(bool descriptorState, bool discoverState);
+        /// <summary>
+        /// Starts polling. Whether it is needed before TriggerDiscoveryAttempt depends on the
+        /// implementation.
+        /// </summary>
+        void StartPoll();
+
+        /// <summary>
+        /// Initiate the search for BLE devices.
+        /// </summary>
+        void TriggerDiscoveryAttempt(bool retryIfNoPairedHIsFound = false, Guid? seededDeviceIdLeft = null, Guid? seededDeviceIdRight = null);
+
+        /// <summary>
+        /// Is the discovery in progress?
+        /// </summary>
+        bool OngoingDiscovery();
+
+        /// <summary>
+        /// Disconnect from hearing system.
+        /// You can make only one call to DisconnectAsync(). If called on an already disconnected system the method returns immediately.
+        /// If DisconnectAsync is called multiple times during the disconnection process, every call to disconnect will wait for the same disconnection task.
+        /// </summary>
+        Task DisconnectAsync();
+
+        /// <summary>
+        /// Return the internal IHIPlatformBinding for a specific instrument
+        /// </summary>
+        /// <returns>The HIPlatformBingin for instrument.</returns>
+        /// <param name="hearingInstrument">Hearing instrument.</param>
+        IHIPlatformBinding GetHIPlatformBindingForHI(IHearingInstrument hearingInstrument);
+        /// <summary>
+        /// Two ways to establish the trusted bond; progress is reported through
+        /// TrustedBondPhaseChanged.
+        /// </summary>
+        Task InitiateTrustedBondUsingBootAsync();
+        Task InitiateTrustedBondUsingPasscodeAsync(string passcode);
+        void AbortTrustedBond();
+
+        void ClearTrustedBondInformation();
+        // GetTrustedBondInformation(Guid) returns null if Guid not known.
+        TrustedBondInformation? GetTrustedBondInformation(Guid uuid);
+
+        // ConnectionManager reacts to going to sleep and resuming an active state.
+        bool AppIsActive { get; }
+        /// <summary>
+        /// App lifecycle hooks that drive AppIsActive and background disconnection.
+        /// </summary>
+        void OnStart();
+        void OnSleep();
+        void OnResume();
+        void OnActivate();
     }
 }

@@ -1,5 +1,4 @@
-using Common;
-using Persistence;
+using ReSound.XPlatform.CommonDataFormatAPI.Models;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -24,4 +23,13 @@ namespace Model
     /// </summary>
     public delegate Task ApplyRemoteFineTuningPackageAsync(byte[] rftInitialAuthenticationPackage, byte[] encryptedFittingBlock, IProgress<double> progressObserver = null, CancellationToken? token = null);
 
+    /// <summary>
+    /// Updates the firmware of an instrument and tells the mode the instrument is in.
+    /// </summary>
+    public interface IFirmwareUpdateManager
+    {
+        Task<FirmwareUpdateManagerHIMode> GetFirmwareUpdateHIModeAsync(byte[] hiid, bool awaitConnectedStateInNormalMode = true);
+        Task ApplyFirmwareUpdateAsync(byte[] hiid, FirmwareUpdateData firmwareUpdateData, IProgress<FirmwareUpdateProgress> progressObserver = null);
+        bool OngoingFirmwareUpdate();
+    }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 
 namespace Model
@@ -19,5 +20,10 @@ namespace Model
         /// </summary>
         /// <value><c>true</c> if demo mode; otherwise, <c>false</c>.</value>
         bool DemoMode { get; set; }
+
+        bool RunningInDevice { get; }
+        bool RunningOnDroid { get; }
+        event CurrentHearingSystemChanged CurrentHearingSystemChanged;
+        event EventHandler<HearingSystemChangedEventArgs> HearingSystemChanged;
     }
 }

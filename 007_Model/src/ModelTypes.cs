@@ -1,6 +1,4 @@
-using Common;
-using Persistence;
-using ReSound.XPlatform.BleIdentifier;
+using BLE.HI;
 
 namespace Model
 {
@@ -35,7 +33,7 @@ namespace Model
     /// </summary>
     public enum ConsentStepState
     {
-        Unknown = 0,
+        Pending = 0,
         Declined = 1,
         Accepted = 2,
         Selected = 3
@@ -52,4 +50,11 @@ namespace Model
     public delegate string GetDemoModeProgramName(int unifiedEnvId, ProgramAccessoryType accessoryType);
     public delegate void HearingSystemConfigurationChanged(HearingSystemConfiguration hearingSystemConfiguration);
     public delegate void HearingSystemFittingChanged();
+    /// <summary>
+    /// Picks the platform properties that IPlatformHolder.Map returns.
+    /// </summary>
+    internal delegate bool MapMethod(IPlatformHolder holder, IHIProperty property);
+    public delegate void TrustedBondRequired();
+    public delegate void ProgramChangeInitiated();
+    public delegate void ProgramChangeCompleted();
 }

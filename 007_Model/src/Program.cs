@@ -1,5 +1,5 @@
 using Common;
-using HearingInstrumentCheckerJSON;
+using static Model.HearingInstrumentCheckerJSON;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -173,7 +173,7 @@ namespace Model
             {
                 // While a mix-in is active the program never reports a device, whatever its
                 // category.
-                if (OwnerHI != null && OwnerHI.MixInState != MixInState.NoMixIn) return false;
+                if (OwnerHI != null && OwnerHI.MixInState != HIMixInState.NoMixIn) return false;
                 // On D1, a DAI program without TSG reports no device when the other side is
                 // connected and its matching program has TSG enabled. The two sides are read as
                 // one pair.
@@ -181,7 +181,7 @@ namespace Model
                     if (OwnerHI?.Info?.IsD1 == true)
                     {
                         var other = (Side == HearingInstrumentSide.Right) ? OwnerHI.OwnerHS.HILeft : OwnerHI.OwnerHS.HIRight;
-                        if ((other.State != HearingInstrumentState.NotConnected) && other.GetProgramForIndex(Index).TSGEnabled) return false;
+                        if ((other.State != HearingInstrumentState.Paired) && other.GetProgramForIndex(Index).TSGEnabled) return false;
                     }
                 // On D1, a TSG-enabled program counts as having a device even when its category is
                 // NoDevice.
@@ -195,11 +195,11 @@ namespace Model
             {
                 // Mix-in, or D1 with TSG enabled, hides the device type completely. This differs
                 // from HasDevice, which returns true for D1 with TSG.
-                if ((OwnerHI != null) && ((OwnerHI.MixInState != MixInState.NoMixIn) || (OwnerHI.Info.IsD1 && TSGEnabled))) return ProgramDeviceType.NoDevice;
+                if ((OwnerHI != null) && ((OwnerHI.MixInState != HIMixInState.NoMixIn) || (OwnerHI.Info.IsD1 && TSGEnabled))) return ProgramDeviceType.NoDevice;
                 if (OwnerHI?.Info?.IsD1 == true && !TSGEnabled)
                 {
                     var other = (Side == HearingInstrumentSide.Right) ? OwnerHI.OwnerHS.HILeft : OwnerHI.OwnerHS.HIRight;
-                    if ((other.State != HearingInstrumentState.NotConnected) && other.GetProgramForIndex(Index).TSGEnabled) return ProgramDeviceType.NoDevice;
+                    if ((other.State != HearingInstrumentState.Paired) && other.GetProgramForIndex(Index).TSGEnabled) return ProgramDeviceType.NoDevice;
                 }
 
                 switch (Category)
@@ -230,7 +230,7 @@ namespace Model
         }
 
         [JsonIgnore]
-        public bool IsManualProgram => (Index >= ProgramIndex.P1 && Index <= ProgramIndex.P4);
+        public bool IsManualProgram => (Index >= ProgramIndex.First && Index <= ProgramIndex.Fourth);
 
         /// <summary>
         /// Unified environment 9 is treated as the DAI environment of a manual program. The same
@@ -274,7 +274,7 @@ namespace Model
                 // P1 always reports fitted, whatever value has been stored. Auto and streaming
                 // programs report fitted, except iPhone and BTB on D1. Only P2 to P4 and NotUsed
                 // use the stored flag.
-                if (Index == ProgramIndex.P1)
+                if (Index == ProgramIndex.First)
                     return true;
                 else if ((IsAutoProgram && Index != ProgramIndex.NotUsed) || IsStreamingProgram)
                     return !(OwnerHI?.Info.IsD1 == true && (Index == ProgramIndex.IPhone || Index == ProgramIndex.BTB));
@@ -523,7 +523,7 @@ namespace Model
         {
             // Valid indices run from P1 to BTB. The name check reads OwnerHI.Info without a null
             // guard, so an owner is needed whenever the name is empty.
-            if ((Index < ProgramIndex.P1) || (Index > ProgramIndex.BTB)) return false;
+            if ((Index < ProgramIndex.First) || (Index > ProgramIndex.BTB)) return false;
             // On D1, iPhone and BTB may have an empty name, because they are not fitted there.
             if (string.IsNullOrEmpty(name) && (!OwnerHI.Info.IsD1 || (Index != ProgramIndex.IPhone && Index != ProgramIndex.BTB))) return false;
             // A category of 0 is rejected as an invalid category.
@@ -537,10 +537,10 @@ namespace Model
         {
             switch (programIndex)
             {
-                case ProgramIndex.P1: return "P1";
-                case ProgramIndex.P2: return "P2";
-                case ProgramIndex.P3: return "P3";
-                case ProgramIndex.P4: return "P4";
+                case ProgramIndex.First: return "P1";
+                case ProgramIndex.Second: return "P2";
+                case ProgramIndex.Third: return "P3";
+                case ProgramIndex.Fourth: return "P4";
                 case ProgramIndex.NotUsed: return "N/A";
                 case ProgramIndex.AutoPhone: return "AutoPhone";
                 case ProgramIndex.StreamerA: return "StreamerA";

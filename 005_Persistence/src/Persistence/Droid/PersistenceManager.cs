@@ -10,10 +10,8 @@ using Environment = System.Environment;
 using Path = System.IO.Path;
 using File = System.IO.File;
 using Stream = System.IO.Stream;
-using Android.Util;
 using System.Linq;
 using Android.Content;
-using static Gandalf.Droid.PreferenceUtil;
 using Gandalf.Droid;
 
 namespace Persistence.Droid
@@ -103,16 +101,19 @@ namespace Persistence.Droid
         public void SetUserSetting(string preferenceName, string preferenceValue)
         {
             PreferenceUtil.SavePreference(mContext, preferenceName, preferenceValue);
+            OnUserSettingChanged?.Invoke(preferenceName);
         }
 
         public void SetUserSetting(string preferenceName, int preferenceValue)
         {
             PreferenceUtil.SavePreference(mContext, preferenceName, preferenceValue);
+            OnUserSettingChanged?.Invoke(preferenceName);
         }
 
         public void SetUserSetting(string preferenceName, bool preferenceValue)
         {
             PreferenceUtil.SavePreference(mContext, preferenceName, preferenceValue);
+            OnUserSettingChanged?.Invoke(preferenceName);
         }
 
         public void FlushUserSettings()

@@ -10,8 +10,8 @@ namespace ADL.UseCases
         {
             EnvironmentAllAround = 1,
             EnvironmentRestaurant = 2,
-            EnvironmentMusic = 3,
-            EnvironmentOutdoor = 4,
+            EnvironmentOutdoor = 3,
+            EnvironmentMusic = 4,
             EnvironmentLecture = 5,
             EnvironmentTraffic = 6,
             AccessorySpouseMic = 110,

@@ -530,7 +530,7 @@ namespace BLE.Droid
             {
                 if(gattDevice != null)
                 { 
-                    if(owner.State == BLEState.On)
+                    if(owner.State == BLEState.PoweredOn)
                     {
                         var state = owner.bluetoothManager.GetConnectionState(device, ProfileType.Gatt);
                         switch (state)
@@ -607,7 +607,7 @@ namespace BLE.Droid
                             bondStateHandle.Set();
                             mtuSizeHandler.Set();
 
-                            if (owner.State == BLEState.On)
+                            if (owner.State == BLEState.PoweredOn)
                             {
                                 // wait for central manager...
                                 using (Android.OS.Handler h = new Android.OS.Handler(Android.OS.Looper.MainLooper))

@@ -307,7 +307,7 @@ namespace BLE.Droid
                 if (bluetoothAdapter != null && bluetoothAdapter.State == Android.Bluetooth.State.On)
                     return BLEState.PoweredOn;
 
-                return BLEState.Unavailable;
+                return BLEState.PoweredOff;
             }
         }
 

@@ -609,7 +609,7 @@ namespace Model
         throw new DiscoveryAbortedException(DiscoveryAbortReason.Disconnected);
 
       // The side read from the aid picks which model instrument it binds to.
-      var hearingInstrument = (leftRightProperty.GetSide() == GNLeftRight.LeftRightSide.Left ? hearingSystemLive.HILeft : hearingSystemLive.HIRight) as HearingInstrument;
+      var hearingInstrument = (leftRightProperty.IsLeftSide ? hearingSystemLive.HILeft : hearingSystemLive.HIRight) as HearingInstrument;
 
       var hiPlatformBinding = new HIPlatformBinding();
       // Added to the bindings before the await, so that progress events raised during attaching

@@ -704,7 +704,7 @@ namespace Model
             while (!cancellation.IsCancellationRequested)
             {
                 this.Log($"{device.UUID} Connecting");
-                while (!cancellation.IsCancellationRequested && (await device.Connect(bondTimeout: -1, shareMasterLinkKey: false) != BLEDeviceState.Connected)) ;
+                while (!cancellation.IsCancellationRequested && (await device.Connect(timeout: -1, autoConnect: false) != BLEDeviceState.Connected)) ;
                 this.Log($"{device.UUID} Connected");
                 // A platform cached from an earlier pass is reused. Its event handlers are already
                 // attached, so they are not added a second time.
@@ -1428,7 +1428,7 @@ namespace Model
             var hiRight = hearingSystemLive.HIRight as HearingInstrument;
 
             // handle the paired stuff
-            if (await gnDevice.Connect(bondTimeout: -1, shareMasterLinkKey: true) == BLEDeviceState.Connected)
+            if (await gnDevice.Connect(timeout: -1, autoConnect: true) == BLEDeviceState.Connected)
             {
                 var leaService = (await gnDevice.DiscoverServices(new List<Guid> { GNConstants.LeaService })).FirstOrDefault();
                 if (leaService != null)
@@ -1468,7 +1468,7 @@ namespace Model
 
         async Task<IHIPlatform> CreatePlatform(IBLEDevice device, CancellationToken concelToken)
         {
-            if (await device.Connect(bondTimeout: -1, shareMasterLinkKey: true) == BLEDeviceState.Connected)
+            if (await device.Connect(timeout: -1, autoConnect: true) == BLEDeviceState.Connected)
             {
                 return await platformDeviceManager.Connect(device, concelToken);
             }

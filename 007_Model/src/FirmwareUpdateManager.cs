@@ -1201,7 +1201,7 @@ namespace Model
                 FirmwareUpdateIdleStatus = (exception as FirmwareUpdateException).IdleStatus;
                 // A disconnect or not-found error that occurs while Bluetooth is not on is
                 // reported as FailedBluetoothOff.
-                if ((FirmwareUpdateIdleStatus == FirmwareUpdateManagerFirmwareUpdateIdleStatus.FailedHIDisconnected || FirmwareUpdateIdleStatus == FirmwareUpdateManagerFirmwareUpdateIdleStatus.FailedHINotFoundInDFUMode) && _bleManager.State != BLEState.On)
+                if ((FirmwareUpdateIdleStatus == FirmwareUpdateManagerFirmwareUpdateIdleStatus.FailedHIDisconnected || FirmwareUpdateIdleStatus == FirmwareUpdateManagerFirmwareUpdateIdleStatus.FailedHINotFoundInDFUMode) && _bleManager.State != BLEState.PoweredOn)
                     FirmwareUpdateIdleStatus = FirmwareUpdateManagerFirmwareUpdateIdleStatus.FailedBluetoothOff;
             }
             #endregion

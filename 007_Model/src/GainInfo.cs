@@ -401,6 +401,7 @@ namespace Model
 
         public enum CrossoverFrequencySelectorType
         {
+            Off = -1,
             Freq250Hz = 0,
             Freq500Hz = 1,
             Freq750Hz = 2,

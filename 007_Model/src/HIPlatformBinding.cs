@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BLE;
 using BLE.HI;
+using Nito.AsyncEx;
 using Common;
 using ReSound.XPlatform.BleIdentifier;
 using ReSound.XPlatform.CloudCommonData;

@@ -188,7 +188,7 @@ namespace Model
 			{
 				hearingInstrument.SatisfyActivated = false;
 				// Int16.MaxValue is stored in the ushort progress field.
-				hearingInstrument.SatisfyProgress = Int16.MaxValue;
+				hearingInstrument.SatisfyProgress = (ushort)Int16.MaxValue;
 				hearingInstrument.GainInfoEnabled = true;
 			}
 			// Gain info is rebuilt from the instrument info on every attach, so it must come after

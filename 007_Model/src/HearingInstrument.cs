@@ -1078,7 +1078,7 @@ namespace Model
 			{
 				if (value.CrossoverFrequencySelectorsSupported) // P6 platform
 				{
-					if (value.CrossoverFrequencyLowSelector == GainInfo.CrossoverFrequencySelectorType.Undefined
+					if (value.CrossoverFrequencyLowSelector == GainInfo.CrossoverFrequencySelectorType.Off
 						&& value.CrossoverFrequencyHighSelector == GainInfo.CrossoverFrequencySelectorType.Freq250Hz)
 					{
 						// App does not 'default' the crossoverFrequencySelector, so ensure we set it to something

@@ -734,13 +734,13 @@ namespace Model
 
         SpouseMicMicroType2 = 0x06,
 
-        BTBType1 = 0x08,
+        StreamerAudioBTB = 0x08,
 
-        BTBType2 = 0x09,
+        GreenTin = 0x09,
 
-        RCType1 = 0x0C,
+        BteRemoteControl = 0x0C,
 
-        RCType2 = 0x0D
+        SmartRemoteControl = 0x0D
     }
 
     /// <summary>

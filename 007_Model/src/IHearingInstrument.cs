@@ -15,6 +15,7 @@ namespace Model
         HearingInstrumentSide Side { get; }
         HearingInstrumentState State { get; }
         bool IsInUse { get; }
+        bool IsBatchUpdating { get; }
         double ConnectingProgress { get; }
         event ConnectionProgressChanged ConnectionProgressChanged;
         event EventHandler<RSSIUpdatedEventArgs> RSSIUpdated;

@@ -178,14 +178,14 @@ namespace Model
                 // connected and its matching program has TSG enabled. The two sides are read as
                 // one pair.
                 if (Category == ProgramCategory.DeviceAudioInput && !TSGEnabled)
-                    if (OwnerHI?.Info?.IsD1 == true)
+                    if (OwnerHI?.Info.IsD1 == true)
                     {
                         var other = (Side == HearingInstrumentSide.Right) ? OwnerHI.OwnerHS.HILeft : OwnerHI.OwnerHS.HIRight;
                         if ((other.State != HearingInstrumentState.Paired) && other.GetProgramForIndex(Index).TSGEnabled) return false;
                     }
                 // On D1, a TSG-enabled program counts as having a device even when its category is
                 // NoDevice.
-                return Category != ProgramCategory.NoDevice || (OwnerHI?.Info?.IsD1 == true && TSGEnabled);
+                return Category != ProgramCategory.NoDevice || (OwnerHI?.Info.IsD1 == true && TSGEnabled);
             }
         }
         [JsonIgnore]
@@ -196,7 +196,7 @@ namespace Model
                 // Mix-in, or D1 with TSG enabled, hides the device type completely. This differs
                 // from HasDevice, which returns true for D1 with TSG.
                 if ((OwnerHI != null) && ((OwnerHI.MixInState != HIMixInState.NoMixIn) || (OwnerHI.Info.IsD1 && TSGEnabled))) return ProgramDeviceType.NoDevice;
-                if (OwnerHI?.Info?.IsD1 == true && !TSGEnabled)
+                if (OwnerHI?.Info.IsD1 == true && !TSGEnabled)
                 {
                     var other = (Side == HearingInstrumentSide.Right) ? OwnerHI.OwnerHS.HILeft : OwnerHI.OwnerHS.HIRight;
                     if ((other.State != HearingInstrumentState.Paired) && other.GetProgramForIndex(Index).TSGEnabled) return ProgramDeviceType.NoDevice;

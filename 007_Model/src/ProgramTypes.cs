@@ -57,11 +57,7 @@ namespace Model
         SASType2 = 0x03,
         SpouseMicType2 = 0x04,
         SpouseMicProType2 = 0x05,
-        SpouseMicMicroType2 = 0x06,
-        BTBType1 = 0x08,
-        BTBType2 = 0x09,
-        RCType1 = 0x0C,
-        RCType2 = 0x0D
+        SpouseMicMicroType2 = 0x06
     }
 
     public enum ProgramInputMode : byte

@@ -854,7 +854,7 @@ namespace Gandalf.ViewModels
         {
             // AnalyzeConnectivity recomputes this value itself, taking the device/simulator
             // distinction into account.
-            BlueToothEnabled = BleManager.State == BLEState.Enabled;
+            BlueToothEnabled = BleManager.State == BLEState.PoweredOn;
 
             AnalyzeConnectivity();
         }
@@ -1142,7 +1142,7 @@ namespace Gandalf.ViewModels
 
             // Outside a real device, Bluetooth is treated as on. This keeps the Bluetooth prompt
             // from covering the screen.
-            BlueToothEnabled = hearingModel.RunningInDevice ? BleManager.State == BLEState.Enabled : true;
+            BlueToothEnabled = hearingModel.RunningInDevice ? BleManager.State == BLEState.PoweredOn : true;
 
             // Charging
 

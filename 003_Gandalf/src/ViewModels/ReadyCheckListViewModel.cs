@@ -637,7 +637,7 @@ namespace Gandalf.ViewModels
             if (hearingModel.DemoMode)
                 IsBluetoothOK = demoModeResults.IsBluetoothOK;
             else
-                IsBluetoothOK = state == BLEState.TurnedOn;
+                IsBluetoothOK = state == BLEState.PoweredOn;
         }
 
         private async Task UpdateHearingAidChargedLevelState()

@@ -211,7 +211,7 @@ namespace Gandalf.ViewModels
 			if (hearingModel.DemoMode)
 				IsBluetoothOK = demoModeResults.IsBluetoothOK;
 			else
-				IsBluetoothOK = (state == BLEState.Poweredon);
+				IsBluetoothOK = (state == BLEState.PoweredOn);
 		}
 
         /// <summary>

@@ -96,7 +96,7 @@ namespace Gandalf.ViewModels.EntryFlow
             // retry button is shown and the Bluetooth message stands.
             if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Idle_FailedConnecting)//can't connect to aids
             {
-                if (BleManager.State == BLE.BLEState.ON)
+                if (BleManager.State == BLE.BLEState.PoweredOn)
                 {
                     TriggerDiscoverAttempt(true);
                 }

@@ -294,7 +294,7 @@ namespace Gandalf.ViewModels.EntryFlow
         private async Task UpdateBluetoothEnabledState()
         {
             await Task.Delay(1000);
-            BluetoothEnabledViewModel.State = (bleManager?.State == BLE.BLEState.Enabled)
+            BluetoothEnabledViewModel.State = (bleManager?.State == BLE.BLEState.PoweredOn)
                 ? RadioButtonElementViewModel.RadioButtonState.Selected
                 : RadioButtonElementViewModel.RadioButtonState.Unselected;
         }

@@ -86,7 +86,7 @@ namespace Gandalf.ViewModels.EntryFlow
                 case ConnectionManagerDiscoverIdleStatus.IosBluetoothUnauthorized:
                     // Retries only when Bluetooth is enabled again; otherwise the retry button
                     // stays shown and the message remains.
-                    if (BleManager.State == BLE.BLEState.Enabled)
+                    if (BleManager.State == BLE.BLEState.PoweredOn)
                     {
                         //Try rediscover if bluetooth is back on
                         StateMachine.OnEvent(EntryFlowEventEnum.Retry, this);

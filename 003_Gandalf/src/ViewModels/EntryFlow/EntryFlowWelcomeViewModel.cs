@@ -202,7 +202,7 @@ namespace Gandalf.ViewModels.EntryFlow
             // State is re-read after the delay rather than trusting the state passed in, which may
             // be stale by then.
             await WaitForHIToSettle();
-            if (BleManager.State == BLE.BLEState.ON && ConnectionManager.AnyHearingInstrumentsPairedAtOSLevel())
+            if (BleManager.State == BLE.BLEState.PoweredOn && ConnectionManager.AnyHearingInstrumentsPairedAtOSLevel())
             {
                 this.StateMachine.OnEvent(EntryFlowEventEnum.Auto, this);		
             }

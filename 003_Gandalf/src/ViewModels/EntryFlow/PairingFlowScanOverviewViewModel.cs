@@ -98,7 +98,7 @@ namespace Gandalf.ViewModels.EntryFlow
         protected override void OnBleManagerStateChanged(BLE.BLEState state)
         {            
             // The IsScanning check keeps repeated TurnedOn events from starting a second scan.
-            if (state == BLE.BLEState.TurnedOn && !IsScanning)
+            if (state == BLE.BLEState.PoweredOn && !IsScanning)
             {
                 StartScanning();
             }   

@@ -1,10 +1,8 @@
 using System;
-using Common;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Linq;
 using System.Text;
-using BLE;
 
 namespace Model
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BLE;
 using Platform = BLE.HI;
 using Persistence;
 using Newtonsoft.Json;

@@ -10,7 +10,6 @@ using ReSound.XPlatform.BleIdentifier;
 using System.Collections.Concurrent;
 using static Model.HearingInstrumentCheckerJSON;
 using Persistence;
-using ReSound.XPlatform.CloudCommonData;
 using Nito.AsyncEx;
 
 namespace Model

@@ -1,5 +1,4 @@
 using BLE.HI;
-using Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Persistence;

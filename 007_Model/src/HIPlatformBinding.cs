@@ -8,7 +8,6 @@ using BLE.HI;
 using Nito.AsyncEx;
 using Common;
 using ReSound.XPlatform.BleIdentifier;
-using ReSound.XPlatform.CloudCommonData;
 
 namespace Model
 {

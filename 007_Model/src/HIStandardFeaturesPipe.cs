@@ -1,4 +1,3 @@
-using Common;
 using ReSound.XPlatform.BleIdentifier;
 using System;
 using System.Threading.Tasks;

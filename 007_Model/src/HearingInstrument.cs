@@ -10,7 +10,6 @@ using Common;
 using Newtonsoft.Json;
 using Nito.AsyncEx;
 using BLE.HI;
-using BLE;
 
 namespace Model
 {

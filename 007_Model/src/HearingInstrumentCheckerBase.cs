@@ -1,8 +1,6 @@
 using System;
-using Common;
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using BLE;
 
 namespace Model
 {

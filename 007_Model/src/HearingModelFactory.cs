@@ -1,5 +1,4 @@
 using Common;
-using Common.ErrorHandling;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,5 +1,4 @@
 using BLE.HI;
-using Common;
 using System;
 using System.Threading.Tasks;
 

@@ -1,4 +1,3 @@
-using BLE.HI;
 
 namespace Model
 {

@@ -1,5 +1,4 @@
 using BLE.HI;
-using Common;
 using System.Linq;
 using System.Reflection;
 

@@ -1,6 +1,5 @@
 using Persistence;
 using System;
-using Common;
 
 namespace Model
 {

@@ -1,4 +1,3 @@
-using BLE.HI;
 using System;
 
 namespace Model

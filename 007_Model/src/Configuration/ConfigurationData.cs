@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Common;
 using System.Runtime.Serialization.Json;
 
 namespace Model.Configuration

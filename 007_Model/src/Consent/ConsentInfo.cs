@@ -1,4 +1,3 @@
-using BLE.HI;
 using ReSound.XPlatform.CloudCommonData;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,9 @@
 using System;
 using System.Threading.Tasks;
 using System.Linq;
-using Gandalf.Cloud;
+using Cloud;
 using Model;
-using Gandalf.Common;
+using Nito.AsyncEx;
 
 namespace Gandalf
 {

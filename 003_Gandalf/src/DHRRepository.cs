@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Model;
 using Newtonsoft.Json;
 using Persistence;
-using Gandalf.Cloud;
+using Cloud;
 
 namespace Gandalf 
 {

@@ -1,5 +1,5 @@
 using System;
-using Gandalf.Resources;
+using Resources;
 
 namespace Gandalf
 {

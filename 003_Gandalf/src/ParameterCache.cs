@@ -7,7 +7,7 @@ namespace Gandalf
 	/// <summary>
 	/// Keeps objects under fresh GUID keys so screens can pass only a string id between them.
 	/// </summary>
-	public class ParameterCache : Gandalf.Common.IManager
+	public class ParameterCache : Common.IManager
 	{
 		private Dictionary<string, Object> parameters = new Dictionary<string, object>();
 

@@ -17,7 +17,7 @@ using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using Gandalf.ViewModels.Help;
 using Gandalf.ROS.Common;
-using Model.HearingInstrumentCheckerJSON;
+using static Model.HearingInstrumentCheckerJSON;
 using ReSound.XPlatform.CloudCommonData;
 using Model;
 using Model.Consent;

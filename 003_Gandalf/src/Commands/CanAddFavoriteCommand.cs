@@ -1,7 +1,7 @@
 using System;
 using Common;
 using Gandalf.ViewModels;
-using Gandalf.Resources;
+using Resources;
 using Gandalf.Managers.CallManager;
 using Gandalf.ViewModels.EntryFlow.Elements;
 using Model;

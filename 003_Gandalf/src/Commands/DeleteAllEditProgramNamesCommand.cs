@@ -2,7 +2,7 @@ using System;
 using Gandalf.Managers;
 using Gandalf.ViewModels;
 using Gandalf.ViewModels.EntryFlow.Elements;
-using Gandalf.Resources;
+using Resources;
 using MvvmCross.Core.ViewModels;
 using Common;
 

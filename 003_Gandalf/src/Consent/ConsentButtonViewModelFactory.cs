@@ -1,4 +1,3 @@
-using DataModel;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Factories;
 using Model;

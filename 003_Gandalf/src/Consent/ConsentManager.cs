@@ -11,6 +11,7 @@ using Gandalf.Consent.ViewModels;
 using Gandalf.ViewModels;
 using Model;
 using Model.Consent;
+using Nito.AsyncEx;
 using MvvmCross.Platform;
 using Persistence;
 

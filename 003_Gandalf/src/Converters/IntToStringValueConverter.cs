@@ -1,7 +1,6 @@
 using System;
 using MvvmCross.Platform.Converters;
 using System.Globalization;
-using Gandalf.Resources;
 
 namespace Gandalf.Converters
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Gandalf.ViewModels.Common;
-using Model.Finder;
 using Persistence;
 using MvvmCross.Platform;
 using System.Resources;

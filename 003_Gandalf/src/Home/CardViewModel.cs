@@ -4,8 +4,6 @@ using System.Linq;
 using Common;
 using Gandalf.Home.SmartAdjust;
 using Gandalf.ViewModels.Home.Cards;
-using Gandalf.Xam.Managers;
-using Gandalf.Xam.Mocks;
 using Model;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;

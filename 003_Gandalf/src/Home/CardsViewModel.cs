@@ -1,21 +1,11 @@
 using Acr.UserDialogs;
 using Common.Tracking;
-using Gandalf.ChildPrograms;
-using Gandalf.Connectivity;
-using Gandalf.Diagnostics;
-using Gandalf.Home.Helper;
 using Gandalf.Home.SmartAdjust;
-using Gandalf.Localization.Localization;
 using Gandalf.Managers.CallManager;
-using Gandalf.Managers.GeofenceManager;
 using Gandalf.Managers.VolumeManager;
-using Gandalf.Messages;
-using Gandalf.Panels;
-using Gandalf.Resources.Resources;
 using Gandalf.ViewModels;
 using Gandalf.ViewModels.Home;
 using Gandalf.ViewModels.Home.Cards;
-using Gandalf.Views.Dialogs;
 using Model;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
@@ -26,8 +16,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
-using Gandalf.Interfaces;
-using Gandalf.Logging;
 using MvvmCross.Platform.WeakSubscription;
 
 namespace Gandalf.Home

@@ -1,6 +1,4 @@
 using Gandalf.Managers;
-using Gandalf.Managers.ProgramManager;
-using Gandalf.SpecificationAPI;
 using Plugin.Connectivity.Abstractions;
 using Plugin.DeviceInfo.Abstractions;
 using CyveZo.Helpers;
@@ -21,7 +19,6 @@ using CyveZo.Cloud.Mobile;
 using CyveZo.XPlatform.Logging;
 using MvvmCross.Platform.Platform;
 using MvvmCross.Localization;
-using Gandalf.Managers.ConnectionManager;
 using Common;
 
 namespace Gandalf.Home
@@ -541,7 +538,7 @@ namespace Gandalf.Home
         public IProgram GetSelectedProgram(IHearingInstrument hi)
         {
             int programIndex = hi.Side == HearingInstrumentSide.Left ? this.ProgramManager.AvailableIndexLeft : this.ProgramManager.AvailableIndexRight;
-            Gandalf.Managers.ProgramManager.ProgramInformation pi = this.ProgramManager.GetProgramInformationForIndex(programIndex);
+            Gandalf.ProgramInformation pi = this.ProgramManager.GetProgramInformationForIndex(programIndex);
 
             if (pi == null)
             {

@@ -1,22 +1,16 @@
 using System;
 using System.Linq.Expressions;
 using Gandalf.Managers.VolumeManager;
-using Gandalf.Resources;
-using Gandalf.SpecificationAPI;
 using Model;
 using MvvmCross.Core.ViewModels;
 using Newtonsoft.Json;
 using CyveZo.XPlatform.Common.UI;
 
 using MvvmCross.Platform;
-using Gandalf.Managers.ProgramManager;
 using CyveZo.XPlatform;
 
-using Common.UI;
 
-using Gandalf.Managers.ConnectionManager;
 
-using Common.UI.Enumerations;
 using Common;
 
 namespace Gandalf.Home

@@ -1,9 +1,6 @@
-using Gandalf.Home.Helps;
 using Gandalf.Home.SmartAdjust;
-using Gandalf.ViewModels.Notes;
 using MvvmCross.Core.ViewModels;
 using ReSound.XPlatform.Helpers;
-using Gandalf.Home.Standard;
 using System;
 using MvvmCross.Binding.Bindings.SourceSteps;
 using MvvmCross.Platform.WeakSubscription;

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using System;
 using System.Resources;
 using CyveZo.XPlatform.Common.TinyIoC;
-using Localization;
 using Common;
 
 namespace Gandalf.Nudging

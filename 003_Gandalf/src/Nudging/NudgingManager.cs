@@ -4,7 +4,6 @@ using System.Linq;
 using Common;
 using Newtonsoft.Json;
 using System.Collections.ObjectModel;
-using Gandalf.Configurations;
 using System.Linq.Expressions;
 using Cloud;
 using Gandalf.Classes;

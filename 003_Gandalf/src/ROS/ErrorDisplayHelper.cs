@@ -15,7 +15,7 @@ namespace Gandalf.ROS
         {
             // This blocks on the singleton task. IsBinauralSystem is fixed at construction, so it
             // does not follow later pairing changes.
-            hm = Common.Singleton.Get<IHearingModel>().Result;
+            hm = global::Common.Singleton.Get<IHearingModel>().Result;
             IsBinauralSystem = hm.CurrentHearingSystem.GetPairedHearingInstruments().Count > 1;
         }
 

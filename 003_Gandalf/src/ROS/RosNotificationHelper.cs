@@ -3,26 +3,19 @@ namespace Gandalf.ROS
     using System;
     using System.Collections.Generic;
     using System.Threading.Tasks;
-    using Localization;
     using Model;
     using ViewModels;
-    using ViewModels.Instrument;
     using Cloud;
-    using Cloud.HIObjectCloud;
     using MvvmCross.Core.ViewModels;
     using MvvmCross.Platform;
     using CyveZo.XPlatform.CloudCommonData.CloudData;
     using CyveZo.XPlatform.CloudCommonData.Models;
     using ROS.RFU;
-    using Common;
-    using Common.Tracking;
-    using ViewModels.Common.Solos;
+    using global::Common.Tracking;
     using ROS.RFU.States;
     using Classes;
     using Resources;
     using ViewModels.FittingRating;
-    using Cloud.WebserviceClients;
-    using ViewModels.CommandViewModels;
 
     public static class RosNotificationHelper
     {
@@ -32,7 +25,7 @@ namespace Gandalf.ROS
         private const string RsrPushCountKey = "RsrPushCountKey";
         private const string RftRatingPushCountKey = "RftRatingPushCountKey";
 
-        private static Lazy<Persistence.IPersistenceManager> persistenceMgrLazy = new Lazy<Persistence.IPersistenceManager>(() => Common.Singleton.Get<Persistence.IPersistenceManager>().Result);
+        private static Lazy<Persistence.IPersistenceManager> persistenceMgrLazy = new Lazy<Persistence.IPersistenceManager>(() => global::Common.Singleton.Get<Persistence.IPersistenceManager>().Result);
 
         public static async void HandleNotification(IApplicationStateReporter appReporter, RosRemoteNotificationInfo info, string buttonAction = null, bool enable = true)
         {

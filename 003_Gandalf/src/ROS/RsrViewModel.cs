@@ -1,6 +1,5 @@
 using Common;
 using Gandalf.Classes;
-using Gandalf.UI.Pages;
 using Gandalf.ViewModels.Common;
 using MvvmCross.Core.ViewModels;
 using System;

@@ -9,7 +9,7 @@ namespace Gandalf.ROS
     {
         public async Task<bool> IsInStreamingModeAsync()
         {
-            IHearingModel hm = await Common.Singleton.Get<IHearingModel>();
+            IHearingModel hm = await global::Common.Singleton.Get<IHearingModel>();
             // The list is copied first so that a change to the connected set cannot break the
             // loop. With no connected instruments the result is false.
             foreach (IHearingInstrument hi in hm.CurrentHearingSystem.GetConnectedHearingInstruments().ToArray()) // array because a currently fitting streaming iteration could potentially through if the current collection is modified

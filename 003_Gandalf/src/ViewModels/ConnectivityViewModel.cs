@@ -4,22 +4,18 @@ using System.ComponentModel;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
+using BLE;
 using Common;
 using Common.Tracking;
 using Gandalf.Classes;
-using Gandalf.Configuration;
 using Gandalf.Helpers;
-using Gandalf.ISideNotification;
 using Gandalf.Managers.BondManager;
 using Gandalf.Managers.CallManager;
-using Gandalf.Managers.LiveInstrument;
 using Gandalf.Managers.NotificationPermission;
-using Gandalf.Managers.Platform;
 using Model;
 using Gandalf.NotificationPermission;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Factories;
-using Gandalf.ViewModels.Connectivity;
 using Gandalf.ViewModels.Help;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
@@ -964,7 +960,7 @@ namespace Gandalf.ViewModels
 
                 var support = HiLeft.MixInSupported || HiRight.MixInSupported;
                 var connected = (HiLeft.MixInState == HIMixInState.Connected) || (HiRight.MixInState == HIMixInState.Connected);
-                var isDooku = (int)HiLeft.Info.ProductInfo.Platform >= (int)Model.Platform.Dooku || (int)HiRight.Info.ProductInfo.Platform >= (int)Model.Platform.Dooku;
+                var isDooku = (int)HiLeft.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 || (int)HiRight.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1;
 
                 // The single-streamer path applies only when neither side supports mix-in. If
                 // either side supports it, the other side's legal auto-program is not treated as a
@@ -975,16 +971,16 @@ namespace Gandalf.ViewModels
                 // These side flags hold only on Dooku or later platforms, with mix-in supported
                 // and connected, and the side itself connected. Connecting, In-call and Connected
                 // states are split into separate flags so the view can treat each differently.
-                DookuSpecialBtbCaseLeft = ((int)HiLeft.Info.ProductInfo.Platform >= (int)Model.Platform.Dooku && HiLeft.MixInSupported && HiLeft.MixInState == HIMixInState.Connected) && leftSideConnected;
-                DookuSpecialBtbCaseRight = ((int)HiRight.Info.ProductInfo.Platform >= (int)Model.Platform.Dooku && HiRight.MixInSupported && HiRight.MixInState == HIMixInState.Connected) && rightSideConnected;
+                DookuSpecialBtbCaseLeft = ((int)HiLeft.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiLeft.MixInSupported && HiLeft.MixInState == HIMixInState.Connected) && leftSideConnected;
+                DookuSpecialBtbCaseRight = ((int)HiRight.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiRight.MixInSupported && HiRight.MixInState == HIMixInState.Connected) && rightSideConnected;
 
-                DookuMixInCaseIphoneLeft = ((int)HiLeft.Info.ProductInfo.Platform >= (int)Model.Platform.Dooku && HiLeft.MixInSupported && HiLeft.MixInState == HIMixInState.Connecting) && leftSideConnected && !GetInCallState();
-                DookuMixInCaseIphoneRight = ((int)HiRight.Info.ProductInfo.Platform >= (int)Model.Platform.Dooku && HiRight.MixInSupported && HiRight.MixInState == HIMixInState.Connecting) && rightSideConnected && !GetInCallState();
+                DookuMixInCaseIphoneLeft = ((int)HiLeft.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiLeft.MixInSupported && HiLeft.MixInState == HIMixInState.Connecting) && leftSideConnected && !GetInCallState();
+                DookuMixInCaseIphoneRight = ((int)HiRight.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiRight.MixInSupported && HiRight.MixInState == HIMixInState.Connecting) && rightSideConnected && !GetInCallState();
 
                 // The in-call variant accepts any mix-in state except NotConnected. This lets a
                 // connecting or connected mix-in during a call both count here.
-                DookuMixInCaseInCallLeft = ((int)HiLeft.Info.ProductInfo.Platform >= (int)Model.Platform.Dooku && HiLeft.MixInSupported && HiLeft.MixInState != HIMixInState.NotConnected) && leftSideConnected && GetInCallState();
-                DookuMixInCaseInCallRight = ((int)HiRight.Info.ProductInfo.Platform >= (int)Model.Platform.Dooku && HiRight.MixInSupported && HiRight.MixInState != HIMixInState.NotConnected) && rightSideConnected && GetInCallState();
+                DookuMixInCaseInCallLeft = ((int)HiLeft.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiLeft.MixInSupported && HiLeft.MixInState != HIMixInState.NotConnected) && leftSideConnected && GetInCallState();
+                DookuMixInCaseInCallRight = ((int)HiRight.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiRight.MixInSupported && HiRight.MixInState != HIMixInState.NotConnected) && rightSideConnected && GetInCallState();
 
 
 
@@ -1864,7 +1860,7 @@ namespace Gandalf.ViewModels
         {
             // An established mix-in on Dooku or later shows the BTB image before any program-based
             // choice.
-            if ((int)hi.Info.ProductInfo.Platform >= (int)Model.Platform.Dooku && hi.MixInSupported && hi.MixInState == HIMixInState.Connected)
+            if ((int)hi.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && hi.MixInSupported && hi.MixInState == HIMixInState.Connected)
             {
                 return BTBImage;
             }

@@ -1,4 +1,3 @@
-using IxlaFen.Core;
 using Gandalf.Classes;
 using Gandalf.ViewModels.Common;
 using MvvmCross.Core.ViewModels;

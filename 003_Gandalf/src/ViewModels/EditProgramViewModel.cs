@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Linq;
 using Common;
-using Gandalf.Controls;
 using Gandalf.ViewModels.Common.Factories;
 using Model;
 using MvvmCross.Core.ViewModels;
@@ -35,7 +34,7 @@ namespace Gandalf.ViewModels
                 Close(this);
                 // The tracking call runs after Close. Model is still read here, so it must stay
                 // usable after the view closes.
-                Tracking.EditProgram.ProgramEdited(Model.EnvironmentId, Model.Index, false, "Cancel", "N/A", "N/A", "ProgramOverview");
+                global::Common.Tracking.EditProgram.ProgramEdited(Model.EnvironmentId, Model.Index, false, "Cancel", "N/A", "N/A", "ProgramOverview");
             });
             SaveCommand = new MvxCommand(DoSaveCommand, CanExecuteSaveCommand);
             Header = HeaderViewModelFactory.CreateSaveHeader(Strings.EditProgramHeaderTitle, ColorStyles.Light, SaveCommand, CancelCommand);
@@ -215,7 +214,7 @@ namespace Gandalf.ViewModels
             hearingModel.CurrentHearingSystem.SetProgramName(Model.NameHi, (ProgramIndex)Model.Index);
             base.SaveChanges();
             OnSaveComplete();
-            Tracking.EditProgram.ProgramEdited(Model.EnvironmentId, Model.Index, false, "Save", Model.NameHi, "N/A", "ProgramOverview");
+            global::Common.Tracking.EditProgram.ProgramEdited(Model.EnvironmentId, Model.Index, false, "Save", Model.NameHi, "N/A", "ProgramOverview");
         }
 
         private static IHearingModel GetHearingModel()

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
-using Gandalf.Resources;
+using Resources;
 using System.Collections.ObjectModel;
-using Gandalf.Common;
-using Gandalf.ViewModels.Multiway;
-using Gandalf.ViewModels.Settings.Streamer;
 using Gandalf.ViewModels.Favorites;
 using System.Linq;
 using Common.Tracking;
@@ -15,8 +12,6 @@ using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Reconnect;
 using Gandalf.ViewModels.Common.Factories;
 using Gandalf.ViewModels.Help;
-using Gandalf.ViewModels.Common.Settings.HI.ProgramSettings;
-using Gandalf.Common.Reconnect;
 
 namespace Gandalf.ViewModels
 {

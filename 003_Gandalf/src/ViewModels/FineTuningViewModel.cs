@@ -1,7 +1,6 @@
 using Gandalf.Commands;
 using Gandalf.Home;
 using Gandalf.Home.SmartAdjust;
-using Gandalf.Managers.ChargingManager;
 using Gandalf.Managers.VolumeManager;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Factories;
@@ -15,7 +14,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Common.Tracking;
-using Gandalf.Managers.ProgramManager;
 
 namespace Gandalf.ViewModels
 {

@@ -1,4 +1,3 @@
-using Common.Interfaces;
 using Common.Tracking;
 using Geofence.Plugin.Abstractions;
 using MvvmCross.Core.ViewModels;
@@ -7,7 +6,6 @@ using Persistence;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Model.HearingDevice;
 using Plugin.Geolocator.Abstractions;
 using System.Collections;
 using Gandalf.Nudging;
@@ -15,26 +13,16 @@ using Plugin.Connectivity.Abstractions;
 using Gandalf.ViewModels.Common;
 using Gandalf.Home;
 using Gandalf.ViewModels.Home.Cards;
-using Gandalf.ViewModels.Home.TopCarousel;
 using Gandalf.Home.TopCarousel;
-using Common.Text;
 
-using AppContent;
 using MvvmCross.Localization;
 using Resources;
 using ReSound.XPlatform.Common;
-using Gandalf.Home.Geofencing;
 using Gandalf.Classes;
-using Persistence.Entities;
 using ReSound.XPlatform.CloudCommonData;
 using ReSound.XPlatform.Model;
-using Gandalf.ViewModels.COPD;
-using Gandalf.EntryFlow;
 using ReSound.XPlatform.Helpers;
-using Gandalf.Services.InterAppNotification;
-using Common.Model;
 using Gandalf.ViewModels.EntryFlow;
-using Gandalf.ViewModels.Home.Text;
 using Gandalf.ViewModels.Nudging;
 
 namespace Gandalf.ViewModels

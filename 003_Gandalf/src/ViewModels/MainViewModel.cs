@@ -3,7 +3,6 @@ using System;
 using MvvmCross.Core.ViewModels;
 using Gandalf.ViewModels.EntryFlow;
 using MvvmCross.Platform;
-using Gandalf.ViewModels.Common.ASR;
 using Gandalf.Classes;
 using Gandalf.ViewModels.Common.Reconnect;
 using MvvmCross.Localization;

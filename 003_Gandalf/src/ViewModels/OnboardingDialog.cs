@@ -1,13 +1,9 @@
 using Common;
-using Common.Interfaces;
-using Gandalf.Common.Interfaces.Diagnostics;
 using MvvmCross.Core.ViewModels;
 using Persistence;
 using Gandalf.Commands;
 using Gandalf.ViewModels.OnBoarding;
-using Model.CustomEvents;
 using System;
-using Gandalf.CrossCutting.ResourceManager;
 using System.Globalization;
 using Common.Tracking;
 using Resources;

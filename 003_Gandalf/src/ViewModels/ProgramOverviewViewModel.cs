@@ -7,7 +7,6 @@ using Model;
 using System.Linq;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
-using Gandalf.Common.UseCases.ValueObjectUpdates;
 using Gandalf.Home.Program;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Factories;

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using IxlaFen.Core;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.EntryFlow.Elements;
 using MvvmCross.Core.ViewModels;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Common;
 using Common.Statemachine.Model;
-using Common.Statemachine.Runtime;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Pages;
 using MvvmCross.Platform;

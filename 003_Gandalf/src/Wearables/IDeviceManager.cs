@@ -1,3 +1,5 @@
+using Model;
+
 namespace Gandalf.Wearables
 {
 	public interface IDeviceManager : Common.IManager

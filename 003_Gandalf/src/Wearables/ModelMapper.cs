@@ -12,7 +12,6 @@ using MvvmCross.Platform;
 using Plugin.Geolocator.Abstractions;
 using Gandalf.Classes;
 using System.Linq;
-using Common.BlueToothIndication;
 
 namespace Gandalf.Wearables
 {

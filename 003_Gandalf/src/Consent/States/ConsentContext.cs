@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Gandalf.Consent.ViewModels;
+using Gandalf.ViewModels;
 using Gandalf.ViewModels.Common;
 using Model;
 using Model.Consent;

@@ -2,13 +2,11 @@ namespace Gandalf.Consent.ViewModels
 {
 	using System;
 	using System.Threading.Tasks;
-	using Gandalf.Classes.Tracking;
 	using Gandalf.NavigationFlow;
 	using Gandalf.ROS.Common;
 	using Gandalf.ViewModels;
 	using Gandalf.ViewModels.Common;
 	using Gandalf.ViewModels.Common.Pages;
-	using Gandalf.ViewModels.Common.ValueConverters;
 	using Model;
 	using Model.Consent;
 	using MvvmCross.Core.ViewModels;

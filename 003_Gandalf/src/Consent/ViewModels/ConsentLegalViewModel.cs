@@ -1,16 +1,13 @@
 namespace Gandalf.Consent.ViewModels
 {
 	using Classes;
-	using Gandalf.Classes.Tracking;
-	using Metadata;
 	using Model;
-	using Model.Common;
 	using Model.Consent;
 	using MvvmCross.Core.ViewModels;
 	using MvvmCross.Platform;
 	using Persistence;
 	using System.Collections.ObjectModel;
-	using Gandalf.Terms;
+	using Gandalf.ViewModels.Terms;
 	using System.Threading.Tasks;
 	using Cloud;
 	using Gandalf.ViewModels.Common.Factories;

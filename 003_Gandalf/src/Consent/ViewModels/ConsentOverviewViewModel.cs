@@ -2,13 +2,12 @@ using System;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using Gandalf.Classes;
-using Gandalf.Common.Tracking;
+using Common.Tracking;
 using Resources;
 using Gandalf.ViewModels;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Pages;
 using MvvmCross.Core.ViewModels;
-using Gandalf.Common;
 using Cloud;
 using MvvmCross.Platform;
 

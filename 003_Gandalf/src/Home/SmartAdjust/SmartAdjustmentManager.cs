@@ -6,7 +6,7 @@ using System.Reflection;
 using MvvmCross.Platform;
 using Model;
 using Newtonsoft.Json;
-using Gandalf.Resources;
+using Resources;
 using Common;
 using Gandalf.Managers.CallManager;
 

@@ -1,4 +1,3 @@
-using Gandalf.ROS.Classes;
 using Gandalf.ViewModels;
 
 namespace Gandalf.ROS.Common

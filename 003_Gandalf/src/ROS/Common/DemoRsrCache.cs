@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Cloud;
 using Gandalf.Classes;
-using Gandalf.Resources;
+using Resources;
 using Gandalf.ROS.Common;
 using MvvmCross.Core.ViewModels;
 using Newtonsoft.Json;

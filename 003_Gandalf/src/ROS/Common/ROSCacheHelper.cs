@@ -6,7 +6,6 @@ using Common;
 using Gandalf.Classes;
 using Gandalf.ROS.RFU;
 using Gandalf.ROS.RSR;
-using HearingSystem;
 using Model;
 using MvvmCross.Platform;
 using ReSound.XPlatform.Common;

@@ -4,13 +4,10 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq.Expressions;
 using Common;
-using Common.Logging;
 using Gandalf.Classes;
-using Gandalf.CloudDataServices;
 using Gandalf.ViewModels;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Pages;
-using Gandalf.ROS.FPR;
 using Model;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
@@ -28,11 +25,9 @@ using Newtonsoft.Json;
 using Geofence.Plugin;
 using Plugin.DeviceInfo;
 using ReSound.XPlatform.CloudCommonData.UserServices;
-using Common.Images;
 using Plugin.Connectivity;
 using Gandalf.ROS.RSR;
 using Nito.AsyncEx;
-using RsrViewModel = Gandalf.ROS.RSR.RsrViewModel;
 
 namespace Gandalf.ROS.Common
 {

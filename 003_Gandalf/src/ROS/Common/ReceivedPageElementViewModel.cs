@@ -1,4 +1,3 @@
-using Gandalf.Resources;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Pages;
 

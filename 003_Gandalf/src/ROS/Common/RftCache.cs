@@ -1,4 +1,3 @@
-using Common.Logger;
 using Gandalf.Classes;
 using Newtonsoft.Json;
 using System;

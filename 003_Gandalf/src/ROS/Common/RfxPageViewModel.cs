@@ -1,9 +1,8 @@
 using System;
 using Common;
 using Common.Tracking;
-using Gandalf.ConnectionMessageHandler;
 using Gandalf.NavigationFlow;
-using Gandalf.Resources;
+using Resources;
 using Gandalf.ViewModels.Common.Factories;
 using Gandalf.ViewModels.Common.Pages;
 using MvvmCross.Platform;

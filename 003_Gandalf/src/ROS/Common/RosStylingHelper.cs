@@ -1,5 +1,4 @@
 using Gandalf.Classes;
-using Gandalf.Resources;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Pages;
 using Gandalf.ViewModels.EntryFlow.Elements;

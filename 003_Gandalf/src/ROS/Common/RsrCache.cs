@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Gandalf.Classes;
-using Gandalf.Resources;
 using Gandalf.ROS.Common;
 using MvvmCross.Core.ViewModels;
 using Newtonsoft.Json;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Common;
 using Common.Tracking;
-using Gandalf.ConnectionMessageHandler;
+using Gandalf.Classes;
 using Gandalf.NavigationFlow;
 using Gandalf.ROS.RSR;
 using Gandalf.ViewModels;
@@ -14,7 +14,7 @@ using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
 using Persistence;
 using ReSound.XPlatform.Helpers;
-using Gandalf.Resources;
+using Resources;
 
 namespace Gandalf.ROS.Common
 {
@@ -37,7 +37,7 @@ namespace Gandalf.ROS.Common
         /// </summary>
         public RsrPageViewModel()
 		{
-			Title = CreateTitle (Gandalf.Resources.Strings.ROSNewRSRTitleNewServiceRequest);
+			Title = CreateTitle (Resources.Strings.ROSNewRSRTitleNewServiceRequest);
 
             WizardStatusViewModel = WizardStatusViewModelFactory.Create(MaxCnt, "progress_1", true);			
 		}

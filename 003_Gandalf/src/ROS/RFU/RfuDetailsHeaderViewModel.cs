@@ -1,7 +1,5 @@
 using Common;
-using Common.Statemachine.Model;
 using Model;
-using Model.Features.RemoteUpdate;
 using Resources;
 using System.Net.Http;
 using Gandalf.NavigationFlow;
@@ -10,7 +8,6 @@ using Gandalf.ROS.RFU.States;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Pages;
 using Plugin.Geolocator;
-using Gandalf.ViewModels.Common.Utilities;
 using MvvmCross.Core.ViewModels;
 
 namespace Gandalf.ROS.RFU

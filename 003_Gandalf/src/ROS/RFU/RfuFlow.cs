@@ -3,7 +3,6 @@ namespace Gandalf.ROS.RFU
     using System.Collections.Generic;
     using System.Linq;
     using Cloud;
-    using Common;
     using Model;
     using Newtonsoft.Json;
     using Resources;

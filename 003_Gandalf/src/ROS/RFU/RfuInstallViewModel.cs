@@ -5,8 +5,6 @@ using Gandalf.ViewModels.Common.Pages;
 using Common;
 using System.Linq;
 using System.Threading.Tasks;
-using Common.Statemachine.Model;
-using Common.Statemachine.Runtime;
 
 namespace Gandalf.ROS.RFU
 {

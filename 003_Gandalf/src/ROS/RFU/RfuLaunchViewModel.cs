@@ -23,7 +23,6 @@ using ReSound.XPlatform.CloudCommonData.Models;
 using ReSound.XPlatform.CommonDataFormatAPI.Models;
 using System.Text;
 using Common.Tracking;
-using Gandalf.ROS.Common.JsonData;
 using ReSound.XPlatform.CloudAgentMobile;
 
 namespace Gandalf.ROS.RFU

@@ -1,7 +1,6 @@
 using Gandalf.NavigationFlow;
 using Gandalf.ROS.Common;
 using Gandalf.ViewModels.Common.Pages;
-using Gandalf.ViewModels.Common.Utilities;
 using Model;
 using Resources;
 using System.Threading.Tasks;

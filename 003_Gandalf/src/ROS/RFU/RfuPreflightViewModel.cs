@@ -4,7 +4,6 @@ using Gandalf.ROS.RFU.States;
 using Gandalf.ViewModels;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Pages;
-using Gandalf.ViewModels.Common.Utilities;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

@@ -1,4 +1,4 @@
-using Gandalf.Resources;
+using Resources;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Pages;
 using Gandalf.ROS.Common;

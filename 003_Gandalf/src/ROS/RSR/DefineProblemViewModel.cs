@@ -10,7 +10,6 @@ namespace Gandalf.ROS.RSR
     using Gandalf.ROS.Common;
     using Gandalf.ViewModels.Common;
     using Gandalf.ViewModels.Common.Pages;
-    using Sounds;
 
     /// <summary>
     /// Define problem view model.

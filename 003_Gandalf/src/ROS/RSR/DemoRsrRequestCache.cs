@@ -50,7 +50,7 @@ namespace Gandalf.ROS.RSR
                     AutoReplyMessage = "",
                 },
                 Severity = Severity.Annoying,
-                Title = Gandalf.Resources.Strings.ROSNewRSRDefineProblemStepOneChoiceLabelMuffled,
+                Title = Resources.Strings.ROSNewRSRDefineProblemStepOneChoiceLabelMuffled,
                 WhenDefinition = RsrWhenDefinition.EnvironmentSmallGroupOfPeople
             });
         }

@@ -1,5 +1,5 @@
 using Gandalf.NavigationFlow;
-using Gandalf.Resources;
+using Resources;
 using Gandalf.ROS.Common;
 using CyveZo.Common.Primitives;
 using Gandalf.ViewModels.Common;

@@ -71,7 +71,7 @@ namespace Gandalf.ROS.RSR
             // block is skipped and no wizard close button is added.
             if (Footer.ButtonList.Count == 0)
             {
-                Footer.AddButton(CreateCancelButton(Gandalf.ViewModels.Common.Alignment.Right));
+                Footer.AddButton(CreateCancelButton(Gandalf.Alignment.Right));
                 Footer.AddButton(CreateButton(new SimplePageButtonCommand(m => StartRsr(), m => true),
                 CreateButtonLabel(Resources.Strings.RemoteOptimizationRFXInstallationButtonStart, SharedThemeManager.LightTheme.FontStyles.ToolbarItemActionActiveRight),
                 type: ToolbarButtonType.Standard,

@@ -1,6 +1,5 @@
 namespace Gandalf.ROS.RSR
 {
-    using Common;
     using Model;
     using MvvmCross.Platform;
     using System.Collections.Generic;

@@ -73,7 +73,7 @@ namespace Gandalf.ROS.UpdatesAndRequests
             Title = CreateTitle(Resources.Strings.RemoteOptimizationRFXListTitle);
             
             // Tracking
-            Common.Tracking.NavigationTracker.Navigation("HIFittingSoftwareUpdates");
+            global::Common.Tracking.NavigationTracker.Navigation("HIFittingSoftwareUpdates");
 
             ShrinkDeletButtonsCommand = new MvxCommand(ShrinkDeleteButtons);
         }

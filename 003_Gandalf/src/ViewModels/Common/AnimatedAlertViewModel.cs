@@ -3,7 +3,6 @@ namespace Gandalf.ViewModels.Common
     using System.Collections.ObjectModel;
     using MvvmCross.Core.ViewModels;
     using System;
-	using Gandalf.Themes;
 
 	/// <summary>
 	/// Pulsing alert: an icon with two rings and a tap action that starts or stops the animation.

@@ -2,7 +2,6 @@ namespace Gandalf.ViewModels.Common
 {
     using MvvmCross.Core.ViewModels;
     using Gandalf.Classes;
-    using Themes;
 
     /// <summary>
     /// Base for header and footer bars: fill and border colours from the theme's page style, plus

@@ -62,7 +62,7 @@ namespace Gandalf.ViewModels.Common
 
         public ErrorLabelViewModel(){
             // The default colour is the light theme's Brand colour at size 12.
-            FontStyle = new FontStyle{ NormalColor = Themes.SharedThemeManager.LightTheme.Brand, Size = 12 };
+            FontStyle = new FontStyle{ NormalColor = Gandalf.SharedThemeManager.LightTheme.Brand, Size = 12 };
             IsVisible = false;
         }
     }

@@ -91,7 +91,7 @@ namespace Gandalf.ViewModels.Common
                 HorizontalAlignment = horizontalAlignment,
                 Label = new LabelViewModel
                 {
-                    FontStyle = Themes.SharedThemeManager.LightTheme.FontStyles.ToolbarItemActionActiveRight,
+                    FontStyle = Gandalf.SharedThemeManager.LightTheme.FontStyles.ToolbarItemActionActiveRight,
                     Text = title
                 },
                 Icon = new IconViewModel

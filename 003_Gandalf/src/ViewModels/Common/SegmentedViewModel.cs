@@ -158,7 +158,7 @@ namespace Gandalf.ViewModels.Common
 
         void InitializeProperties()
         {
-            var theme = Themes.SharedThemeManager.DarkTheme;
+            var theme = Gandalf.SharedThemeManager.DarkTheme;
             this.useArrow = true;
             this.visible = true;
             this.fontStyle = theme.FontStyles.TabActive;
@@ -178,7 +178,7 @@ namespace Gandalf.ViewModels.Common
             });
 
             // The light background overrides the dark-theme default from InitializeProperties.
-            segmented.BackColor = Themes.SharedThemeManager.LightTheme.Background;
+            segmented.BackColor = Gandalf.SharedThemeManager.LightTheme.Background;
             segmented.SelectedIndex = selectedIndex;
 
             return segmented;

@@ -1,4 +1,3 @@
-using Gandalf.Themes;
 using Gandalf.ViewModels.Common.Pages;
 using MvvmCross.Core.ViewModels;
 
@@ -17,13 +16,13 @@ namespace Gandalf.ViewModels.Common
 		/// <summary>
 		/// Defaults come from the light theme whatever theme is in use.
 		/// </summary>
-		PelnoDor borderColor = Gandalf.Themes.SharedThemeManager.LightTheme.Element;
+		PelnoDor borderColor = Gandalf.SharedThemeManager.LightTheme.Element;
 		float borderWidth = 1f;
 		float cornerRadius = 4.0f;
 
 		// Backgrounds
-		PelnoDor selectedBackgroundColor = Gandalf.Themes.SharedThemeManager.LightTheme.Element;
-		PelnoDor unselectedBackgroundColor = Gandalf.Themes.SharedThemeManager.LightTheme.Background;
+		PelnoDor selectedBackgroundColor = Gandalf.SharedThemeManager.LightTheme.Element;
+		PelnoDor unselectedBackgroundColor = Gandalf.SharedThemeManager.LightTheme.Background;
 
 		bool isEnabled = true;
 
@@ -211,13 +210,13 @@ namespace Gandalf.ViewModels.Common
 
 			UnselectedTextViewModel = new LabelViewModel
 			{
-				FontStyle = Themes.SharedThemeManager.LightTheme.FontStyles.SmartButtonActiveCenter,
+				FontStyle = Gandalf.SharedThemeManager.LightTheme.FontStyles.SmartButtonActiveCenter,
 				Text = text
 			};
 
 			SelectedTextViewModel = new LabelViewModel
 			{
-				FontStyle = Themes.SharedThemeManager.LightTheme.FontStyles.SmartButtonActiveCenterSelected,
+				FontStyle = Gandalf.SharedThemeManager.LightTheme.FontStyles.SmartButtonActiveCenterSelected,
 				Text = text
 			};
 

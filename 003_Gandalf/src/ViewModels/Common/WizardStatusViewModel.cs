@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using MvvmCross.Core.ViewModels;
-using Gandalf.ViewModels.Common.NavigationMenu;
 using Gandalf.ROS.Common;
-using Gandalf.ViewModels.Common.Troubleshoot;
 
 namespace Gandalf.ViewModels.Common
 {

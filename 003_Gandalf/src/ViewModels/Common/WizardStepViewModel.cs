@@ -2,7 +2,6 @@ using MvvmCross.Core.ViewModels;
 
 namespace Gandalf.ViewModels.Common
 {
-    using Gandalf.Themes;
     using Resources;
 
     /// <summary>

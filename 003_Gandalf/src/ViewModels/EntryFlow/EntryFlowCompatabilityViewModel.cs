@@ -1,5 +1,5 @@
 using System;
-using CyveZo.XPlatform.Model;
+using Model;
 using BLE;
 using CyveZo.XPlatform.Common;
 using Plugin.DeviceInfo;

@@ -2,7 +2,6 @@ namespace Gandalf.ViewModels.EntryFlow
 {
     using Gandalf.ViewModels.Common;
     using Gandalf.ViewModels.EntryFlow.Elements;
-    using Helpers.Logging;
     using Model;
     using CyveZo.XPlatform.Helpers.Logging;
     using Resources;

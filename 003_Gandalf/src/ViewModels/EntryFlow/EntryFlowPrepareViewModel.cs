@@ -344,7 +344,7 @@ namespace Gandalf.ViewModels.EntryFlow
                         HearingInstrumentsViewModel.State = RadioButtonElementViewModel.RadioButtonState.Unselected;
                     }
                 }
-                else if (ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus != BLE.HI.DiscoveredHearingSystemStatus.None)
+                else if (ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus != Model.DiscoveredHearingSystemStatus.None)
                 {
                     HearingInstrumentsViewModel.State = RadioButtonElementViewModel.RadioButtonState.Unselected;
                 }

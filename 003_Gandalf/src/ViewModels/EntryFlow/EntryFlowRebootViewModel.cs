@@ -1,5 +1,6 @@
 using System;
 using Gandalf.Services;
+using Gandalf.ViewModels.Common;
 using Model;
 using Resources;
 

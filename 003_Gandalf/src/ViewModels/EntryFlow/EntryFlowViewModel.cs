@@ -10,7 +10,6 @@ using Gandalf.ViewModels.Common.Pages;
 using Gandalf.ViewModels.EntryFlow.Elements;
 using Gandalf.ViewModels.EntryFlow.StateMachine;
 using Geofence.Plugin;
-using Localization;
 using Model;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;

@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.FineTuning;
 using MvvmCross.Core.ViewModels;
-using SharedThemeManager;
+using static Gandalf.SharedThemeManager;
 
 namespace Gandalf.ViewModels.Favorites
 {

@@ -1,7 +1,6 @@
 using Gandalf.ViewModels.Common;
 using MvvmCross.Core.ViewModels;
 using Gandalf.Utils;
-using Gandalf.Models;
 
 namespace Gandalf.ViewModels.Favorites
 {

@@ -1,5 +1,4 @@
 using Gandalf.Home;
-using Gandalf.Models;
 using Gandalf.Utils;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.FineTuning;

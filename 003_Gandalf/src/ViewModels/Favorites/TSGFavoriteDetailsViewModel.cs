@@ -7,7 +7,7 @@ using Model;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
 using Resources;
-using SharedThemeManager;
+using static Gandalf.SharedThemeManager;
 
 namespace Gandalf.ViewModels.Favorites
 {

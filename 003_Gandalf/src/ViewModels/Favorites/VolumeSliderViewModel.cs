@@ -3,7 +3,6 @@ using MvvmCross.Core.ViewModels;
 using Gandalf.Utils;
 using Gandalf.ViewModels.Favorites;
 using Gandalf.Home;
-using Gandalf.FineTuning;
 using System.Linq.Expressions;
 using Model;
 namespace Gandalf.ViewModels.Favorites

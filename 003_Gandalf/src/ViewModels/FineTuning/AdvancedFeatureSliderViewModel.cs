@@ -1,7 +1,6 @@
 using System;
 using Gandalf.Home;
 using MvvmCross.Core.ViewModels;
-using SharedThemeManager;
 
 namespace Gandalf.ViewModels.FineTuning
 {

@@ -1,5 +1,4 @@
 using MvvmCross.Platform;
-using Resources.Smart;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,4 @@
 using System;
-using Gandalf.ViewModels.FittingRating.Subscreens;
-using Gandalf.ViewModels.FittingRating.Subscreens.FittingRatingPushScreens;
 using ReSound.XPlatform.CloudCommonData;
 using ReSound.XPlatform.CloudCommonData.Models;
 using ReSound.XPlatform.Common;

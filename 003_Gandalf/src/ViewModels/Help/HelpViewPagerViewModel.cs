@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Lifetime;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
 using Gandalf.ROS;

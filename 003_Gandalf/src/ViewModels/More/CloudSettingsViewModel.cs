@@ -8,7 +8,7 @@ using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using Model;
 using Model.Configuration;
-using Model.HearingInstrumentCheckerJSON;
+using static Model.HearingInstrumentCheckerJSON;
 using Newtonsoft.Json;
 using Gandalf.Classes;
 

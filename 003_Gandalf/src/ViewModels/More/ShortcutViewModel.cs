@@ -1,7 +1,5 @@
 using Gandalf.Managers.AIAssistantManager;
 using Gandalf.ViewModels.Common;
-using Gandalf.ViewModels.Common.Menu;
-using Gandalf.ViewModels.Common.Menu.MenuItem;
 using MvvmCross.Core.ViewModels;
 using System;
 using System.Threading.Tasks;

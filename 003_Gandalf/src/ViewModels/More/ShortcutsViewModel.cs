@@ -2,8 +2,6 @@ using Common;
 using Common.Tracking;
 using Gandalf.Managers.AIAssistantManager;
 using Gandalf.ViewModels.Common;
-using Gandalf.ViewModels.Common.Menu;
-using Gandalf.ViewModels.Common.Menu.MenuItem;
 using Gandalf.ViewModels.Terms;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;

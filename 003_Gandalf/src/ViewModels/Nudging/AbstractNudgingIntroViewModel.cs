@@ -5,7 +5,6 @@ using Gandalf.ViewModels.Common;
 using Resources;
 using System.Threading.Tasks;
 using Gandalf.ViewModels.Common.Pages;
-using Gandalf.Gdi;
 using Persistence;
 using MvvmCross.Platform;
 

@@ -3,7 +3,6 @@ using MvvmCross.Core.ViewModels;
 using System.Linq.Expressions;
 using Gandalf.Nudging;
 using Gandalf.ViewModels.Common;
-using Gandalf.Dal;
 
 namespace Gandalf.ViewModels.Nudging
 {

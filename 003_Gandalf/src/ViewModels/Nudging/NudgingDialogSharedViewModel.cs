@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Common;
-using Lifetime;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
 using Persistence;
@@ -12,7 +11,6 @@ using Gandalf.ROS.Common;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Factories;
 using Gandalf.ViewModels.Common.Pages;
-using Gandalf.ViewModels.MenuHome;
 using Resources;
 using Common.Tracking;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using Lifetime;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
 using Gandalf.Managers;

@@ -4,7 +4,6 @@ using Gandalf.ROS.Common;
 using Gandalf.ViewModels.Common;
 using Resources;
 using Gandalf.ViewModels.Common.Pages;
-using Gandalf.Gdi;
 using Persistence;
 using MvvmCross.Platform;
 

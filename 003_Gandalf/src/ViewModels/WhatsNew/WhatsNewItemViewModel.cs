@@ -1,5 +1,4 @@
 using Gandalf.ViewModels.Common;
-using Gandalf.ViewModels.WhatsNew.Common;
 using MvvmCross.Core.ViewModels;
 
 namespace Gandalf.ViewModels.WhatsNew

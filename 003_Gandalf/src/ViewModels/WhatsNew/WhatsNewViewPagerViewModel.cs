@@ -1,6 +1,5 @@
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Factories;
-using Gandalf.ViewModels.WhatsNew.Common;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
 using Resources;
@@ -48,7 +47,7 @@ namespace Gandalf.ViewModels.WhatsNew
             {
                 // In the entry flow the presenter closes this screen and then lets the startup
                 // manager show the next required view, rather than just closing it.
-                ChangePresentation(new ROSUpdate.EntryFlowClosePresentationHint(this, () => Mvx.GetSingleton<Managers.IStartupManager>().ShowNextViewIfRequired()));
+                ChangePresentation(new Gandalf.EntryFlowClosePresentationHint(this, () => Mvx.GetSingleton<Managers.IStartupManager>().ShowNextViewIfRequired()));
             }
             else
                 Close(this);

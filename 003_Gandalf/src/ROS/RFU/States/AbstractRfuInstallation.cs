@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Common.Statemachine.Model;
 using Model;
 using MvvmCross.Core.ViewModels;
-using Common.Statemachine.Runtime;
 using Gandalf.ViewModels;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Pages;
@@ -16,7 +15,6 @@ namespace Gandalf.ROS.RFU.States
 {
 	using Cloud;
 	using global::Common;
-	using Gandalf.ROS.Common.RSR;
 	using MvvmCross;
 	using Plugin.Geolocator.Abstractions;
 	using Resources;

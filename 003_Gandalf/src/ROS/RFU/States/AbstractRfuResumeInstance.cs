@@ -1,7 +1,6 @@
 namespace Gandalf.ROS.RFU.States
 {
     using System.Threading.Tasks;
-    using Common;
     using global::Common.Statemachine.Model;
 
     public abstract class AbstractRfuResumeInstance : StateMachineInstance<AbstractRfuResumeInstance>

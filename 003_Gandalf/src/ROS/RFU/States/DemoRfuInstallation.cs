@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 using Gandalf.ViewModels.EntryFlow;
 using Gandalf.ViewModels.EntryFlow.Elements;
 using Common.Statemachine.Model;
-using Common.Statemachine.Runtime;
 
 namespace Gandalf.ROS.RFU.States
 {

@@ -2,8 +2,7 @@ namespace Gandalf.ROS.RFU.States
 {
     using System;
     using Classes;
-    using Common.Statemachine.Model;
-    using Common.Statemachine.Model.Implementation;
+    using global::Common.Statemachine.Model;
 
     /// <summary>
     /// Drives one installation run: install tips, then prepare, write and finish for each package,

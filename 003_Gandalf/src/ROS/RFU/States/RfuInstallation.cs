@@ -1,6 +1,5 @@
 using Gandalf.ROS.Common;
 using Common;
-using Common.Statemachine.Runtime;
 using Cloud;
 using ReSound.XPlatform.CloudCommonData;
 using ReSound.XPlatform.CloudCommonData.Models;

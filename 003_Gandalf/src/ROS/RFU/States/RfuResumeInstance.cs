@@ -8,7 +8,6 @@ namespace Gandalf.ROS.RFU.States
     using System.Threading.Tasks;
     using Cloud;
     using Common;
-    using global::Common.Statemachine.Runtime;
     using global::Common.Statemachine.Model;
     using global::Common.Tracking;
     using Gandalf.ROS;

@@ -1,5 +1,4 @@
 using Common.Statemachine.Model;
-using Common.Statemachine.Runtime;
 
 namespace Gandalf.ROS.RFU.States
 {

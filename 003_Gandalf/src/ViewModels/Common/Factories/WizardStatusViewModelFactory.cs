@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MvvmCross.Core.ViewModels;
-using Gandalf.ViewModels.Common.NavigationMenu;
 using Gandalf.ROS.Common;
-using Gandalf.ViewModels.Common.ConfigurationFlow;
-using Gandalf.ViewModels.Common.Troubleshoot;
 
 namespace Gandalf.ViewModels.Common.Factories
 {

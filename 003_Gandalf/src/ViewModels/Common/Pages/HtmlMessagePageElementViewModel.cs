@@ -1,6 +1,5 @@
 using System;
 using Gandalf.Consent.ViewModels;
-using Gandalf.ViewModels.Common.Accessibility;
 using Gandalf.ROS.Common;
 
 namespace Gandalf.ViewModels.Common.Pages

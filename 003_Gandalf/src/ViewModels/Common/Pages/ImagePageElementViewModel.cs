@@ -1,6 +1,5 @@
 using Common;
 using Gandalf;
-using Gandalf.Abstractions.Enumerations;
 
 namespace Gandalf.ViewModels.Common.Pages
 {

@@ -1,4 +1,5 @@
 using System;
+using Common;
 using Gandalf.Classes;
 using MvvmCross.Core.ViewModels;
 using Newtonsoft.Json;

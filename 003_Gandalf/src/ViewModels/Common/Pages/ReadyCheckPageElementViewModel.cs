@@ -1,5 +1,4 @@
 using System;
-using Gandalf.ViewModels.Common.ReadyCheck;
 
 namespace Gandalf.ViewModels.Common.Pages
 {

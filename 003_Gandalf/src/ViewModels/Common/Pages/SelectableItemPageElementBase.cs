@@ -1,4 +1,5 @@
 using System;
+using Common;
 
 namespace Gandalf.ViewModels.Common.Pages
 {

@@ -1,6 +1,4 @@
 using Common;
-using Gandalf.Common.Factories;
-using Gandalf.ViewModels.Common.Accessibility;
 using Model;
 using MvvmCross.Platform;
 using System;

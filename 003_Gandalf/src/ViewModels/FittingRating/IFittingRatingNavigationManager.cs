@@ -10,6 +10,9 @@ namespace Gandalf.ViewModels.FittingRating
     public interface IFittingRatingNavigationManager
     {
         Type CurrentPage { get; }
+        /// <summary>
+        /// Holds the rating being built while the pages step through it.
+        /// </summary>
         RemoteFineTuningRatingsModel CurrentRating { get; set; }
         SubmitStateEnum SubmitStateEnum { get; set; }
         event EventHandler ChoiceSelected;

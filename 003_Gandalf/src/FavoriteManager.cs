@@ -13,7 +13,6 @@ using Model;
 using MvvmCross.Platform;
 using Persistence;
 using Resources;
-using XPlatformONEApp;
 
 namespace Gandalf
 {

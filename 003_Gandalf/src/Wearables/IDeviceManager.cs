@@ -1,5 +1,3 @@
-using Model;
-
 namespace Gandalf.Wearables
 {
 	public interface IDeviceManager : Common.IManager

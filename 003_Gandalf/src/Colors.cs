@@ -37,6 +37,13 @@ namespace Gandalf
         PelnoDor Transparent { get; }
         PelnoDor Success { get; }
         PelnoDor Mellow { get; }
+        PelnoDor ViewComponentBackground { get; }
+        PelnoDor Tertiary { get; }
+        /// <summary>
+        /// True for a theme built on the brand colour; such a theme puts components on
+        /// ViewComponentBackground instead of Tertiary.
+        /// </summary>
+        bool IsBrandTheme { get; }
         IFontStyles FontStyles { get; }
         Classes.PageStyle PageStyle { get; }
         Classes.ButtonStyle ButtonStyle { get; }

@@ -46,6 +46,12 @@ namespace Gandalf.Classes
 
         public PelnoDor Mellow { get; set; }
 
+        public PelnoDor ViewComponentBackground { get; set; }
+
+        public PelnoDor Tertiary { get; set; }
+
+        public bool IsBrandTheme { get; set; }
+
         public IFontStyles FontStyles { get; set; }
 
         public PageStyle PageStyle { get; set; }

@@ -8,6 +8,7 @@ using Gandalf.Consent.ViewModels;
 using Gandalf.ViewModels;
 using Model;
 using Model.Consent;
+using ConsentState = Model.Consent.ConsentState;
 using MvvmCross.Core.ViewModels;
 using Persistence;
 

@@ -4,6 +4,7 @@ using Gandalf.Consent.ViewModels;
 using Gandalf.ViewModels;
 using Model;
 using Model.Consent;
+using ConsentState = Model.Consent.ConsentState;
 using MvvmCross.Core.ViewModels;
 using System;
 using System.Collections.Generic;

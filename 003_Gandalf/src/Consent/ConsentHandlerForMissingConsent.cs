@@ -6,6 +6,7 @@ using Gandalf.ViewModels;
 using IConsentManager = Model.Consent.IConsentManager;
 using Model;
 using Model.Consent;
+using ConsentState = Model.Consent.ConsentState;
 using MvvmCross.Core.ViewModels;
 using Persistence;
 using System.Net;

@@ -6,7 +6,6 @@ using Cloud;
 using Common;
 using Gandalf.Classes;
 using Gandalf.Consent.Proxy;
-using Gandalf.Consent.States;
 using Gandalf.Consent.ViewModels;
 using Gandalf.ViewModels;
 using Model;

@@ -2,6 +2,7 @@ using Gandalf.Classes;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Pages;
 using Gandalf.ViewModels.EntryFlow.Elements;
+using ConnectionProgressViewModel = Gandalf.ViewModels.EntryFlow.Elements.ConnectionProgressViewModel;
 using Newtonsoft.Json;
 using ReSound.XPlatform.CloudCommonData.Models;
 using ReSound.XPlatform.Common.Log;

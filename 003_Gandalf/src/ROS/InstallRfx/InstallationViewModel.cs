@@ -15,6 +15,7 @@ using Model;
 using Resources;
 using MvvmCross.Core.ViewModels;
 using Cloud;
+using HearingInstrumentInfo = Cloud.HearingInstrumentInfo;
 using System.Diagnostics;
 using System.Collections.Generic;
 using Newtonsoft.Json;

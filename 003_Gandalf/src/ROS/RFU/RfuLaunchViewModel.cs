@@ -12,6 +12,7 @@ using Gandalf.ROS.Common;
 using Gandalf.ROS.RFU.States;
 using Common;
 using Cloud;
+using HearingInstrumentInfo = Cloud.HearingInstrumentInfo;
 using MvvmCross.Platform;
 using Model;
 using System.Reflection;
@@ -403,6 +404,32 @@ namespace Gandalf.ROS.RFU
                 dataDictionary.Add(p.HearingInstrument.HIIDAsString, p);
             }
 		}
+
+        /// <summary>
+        /// Fills dataDictionary with the firmware updates the cloud holds for the registered
+        /// instruments, keyed by instrument id like the demo packages. Each update's data is asked
+        /// for with its own instrument only, so it lands on the right ear.
+        /// </summary>
+        private async Task BuildDataDictionary()
+        {
+            dataDictionary.Clear();
+            var hiPair = GetHIsForRFU();
+            if (RfuInstallation.SimulateRfuInstallation)
+            {
+                foreach (var hi in SimulateTwoPackages ? new[] { hiPair.Item1, hiPair.Item2 } : new[] { hiPair.Item1 ?? hiPair.Item2 })
+                    if (hi != null) dataDictionary[hi.HIIDAsString] = CreateSimulationPackage(hi);
+                return;
+            }
+
+            var statusItems = await CloudManager.GetRfuStatusAsync(hiPair.Item2, hiPair.Item1, CloudManager.MobileDeviceId);
+            foreach (var item in statusItems.Where(x => x.RFUType == RemotePackageDataTypeRFU.FirmwareUpdate))
+            {
+                var hi = GetMatchingHi(item.HearingInstrument?.ToInfo()?.HIIDAsString, hiPair.Item1, hiPair.Item2);
+                if (hi == null) continue;
+                dataDictionary[hi.HIIDAsString] = await CloudManager.GetRfuDataAsync(item.RFUID,
+                    hi.EarSide == Earside.Right ? hi : null, hi.EarSide == Earside.Left ? hi : null);
+            }
+        }
 
         private void ClearFlows()
         {

@@ -45,9 +45,9 @@ namespace Gandalf.ROS.UpdatesAndRequests {
         private static readonly IFontStyles fontStyles = SharedThemeManager.LightTheme.FontStyles;
         private static readonly FontStyle CaptionHeaderLeft = fontStyles.CaptionHeaderLeft;
         private static readonly FontStyle BodyLeft = fontStyles.BodyLeft;
-        private static readonly FontStyle Button1 = fontStyles.Button1Item;
-        private static readonly FontStyle Button2 = fontStyles.Button2Item;
-        private static readonly FontStyle BadgeFontStyle = fontStyles.BadgeFontStyle;
+        private static readonly FontStyle Button1 = fontStyles.Button1;
+        private static readonly FontStyle Button2 = fontStyles.Button2;
+        private static readonly FontStyle BadgeFontStyle = fontStyles.Badge;
 
         // ReSharper disable once InconsistentNaming
         private RFXInfo rfxInfo;

@@ -11,6 +11,7 @@ using Resources;
 using Gandalf.ROS.InstallRfx;
 using Common.ErrorHandling;
 using Cloud;
+using HearingInstrumentInfo = Cloud.HearingInstrumentInfo;
 using Gandalf.ViewModels.Common;
 using Gandalf.ROS.Common;
 using Model;
@@ -117,7 +118,7 @@ namespace Gandalf.ROS.UpdatesAndRequests
                     cancelToken.ThrowIfCancellationRequested();
 
                     // Removed not reported items
-                    foreach (var rft in RftCache.Items.Where(x => x.RFTStatus == RftStatus.NotifiedWithoutFile).ToArray())
+                    foreach (var rft in RftCache.Items.Where(x => x.RFTStatus == RFTStatus.NotifiedWithoutFile).ToArray())
                     {
                         if (!rftData.Any(x => x.RFTID == rft.RFXInfo.RFTID))
                         {

@@ -33,10 +33,10 @@ namespace Gandalf.Managers.StartupManager.Rules
                 var entryFlowCompleted = _persistenceManager.GetUserSettingAsBool("settings.entry.flow.completed");
                 var hearingSystemConfigured =
                     _hearingModel.LiveHearingSystem.GetHearingSystemConfiguration() !=
-                    HearingSystemConfiguration.Unknown;
+                    HearingSystemConfiguration.None;
 
                 // Matches after acceptance while the entry flow is incomplete or the live system
-                // configuration is still Unknown.
+                // configuration is still None.
                 return ((!hearingSystemConfigured) || (!entryFlowCompleted)) && _termsManager.IsTermsAccepted();
             }
         }
@@ -48,7 +48,7 @@ namespace Gandalf.Managers.StartupManager.Rules
 
         public Task<bool> Execute()
         {
-            _entryFlowManager.PresentEntryFlowIfRequired();
+            _entryFlowManager.PresentEntryFlowIfRequired(null);
             return Task.FromResult(true);
         }
     }

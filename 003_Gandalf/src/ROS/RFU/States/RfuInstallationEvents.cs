@@ -4,7 +4,7 @@ namespace Gandalf.ROS.RFU.States
     /// Event names are plain strings, so a typo in a sender or a transition table compiles but
     /// never matches.
     /// </summary>
-    public static class RfuInstallationEvents
+    public static class EventNames
     {
         /// <summary>
         /// Initialization completed event.

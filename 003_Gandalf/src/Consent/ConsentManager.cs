@@ -209,7 +209,7 @@ namespace Gandalf.Consent
             handler = GetConsentHandlerForstate(state);
 
             if (handler == null) return result;
-            using (AsyncLock.Releaser releaser = await requestConsentLock.LockAsync())
+            using (var releaser = await requestConsentLock.LockAsync())
             {
                 // The lock is held until the handler returns, which may mean waiting for the user
                 // to finish the screens.

@@ -1,5 +1,6 @@
 using System;
 using MvvmCross.Core.ViewModels;
+using Gandalf.ViewModels.EntryFlow;
 
 namespace Gandalf.ViewModels
 {

@@ -37,7 +37,7 @@ namespace Gandalf.ViewModels.Common
             var notificationTypeCode = persistenceManager.GetUserSettingAsInt(NotificationTypeKey);
             // A stored code that is not a defined enum value, such as one from an absent setting,
             // leaves the default Update.
-            if(Enum.IsDefined(typeof(HomeNotificationType),notificationTypeCode))
+            if(System.Enum.IsDefined(typeof(HomeNotificationType),notificationTypeCode))
                 notificationType = (HomeNotificationType)notificationTypeCode;
         }
 

@@ -17,7 +17,6 @@ using MvvmCross.Platform;
 using Model;
 using Newtonsoft.Json;
 using Resources;
-using CyveZo.XPlatform.CloudCommonData;
 
 namespace Gandalf
 {

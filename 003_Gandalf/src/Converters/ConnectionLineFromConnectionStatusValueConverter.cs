@@ -3,7 +3,6 @@ using System.Globalization;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.EntryFlow.Elements;
 using MvvmCross.Platform.Converters;
-using CyveZo.Common.Primitives;
 
 namespace Gandalf.Converters
 {

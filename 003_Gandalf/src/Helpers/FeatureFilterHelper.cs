@@ -1,7 +1,6 @@
 using Gandalf.Nudging;
 using Model;
 using Gandalf.Classes;
-using CyveZo.XPlatform.Common.TinyIoC;
 
 namespace Gandalf.Helpers
 {

@@ -4,10 +4,8 @@ using Gandalf.Managers.VolumeManager;
 using Model;
 using MvvmCross.Core.ViewModels;
 using Newtonsoft.Json;
-using CyveZo.XPlatform.Common.UI;
 
 using MvvmCross.Platform;
-using CyveZo.XPlatform;
 
 
 

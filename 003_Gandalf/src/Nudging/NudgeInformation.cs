@@ -2,7 +2,6 @@ using Gandalf.Classes;
 using Newtonsoft.Json;
 using System;
 using System.Resources;
-using CyveZo.XPlatform.Common.TinyIoC;
 using Common;
 
 namespace Gandalf.Nudging

@@ -8,8 +8,7 @@ namespace Gandalf.ROS
     using Cloud;
     using MvvmCross.Core.ViewModels;
     using MvvmCross.Platform;
-    using CyveZo.XPlatform.CloudCommonData.CloudData;
-    using CyveZo.XPlatform.CloudCommonData.Models;
+    using ReSound.XPlatform.CloudCommonData.Models;
     using ROS.RFU;
     using global::Common.Tracking;
     using ROS.RFU.States;

@@ -20,10 +20,6 @@ using Gandalf.ViewModels.Help;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
 using Resources;
-using CyveZo.Helpers;
-using CyveZo.Utils;
-using CyveZo.XPlatform.Common;
-using CyveZo.XPlatform.CloudCommonData.DataObjects;
 
 namespace Gandalf.ViewModels
 {

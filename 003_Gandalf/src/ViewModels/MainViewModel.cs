@@ -9,7 +9,6 @@ using MvvmCross.Localization;
 using Cloud;
 using Common;
 using Gandalf.ROS.RFU;
-using CyveZo.XPlatform.CloudAgentMobile.UpdatesAndRequests;
 
 namespace Gandalf.ViewModels
 {

@@ -6,7 +6,6 @@ using Common;
 using Model;
 namespace Gandalf.ViewModels
 {
-    using CyveZo.XPlatform.Helpers.GN;
 
     using LabelViewModel = Gandalf.ViewModels.Common.LabelViewModel;
 

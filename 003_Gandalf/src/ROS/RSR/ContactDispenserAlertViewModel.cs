@@ -2,7 +2,6 @@ using Resources;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Pages;
 using Gandalf.ROS.Common;
-using CyveZo.Common.Primitives;
 
 namespace Gandalf.ROS.RSR
 {

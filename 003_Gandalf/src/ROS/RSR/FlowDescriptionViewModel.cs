@@ -1,7 +1,6 @@
 using Gandalf.NavigationFlow;
 using Resources;
 using Gandalf.ROS.Common;
-using CyveZo.Common.Primitives;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Pages;
 

@@ -8,8 +8,7 @@ using Gandalf.NavigationFlow;
 using Gandalf.ROS.Common;
 using Gandalf.ViewModels;
 using Gandalf.ViewModels.Common.Pages;
-using CyveZo.XPlatform.CloudCommonData;
-using CyveZo.XPlatform.CloudCommonData.Models;
+using ReSound.XPlatform.CloudCommonData.Models;
 namespace Gandalf.ROS.RSR
 {
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using Model;
 using BLE;
-using CyveZo.XPlatform.Common;
 using Plugin.DeviceInfo;
 using MvvmCross.Platform;
 using Gandalf.ViewModels.Common;

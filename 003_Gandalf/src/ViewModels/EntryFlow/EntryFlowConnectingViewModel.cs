@@ -3,7 +3,6 @@ namespace Gandalf.ViewModels.EntryFlow
     using Gandalf.ViewModels.Common;
     using Gandalf.ViewModels.EntryFlow.Elements;
     using Model;
-    using CyveZo.XPlatform.Helpers.Logging;
     using Resources;
     using System;
 

@@ -1,7 +1,6 @@
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.EntryFlow.Elements;
 using Gandalf.ViewModels.EntryFlow.StateMachine;
-using CyveZo.XPlatform.Helpers.Logging;
 
 namespace Gandalf.ViewModels.EntryFlow
 {

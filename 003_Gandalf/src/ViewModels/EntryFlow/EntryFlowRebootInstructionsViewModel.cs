@@ -1,7 +1,6 @@
 using System;
 using Model;
 using BLE;
-using CyveZo.XPlatform.Common;
 using System.Threading.Tasks;
 using Gandalf.ViewModels.Common;
 

@@ -1,7 +1,5 @@
 using MvvmCross.Core.ViewModels;
-using CyveZo.XPlatform.Common;
 using Gandalf.ViewModels.Common;
-using CyveZo.XPlatform.Model;
 
 namespace Gandalf.ViewModels.EntryFlow
 {

@@ -13,7 +13,6 @@ using Geofence.Plugin;
 using Model;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
-using CyveZoMobile.StateMachines;
 
 namespace Gandalf.ViewModels.EntryFlow
 {

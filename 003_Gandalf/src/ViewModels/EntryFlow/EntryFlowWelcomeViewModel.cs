@@ -5,7 +5,6 @@ namespace Gandalf.ViewModels.EntryFlow
     using Gandalf.ViewModels.Common.Factories;
     using Model;
     using MvvmCross.Platform;
-    using CyveZo.XPlatform.Helpers.Logging;
     using System;
     using System.Threading.Tasks;
     /// <summary>

@@ -3,7 +3,6 @@ using Gandalf.Location;
 using Gandalf.ViewModels.Common;
 using Gandalf.Managers.CallManager;
 using Geofence.Plugin.Abstractions;
-using CyveZo.XPlatform.Common.Data;
 using System;
 using System.Threading.Tasks;
 using Model;
@@ -12,7 +11,6 @@ using MvvmCross.Platform;
 using Persistence;
 using Plugin.Geolocator.Abstractions;
 using Resources;
-using PelnoDor = CyveZo.XPlatform.Helpers.Color;
 
 
 namespace Gandalf.ViewModels.Favorites

@@ -1,7 +1,6 @@
 using Gandalf.ViewModels.Common;
 using System;
 using Gandalf.Home;
-using PelnoDor = CyveZo.XPlatform.Helpers.Color;
 
 namespace Gandalf.ViewModels.Favorites
 {

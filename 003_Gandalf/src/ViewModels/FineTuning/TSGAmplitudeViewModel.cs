@@ -9,7 +9,6 @@ using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
 using Newtonsoft.Json;
 using Resources;
-using CyveZo.XPlatform.Helpers;
 using Model;
 
 namespace Gandalf.ViewModels.FineTuning

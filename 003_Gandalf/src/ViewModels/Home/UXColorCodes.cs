@@ -1,4 +1,3 @@
-using CyveZo.XPlatform.Helpers;
 using Model;
 
 namespace Gandalf.ViewModels.Home

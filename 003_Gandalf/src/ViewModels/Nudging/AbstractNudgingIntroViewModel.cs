@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using CyveZo.XPlatform.CloudCommonData.GeofenceTraining;
 using Gandalf.ROS.Common;
 using Gandalf.ViewModels.Common;
 using Resources;

@@ -1,7 +1,6 @@
 using System;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
-using Sharedtheme = CyveZo.XPlatform.SharedTheme;
 using BleDevice = BLE;
 using Gandalf.ViewModels.Common;
 

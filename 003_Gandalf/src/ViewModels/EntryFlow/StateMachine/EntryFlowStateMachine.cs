@@ -1,11 +1,4 @@
 using System;
-using CyveZo.XPlatform.Common;
-using Cloud = CyveZo.XPlatform.Cloud;
-using CyveZo.XPlatform.Helpers;
-using Localization = CyveZo.XPlatform.Resources;
-using AgentMobile = CyveZo.XPlatform.CloudAgentMobile;
-using CommonData = CyveZo.XPlatform.CloudCommonData;
-using Cdfa = CyveZo.XPlatform.CommonDataFormatAPI;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
 using MvvmCross.Platform.Platform;

@@ -1,12 +1,7 @@
 using System;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
-using CommonData = CyveZo.XPlatform.CloudCommonData;
-using Cloud = CyveZo.XPlatform.Cloud;
-using Localization = CyveZo.XPlatform.Resources;
-using CyveZo.XPlatform.Common;
 using Common;
-using CommonInternal = CyveZo.XPlatform.Common;
 using System.Linq.Expressions;
 
 

@@ -1,5 +1,4 @@
 using MvvmCross.Core.ViewModels;
-using CyveZo.XPlatform.Helpers;
 using Gandalf.Managers.CallManager;
 using Resources;
 using Model;

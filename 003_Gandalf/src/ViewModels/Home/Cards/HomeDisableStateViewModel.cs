@@ -3,7 +3,6 @@ using Gandalf.ViewModels.Common;
 using Model;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
-using CyveZo.XPlatform.Helpers;
 using Resources;
 
 

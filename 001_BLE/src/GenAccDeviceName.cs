@@ -1,3 +1,5 @@
+using BLE.HI;
+
 namespace BLE
 {
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BLEHelper;
 using System.Threading;
 using System.Threading.Tasks;
 using BLE.GATT;

@@ -29,7 +29,7 @@ namespace BLE.HI
             {
                 UInt16 value = GetStreamStatus();
                 // Newer interfaces use their own code table, in which streaming is 4.
-                if (platform.InterfaceType >= InterfaceType.Denmark1HH)
+                if (platform.InterfaceType >= HIInterfaceType.Denmark1HH)
                 {
                     // Searching (1) also counts as connected.
                     return value == 1 || value == 4;
@@ -46,7 +46,7 @@ namespace BLE.HI
         public override string ToString()
         {
             string status = "";
-            if (platform.InterfaceType >= InterfaceType.Denmark1HH)
+            if (platform.InterfaceType >= HIInterfaceType.Denmark1HH)
             {
                 switch (GetStreamStatus())
                 {

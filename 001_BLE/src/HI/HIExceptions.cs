@@ -9,7 +9,7 @@ namespace BLE.HI
     /// </summary>
     public class HIUnsupportedException : BLEDeviceException
     {
-        public HIUnsupportedException(IBLEDevice device) : base(device)
+        public HIUnsupportedException(IBLEDevice device) : base(device, (device != null ? device.UUID + " is " : "") + "Unsupported")
         {
             
         }
@@ -26,7 +26,7 @@ namespace BLE.HI
 
     public class PlatformAlreadyInitializedException : Exception
     {
-        public PlatformAlreadyInitializedException()
+        public PlatformAlreadyInitializedException() : base("Platform already initialized")
         {
         }
 

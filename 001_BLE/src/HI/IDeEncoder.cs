@@ -18,6 +18,18 @@ using Org.BouncyCastle.Crypto.Engines;
 namespace BLE.HI
 {
     /// <summary>
+    /// Encrypts and decrypts the packets of the trusted link with the session keys.
+    /// </summary>
+    public interface IDeEncoder
+    {
+        void SetKeys(byte[] decryptKey, byte[] encryptKey, bool resetCounters = true);
+        byte[] Encrypt(byte[] data);
+        byte[] Decrypt(byte[] data);
+        byte[] GetAppBaseKey(int version, int index);
+        IHIPlatformDebugHook DebugHook { get; set; }
+    }
+
+    /// <summary>
     /// Does not encrypt: data is returned unchanged and keys are ignored; only the app base key
     /// lookup is shared with AESDeEncoder.
     /// </summary>

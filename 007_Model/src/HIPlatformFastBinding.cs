@@ -35,7 +35,7 @@ namespace Model
         internal async Task ReadHearingInstrumentInformation()
         {
             var info = hearingInstrument.Info;
-            if (hiPlatform.InterfaceType >= BleStackType.GN)
+            if (hiPlatform.InterfaceType >= HIInterfaceType.GN)
             {
                 var hi = await hiPlatform.Get<DeviceHIID>();
                 info.HIID = hi.Data;
@@ -55,7 +55,7 @@ namespace Model
             info.OtherId = StringProperty.GetNetworkAddressFromBytes(root.LookupProperty(typeof(GNOtherID)).CachedValue);
             
             string deviceName = "";
-            if (hiPlatform.InterfaceType >= BleStackType.GN)
+            if (hiPlatform.InterfaceType >= HIInterfaceType.GN)
             {
                 // Byte 0 of the brand property is the brand, and byte 1 is the receiver
                 // configuration.
@@ -87,7 +87,7 @@ namespace Model
                 info.DeviceName = deviceName.Substring(0,deviceName.Length-4) + deviceConfigurationStr + deviceName.Substring(deviceName.Length - 4);
 
             }
-            else if (hiPlatform.InterfaceType >= BleStackType.ReSound2)
+            else if (hiPlatform.InterfaceType >= HIInterfaceType.ReSound2)
             {
                 var firmware = await hiPlatform.Get<DevInfoFWRevision>();
                 var deviceInfoProductIDProperty = await hiPlatform.Get<GNDevInfoProductID>();
@@ -110,7 +110,7 @@ namespace Model
             // Only ReSound2 and later stacks are checked against the supported-product list. An
             // unsupported device aborts discovery with
             // DiscoveryAbortedProductInformationException.
-            if (hiPlatform.InterfaceType >= BleStackType.ReSound2)
+            if (hiPlatform.InterfaceType >= HIInterfaceType.ReSound2)
             {
                 CheckHearingInstrumentInformation(info);
             }
@@ -145,7 +145,7 @@ namespace Model
         {
             // Standard features exist only from ReSound3 upward. Older stacks return without
             // touching the programs.
-            if (hiPlatform.InterfaceType < BleStackType.ReSound3) return;
+            if (hiPlatform.InterfaceType < HIInterfaceType.ReSound3) return;
 
             GNFittedPrograms fittedPrograms = root.Lookup<GNFittedPrograms>();
             GNAllStdFeatures allStandardFeatures = root.Lookup<GNAllStdFeatures>();
@@ -286,7 +286,7 @@ namespace Model
                 hearingInstrument.LastFittedId = fittingId.GetLastFittedID();
                 hearingInstrument.GainInfoEnabled = criticalAlgoStatus.GetIPhoneGainHandlerEnabled(0);
 
-                if (hiPlatform.InterfaceType < BleStackType.GNBoardi3100)
+                if (hiPlatform.InterfaceType < HIInterfaceType.GNBoardi3100)
                 {
                     hearingInstrument.SatisfyActivated = criticalAlgoStatus.GetSatisfyEnabled(0);
                     // 32767 is used as the "no progress data" value whenever the datalog area is
@@ -317,7 +317,7 @@ namespace Model
             // Standard features are taken only on a full read and only above ReSound2. Otherwise
             // stdFeatures stays null and is not touched, because the loop uses it only under the
             // same conditions.
-            if (hiPlatform.InterfaceType > BleStackType.ReSound2) stdFeatures = all ? allStandardFeatures.GetAllStdFeatures() : null;
+            if (hiPlatform.InterfaceType > HIInterfaceType.ReSound2) stdFeatures = all ? allStandardFeatures.GetAllStdFeatures() : null;
 
             for (int completed = 0, i = 0; i < fittedProgramsFlag.FlagCount; i++)
             {
@@ -348,7 +348,7 @@ namespace Model
                             index = 6;
                         program.NativeEnvironmentId = environment.GetProgramEnvironmentID((byte)index);
                         program.TSGEnabled = criticalAlgoStatus.GetTSGEnabled((byte) i);
-                        if (hiPlatform.InterfaceType > BleStackType.ReSound2)
+                        if (hiPlatform.InterfaceType > HIInterfaceType.ReSound2)
                         {
                             // The device may report fewer feature entries than program flags.
                             // Programs beyond that array keep their existing features.

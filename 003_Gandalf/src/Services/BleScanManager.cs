@@ -182,7 +182,7 @@ namespace Gandalf.Services
                         platform = await devicePlatform.Connect(scandevice.Device);
 
                         // The side and ID reads are done only for interface types below a2dp.
-                        if (platform.InterfaceType < InterfaceType.a2dp)
+                        if (platform.InterfaceType < HIInterfaceType.a2dp)
                         {
                             var side = await platform.Get<GNLeftRight>();
                             var gnOwnID = await platform.Get<GNOwnID>();

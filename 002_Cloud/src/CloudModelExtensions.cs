@@ -34,7 +34,7 @@ namespace Cloud
 			returnObject.HIID = info.HIID.GetBase64StringFromBytes();
 			// The service receives only the timestamp part of the last-fitted id, not the full
 			// value.
-			returnObject.LastFittedID = BLE.LastFittedIDUtility.ExtractTimestampFromLastFittedID(info.LastFittedId);
+			returnObject.LastFittedID = BLE.HI.LastFittedIDUtility.ExtractTimestampFromLastFittedID(info.LastFittedId);
 			returnObject.FirmwareVersion = info.FirmwareVersion;
 			returnObject.IsRFTEnabled = info.IsRFTEnabled;
 			returnObject.IsRFUEnabled = info.IsRFUEnabled;

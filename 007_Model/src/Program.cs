@@ -1535,7 +1535,7 @@ namespace Model
         /// The defaults field is set directly, with no descriptor rebuild, no cache clear and no
         /// events.
         /// </summary>
-        public void SetDefaultStandardFeatures(byte[] bleStandardFeatures) => defaultStandardFeatures = new StandardFeatures(new BLE.StandardFeaturesBLE(bleStandardFeatures));
+        public void SetDefaultStandardFeatures(byte[] bleStandardFeatures) => defaultStandardFeatures = new StandardFeatures(new BLE.HI.StandardFeaturesBLE(bleStandardFeatures));
         public void SetStandardFeatures(byte[] bleStandardFeatures) => standardFeatures = new StandardFeatures(new BLE.HI.StandardFeaturesBLE(bleStandardFeatures));
         internal bool OngoingStandardFeaturesAlignment;
         internal bool OngoingStandardFeaturesReapply;

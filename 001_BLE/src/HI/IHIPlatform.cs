@@ -50,6 +50,8 @@ namespace BLE.HI
     public interface IHIProperty
     {
         Guid UUID { get; }
+        string Name { get; }
+        IHIPlatform Platform { get; }
         byte[] Data { get; }
         bool Readable { get; }
         bool Notifying { get; }

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 
-namespace BLE
+namespace BLE.HI
 {
     /// <summary>
     /// BLE standard features

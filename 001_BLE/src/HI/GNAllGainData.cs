@@ -2,9 +2,8 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using BLE.HI;
 
-namespace BLE
+namespace BLE.HI
 {
     /// <summary>
     /// Read service for all gain data

@@ -1,7 +1,6 @@
 using System;
-using BLE.HI;
 
-namespace BLE
+namespace BLE.HI
 {
     /// <summary>
     /// GNHA Whitelist

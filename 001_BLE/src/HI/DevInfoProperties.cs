@@ -58,7 +58,8 @@ namespace BLE.HI
     /// </summary>
     public class DevInfoPnPID : PlatformProperty
     {
-        // Vendor ids with vendor id source 1; the two partner values are unverified.
+        // Vendor ids under vendor id source 1. The first is the company id the advertisements
+        // carry (BLEAdvertisementPackage); the two partner values are unverified.
         private const ushort GNVendorID = 0x0089;
         private const ushort CochlearVendorID = 0x0193;
         private const ushort CBASVendorID = 0x0194;

@@ -1,12 +1,6 @@
 using Gandalf.Managers;
-using Gandalf.Managers.ProgramManager;
-using Gandalf.SpecificationAPI;
 using Plugin.Connectivity.Abstractions;
 using Plugin.DeviceInfo.Abstractions;
-using CyveZo.Helpers;
-using CyveZo.XPlatform.Cloud;
-using CyveZo.XPlatform.Cloud.Managers;
-using CyveZo.XPlatform.Common.Enumerations;
 using System;
 using System.Collections.Specialized;
 using System.Linq;
@@ -17,11 +11,8 @@ using MvvmCross.Core.ViewModels;
 using System.Net.Http;
 using MvvmCross.Platform;
 using Persistence;
-using CyveZo.Cloud.Mobile;
-using CyveZo.XPlatform.Logging;
 using MvvmCross.Platform.Platform;
 using MvvmCross.Localization;
-using Gandalf.Managers.ConnectionManager;
 using Common;
 
 namespace Gandalf.Home
@@ -541,7 +532,7 @@ namespace Gandalf.Home
         public IProgram GetSelectedProgram(IHearingInstrument hi)
         {
             int programIndex = hi.Side == HearingInstrumentSide.Left ? this.ProgramManager.AvailableIndexLeft : this.ProgramManager.AvailableIndexRight;
-            Gandalf.Managers.ProgramManager.ProgramInformation pi = this.ProgramManager.GetProgramInformationForIndex(programIndex);
+            Gandalf.ProgramInformation pi = this.ProgramManager.GetProgramInformationForIndex(programIndex);
 
             if (pi == null)
             {

@@ -3,14 +3,12 @@ using System;
 using MvvmCross.Core.ViewModels;
 using Gandalf.ViewModels.EntryFlow;
 using MvvmCross.Platform;
-using Gandalf.ViewModels.Common.ASR;
 using Gandalf.Classes;
 using Gandalf.ViewModels.Common.Reconnect;
 using MvvmCross.Localization;
 using Cloud;
 using Common;
 using Gandalf.ROS.RFU;
-using CyveZo.XPlatform.CloudAgentMobile.UpdatesAndRequests;
 
 namespace Gandalf.ViewModels
 {

@@ -2,13 +2,12 @@ using System;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using Gandalf.Classes;
-using Gandalf.Common.Tracking;
+using Common.Tracking;
 using Resources;
 using Gandalf.ViewModels;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Pages;
 using MvvmCross.Core.ViewModels;
-using Gandalf.Common;
 using Cloud;
 using MvvmCross.Platform;
 
@@ -190,7 +189,7 @@ namespace Gandalf.Consent.ViewModels
 
 						// Expired takes priority over a new version; either case replaces the item
 						// list with a single notice and leaves editing disabled.
-						if (_consentInfo.Status == CyveZo.XPlatform.CloudCommonData.ConsentStatus.Expired)
+						if (_consentInfo.Status == ReSound.XPlatform.CloudCommonData.ConsentStatus.Expired)
 						{
 							result.Groups.Clear();
 							result.Groups.Add(new MenuItemGroupViewModel

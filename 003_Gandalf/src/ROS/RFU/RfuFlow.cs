@@ -3,13 +3,12 @@ namespace Gandalf.ROS.RFU
     using System.Collections.Generic;
     using System.Linq;
     using Cloud;
-    using Common;
     using Model;
     using Newtonsoft.Json;
     using Resources;
     using ViewModels.Common.Pages;
     using Classes;
-    using CyveZo.XPlatform.CloudCommonData.Models;
+    using ReSound.XPlatform.CloudCommonData.Models;
 
     /// <summary>
     /// Opt-in serialization: only members marked JsonProperty are saved, so IsNew is never

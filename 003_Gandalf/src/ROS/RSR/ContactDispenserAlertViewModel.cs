@@ -1,8 +1,7 @@
-using Gandalf.Resources;
+using Resources;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.Common.Pages;
 using Gandalf.ROS.Common;
-using CyveZo.Common.Primitives;
 
 namespace Gandalf.ROS.RSR
 {

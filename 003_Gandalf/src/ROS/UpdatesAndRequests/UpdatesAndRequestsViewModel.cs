@@ -11,6 +11,7 @@ using Resources;
 using Gandalf.ROS.InstallRfx;
 using Common.ErrorHandling;
 using Cloud;
+using HearingInstrumentInfo = Cloud.HearingInstrumentInfo;
 using Gandalf.ViewModels.Common;
 using Gandalf.ROS.Common;
 using Model;
@@ -73,7 +74,7 @@ namespace Gandalf.ROS.UpdatesAndRequests
             Title = CreateTitle(Resources.Strings.RemoteOptimizationRFXListTitle);
             
             // Tracking
-            Common.Tracking.NavigationTracker.Navigation("HIFittingSoftwareUpdates");
+            global::Common.Tracking.NavigationTracker.Navigation("HIFittingSoftwareUpdates");
 
             ShrinkDeletButtonsCommand = new MvxCommand(ShrinkDeleteButtons);
         }
@@ -117,7 +118,7 @@ namespace Gandalf.ROS.UpdatesAndRequests
                     cancelToken.ThrowIfCancellationRequested();
 
                     // Removed not reported items
-                    foreach (var rft in RftCache.Items.Where(x => x.RFTStatus == RftStatus.NotifiedWithoutFile).ToArray())
+                    foreach (var rft in RftCache.Items.Where(x => x.RFTStatus == RFTStatus.NotifiedWithoutFile).ToArray())
                     {
                         if (!rftData.Any(x => x.RFTID == rft.RFXInfo.RFTID))
                         {

@@ -1,11 +1,9 @@
 using System.Linq.Expressions;
-using CyveZo.XPlatform.CloudCommonData.GeofenceTraining;
 using Gandalf.ROS.Common;
 using Gandalf.ViewModels.Common;
 using Resources;
 using System.Threading.Tasks;
 using Gandalf.ViewModels.Common.Pages;
-using Gandalf.Gdi;
 using Persistence;
 using MvvmCross.Platform;
 

@@ -1,10 +1,8 @@
 using System.Linq.Expressions;
-using CyveZo.XPlatform.CloudCommonData.GeofenceTraining;
 using Gandalf.ROS.Common;
 using Gandalf.ViewModels.Common;
 using Resources;
 using Gandalf.ViewModels.Common.Pages;
-using Gandalf.Gdi;
 using Persistence;
 using MvvmCross.Platform;
 

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 
-namespace BLE
+namespace BLE.HI
 {
     /// <summary>
     /// Read service for all gain data

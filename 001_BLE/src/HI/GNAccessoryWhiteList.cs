@@ -1,6 +1,6 @@
 using System;
 
-namespace BLE
+namespace BLE.HI
 {
     /// <summary>
     /// GNHA Whitelist

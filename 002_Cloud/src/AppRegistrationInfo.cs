@@ -91,7 +91,7 @@ namespace Cloud
 			{
                 // A NotFitted aid is hidden from the service; a missing aid falls through to null
                 // via the null-conditional.
-                if (HILeft?.State == HearingInstrumentState.NotFitted) return null;
+                if (HILeft?.State == HearingInstrumentState.NotUsed) return null;
 
                 return HILeft?.ToInfo();
             }
@@ -103,7 +103,7 @@ namespace Cloud
 		{
 			get
 			{
-                if (HIRight?.State == HearingInstrumentState.NotFitted) return null;
+                if (HIRight?.State == HearingInstrumentState.NotUsed) return null;
 
                 return HIRight?.ToInfo();
             }

@@ -490,7 +490,7 @@ namespace Cloud
                         }
                         catch (Exception)
                         {
-                            consentResult = ConsentResult.Failure;
+                            consentResult = ConsentResult.Error;
                         }
 
                         // Both groups of cases currently end with the cloud marked unavailable. A
@@ -498,10 +498,10 @@ namespace Cloud
                         // throws NotSupportedException out of the catch.
                         switch (consentResult)
                         {
-                            case ConsentResult.Failure:
+                            case ConsentResult.Error:
                             case ConsentResult.FailureTimeout:
                             case ConsentResult.SuccessUpdate:
-                            case ConsentResult.Unknown:
+                            case ConsentResult.NotSet:
 
                                 UpdateCloudAvailability(false, ConsentOrigin.App);
                                 break;
@@ -1531,7 +1531,7 @@ namespace Cloud
                     }
                     catch (Exception)
                     {
-                        consentResult = ConsentResult.Failure;
+                        consentResult = ConsentResult.Error;
                     }
 
 

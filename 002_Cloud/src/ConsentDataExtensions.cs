@@ -113,7 +113,7 @@ namespace Cloud
             switch (cloudConsentType)
             {
                 case ConsentTypes.AppConsentResult:
-                    return ConsentOrigin.ApplicationConsentResult;
+                    return ConsentOrigin.App;
                 case ConsentTypes.ImportedFittingResult:
                     return ConsentOrigin.ImportedFittingResult;
                 case ConsentTypes.FittingResult:
@@ -143,10 +143,10 @@ namespace Cloud
                 case ConsentResult.Revoke:
                     return ConsentStatus.Revoked;
 
-                case ConsentResult.NotAccepted:
+                case ConsentResult.GotConsentNo:
                     return ConsentStatus.Rejected;
 
-                case ConsentResult.Undefined:
+                case ConsentResult.NotSet:
                 case ConsentResult.NotApplicable:
                 case ConsentResult.DisplayRedirectToConsentText:
                 case ConsentResult.DevicePairedBeforePublishedNewConsentTextBeforeOptInWasPresented:

@@ -307,7 +307,7 @@ namespace Gandalf
                 case (int)UseCaseHandler.DataCaptureEnum.AccessoryStreamerTv:
                     // The TV streamer name depends on the accessory type, so StaticStreaming gives
                     // TV1 and any other type gives TV2.
-                    return accessoryType == ProgramAccessoryType.StaticStreaming ? Strings.ProgramNameStreamerDemoTV1 : Strings.ProgramNameStreamerDemoTV2;
+                    return accessoryType == ProgramAccessoryType.SASType1 ? Strings.ProgramNameStreamerDemoTV1 : Strings.ProgramNameStreamerDemoTV2;
                 default:
                     // Environment ids with no demo name give null, so callers must handle a
                     // program with no name.

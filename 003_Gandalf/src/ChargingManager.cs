@@ -135,7 +135,7 @@ namespace Gandalf
             if( hi.BatteryChargingSupported == false )
             {
                 if(hi.State == HearingInstrumentState.NotUsed ) return BatteryLevel.NotUsed;
-                else if( hi.State != HearingInstrumentState.Ready ) return BatteryLevel.NotConnected;
+                else if( hi.State != HearingInstrumentState.Connected ) return BatteryLevel.NotConnected;
                 else if( batteryLevel <= 1) return BatteryLevel.Empty;
                 else if( batteryLevel >= 10) return BatteryLevel.Full;
                 else return BatteryLevel.Half;
@@ -148,7 +148,7 @@ namespace Gandalf
         /// </summary>
         public HomeDisableStateEnum GetChargingHomeDisableState()
         {
-            if (hearingSystem.GetPairedHearingInstruments().All(x=>x.State == HearingInstrumentState.Ready))
+            if (hearingSystem.GetPairedHearingInstruments().All(x=>x.State == HearingInstrumentState.Connected))
             {
                 if(AllCharging && BatteryChargingSupported)
                 { 
@@ -163,7 +163,7 @@ namespace Gandalf
             }
             else
             {
-                if( hearingSystem.GetPairedHearingInstruments ().Any(x=>x.State == HearingInstrumentState.Ready) )
+                if( hearingSystem.GetPairedHearingInstruments ().Any(x=>x.State == HearingInstrumentState.Connected) )
                 {
                     // With at least one instrument ready and nothing charging or waiting, the home
                     // screen is usable even though some instruments are not ready.
@@ -177,7 +177,7 @@ namespace Gandalf
                     BootFromCharging = false;
                     return HomeDisableStateEnum.Connecting;
                 } 
-                else if( hearingSystem.GetPairedHearingInstruments().Any(x=>x.State == HearingInstrumentState.Disconnected))
+                else if( hearingSystem.GetPairedHearingInstruments().Any(x=>x.State == HearingInstrumentState.Paired))
                 {
                     if( BootFromCharging ) return HomeDisableStateEnum.WaitForBoot;	  
                     else return HomeDisableStateEnum.DisabledIssue;

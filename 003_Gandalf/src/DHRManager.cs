@@ -79,7 +79,7 @@ namespace Gandalf
 
         private bool IsHearingInstrumentReady(IHearingInstrument hearingInstrument)
         {
-            return hearingInstrument.State == HearingInstrumentState.Ready;
+            return hearingInstrument.State == HearingInstrumentState.Connected;
         }
 
         private bool IsConsentGiven()
@@ -110,7 +110,7 @@ namespace Gandalf
         private async void HiPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             IHearingInstrument hi = sender as IHearingInstrument;
-            if (e.PropertyName == nameof(hi.State) && hi.State == HearingInstrumentState.Ready)
+            if (e.PropertyName == nameof(hi.State) && hi.State == HearingInstrumentState.Connected)
             {
                 await SendDHRAsync(hi);
             }

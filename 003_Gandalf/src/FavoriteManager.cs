@@ -271,7 +271,7 @@ namespace Gandalf
             IHearingInstrument hearingInstrumentRight = _hearingSystem.HIRight;
             // In BiMode each side keeps its own gains. In any other configuration both sides copy
             // the gains of the one connected instrument.
-            bool isBiMode = _hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.BiMode;
+            bool isBiMode = _hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Binaural;
             favorite.MicrophoneVolumeLeft = hearingInstrumentLeft.MicrophoneVolume;
             favorite.GainInfoLeft = isBiMode ? hearingInstrumentLeft.GainInfo : hearingInstrument.GainInfo;
             favorite.DeviceVolumeLeft = hearingInstrumentLeft.DeviceVolume;
@@ -388,9 +388,9 @@ namespace Gandalf
                 // Covers three cases: both aids active on the same program, only the left aid
                 // active, or only the right aid active. In each case the program in use must match
                 // the favourite's index. Environment id is not compared.
-                if (((hiLeft.State == HearingInstrumentState.Active && hiRight.State == HearingInstrumentState.Active && hiLeft.SelectedProgramIndex == hiRight.SelectedProgramIndex) && (ushort)hiRight.SelectedProgramIndex == favorite.ProgramIndex) 
-                    || ((hiLeft.State == HearingInstrumentState.Active && hiRight.State < HearingInstrumentState.Active && (ushort)hiLeft.SelectedProgramIndex == favorite.ProgramIndex)
-                    || (hiLeft.State < HearingInstrumentState.Active && hiRight.State == HearingInstrumentState.Active && (ushort)hiRight.SelectedProgramIndex == favorite.ProgramIndex)))
+                if (((hiLeft.State == HearingInstrumentState.Connected && hiRight.State == HearingInstrumentState.Connected && hiLeft.SelectedProgramIndex == hiRight.SelectedProgramIndex) && (ushort)hiRight.SelectedProgramIndex == favorite.ProgramIndex) 
+                    || ((hiLeft.State == HearingInstrumentState.Connected && hiRight.State < HearingInstrumentState.Connected && (ushort)hiLeft.SelectedProgramIndex == favorite.ProgramIndex)
+                    || (hiLeft.State < HearingInstrumentState.Connected && hiRight.State == HearingInstrumentState.Connected && (ushort)hiRight.SelectedProgramIndex == favorite.ProgramIndex)))
                 {
                     //Only Volume - no program change
                     ApplyVolumeSettings(favorite);
@@ -437,7 +437,7 @@ namespace Gandalf
         {
             foreach (IHearingInstrument hearingInstrument in _hearingSystem.HearingInstruments)
             {
-                if (hearingInstrument.State == HearingInstrumentState.Active)
+                if (hearingInstrument.State == HearingInstrumentState.Connected)
                 {
                     bool isPSChanged = false;
                     Volume microphoneVolumeStream = hearingInstrument.Side == HearingInstrumentSide.Left ? favorite.MicrophoneVolumeLeft : favorite.MicrophoneVolumeRight;
@@ -468,7 +468,7 @@ namespace Gandalf
                     SetFeatureValueIfValid(program, "Tsg.NaturalSound.Unified", favorite.NatureSoundsUnified);
 
                     if (!isPSChanged)
-                        hearingInstrument.Melody = HearingInstrumentMelody.PersonalSoundApplied;
+                        hearingInstrument.Melody = HearingInstrumentMelody.VolumeChange;
                 }
             }
         }
@@ -624,7 +624,7 @@ namespace Gandalf
         /// </summary>
         ushort? SearchForMovedProgramIndex(IHearingInstrument hearingInstrument, Favorite favorite)
         {
-            for (ProgramIndex i = ProgramIndex.First; i <= ProgramIndex.Fifth; i++)
+            for (ProgramIndex i = ProgramIndex.First; i <= ProgramIndex.NotUsed; i++)
             {
                 IProgram program = hearingInstrument.GetProgramForIndex(i);
                 if (((ushort)i != favorite.ProgramIndex) && program.IsAvailable && program.UnifiedEnvironmentId == favorite.ProgramEnvironmentId)
@@ -733,7 +733,7 @@ namespace Gandalf
             if (_hearingSystem.GetConnectedHearingInstruments().Any(x => x.GetSelectedProgram().UnifiedEnvironmentId == 9u))
                 return AddFavoriteEnumStatus.InDAI;
 
-            if (_hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.BiMode)
+            if (_hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Binaural)
             {
                 bool hasSameProgram = _hearingSystem.HILeft.SelectedProgramIndex == _hearingSystem.HIRight.SelectedProgramIndex;
 
@@ -936,7 +936,7 @@ namespace Gandalf
         {
             // A change to NoConnection would make the program lookups meaningless, so those
             // favourites are kept.
-            if (hearingSystemConfiguration != HearingSystemConfiguration.NoConnection)
+            if (hearingSystemConfiguration != HearingSystemConfiguration.None)
                 DeleteInconsistentFavorites();
         }
 

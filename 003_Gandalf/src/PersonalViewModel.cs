@@ -523,7 +523,7 @@ namespace Gandalf
                 {
                     // 1. If the the user has a local consent, check how it looks in the cloud
                     var consentInfo = await ConsentManager.GetUserConsentStatusAsync();
-                    var consentState = ConsentState.Unknown;
+                    var consentState = ConsentState.NotSet;
                     if (consentInfo.Status == ConsentStatus.NotAllowed)
                     {
                         consentState = ConsentState.Logoff;
@@ -591,7 +591,7 @@ namespace Gandalf
             var result = await ConsentManager.RequestConsentAsync(state);
             // Any answer other than Unknown leads to registration, so a refusal also re-registers
             // with the current registration info.
-            if (result != ConsentResult.Unknown)
+            if (result != ConsentResult.NotSet)
             {
                 await CloudManager.RegisterAppAsync(CloudManager.CurrentRegistrationInfo);
             }

@@ -106,7 +106,7 @@ namespace Gandalf
             {
                 foreach (var hi in HearingSystem.GetConnectedHearingInstruments())
                 {
-                    if (hi.GetSelectedProgram().IsAutoProgram == false && hi.BatteryChargerState == HIBatteryChargerState.NotConnected)
+                    if (hi.GetSelectedProgram().IsAutoProgram == false && hi.BatteryChargerState == HIBatteryChargerState.NotCharging)
                     {
                         return false;
                     }
@@ -123,7 +123,7 @@ namespace Gandalf
                 {
                     return hi.MixInState;
                 }
-                return HIMixInState.Disabled;
+                return HIMixInState.NoMixIn;
             }
         }
                
@@ -131,7 +131,7 @@ namespace Gandalf
         {
             get
             {
-                return HearingSystem.GetConnectedHearingInstruments().Any(x => x.MixInState != HIMixInState.Disabled);
+                return HearingSystem.GetConnectedHearingInstruments().Any(x => x.MixInState != HIMixInState.NoMixIn);
             }
         }
 
@@ -139,8 +139,8 @@ namespace Gandalf
         {
             get
             {
-                bool atLeastOneSideInMixIn = HearingSystem.GetConnectedHearingInstruments().Any(x => x.MixInState != HIMixInState.Disabled);
-                bool noneSideInMixIn = HearingSystem.GetConnectedHearingInstruments().Any(x => x.MixInState == HIMixInState.Disabled);
+                bool atLeastOneSideInMixIn = HearingSystem.GetConnectedHearingInstruments().Any(x => x.MixInState != HIMixInState.NoMixIn);
+                bool noneSideInMixIn = HearingSystem.GetConnectedHearingInstruments().Any(x => x.MixInState == HIMixInState.NoMixIn);
                 return atLeastOneSideInMixIn && noneSideInMixIn;
             }
         }
@@ -255,15 +255,15 @@ namespace Gandalf
                 // selected is never left out of the list in between.
                 RemoveAutoProgramsIfNotSelectedAndAreKnown();
                 AddAutoProgramsIfSelectedAndNotKnown();
-                if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Left)
+                if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.MonauralLeft)
                 {
                     SetSelectedProgramForMonaural(hiLeft);
                 }
-                else if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Right)
+                else if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.MonauralRight)
                 {
                     SetSelectedProgramForMonaural(hiRight);
                 }
-                else if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Stereo)
+                else if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Binaural)
                 {
                     bool checkLeft = SelectFavoriteIfHIProgramIsAFavorite(hiLeft);
                     bool checkRight = SelectFavoriteIfHIProgramIsAFavorite(hiRight);
@@ -280,12 +280,12 @@ namespace Gandalf
                         DeselectFavorite(hiLeft, hiRight);
                         // If one side is off or charging, its index copies the live side's, so a
                         // single working aid still shows one selection and not a split one.
-                        if (hiLeft.State != HearingInstrumentState.InUse || hiLeft.BatteryChargerState == HIBatteryChargerState.Connected)
+                        if (hiLeft.State != HearingInstrumentState.Connected || hiLeft.BatteryChargerState == HIBatteryChargerState.Charging)
                         {
                             SetAvailableProgramIndex(hiRight);
                             AvailableIndexLeft = AvailableIndexRight;
                         }
-                        else if (hiRight.State != HearingInstrumentState.InUse || hiRight.BatteryChargerState == HIBatteryChargerState.Connected)
+                        else if (hiRight.State != HearingInstrumentState.Connected || hiRight.BatteryChargerState == HIBatteryChargerState.Charging)
                         {
                             SetAvailableProgramIndex(hiLeft);
                             AvailableIndexRight = AvailableIndexLeft;
@@ -465,13 +465,13 @@ namespace Gandalf
                 // choice. In a Right-only setup the left index mirrors it so that both read the
                 // same.
                 automaticProgramChangeIndex = AvailableIndexRight = AvailableProgramDefinitions.IndexOf(systemPI);
-                if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Right)
+                if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.MonauralRight)
                     AvailableIndexLeft = AvailableIndexRight;
             }
             else if (!hiLeft.GetSelectedProgram().IsAutoProgram && hiRight.GetSelectedProgram().IsAutoProgram)
             {
                 automaticProgramChangeIndex = AvailableIndexLeft = AvailableProgramDefinitions.IndexOf(systemPI);
-                if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Left)
+                if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.MonauralLeft)
                     AvailableIndexRight = AvailableIndexLeft;
             }
             else  // If both hi are in automatic program or if no hi are in automatic program
@@ -508,18 +508,18 @@ namespace Gandalf
         {
             switch (hearingSystem.GetHearingSystemConfiguration())
             {
-                case HearingSystemConfiguration.Stereo:
+                case HearingSystemConfiguration.Binaural:
                     {
                         AvailableIndexLeft = GetAvailableProgramIndex(hearingSystem.HILeft.GetSelectedProgram());
                         AvailableIndexRight = GetAvailableProgramIndex(hearingSystem.HIRight.GetSelectedProgram());
                         break;
                     }
-                case HearingSystemConfiguration.Left:
+                case HearingSystemConfiguration.MonauralLeft:
                     {
                         AvailableIndexLeft = AvailableIndexRight = GetAvailableProgramIndex(hearingSystem.HILeft.GetSelectedProgram());
                         break;
                     }
-                case HearingSystemConfiguration.Right:
+                case HearingSystemConfiguration.MonauralRight:
                     {
                         AvailableIndexLeft = AvailableIndexRight = GetAvailableProgramIndex(hearingSystem.HIRight.GetSelectedProgram());
                         break;
@@ -635,10 +635,10 @@ namespace Gandalf
                 return IsHIsConnected;
 
             if (programSide == ProgramSide.Left)
-                return hearingSystem.HILeft != null && hearingSystem.HILeft.State == HearingInstrumentState.InUse;
+                return hearingSystem.HILeft != null && hearingSystem.HILeft.State == HearingInstrumentState.Connected;
 
             if (programSide == ProgramSide.Right)
-                return hearingSystem.HIRight != null && hearingSystem.HIRight.State == HearingInstrumentState.InUse;
+                return hearingSystem.HIRight != null && hearingSystem.HIRight.State == HearingInstrumentState.Connected;
 
             return false;
         }
@@ -722,7 +722,7 @@ namespace Gandalf
         {
             // A side that is not in use counts as silent, so "muted on both sides" is true even
             // when only one aid is connected.
-            if (hi.State == HearingInstrumentState.InUse)
+            if (hi.State == HearingInstrumentState.Connected)
             {
                 if (program.HasDevice && !program.LastKnownDeviceVolume.Muted)
                     return false;
@@ -795,11 +795,11 @@ namespace Gandalf
         {
             switch (HearingSystem.GetHearingSystemConfiguration())
             {
-                case HearingSystemConfiguration.Stereo:
+                case HearingSystemConfiguration.Binaural:
                     return hiLeft.GetSelectedProgram().IsAutoProgram || hiRight.GetSelectedProgram().IsAutoProgram;
-                case HearingSystemConfiguration.Left:
+                case HearingSystemConfiguration.MonauralLeft:
                     return hiLeft.GetSelectedProgram().IsAutoProgram;
-                case HearingSystemConfiguration.Right:
+                case HearingSystemConfiguration.MonauralRight:
                     return hiRight.GetSelectedProgram().IsAutoProgram;
                 default:
                     return false;
@@ -821,14 +821,14 @@ namespace Gandalf
             if (HearingSystem == null)
                 return false;
 
-            if (HearingSystem.GetHearingSystemConfiguration() != HearingSystemConfiguration.Stereo)
+            if (HearingSystem.GetHearingSystemConfiguration() != HearingSystemConfiguration.Binaural)
                 return false;
 
             // Both instruments must be in use. With one aid absent, differing indexes do not count
             // as a split.
             foreach (var hi in hearingSystem.HearingInstruments)
             {
-                if (!(hi.State == HearingInstrumentState.InUse))
+                if (!(hi.State == HearingInstrumentState.Connected))
                     return false;
             }
             return AvailableIndexLeft != AvailableIndexRight;
@@ -943,7 +943,7 @@ namespace Gandalf
                 var hiPLeft = hiLeft.FittedPrograms.FirstOrDefault( x => (int)x.Index == pi.Index);
                 var hiPRight = hiRight.FittedPrograms.FirstOrDefault( x => (int)x.Index == pi.Index);
 
-                if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Stereo)
+                if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Binaural)
                 {
                     if (
                         hiPLeft != null
@@ -959,7 +959,7 @@ namespace Gandalf
                     }
                     if (
                         hiPLeft != null
-                        && hiLeft.State != HearingInstrumentState.InUse
+                        && hiLeft.State != HearingInstrumentState.Connected
                         && hiLeft.SelectedProgramIndex == hiPLeft.Index
                         && hiPLeft.IsAutoProgram
                         && hiLeft.SelectedProgramIndex != hiRight.SelectedProgramIndex
@@ -970,7 +970,7 @@ namespace Gandalf
 
                     if (
                         hiPRight != null
-                        && hiRight.State != HearingInstrumentState.InUse
+                        && hiRight.State != HearingInstrumentState.Connected
                         && hiRight.SelectedProgramIndex == hiPRight.Index
                         && hiPRight.IsAutoProgram
                         && hiRight.SelectedProgramIndex != hiLeft.SelectedProgramIndex
@@ -979,11 +979,11 @@ namespace Gandalf
                         filtered[(ProgramIndex)pi.Index] = pi;
                     }
                 }
-                else if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Left && hiPLeft != null && hiPLeft.Index != hiLeft.SelectedProgramIndex && hiPLeft.IsAutoProgram)
+                else if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.MonauralLeft && hiPLeft != null && hiPLeft.Index != hiLeft.SelectedProgramIndex && hiPLeft.IsAutoProgram)
                 {
                     filtered[(ProgramIndex)pi.Index] = pi;
                 }
-                else if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Right && hiPRight != null && hiPRight.Index != hiRight.SelectedProgramIndex && hiPRight.IsAutoProgram)
+                else if (HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.MonauralRight && hiPRight != null && hiPRight.Index != hiRight.SelectedProgramIndex && hiPRight.IsAutoProgram)
                 {
                     filtered[(ProgramIndex)pi.Index] = pi;
                 }
@@ -1007,7 +1007,7 @@ namespace Gandalf
                 // The right side is added only if it is in a different program, or if the left
                 // side is out of use while the right side is in use. This avoids asking twice for
                 // the same program.
-                if (hiLeft.GetSelectedProgram().Index != hiRight.GetSelectedProgram().Index || hiLeft.State != HearingInstrumentState.InUse && hiRight.State == HearingInstrumentState.InUse)
+                if (hiLeft.GetSelectedProgram().Index != hiRight.GetSelectedProgram().Index || hiLeft.State != HearingInstrumentState.Connected && hiRight.State == HearingInstrumentState.Connected)
                     AddAutoProgramFromHi(hiRight, programInfoList);
             }
         }
@@ -1018,7 +1018,7 @@ namespace Gandalf
             {
                 // The entry is added only for the program selected on an in-use instrument that is
                 // not yet listed, so each auto program shows at most once.
-                if (program.Index == hi.SelectedProgramIndex && AvailableProgramDefinitions.All(x => x.Index != (int)program.Index) && hi.State == HearingInstrumentState.InUse)
+                if (program.Index == hi.SelectedProgramIndex && AvailableProgramDefinitions.All(x => x.Index != (int)program.Index) && hi.State == HearingInstrumentState.Connected)
                 {
                     var pi = GetProgram(programInfoList, program);
                     UpdateProgramNameIfIPhone(pi);
@@ -1089,7 +1089,7 @@ namespace Gandalf
                     if (!inPairedHearingInstruments)
                     {
                         AvailableProgramDefinitions.Remove(item);
-                        var stereo = hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Stereo;
+                        var stereo = hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Binaural;
                         // In stereo, the changed side copies the other side's index. Otherwise it
                         // falls back to the first entry.
                         if (hi.Side == HearingInstrumentSide.Left)
@@ -1108,7 +1108,7 @@ namespace Gandalf
             if (hi == null) return;
             // An instrument that is not in use but is also off its charger still loads its
             // programs. Only a not-in-use instrument on the charger is skipped.
-            if(hi.State != HearingInstrumentState.NotInUse || hi.BatteryChargerState == HIBatteryChargerState.NotConnected)
+            if(hi.State != HearingInstrumentState.NotUsed || hi.BatteryChargerState == HIBatteryChargerState.NotCharging)
                 LoadPrograms(hi, programInformations);
         }
 
@@ -1201,8 +1201,8 @@ namespace Gandalf
             var side = SideDidProgramChange.None;
             // Only sides that are in use are passed on. If neither side is in use, the selection
             // is not recomputed.
-            side |= (hiLeft.State == HearingInstrumentState.InUse) ? SideDidProgramChange.Left : SideDidProgramChange.None;
-            side |= (hiRight.State == HearingInstrumentState.InUse) ? SideDidProgramChange.Right : SideDidProgramChange.None;
+            side |= (hiLeft.State == HearingInstrumentState.Connected) ? SideDidProgramChange.Left : SideDidProgramChange.None;
+            side |= (hiRight.State == HearingInstrumentState.Connected) ? SideDidProgramChange.Right : SideDidProgramChange.None;
             if (side != SideDidProgramChange.None)
                 OnProgramSelectionChanged(side);
         }

@@ -780,6 +780,7 @@ namespace Model
         FailedChunkError,
         FailedUpdateCompleteError,
         FailedRebootError,
+        FailedToPrepareUpdateBattery,
         FailedUnexpectedError,
         FailedTimeout,
         Ok,

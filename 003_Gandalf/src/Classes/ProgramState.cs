@@ -66,7 +66,7 @@ namespace Gandalf.Classes
                 }
 
                 // Nothing happens while the other instrument is not connected.
-                if (HiOtherSide.State == HearingInstrumentState.NotConnected)
+                if (HiOtherSide.State == HearingInstrumentState.Paired)
                 {
                     return;
                 }
@@ -79,11 +79,11 @@ namespace Gandalf.Classes
                 // reset, or for AirRoss and AirTechNV configurations. The change is then raised
                 // immediately.
                 var statesToSkipWaitState = 
-                    HiCurrentSide.State is HearingInstrumentState.NotConnected ||
-                    HiCurrentSide.State is HearingInstrumentState.ErrorNoWirelessLink ||
+                    HiCurrentSide.State is HearingInstrumentState.Paired ||
+                    HiCurrentSide.State is HearingInstrumentState.Paired ||
                     PassThrough[side];
 
-                if (statesToSkipWaitState || hearingSystemConfig is HearingSystemConfiguration.AirRoss || hearingSystemConfig is HearingSystemConfiguration.AirTechNV)
+                if (statesToSkipWaitState || hearingSystemConfig is HearingSystemConfiguration.MonauralLeft || hearingSystemConfig is HearingSystemConfiguration.MonauralRight)
                 {
                     // Pass-through is used only once per reset.
                     PassThrough[side] = false;

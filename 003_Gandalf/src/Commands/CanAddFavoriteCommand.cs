@@ -54,7 +54,7 @@ namespace Gandalf.Commands
 
             // While audio is mixed in on a streaming program, adding a favourite is blocked; the
             // message names a phone call if one is active, otherwise audio streaming.
-            if ((state != HIMixInState.Inactive || state1 != HIMixInState.Inactive) &&
+            if ((state != HIMixInState.NoMixIn || state1 != HIMixInState.NoMixIn) &&
                 programManager.GetCurrentSelectedProgram().IsStreamingProgram)
             {
                 var callManager = Mvx.GetSingleton<ICallManager>();

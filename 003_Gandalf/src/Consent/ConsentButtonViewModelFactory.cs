@@ -17,17 +17,17 @@ namespace Gandalf.Consent
 
             switch (state)
             {
-                case ConsentStepState.Failure:
+                case ConsentStepState.Declined:
                     viewModel = ButtonViewModelFactory.CreateToolbarButton("icon_dot_denei_selected_m", Resources.Strings.ConsentPopupToolbarItemDecline, command, ColorStyles.Light, Alignment.Center);
                     viewModel.Icon.NormalColor = SharedThemeManager.LightTheme.Alert;
                     viewModel.IconHorizontalAlignment = Alignment.Left;
                     break;
-                case ConsentStepState.Success:
+                case ConsentStepState.Accepted:
                     viewModel = ButtonViewModelFactory.CreateToolbarButton("icon_dot_check_selected_s", Resources.Strings.ConsentPopupToolbarItemAgree, command, ColorStyles.Light, Alignment.Center);
                     viewModel.Icon.NormalColor = SharedThemeManager.LightTheme.Success;
                     viewModel.IconHorizontalAlignment = Alignment.Left;
                     break;
-                case ConsentStepState.Unknown:
+                case ConsentStepState.Pending:
                     break;
             }
 

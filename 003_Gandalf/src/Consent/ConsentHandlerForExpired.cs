@@ -93,7 +93,7 @@ namespace Gandalf.Consent
             }
             catch (WebException)
             {
-                SetConsentResult(ConsentResult.NoCommunication);
+                SetConsentResult(ConsentResult.ConnectionError);
                 // First failure: the waiter stays blocked so the user can try again. Second
                 // failure: the error result is released.
                 if (HasRetriedErrorOnce)
@@ -105,7 +105,7 @@ namespace Gandalf.Consent
             }
             catch (Exception)
             {
-                SetConsentResult(ConsentResult.ConsentFailure);
+                SetConsentResult(ConsentResult.Error);
                 if (HasRetriedErrorOnce)
                 {
                     consentCloudHasResponseSignal.Set();

@@ -126,7 +126,7 @@ namespace Gandalf.Consent
             }
             catch (WebException)
             {
-                SetConsentResult(ConsentResult.NoCommunication);
+                SetConsentResult(ConsentResult.ConnectionError);
                 // On the first failure the signal stays unset, so the waiting flow stays open and
                 // the user can try once more. On the second failure the waiter is released with
                 // the error result.
@@ -141,7 +141,7 @@ namespace Gandalf.Consent
             }
             catch (Exception)
             {
-                SetConsentResult(ConsentResult.ConsentFailure);
+                SetConsentResult(ConsentResult.Error);
                 if (HasRetriedErrorOnce)
                 {
                     consentCloudHasResponseSignal.Set();

@@ -152,7 +152,7 @@ namespace Gandalf.Consent
             {
                 // Unsupported results and no consent
                 case ConsentResult.NotSet:
-                case ConsentResult.Declined:
+                case ConsentResult.GotConsentNo:
                     break;
                 // Consented in some way
                 case ConsentResult.ConsentedMissingAsConsentGiven: // Fall through

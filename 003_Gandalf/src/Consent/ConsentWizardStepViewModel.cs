@@ -22,19 +22,19 @@ namespace Gandalf.Consent
         {
             switch (state)
             {
-                case ConsentStepState.Unknown:
+                case ConsentStepState.Pending:
                     Icon.IconName = UnknownIconName;
                     Icon.NormalColor = SharedThemeManager.LightTheme.Element;
                     break;
-                case ConsentStepState.Failure:
+                case ConsentStepState.Declined:
                     Icon.IconName = DeclinedIconName;
                     Icon.NormalColor = SharedThemeManager.LightTheme.Brand;
                     break;
-                case ConsentStepState.Success:
+                case ConsentStepState.Accepted:
                     Icon.IconName = AcceptedIconName;
                     Icon.NormalColor = PelnoDor.FromHex("77BB00");
                     break;
-                case ConsentStepState.NeedsReAsk:
+                case ConsentStepState.Selected:
                     Icon.IconName = UnknownIconName;
                     Icon.NormalColor = SharedThemeManager.LightTheme.ElementDialog;
                     break;

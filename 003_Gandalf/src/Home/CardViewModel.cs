@@ -212,7 +212,7 @@ namespace Gandalf.Home
 
                     // The selection is validated only for the program that is actually selected,
                     // and not while a program switch is in flight.
-                    if (!ProgramManager.IsProgramChangeOngoing && (int)ProgramManager.GetCurrentSelectedProgramIndex().GetValueOrDefault(ProgramIndex.None) == pi.Index)
+                    if (!ProgramManager.IsProgramChangeOngoing && (int)ProgramManager.GetCurrentSelectedProgramIndex().GetValueOrDefault(ProgramIndex.Undefined) == pi.Index)
                         adjustments.ValidateSelection(hs, pi.Index);
 
                     int index = 0;

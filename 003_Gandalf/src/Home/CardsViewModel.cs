@@ -249,7 +249,7 @@ namespace Gandalf.Home
             if (ProgramManager == null ||
                 ProgramManager.AvailableProgramDefinitions == null ||
                 ProgramManager.AvailableProgramDefinitions.Count == 0 ||
-                HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.NoDevice)
+                HearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.None)
                 Cards.Clear();
             else
             {
@@ -276,8 +276,8 @@ namespace Gandalf.Home
         private bool HiHasDeviceToShow(IHearingInstrument hi)
         {
             var program = hi.GetSelectedProgram();
-            return hi.State != HearingInstrumentState.NotDetected &&
-                   program.DeviceType != ProgramDeviceType.None &&
+            return hi.State != HearingInstrumentState.NotUsed &&
+                   program.DeviceType != ProgramDeviceType.NoDevice &&
                    program.HasDevice;
         }
 

@@ -236,7 +236,7 @@ namespace Gandalf.Home
         /// </summary>
         void UpdateVolumeUsingTwoInstruments(IHearingInstrument lHi, IHearingInstrument rHi, bool forceSplit = false)
         {
-            if (lHi.State == HearingInstrumentState.InUse && rHi.State == HearingInstrumentState.InUse)
+            if (lHi.State == HearingInstrumentState.Connected && rHi.State == HearingInstrumentState.Connected)
             {
                 // IsSplit can only be turned on here, never off, and only when forceSplit is set
                 // and the ears are in different programs or mix-ins or differ in microphone
@@ -258,9 +258,9 @@ namespace Gandalf.Home
                 TopSlider.Visible = true;
                 BottomSlider.Visible = true;
 
-                if (lHi.State == HearingInstrumentState.InUse
+                if (lHi.State == HearingInstrumentState.Connected
                     && lHi.BatteryChargerState != HIBatteryChargerState.Charging
-                    && rHi.State == HearingInstrumentState.InUse
+                    && rHi.State == HearingInstrumentState.Connected
                     && rHi.BatteryChargerState != HIBatteryChargerState.Charging
                 )
                 {
@@ -304,7 +304,7 @@ namespace Gandalf.Home
                         {
                             if (!leftProgram.TSGEnabled
                                 && !rightProgram.TSGEnabled
-                                && (!(!leftProgram.HasDeviceMixIn(lHi) && !rightProgram.HasDeviceMixIn(rHi) && lHi.MixInState == HIMixInState.Off) || rHi.MixInState != HIMixInState.Off))
+                                && (!(!leftProgram.HasDeviceMixIn(lHi) && !rightProgram.HasDeviceMixIn(rHi) && lHi.MixInState == HIMixInState.NoMixIn) || rHi.MixInState != HIMixInState.NoMixIn))
                             {
                                 TopSlider.LabelLeft = Resources.Strings.HomeSliderLabelSurroundingsVolume;
                                 BottomSlider.LabelLeft = Resources.Strings.HomeSliderLabelSurroundingsVolume;
@@ -326,23 +326,23 @@ namespace Gandalf.Home
                             {
                                 switch (leftProgram.AccessoryType)
                                 {
-                                    case ProgramAccessoryType.StreamMic:
+                                    case ProgramAccessoryType.SASType1:
                                         note = Resources.Strings.HomeSliderStreamer1Gen;
                                         break;
-                                    case ProgramAccessoryType.StreamMic_V2:
+                                    case ProgramAccessoryType.SASType2:
                                         note = Resources.Strings.HomeSliderStreamer2Gen;
                                         break;
-                                    case ProgramAccessoryType.OneMic_V2:
+                                    case ProgramAccessoryType.SpouseMicType2:
                                         note = Resources.Strings.HomeSliderMic2Gen;
                                         break;
-                                    case ProgramAccessoryType.ThreeMic_V2:
+                                    case ProgramAccessoryType.SpouseMicProType2:
                                         note = Resources.Strings.HomeSliderMic3Gen;
                                         break;
-                                    case ProgramAccessoryType.OneMic:
+                                    case ProgramAccessoryType.SpouseMicType1:
                                         note = Resources.Strings.HomeSliderMic1Gen;
                                         break;
                                     // TwoMic reuses the first-generation mic label.
-                                    case ProgramAccessoryType.TwoMic:
+                                    case ProgramAccessoryType.SpouseMicMicroType2:
                                         note = Resources.Strings.HomeSliderMic1Gen;
                                         break;
                                     default:
@@ -479,11 +479,11 @@ namespace Gandalf.Home
                         }
                     }
                 }
-                else if (lHi.State == HearingInstrumentState.InUse && lHi.BatteryChargerState == HIBatteryChargerState.NotCharging)
+                else if (lHi.State == HearingInstrumentState.Connected && lHi.BatteryChargerState == HIBatteryChargerState.NotCharging)
                 {
                     UpdateCommonSliderFromOneInstrument(lHi, lHi);
                 }
-                else if (rHi.State == HearingInstrumentState.InUse && rHi.BatteryChargerState == HIBatteryChargerState.NotCharging)
+                else if (rHi.State == HearingInstrumentState.Connected && rHi.BatteryChargerState == HIBatteryChargerState.NotCharging)
                 {
                     UpdateCommonSliderFromOneInstrument(rHi, rHi);
                 }
@@ -553,7 +553,7 @@ namespace Gandalf.Home
 
             if (IsVolumeSlider)
             {
-                return (program.HasDeviceMixIn(hi) || hi.MixInState != HIMixInState.Off) ? Resources.Strings.HomeSliderLabelMicrophoneVolume : " ";
+                return (program.HasDeviceMixIn(hi) || hi.MixInState != HIMixInState.NoMixIn) ? Resources.Strings.HomeSliderLabelMicrophoneVolume : " ";
             }
             else
             {
@@ -565,22 +565,22 @@ namespace Gandalf.Home
                 {
                     switch (program.AccessoryType)
                     {
-                        case ProgramAccessoryType.StreamMic:
+                        case ProgramAccessoryType.SASType1:
                             name = Resources.Strings.HomeSliderStreamer1Gen;
                             break;
-                        case ProgramAccessoryType.StreamMic_V2:
+                        case ProgramAccessoryType.SASType2:
                             name = Resources.Strings.HomeSliderStreamer2Gen;
                             break;
-                        case ProgramAccessoryType.OneMic_V2:
+                        case ProgramAccessoryType.SpouseMicType2:
                             name = Resources.Strings.HomeSliderMic2Gen;
                             break;
-                        case ProgramAccessoryType.ThreeMic_V2:
+                        case ProgramAccessoryType.SpouseMicProType2:
                             name = Resources.Strings.HomeSliderMic3Gen;
                             break;
-                        case ProgramAccessoryType.OneMic:
+                        case ProgramAccessoryType.SpouseMicType1:
                             name = Resources.Strings.HomeSliderMic1Gen;
                             break;
-                        case ProgramAccessoryType.TwoMic:
+                        case ProgramAccessoryType.SpouseMicMicroType2:
                             name = Resources.Strings.HomeSliderMic1Gen;
                             break;
                         default:
@@ -604,8 +604,8 @@ namespace Gandalf.Home
             MuteSliderViewModel sliderLeft = BottomSlider;
             MuteSliderViewModel sliderRight = TopSlider;
 
-            sliderLeft.Enabled = (lHi.State == HearingInstrumentState.InUse && (IsVolumeSlider == true || lHi.IsDeviceConnected == true) && lHi.BatteryChargerState != HIBatteryChargerState.Charging);
-            sliderRight.Enabled = (rHi.State == HearingInstrumentState.InUse && (IsVolumeSlider == true || rHi.IsDeviceConnected == true) && (rHi.BatteryChargerState != HIBatteryChargerState.Charging));
+            sliderLeft.Enabled = (lHi.State == HearingInstrumentState.Connected && (IsVolumeSlider == true || lHi.IsDeviceConnected == true) && lHi.BatteryChargerState != HIBatteryChargerState.Charging);
+            sliderRight.Enabled = (rHi.State == HearingInstrumentState.Connected && (IsVolumeSlider == true || rHi.IsDeviceConnected == true) && (rHi.BatteryChargerState != HIBatteryChargerState.Charging));
 
             Volume volumeLeft = IsVolumeSlider ? lHi.MicrophoneVolume : lHi.DeviceVolume;
             Volume volumeRight = IsVolumeSlider ? rHi.MicrophoneVolume : rHi.DeviceVolume;
@@ -682,8 +682,8 @@ namespace Gandalf.Home
                 SplitCollapsEnabled = false;
                 if (IsVolumeSlider)
                 {
-                    sliderRight.LabelLeft = rHi.MixInState == HIMixInState.Off ? GetSelectedProgram(rHi).Name : Resources.Strings.HomeSliderLabelSurroundingsVolume;
-                    sliderLeft.LabelLeft = lHi.MixInState == HIMixInState.Off ? GetSelectedProgram(lHi).Name : Resources.Strings.HomeSliderLabelSurroundingsVolume;
+                    sliderRight.LabelLeft = rHi.MixInState == HIMixInState.NoMixIn ? GetSelectedProgram(rHi).Name : Resources.Strings.HomeSliderLabelSurroundingsVolume;
+                    sliderLeft.LabelLeft = lHi.MixInState == HIMixInState.NoMixIn ? GetSelectedProgram(lHi).Name : Resources.Strings.HomeSliderLabelSurroundingsVolume;
                 }
                 else
                 {
@@ -700,8 +700,8 @@ namespace Gandalf.Home
                 {
                     if (IsVolumeSlider)
                     {
-                        sliderRight.LabelLeft = rHi.MixInState == HIMixInState.Off ? GetSliderName(rHi) : Resources.Strings.HomeSliderLabelSurroundingsVolume;
-                        sliderLeft.LabelLeft = !(lHi.MixInState != HIMixInState.Off && rHi.MixInState == HIMixInState.Off) ? " " : Resources.Strings.HomeSliderLabelSurroundingsVolume;
+                        sliderRight.LabelLeft = rHi.MixInState == HIMixInState.NoMixIn ? GetSliderName(rHi) : Resources.Strings.HomeSliderLabelSurroundingsVolume;
+                        sliderLeft.LabelLeft = !(lHi.MixInState != HIMixInState.NoMixIn && rHi.MixInState == HIMixInState.NoMixIn) ? " " : Resources.Strings.HomeSliderLabelSurroundingsVolume;
                     }
                     else
                     {
@@ -715,7 +715,7 @@ namespace Gandalf.Home
                     sliderLeft.LabelLeft = GetSelectedProgram(rHi).TSGEnabled ? " " : GetSliderName(rHi);
                     // The exact match on " " depends on GetSliderName and the TSG check returning
                     // that string for an empty label.
-                    if (sliderLeft.LabelLeft == " " && lHi.MixInState != HIMixInState.Off)
+                    if (sliderLeft.LabelLeft == " " && lHi.MixInState != HIMixInState.NoMixIn)
                     {
                         sliderRight.LabelLeft = Resources.Strings.HomeSliderLabelSurroundingsVolume;
                     }
@@ -790,7 +790,7 @@ namespace Gandalf.Home
         /// </summary>
         public static bool HasDeviceMixIn(this IProgram program, IHearingInstrument hi)
         {
-            return program.HasDevice && hi.MixInState == HIMixInState.Off;
+            return program.HasDevice && hi.MixInState == HIMixInState.NoMixIn;
         }
 
         /// <summary>
@@ -805,7 +805,7 @@ namespace Gandalf.Home
                 var hearingModel = Mvx.GetSingleton<IHearingModel>();
                 var hearingSystem = hearingModel.CurrentHearingSystem;
 
-                if (hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Both
+                if (hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Binaural
                     && programManager.IsConnected(ProgramSide.Both)
                     && !programManager.IsHiInTwoDifferentPrograms())
                 {
@@ -845,7 +845,7 @@ namespace Gandalf.Home
             // requires the instrument's mix-in state to be Off.
             bool deviceCanShow = forMixedIn ? program.HasDevice : HasDeviceMixIn(program, hi);
 
-            return hi.State != HearingInstrumentState.NotConnected && program.DeviceType != ProgramDeviceType.None && deviceCanShow;
+            return hi.State != HearingInstrumentState.Paired && program.DeviceType != ProgramDeviceType.NoDevice && deviceCanShow;
         }
     }
 }

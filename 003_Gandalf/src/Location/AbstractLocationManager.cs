@@ -96,7 +96,7 @@ namespace Gandalf.Location {
 
             if (e.Transition == GeofenceTransition.Entered)
             {
-                if (hearingModel.CurrentHearingSystem.HILeft.MixInState != HIMixInState.Disconnected || hearingModel.CurrentHearingSystem.HIRight.MixInState != HIMixInState.Disconnected)
+                if (hearingModel.CurrentHearingSystem.HILeft.MixInState != HIMixInState.NoMixIn || hearingModel.CurrentHearingSystem.HIRight.MixInState != HIMixInState.NoMixIn)
                 {
                     RegionWasEnteredDuringMixInSession = true;
                     return;
@@ -474,7 +474,7 @@ namespace Gandalf.Location {
                 var his = hearingSystem.HearingInstruments;
                 foreach (var hiAid in his)
                 {
-                    if (hiAid.MixInState != HIMixInState.Disconnected)
+                    if (hiAid.MixInState != HIMixInState.NoMixIn)
                     {
                         // The hearing system is still in mixin
                         return;

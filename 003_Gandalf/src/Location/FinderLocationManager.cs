@@ -82,7 +82,7 @@ namespace Gandalf.Location
                         bool entryFlowNotCompleted = !this._persistenceManager.GetUserSettingAsBool("settings.entry.flow.completed");
                         // Outside demo mode, the location is recorded only after the profile
                         // download is complete and the entry flow is done.
-                        if (!inDemo && (!(this._connectionManager.DiscoverState == ConnectionManagerDiscoverState.CompleteProfileDownloaded)
+                        if (!inDemo && (!(this._connectionManager.DiscoverState == ConnectionManagerDiscoverState.Idle)
                             || entryFlowNotCompleted))
                             return;
 

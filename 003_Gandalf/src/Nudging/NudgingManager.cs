@@ -150,7 +150,7 @@ namespace Gandalf.Nudging
         {
             // Unknown configurations are ignored, so tips are not recomputed from a hearing system
             // that is only partly known.
-            if (hearingSystemConfiguration != Model.HearingSystemConfiguration.Unknown)
+            if (hearingSystemConfiguration != Model.HearingSystemConfiguration.None)
                 Update();
         }
 
@@ -297,8 +297,8 @@ namespace Gandalf.Nudging
             // This needs a version string whose first dot-separated part is numeric, otherwise
             // Convert throws.
             short mayorOS = Convert.ToInt16(appInfo.AppSystemVersion.Split('.')[0]);
-            if ((_hearingSystem.GetHearingSystemConfiguration() == Model.HearingSystemConfiguration.OneHiSingleStreaming) || // (single)
-                (_hearingSystem.GetHearingSystemConfiguration() == Model.HearingSystemConfiguration.DualHiSingleStreaming)) // (single)
+            if ((_hearingSystem.GetHearingSystemConfiguration() == Model.HearingSystemConfiguration.MonauralLeft) || // (single)
+                (_hearingSystem.GetHearingSystemConfiguration() == Model.HearingSystemConfiguration.MonauralRight)) // (single)
             {
                 info.NudgeKeyHeader = "HelpChapterTitleStreamingSingle";
                 info.NudgeKey = (mayorOS < 11) ? "NudgingMotivationalBodyStreamingRoutingOldOSSingle" : "NudgingMotivationalBodyStreamingRoutingSingle";

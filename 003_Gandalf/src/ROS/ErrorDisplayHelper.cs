@@ -47,7 +47,7 @@ namespace Gandalf.ROS
                 HearingInstrumentState state = GetState(side);
                 // A forced state replaces only sides that have a known state. A missing ear stays
                 // Unspecified.
-                if (state != HearingInstrumentState.Unspecified && forcedState != null)
+                if (state != HearingInstrumentState.NotUsed && forcedState != null)
                     state = forcedState.Value;
                 // Passing null for the colour means the view uses its default.
                 vm.UpdateDisplay(side, state, useAutoColor ? ColorForConnectionState(state) : null);
@@ -58,13 +58,13 @@ namespace Gandalf.ROS
         {
             var hi = hm.CurrentHearingSystem.GetPairedHearingInstruments().FirstOrDefault(x => x.Side == side);
             // An unpaired side reports Unspecified.
-            return hi?.State ?? HearingInstrumentState.Unspecified;
+            return hi?.State ?? HearingInstrumentState.NotUsed;
         }
 
         private PelnoDor? ColorForConnectionState(HearingInstrumentState state)
         {
             // Every state except Disconnected, including Unspecified, gets the alert colour.
-            return state != HearingInstrumentState.Disconnected ? SharedThemeManager.LightTheme.Alert : (PelnoDor?)null;
+            return state != HearingInstrumentState.Paired ? SharedThemeManager.LightTheme.Alert : (PelnoDor?)null;
         }
     }
 }

@@ -227,11 +227,11 @@ namespace Gandalf.Services
         /// <summary>
         /// Reads the checker data on each access, so changes there take effect at the next check.
         /// </summary>
-        private bool SearchForP4P5 => HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.ProductInformationPlatform.Contains(ProductInformationPlatform.P4) ||
-                                      HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.ProductInformationPlatform.Contains(ProductInformationPlatform.P5);
+        private bool SearchForP4P5 => HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.ProductInformationPlatform.Contains(ProductInformationPlatform.Palpatine4) ||
+                                      HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.ProductInformationPlatform.Contains(ProductInformationPlatform.Palpatine5);
 
-        private bool SearchForP6D1 => HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.ProductInformationPlatform.Contains(ProductInformationPlatform.P6) ||
-                                      HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.ProductInformationPlatform.Contains(ProductInformationPlatform.D1);
+        private bool SearchForP6D1 => HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.ProductInformationPlatform.Contains(ProductInformationPlatform.Palpatine6) ||
+                                      HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.ProductInformationPlatform.Contains(ProductInformationPlatform.Dooku1);
 
         private bool NotFoundCompletePair()
         {
@@ -386,16 +386,16 @@ namespace Gandalf.Services
             {
                 if (scanDevice.OwnId == 0)
                 {
-                    return HearingSystemConfiguration.Unknown;
+                    return HearingSystemConfiguration.None;
                 }
                 else
                 {
-                    return scanDevice.Side == ConnectionSide.Left ? HearingSystemConfiguration.LeftOnly : HearingSystemConfiguration.RightOnly;
+                    return scanDevice.Side == ConnectionSide.Left ? HearingSystemConfiguration.MonauralLeft : HearingSystemConfiguration.MonauralRight;
                 }
             }
             else
             {
-                return HearingSystemConfiguration.BiLateral;
+                return HearingSystemConfiguration.Binaural;
             }
         }
 

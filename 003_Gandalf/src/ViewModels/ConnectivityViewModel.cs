@@ -951,11 +951,11 @@ namespace Gandalf.ViewModels
                 // things holds: an auto program is selected at the DookuSpecialBtbCase index, a
                 // DAI program without TSG is selected, or a telecoil program is selected. The cast
                 // assumes every program also implements IAdvancedFeatures.
-                LeftSideConnectedAndInLegalAutoprogram = leftSideConnected && ((currentLeftProgram.IsAutoProgram && HiLeft.SelectedProgramIndex == ProgramIndex.DookuSpecialBtbCase) || (!((IAdvancedFeatures)currentLeftProgram).TSGEnabled && currentLeftProgram.Category == ProgramCategory.DAI) || currentLeftProgram.Category == ProgramCategory.Telecoil);
-                RightSideConnectedAndInLegalAutoprogram = rightSideConnected && ((currentRightProgram.IsAutoProgram && HiRight.SelectedProgramIndex == ProgramIndex.DookuSpecialBtbCase) || (!((IAdvancedFeatures)currentRightProgram).TSGEnabled && currentRightProgram.Category == ProgramCategory.DAI) || currentRightProgram.Category == ProgramCategory.Telecoil);
+                LeftSideConnectedAndInLegalAutoprogram = leftSideConnected && ((currentLeftProgram.IsAutoProgram && HiLeft.SelectedProgramIndex == ProgramIndex.BTB) || (!((IAdvancedFeatures)currentLeftProgram).TSGEnabled && currentLeftProgram.Category == ProgramCategory.DeviceAudioInput) || currentLeftProgram.Category == ProgramCategory.DeviceTelecoil);
+                RightSideConnectedAndInLegalAutoprogram = rightSideConnected && ((currentRightProgram.IsAutoProgram && HiRight.SelectedProgramIndex == ProgramIndex.BTB) || (!((IAdvancedFeatures)currentRightProgram).TSGEnabled && currentRightProgram.Category == ProgramCategory.DeviceAudioInput) || currentRightProgram.Category == ProgramCategory.DeviceTelecoil);
 
                 var support = HiLeft.MixInSupported || HiRight.MixInSupported;
-                var connected = (HiLeft.MixInState == HIMixInState.Connected) || (HiRight.MixInState == HIMixInState.Connected);
+                var connected = (HiLeft.MixInState == HIMixInState.BTBMixIn) || (HiRight.MixInState == HIMixInState.BTBMixIn);
                 var isDooku = (int)HiLeft.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 || (int)HiRight.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1;
 
                 // The single-streamer path applies only when neither side supports mix-in. If
@@ -967,16 +967,16 @@ namespace Gandalf.ViewModels
                 // These side flags hold only on Dooku or later platforms, with mix-in supported
                 // and connected, and the side itself connected. Connecting, In-call and Connected
                 // states are split into separate flags so the view can treat each differently.
-                DookuSpecialBtbCaseLeft = ((int)HiLeft.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiLeft.MixInSupported && HiLeft.MixInState == HIMixInState.Connected) && leftSideConnected;
-                DookuSpecialBtbCaseRight = ((int)HiRight.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiRight.MixInSupported && HiRight.MixInState == HIMixInState.Connected) && rightSideConnected;
+                DookuSpecialBtbCaseLeft = ((int)HiLeft.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiLeft.MixInSupported && HiLeft.MixInState == HIMixInState.BTBMixIn) && leftSideConnected;
+                DookuSpecialBtbCaseRight = ((int)HiRight.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiRight.MixInSupported && HiRight.MixInState == HIMixInState.BTBMixIn) && rightSideConnected;
 
-                DookuMixInCaseIphoneLeft = ((int)HiLeft.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiLeft.MixInSupported && HiLeft.MixInState == HIMixInState.Connecting) && leftSideConnected && !GetInCallState();
-                DookuMixInCaseIphoneRight = ((int)HiRight.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiRight.MixInSupported && HiRight.MixInState == HIMixInState.Connecting) && rightSideConnected && !GetInCallState();
+                DookuMixInCaseIphoneLeft = ((int)HiLeft.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiLeft.MixInSupported && HiLeft.MixInState == HIMixInState.IPhoneMixIn) && leftSideConnected && !GetInCallState();
+                DookuMixInCaseIphoneRight = ((int)HiRight.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiRight.MixInSupported && HiRight.MixInState == HIMixInState.IPhoneMixIn) && rightSideConnected && !GetInCallState();
 
                 // The in-call variant accepts any mix-in state except NotConnected. This lets a
                 // connecting or connected mix-in during a call both count here.
-                DookuMixInCaseInCallLeft = ((int)HiLeft.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiLeft.MixInSupported && HiLeft.MixInState != HIMixInState.NotConnected) && leftSideConnected && GetInCallState();
-                DookuMixInCaseInCallRight = ((int)HiRight.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiRight.MixInSupported && HiRight.MixInState != HIMixInState.NotConnected) && rightSideConnected && GetInCallState();
+                DookuMixInCaseInCallLeft = ((int)HiLeft.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiLeft.MixInSupported && HiLeft.MixInState != HIMixInState.NoMixIn) && leftSideConnected && GetInCallState();
+                DookuMixInCaseInCallRight = ((int)HiRight.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && HiRight.MixInSupported && HiRight.MixInState != HIMixInState.NoMixIn) && rightSideConnected && GetInCallState();
 
 
 
@@ -1087,7 +1087,7 @@ namespace Gandalf.ViewModels
                         {
                             // A lone streamer counts as lost only if the side has neither a device
                             // connection nor a connected mix-in.
-                            if ((LeftSideConnectedAndStreamerPaired || oneSingleStreamerLeft) && (!HiLeft.IsDeviceConnected && HiLeft.MixInState != HIMixInState.Connected))
+                            if ((LeftSideConnectedAndStreamerPaired || oneSingleStreamerLeft) && (!HiLeft.IsDeviceConnected && HiLeft.MixInState != HIMixInState.BTBMixIn))
                             {
                                 LeftStreamerConnectionIssue = true;
                                 LeftSingleStreamerConnectionIssue = true;
@@ -1097,7 +1097,7 @@ namespace Gandalf.ViewModels
                         // Scenario: Streaming in the right side with single streaming
                         if (oneSingleStreamerRight || RightSideConnectedAndStreamerPaired)
                         {
-                            if ((RightSideConnectedAndStreamerPaired || oneSingleStreamerRight) && (!HiRight.IsDeviceConnected && HiRight.MixInState != HIMixInState.Connected))
+                            if ((RightSideConnectedAndStreamerPaired || oneSingleStreamerRight) && (!HiRight.IsDeviceConnected && HiRight.MixInState != HIMixInState.BTBMixIn))
                             {
                                 RightStreamerConnectionIssue = true;
                                 RightSingleStreamerConnectionIssue = true;
@@ -1194,7 +1194,7 @@ namespace Gandalf.ViewModels
             }
 
             // Left Side
-            if (HiLeft.State != HearingInstrumentState.Unavailable && NormalUIActive)
+            if (HiLeft.State != HearingInstrumentState.Paired && NormalUIActive)
             {
                 LeftSideVisible = true;
                 LeftSideChargingVisible = HiLeft.BatteryChargingSupported && LeftSideVisible;
@@ -1208,7 +1208,7 @@ namespace Gandalf.ViewModels
             }
 
             //Right side
-            if (HiRight.State != HearingInstrumentState.Unavailable && NormalUIActive)
+            if (HiRight.State != HearingInstrumentState.Paired && NormalUIActive)
             {
                 RightSideVisible = true;
                 RightSideChargingVisible = HiRight.BatteryChargingSupported && RightSideVisible;
@@ -1223,7 +1223,7 @@ namespace Gandalf.ViewModels
 
             // Connection Pulse
 
-            if (HiLeft.State != HearingInstrumentState.Unavailable && NormalUIActive)
+            if (HiLeft.State != HearingInstrumentState.Paired && NormalUIActive)
             {
                 if (LeftConnectionIssue)
                 {
@@ -1250,7 +1250,7 @@ namespace Gandalf.ViewModels
                 LeftHIConnectionPulseVisible = false;
             }
 
-            if (HiRight.State != HearingInstrumentState.Unavailable && NormalUIActive)
+            if (HiRight.State != HearingInstrumentState.Paired && NormalUIActive)
             {
                 if (RightConnectionIssue)
                 {
@@ -1513,14 +1513,10 @@ namespace Gandalf.ViewModels
         private bool CheckConnectivityForHi(IHearingInstrument hi)
         {
             var issue = false;
-            // Only NotConnected and CantConnect count as connection issues. Every other state,
-            // including Unavailable, does not.
+            // Only a paired instrument that is not connected counts as a connection issue.
             switch (hi.State)
             {
-                case HearingInstrumentState.NotConnected:
-                    issue = true;
-                    break;
-                case HearingInstrumentState.CantConnect:
+                case HearingInstrumentState.Paired:
                     issue = true;
                     break;
                 default:
@@ -1703,11 +1699,11 @@ namespace Gandalf.ViewModels
             // branches, send nothing.
             switch (configuration)
             {
-                case HearingSystemConfiguration.MonoLeft:
+                case HearingSystemConfiguration.MonauralLeft:
                     TextPayload = Strings.WatchSystemBatteryLowNotificationBodyLeft;
                     showDoNotDisturbNotification = HiLeft.BatteryChargingSupported;
                     break;
-                case HearingSystemConfiguration.MonoRight:
+                case HearingSystemConfiguration.MonauralRight:
                     TextPayload = Strings.WatchSystemBatteryLowNotificationBodyRight;
                     showDoNotDisturbNotification = HiRight.BatteryChargingSupported;
                     break;
@@ -1788,8 +1784,8 @@ namespace Gandalf.ViewModels
             var hearingSystemConfiguration = hearingSystem.GetHearingSystemConfiguration();
             // The UI leaves the program overview for the feature tab only when every worn side is
             // charging. In binaural setups, one charging side is not enough.
-            if ((hearingSystemConfiguration == HearingSystemConfiguration.MonoLeft && LeftSideIsCharging) ||
-                (hearingSystemConfiguration == HearingSystemConfiguration.MonoRight && RightSideIsCharging) ||
+            if ((hearingSystemConfiguration == HearingSystemConfiguration.MonauralLeft && LeftSideIsCharging) ||
+                (hearingSystemConfiguration == HearingSystemConfiguration.MonauralRight && RightSideIsCharging) ||
                 (hearingSystemConfiguration == HearingSystemConfiguration.Binaural && RightSideIsCharging && LeftSideIsCharging))
             {
                 MainViewModel.Home.ProgramOverviewVisible = false;
@@ -1807,13 +1803,13 @@ namespace Gandalf.ViewModels
 
             switch (hearingSystem.GetHearingSystemConfiguration())
             {
-                case HearingSystemConfiguration.MonoLeft:
+                case HearingSystemConfiguration.MonauralLeft:
                     if (LeftStreamerConnectionIssue || LeftConnectionIssue)
                     {
                         return HomeDisableStateEnum.DisabledIssue;
                     }
                     break;
-                case HearingSystemConfiguration.MonoRight:
+                case HearingSystemConfiguration.MonauralRight:
                     if (RightStreamerConnectionIssue || RightConnectionIssue)
                     {
                         return HomeDisableStateEnum.DisabledIssue;
@@ -1827,7 +1823,7 @@ namespace Gandalf.ViewModels
                         return HomeDisableStateEnum.DisabledIssue;
                     }
                     break;
-                case HearingSystemConfiguration.Unknown:
+                case HearingSystemConfiguration.None:
                     break;
             }
 
@@ -1856,23 +1852,23 @@ namespace Gandalf.ViewModels
         {
             // An established mix-in on Dooku or later shows the BTB image before any program-based
             // choice.
-            if ((int)hi.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && hi.MixInSupported && hi.MixInState == HIMixInState.Connected)
+            if ((int)hi.Info.ProductInfo.Platform >= (int)ProductInformationPlatform.Dooku1 && hi.MixInSupported && hi.MixInState == HIMixInState.BTBMixIn)
             {
                 return BTBImage;
             }
-            if (hi.SelectedProgramIndex == ProgramIndex.DookuSpecialBtbCase)
+            if (hi.SelectedProgramIndex == ProgramIndex.BTB)
             {
                 return BTBImage;
             }
-            else if (hi.SelectedProgramIndex == ProgramIndex.PhoneClip)
+            else if (hi.SelectedProgramIndex == ProgramIndex.AutoPhone)
             {
                 return PhoneIconImage;
             }
-            else if (program.Category == ProgramCategory.DAI)
+            else if (program.Category == ProgramCategory.DeviceAudioInput)
             {
                 return DAIImage;
             }
-            else if (program.Category == ProgramCategory.Telecoil)
+            else if (program.Category == ProgramCategory.DeviceTelecoil)
             {
                 return CoilImage;
             }

@@ -267,11 +267,11 @@ namespace Gandalf.ViewModels
         /// </summary>
         public void AttemptLocationCorrection(IHearingInstrument hi)
         {
-            if (HearingModel.CurrentHearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Hearing_Aids_Binaural)
+            if (HearingModel.CurrentHearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Binaural)
             {
                 var pairedHi = HiLeft;
 
-                if (hi.Side == HearingInstrumentSide.LEFT)
+                if (hi.Side == HearingInstrumentSide.Left)
                 {
                     pairedHi = HiRight;
                 }

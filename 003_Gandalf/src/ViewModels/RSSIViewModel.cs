@@ -354,14 +354,14 @@ namespace Gandalf.ViewModels
                 // Relies on the declaration order of HearingInstrumentState: every state declared
                 // before RSSIOk counts as a failure here. Reordering the enum changes which
                 // instruments start out tinted as failed.
-                if (this.HiLeft.State < HearingInstrumentState.RSSIOk)
+                if (this.HiLeft.State < HearingInstrumentState.Connected)
                 {
                     // Goes through the property setter, so a notification is raised only if the
                     // colour differs from SuccessColor set above.
                     LeftProgressBarTintColor = this.FailureColor;
                 }
 
-                if (this.HiRight.State < HearingInstrumentState.RSSIOk)
+                if (this.HiRight.State < HearingInstrumentState.Connected)
                 {
                     RightProgressBarTintColor = this.FailureColor;
                 }
@@ -373,19 +373,18 @@ namespace Gandalf.ViewModels
                 // A monaural fitting shows only the right bar, and a unilateral fitting shows only
                 // the left bar. Any other configuration leaves both flags at their default of
                 // false.
-                case HearingSystemConfiguration.Monaural:
+                case HearingSystemConfiguration.MonauralRight:
                     IsRightRSSVisible = true;
                     IsLeftRSSVisible = false;
                     break;
 
-                case HearingSystemConfiguration.Unilateral:
+                case HearingSystemConfiguration.MonauralLeft:
                     IsRightRSSVisible = false;
                     IsLeftRSSVisible = true;
                     break;
 
-                // Both symmetric configurations show both bars.
-                case HearingSystemConfiguration.Symmetric:
-                case HearingSystemConfiguration.SymmetricStreamingDevicePaired:
+                // A binaural fitting shows both bars.
+                case HearingSystemConfiguration.Binaural:
                     IsRightRSSVisible = true;
                     IsLeftRSSVisible = true;
 
@@ -500,8 +499,8 @@ namespace Gandalf.ViewModels
         public bool SomethingSeemsWrongWithHI(IHearingInstrument hi)
         {
             //if we aren't in the these two states
-            var somethingSeemsWrong = hi.State != HearingInstrumentState.Disconnected &&
-                hi.State != HearingInstrumentState.Detected;
+            var somethingSeemsWrong = hi.State != HearingInstrumentState.Paired &&
+                hi.State != HearingInstrumentState.Paired;
 
             // Update color
             if (somethingSeemsWrong)
@@ -550,7 +549,7 @@ namespace Gandalf.ViewModels
             foreach (var hi in connectedHis)
             {
                 //check to see if the HI is detected
-                if (hi.State == HearingInstrumentState.Detected)
+                if (hi.State == HearingInstrumentState.Paired)
                     {
                         // A new Random is created for each instrument on each tick. Instances
                         // created within the same clock tick can share a seed, so left and right

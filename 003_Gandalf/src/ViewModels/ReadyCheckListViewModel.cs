@@ -329,7 +329,7 @@ namespace Gandalf.ViewModels
                     {
                         var fwMgr = Mvx.GetSingleton<IFirmwareUpdateManager>();
                         var isConOk = true;
-                        foreach (var hi in hearingModel.CurrentHearingSystem.GetPairedHearingInstruments().Where(x => x.State != HearingInstrumentState.Removed))
+                        foreach (var hi in hearingModel.CurrentHearingSystem.GetPairedHearingInstruments().Where(x => x.State != HearingInstrumentState.NotUsed))
                         {
                             // Stops querying further aids after the first Disconnected result.
                             // Modes other than the three listed leave isConOk unchanged.
@@ -338,11 +338,10 @@ namespace Gandalf.ViewModels
                             var mode = await fwMgr.GetFirmwareUpdateHIModeAsync(hi.Info.HIID, true);
                             switch (mode)
                             {
-                                case FirmwareUpdateManagerHIMode.OpenForData:
-                                case FirmwareUpdateManagerHIMode.Default:
+                                case FirmwareUpdateManagerHIMode.HIFoundInNormalMode:
                                     isConOk = true;
                                     break;
-                                case FirmwareUpdateManagerHIMode.Disconnected:
+                                case FirmwareUpdateManagerHIMode.HINotFound:
                                     isConOk = false;
                                     break;
                             }
@@ -656,7 +655,7 @@ namespace Gandalf.ViewModels
                 foreach (var hi in hearingModel.CurrentHearingSystem.GetPairedHearingInstruments().ToArray())
                 {
                     var mode = await fwMgr.GetFirmwareUpdateHIModeAsync(hi.Info.HIID, true);
-                    if (mode == FirmwareUpdateManagerHIMode.Disconnected)
+                    if (mode == FirmwareUpdateManagerHIMode.HINotFound)
                     {
                         IsHIBatteryOK = false;
                         IsReconnectNeeded = true;

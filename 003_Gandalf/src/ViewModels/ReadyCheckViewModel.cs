@@ -236,7 +236,7 @@ namespace Gandalf.ViewModels
 				{
 					var mode = await fwMgr.GetFirmwareUpdateHIModeAsync(hi.Info.HIID, true);
 
-					if (mode == FirmwareUpdateManagerHIMode.FirmwareUpdate)
+					if (mode == FirmwareUpdateManagerHIMode.HIFoundInDFUMode)
 					{
 						IsHIBatteryOK = false;
 						IsReconnectNeeded = true;
@@ -370,11 +370,11 @@ namespace Gandalf.ViewModels
 
 			var batteryLevel = hi.BatteryLevel;
 
-			if (hi.State == Model.HearingInstrumentState.NotPaired)
+			if (hi.State == Model.HearingInstrumentState.NotUsed)
 			{
 				return BatteryLevel.NotUsed;
 			}
-			else if (hi.State == Model.HearingInstrumentState.Disconnected || hi.State == Model.HearingInstrumentState.Paired)
+			else if (hi.State == Model.HearingInstrumentState.Paired || hi.State == Model.HearingInstrumentState.Paired)
 			{
 				return BatteryLevel.NotConnected;
 			}

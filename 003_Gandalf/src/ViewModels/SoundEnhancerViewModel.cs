@@ -443,12 +443,12 @@ namespace Gandalf.ViewModels
 		private int GetCurrentFeatureValueIndexForFeature(string featureName, HearingInstrumentSide side)
 		{
 			var systemConfiguration = hearingSystem.GetHearingSystemConfiguration ();
-			if (systemConfiguration != HearingSystemConfiguration.NotConnected) {
+			if (systemConfiguration != HearingSystemConfiguration.None) {
 				// The program-match requirement applies only when both sides are connected in a
 				// binaural system; if one side is down its single program is used as is.
 				if (systemConfiguration != HearingSystemConfiguration.Binaural || HiLeft.State != HearingInstrumentState.Connected || HiRight.State != HearingInstrumentState.Connected || HiLeft.SelectedProgramIndex == HiRight.SelectedProgramIndex) {
 					var hi = hearingSystem.GetHearingInstrumentForSide (side);
-					if (hi.State != HearingInstrumentState.NotConnected) {
+					if (hi.State != HearingInstrumentState.Paired) {
 						var selectedProgram = hi.GetSelectedProgram ();
 						int currentFeatureIndex = selectedProgram.GetIndexOfCurrentFeatureValueForFeatureWithName(featureName);
 						return currentFeatureIndex;
@@ -555,12 +555,12 @@ namespace Gandalf.ViewModels
 		private string GetCurrentFeatureValueNameForFeature(string featureName, HearingInstrumentSide side)
 		{
 			var systemConfiguration = hearingSystem.GetHearingSystemConfiguration ();
-			if (systemConfiguration != HearingSystemConfiguration.NotConnected) {
+			if (systemConfiguration != HearingSystemConfiguration.None) {
 				// Same visibility rule as the index lookup: mismatched binaural programs give
 				// NotApplicable.
 				if (systemConfiguration != HearingSystemConfiguration.Binaural || HiLeft.State != HearingInstrumentState.Connected || HiRight.State != HearingInstrumentState.Connected || HiLeft.SelectedProgramIndex == HiRight.SelectedProgramIndex) {
 					var hi = hearingSystem.GetHearingInstrumentForSide (side);
-					if (hi.State != HearingInstrumentState.NotConnected) {
+					if (hi.State != HearingInstrumentState.Paired) {
 						var selectedProgram = hi.GetSelectedProgram ();
 						string currentFeatureValueName = selectedProgram.GetCurrentFeatureValueNameForFeatureWithName(featureName);
 						if (currentFeatureValueName != null) {
@@ -612,10 +612,10 @@ namespace Gandalf.ViewModels
 		private string GetDefaultFeatureValueNameForFeature(string featureName, HearingInstrumentSide side)
 		{
 			var systemConfiguration = hearingSystem.GetHearingSystemConfiguration ();
-			if (systemConfiguration != HearingSystemConfiguration.NotConnected) {
+			if (systemConfiguration != HearingSystemConfiguration.None) {
 				if (systemConfiguration != HearingSystemConfiguration.Binaural || HiLeft.State != HearingInstrumentState.Connected || HiRight.State != HearingInstrumentState.Connected || HiLeft.SelectedProgramIndex == HiRight.SelectedProgramIndex) {
 					var hi = hearingSystem.GetHearingInstrumentForSide (side);
-					if (hi.State != HearingInstrumentState.NotConnected) {
+					if (hi.State != HearingInstrumentState.Paired) {
 						var selectedProgram = hi.GetSelectedProgram ();
 						string defaultFeatureValueNameForFeature = selectedProgram.GetDefaultFeatureValueNameForFeatureWithName (featureName);
 						if (defaultFeatureValueNameForFeature != null) {

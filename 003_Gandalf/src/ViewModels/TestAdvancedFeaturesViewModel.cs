@@ -93,14 +93,14 @@ namespace Gandalf.ViewModels
 		private string GetCurrentFeatureValueNameForFeature(string featureName, HearingInstrumentSide side)
 		{
 			var hearingSystemConfiguration = hearingSystem.GetHearingSystemConfiguration();
-			if (hearingSystemConfiguration != HearingSystemConfiguration.NotPaired)
+			if (hearingSystemConfiguration != HearingSystemConfiguration.None)
 			{
 				// Differing program indexes only hide the value when both binaural sides are
 				// connected; with one side down, that side's value is still shown.
 				if (!(hearingSystemConfiguration == HearingSystemConfiguration.Binaural && hiLeft.State == HearingInstrumentState.Connected && hiRight.State == HearingInstrumentState.Connected) || hiLeft.SelectedProgramIndex == hiRight.SelectedProgramIndex)
 				{
 					var hi = hearingSystem.GetHearingInstrumentForSide(side);
-					if (hi.State != HearingInstrumentState.NotConnected)
+					if (hi.State != HearingInstrumentState.Paired)
 					{
 						var program = hi.GetSelectedProgram();
 						string featureValueName = program.GetCurrentFeatureValueNameForFeatureWithName(featureName);
@@ -116,7 +116,7 @@ namespace Gandalf.ViewModels
 			// Picks the instrument in the best state so a value shows even while only one side is
 			// up.
 			var hi = hearingSystem.GetHearingInstrumentWithBestAvailableState();
-			if (hi.State != HearingInstrumentState.NotConnected) return GetCurrentFeatureValueNameForFeature(featureName, hi.Side);
+			if (hi.State != HearingInstrumentState.Paired) return GetCurrentFeatureValueNameForFeature(featureName, hi.Side);
 			return "N/A";
 		}
 

@@ -64,7 +64,7 @@ namespace Gandalf.ViewModels
                 // The displayed values come from the single instrument the hearing system picks. A
                 // sleeping instrument shows defaults instead of its last stored gain.
                 var hi = hearingSystem.GetHearingInstrumentWithBestAvailableState();
-                if (hi.State != HearingInstrumentState.Sleeping)
+                if (hi.State != HearingInstrumentState.Paired)
                 {
                     return hi.GainInfo;
                 }

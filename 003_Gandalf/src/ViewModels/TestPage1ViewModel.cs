@@ -74,9 +74,9 @@ namespace Gandalf.ViewModels
         /// The device-connected switch is enabled only when the selected program's category is
         /// Streamer.
         /// </summary>
-        public bool DemoModeHIConnectedHasStreamerDeviceLeft => DemoModeHIConnectedLeft && hiLeft.GetSelectedProgram().Category == Model.ProgramCategory.Streamer;
+        public bool DemoModeHIConnectedHasStreamerDeviceLeft => DemoModeHIConnectedLeft && hiLeft.GetSelectedProgram().Category == Model.ProgramCategory.DeviceStreamer;
 
-        public bool DemoModeHIConnectedHasStreamerDeviceRight => DemoModeHIConnectedRight && hiRight.GetSelectedProgram().Category == Model.ProgramCategory.Streamer;
+        public bool DemoModeHIConnectedHasStreamerDeviceRight => DemoModeHIConnectedRight && hiRight.GetSelectedProgram().Category == Model.ProgramCategory.DeviceStreamer;
         public bool IsDeviceConnectedLeft => hiLeft.IsDeviceConnected;
 
         public bool IsDeviceConnectedRight => hiRight.IsDeviceConnected;
@@ -367,11 +367,11 @@ namespace Gandalf.ViewModels
         {
             switch (programIndex)
             {
-                case ProgramIndex.Streaming:
-                case ProgramIndex.Universal:
+                case ProgramIndex.Second:
+                case ProgramIndex.First:
                     return true;
                 default:
-                    return programIndex == ProgramIndex.FMMixed;
+                    return programIndex == ProgramIndex.Third;
             }
         }
 
@@ -470,15 +470,15 @@ namespace Gandalf.ViewModels
             bool wasBefore = hi.HasDevice;
             var p = hi.GetSelectedProgram() as Model.Program;
 
-            if (p.Index == ProgramIndex.Streaming || p.Index == ProgramIndex.Universal)
+            if (p.Index == ProgramIndex.Second || p.Index == ProgramIndex.First)
             {
-                p.SetCategory(p.Category == ProgramCategory.HA ? ProgramCategory.Streaming : ProgramCategory.HA);
+                p.SetCategory(p.Category == ProgramCategory.NoDevice ? ProgramCategory.DeviceStreamer : ProgramCategory.NoDevice);
                 RaisePropertyChanged(() => IsDeviceConnectedLeft);
                 RaisePropertyChanged(() => IsDeviceConnectedRight);
             }
-            else if (p.Index == ProgramIndex.FMMixed)
+            else if (p.Index == ProgramIndex.Third)
             {
-                p.SetCategory(p.Category == ProgramCategory.HA ? ProgramCategory.FMMixed : ProgramCategory.HA);
+                p.SetCategory(p.Category == ProgramCategory.NoDevice ? ProgramCategory.DeviceAudioInput : ProgramCategory.NoDevice);
                 RaisePropertyChanged(() => IsDeviceConnectedLeft);
                 RaisePropertyChanged(() => IsDeviceConnectedRight);
             }

@@ -112,14 +112,14 @@ namespace Gandalf.ViewModels
 		public bool AutoPhoneSelectedRight { get { return DemoModeHIConnectedRight && hiRight.SelectedProgramIndex == ProgramIndex.AutoPhone; } }
 
 		// ExternalInput1 (iPhone)
-		public bool IPhoneSelectedLeft { get { return DemoModeHIConnectedLeft && hiLeft.SelectedProgramIndex == ProgramIndex.ExternalInput1; } }
+		public bool IPhoneSelectedLeft { get { return DemoModeHIConnectedLeft && hiLeft.SelectedProgramIndex == ProgramIndex.IPhone; } }
 
-		public bool IPhoneSelectedRight { get { return DemoModeHIConnectedRight && hiRight.SelectedProgramIndex == ProgramIndex.ExternalInput1; } }
+		public bool IPhoneSelectedRight { get { return DemoModeHIConnectedRight && hiRight.SelectedProgramIndex == ProgramIndex.IPhone; } }
 
 		// ExternalInput2 (BTB)
-		public bool BTBSelectedLeft { get { return DemoModeHIConnectedLeft && hiLeft.SelectedProgramIndex == ProgramIndex.ExternalInput2; } }
+		public bool BTBSelectedLeft { get { return DemoModeHIConnectedLeft && hiLeft.SelectedProgramIndex == ProgramIndex.BTB; } }
 
-		public bool BTBSelectedRight { get { return DemoModeHIConnectedRight && hiRight.SelectedProgramIndex == ProgramIndex.ExternalInput2; } }
+		public bool BTBSelectedRight { get { return DemoModeHIConnectedRight && hiRight.SelectedProgramIndex == ProgramIndex.BTB; } }
 		#endregion
 
 		#region Name of Hearing Instrument programs
@@ -158,13 +158,13 @@ namespace Gandalf.ViewModels
 
 		public string AutoPhoneNameRight { get { return hiRight.GetProgramForIndex (ProgramIndex.AutoPhone).Name; } }
 
-		public string IPhoneNameLeft { get { return hiLeft.GetProgramForIndex (ProgramIndex.ExternalInput1).Name; } }
+		public string IPhoneNameLeft { get { return hiLeft.GetProgramForIndex (ProgramIndex.IPhone).Name; } }
 
-		public string IPhoneNameRight { get { return hiRight.GetProgramForIndex (ProgramIndex.ExternalInput1).Name; } }
+		public string IPhoneNameRight { get { return hiRight.GetProgramForIndex (ProgramIndex.IPhone).Name; } }
 
-		public string BTBNameLeft { get { return hiLeft.GetProgramForIndex (ProgramIndex.ExternalInput2).Name; } }
+		public string BTBNameLeft { get { return hiLeft.GetProgramForIndex (ProgramIndex.BTB).Name; } }
 
-		public string BTBNameRight { get { return hiRight.GetProgramForIndex (ProgramIndex.ExternalInput2).Name; } }
+		public string BTBNameRight { get { return hiRight.GetProgramForIndex (ProgramIndex.BTB).Name; } }
 		#endregion
 
 		#region For Horizontal PROGRAM available toggle button
@@ -316,11 +316,11 @@ namespace Gandalf.ViewModels
 			OnAutoPhoneLeftButtonSelectedCommand = new MvxCommand (() => SetSelectedProgramIndex (HearingInstrumentSide.Left, ProgramIndex.AutoPhone));
 			OnAutoPhoneRightButtonSelectedCommand = new MvxCommand (() => SetSelectedProgramIndex (HearingInstrumentSide.Right, ProgramIndex.AutoPhone));
 
-			OnIPhoneLeftButtonSelectedCommand = new MvxCommand (() => SetSelectedProgramIndex (HearingInstrumentSide.Left, ProgramIndex.ExternalInput1));
-			OnIPhoneRightButtonSelectedCommand = new MvxCommand (() => SetSelectedProgramIndex (HearingInstrumentSide.Right, ProgramIndex.ExternalInput1));
+			OnIPhoneLeftButtonSelectedCommand = new MvxCommand (() => SetSelectedProgramIndex (HearingInstrumentSide.Left, ProgramIndex.IPhone));
+			OnIPhoneRightButtonSelectedCommand = new MvxCommand (() => SetSelectedProgramIndex (HearingInstrumentSide.Right, ProgramIndex.IPhone));
 
-			OnBTBLeftButtonSelectedCommand = new MvxCommand (() => SetSelectedProgramIndex (HearingInstrumentSide.Left, ProgramIndex.ExternalInput2));
-			OnBTBRightButtonSelectedCommand = new MvxCommand (() => SetSelectedProgramIndex (HearingInstrumentSide.Right, ProgramIndex.ExternalInput2));
+			OnBTBLeftButtonSelectedCommand = new MvxCommand (() => SetSelectedProgramIndex (HearingInstrumentSide.Left, ProgramIndex.BTB));
+			OnBTBRightButtonSelectedCommand = new MvxCommand (() => SetSelectedProgramIndex (HearingInstrumentSide.Right, ProgramIndex.BTB));
 
 			OnP2AvailableToggleCommand = new MvxCommand (() => ToggleProgramAvailable (ProgramIndex.Second));
 			OnP3AvailableToggleCommand = new MvxCommand (() => ToggleProgramAvailable (ProgramIndex.Third));

@@ -106,7 +106,7 @@ namespace Gandalf.ViewModels
         {
             // Asks for the best-state instrument twice. An unpaired result always shows false,
             // whatever its stored flag.
-            get { return hearingSystem.GetHearingInstrumentWithBestAvailableState().State != HearingInstrumentState.NotPaired ? hearingSystem.GetHearingInstrumentWithBestAvailableState().OngoingSatisfy : false; }
+            get { return hearingSystem.GetHearingInstrumentWithBestAvailableState().State != HearingInstrumentState.NotUsed ? hearingSystem.GetHearingInstrumentWithBestAvailableState().OngoingSatisfy : false; }
         }
 
         public MvxCommand OnConsentForceLaunchCommand { get; private set; }

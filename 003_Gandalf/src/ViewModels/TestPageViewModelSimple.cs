@@ -21,14 +21,14 @@ namespace Gandalf.ViewModels
         private RSSIInfo rssiInfoRight;
 
         public bool DemoMode { get { return hearingModel.DemoMode; } }
-        public bool HIStateNotUsedLeft { get { return hiLeft.State == HearingInstrumentState.NOT_USED; } }
-        public bool HIStateNotUsedRight { get { return hiRight.State == HearingInstrumentState.NOT_USED; } }
-        public bool HIStatePairedLeft { get { return hiLeft.State == HearingInstrumentState.PAIRED; } }
-        public bool HIStatePairedRight { get { return hiRight.State == HearingInstrumentState.PAIRED; } }
-        public bool HIStateConnectingLeft { get { return hiLeft.State == HearingInstrumentState.CONNECTING; } }
-        public bool HIStateConnectingRight { get { return hiRight.State == HearingInstrumentState.CONNECTING; } }
-        public bool HIStateConnectedLeft { get { return hiLeft.State == HearingInstrumentState.CONNECTED; } }
-        public bool HIStateConnectedRight { get { return hiRight.State == HearingInstrumentState.CONNECTED; } }
+        public bool HIStateNotUsedLeft { get { return hiLeft.State == HearingInstrumentState.NotUsed; } }
+        public bool HIStateNotUsedRight { get { return hiRight.State == HearingInstrumentState.NotUsed; } }
+        public bool HIStatePairedLeft { get { return hiLeft.State == HearingInstrumentState.Paired; } }
+        public bool HIStatePairedRight { get { return hiRight.State == HearingInstrumentState.Paired; } }
+        public bool HIStateConnectingLeft { get { return hiLeft.State == HearingInstrumentState.Connecting; } }
+        public bool HIStateConnectingRight { get { return hiRight.State == HearingInstrumentState.Connecting; } }
+        public bool HIStateConnectedLeft { get { return hiLeft.State == HearingInstrumentState.Connected; } }
+        public bool HIStateConnectedRight { get { return hiRight.State == HearingInstrumentState.Connected; } }
 
         public bool DemoModeHIConnectedLeft { get { return DemoMode && HIStateConnectedLeft; } }
         public bool DemoModeHIConnectedRight { get { return DemoMode && HIStateConnectedRight; } }
@@ -41,8 +41,8 @@ namespace Gandalf.ViewModels
         /// </summary>
         public bool RSSIAvailableLeft { get { return !DemoMode && (HIStateConnectingLeft || HIStateConnectedLeft); } }
         public bool RSSIAvailableRight { get { return !DemoMode && (HIStateConnectingRight || HIStateConnectedRight); } }
-        public string RSSICurrentValuedBLeft { get { return GetRSSICurrentValuedB(HearingInstrumentSide.LEFT); } }
-        public string RSSICurrentValuedBRight { get { return GetRSSICurrentValuedB(HearingInstrumentSide.RIGHT); } }
+        public string RSSICurrentValuedBLeft { get { return GetRSSICurrentValuedB(HearingInstrumentSide.Left); } }
+        public string RSSICurrentValuedBRight { get { return GetRSSICurrentValuedB(HearingInstrumentSide.Right); } }
 
         /// <summary>
         /// Adjusting the device needs demo mode, a connected instrument and a selected program of
@@ -57,8 +57,8 @@ namespace Gandalf.ViewModels
         /// The device connection switch is enabled only for a connected demo instrument whose
         /// selected program is in the STREAMER category.
         /// </summary>
-        public bool DemoModeHIConnectedHasStreamerDeviceLeft { get { return DemoModeHIConnectedLeft && hiLeft.GetSelectedProgram().Category == ProgramCategory.STREAMER; } }
-        public bool DemoModeHIConnectedHasStreamerDeviceRight { get { return DemoModeHIConnectedRight && hiRight.GetSelectedProgram().Category == ProgramCategory.STREAMER; } }
+        public bool DemoModeHIConnectedHasStreamerDeviceLeft { get { return DemoModeHIConnectedLeft && hiLeft.GetSelectedProgram().Category == ProgramCategory.DeviceStreamer; } }
+        public bool DemoModeHIConnectedHasStreamerDeviceRight { get { return DemoModeHIConnectedRight && hiRight.GetSelectedProgram().Category == ProgramCategory.DeviceStreamer; } }
         public bool IsDeviceConnectedLeft { get { return hiLeft.IsDeviceConnected; } }
         public bool IsDeviceConnectedRight { get { return hiRight.IsDeviceConnected; } }
 
@@ -143,26 +143,26 @@ namespace Gandalf.ViewModels
 
         public TestPageViewModelSimple()
         {
-            OnNotUsedHISwitchLeftToggleCommand = new MvxCommand(() => SetHearingInstrumentState(HearingInstrumentSide.LEFT, HearingInstrumentState.NOT_USED));
-            OnNotUsedHISwitchRightToggleCommand = new MvxCommand(() => SetHearingInstrumentState(HearingInstrumentSide.RIGHT, HearingInstrumentState.NOT_USED));
-            OnPairedHISwitchLeftToggleCommand = new MvxCommand(() => SetHearingInstrumentState(HearingInstrumentSide.LEFT, HearingInstrumentState.PAIRED));
-            OnPairedHISwitchRightToggleCommand = new MvxCommand(() => SetHearingInstrumentState(HearingInstrumentSide.RIGHT, HearingInstrumentState.PAIRED));
+            OnNotUsedHISwitchLeftToggleCommand = new MvxCommand(() => SetHearingInstrumentState(HearingInstrumentSide.Left, HearingInstrumentState.NotUsed));
+            OnNotUsedHISwitchRightToggleCommand = new MvxCommand(() => SetHearingInstrumentState(HearingInstrumentSide.Right, HearingInstrumentState.NotUsed));
+            OnPairedHISwitchLeftToggleCommand = new MvxCommand(() => SetHearingInstrumentState(HearingInstrumentSide.Left, HearingInstrumentState.Paired));
+            OnPairedHISwitchRightToggleCommand = new MvxCommand(() => SetHearingInstrumentState(HearingInstrumentSide.Right, HearingInstrumentState.Paired));
             // Connecting also sets progress to 0.5, so a demo instrument shows a half-filled
             // connection progress.
-            OnConnectingHISwitchLeftToggleCommand = new MvxCommand(() => { SetHearingInstrumentState(HearingInstrumentSide.LEFT, HearingInstrumentState.CONNECTING); SetHearingInstrumentConnectingProgress(HearingInstrumentSide.LEFT, 0.5); });
-            OnConnectingHISwitchRightToggleCommand = new MvxCommand(() => { SetHearingInstrumentState(HearingInstrumentSide.RIGHT, HearingInstrumentState.CONNECTING); SetHearingInstrumentConnectingProgress(HearingInstrumentSide.RIGHT, 0.5); });
-            OnConnectedHISwitchLeftToggleCommand = new MvxCommand(() => SetHearingInstrumentState(HearingInstrumentSide.LEFT, HearingInstrumentState.CONNECTED));
-            OnConnectedHISwitchRightToggleCommand = new MvxCommand(() => SetHearingInstrumentState(HearingInstrumentSide.RIGHT, HearingInstrumentState.CONNECTED));
-            OnBatterySwitchLeftToggleCommand = new MvxCommand(() => ToggleBatteryStatus(HearingInstrumentSide.LEFT));
-            OnBatterySwitchRightToggleCommand = new MvxCommand(() => ToggleBatteryStatus(HearingInstrumentSide.RIGHT));
-            OnHasDeviceSwitchLeftToggleCommand = new MvxCommand(() => ToggleHasDevice(HearingInstrumentSide.LEFT));
-            OnHasDeviceSwitchRightToggleCommand = new MvxCommand(() => ToggleHasDevice(HearingInstrumentSide.RIGHT));
-            OnIsDeviceConnectedSwitchLeftToggleCommand = new MvxCommand(() => ToggleIsDeviceConnected(HearingInstrumentSide.LEFT));
-            OnIsDeviceConnectedSwitchRightToggleCommand = new MvxCommand(() => ToggleIsDeviceConnected(HearingInstrumentSide.RIGHT));
-            OnIsRemoteControlPairedSwitchLeftToggleCommand = new MvxCommand(() => ToggleIsRemoteControlPaired(HearingInstrumentSide.LEFT));
-            OnIsRemoteControlPairedSwitchRightToggleCommand = new MvxCommand(() => ToggleIsRemoteControlPaired(HearingInstrumentSide.RIGHT));
-            OnIsBTBPairedSwitchLeftToggleCommand = new MvxCommand(() => ToggleIsBTBPaired(HearingInstrumentSide.LEFT));
-            OnIsBTBPairedSwitchRightToggleCommand = new MvxCommand(() => ToggleIsBTBPaired(HearingInstrumentSide.RIGHT));
+            OnConnectingHISwitchLeftToggleCommand = new MvxCommand(() => { SetHearingInstrumentState(HearingInstrumentSide.Left, HearingInstrumentState.Connecting); SetHearingInstrumentConnectingProgress(HearingInstrumentSide.Left, 0.5); });
+            OnConnectingHISwitchRightToggleCommand = new MvxCommand(() => { SetHearingInstrumentState(HearingInstrumentSide.Right, HearingInstrumentState.Connecting); SetHearingInstrumentConnectingProgress(HearingInstrumentSide.Right, 0.5); });
+            OnConnectedHISwitchLeftToggleCommand = new MvxCommand(() => SetHearingInstrumentState(HearingInstrumentSide.Left, HearingInstrumentState.Connected));
+            OnConnectedHISwitchRightToggleCommand = new MvxCommand(() => SetHearingInstrumentState(HearingInstrumentSide.Right, HearingInstrumentState.Connected));
+            OnBatterySwitchLeftToggleCommand = new MvxCommand(() => ToggleBatteryStatus(HearingInstrumentSide.Left));
+            OnBatterySwitchRightToggleCommand = new MvxCommand(() => ToggleBatteryStatus(HearingInstrumentSide.Right));
+            OnHasDeviceSwitchLeftToggleCommand = new MvxCommand(() => ToggleHasDevice(HearingInstrumentSide.Left));
+            OnHasDeviceSwitchRightToggleCommand = new MvxCommand(() => ToggleHasDevice(HearingInstrumentSide.Right));
+            OnIsDeviceConnectedSwitchLeftToggleCommand = new MvxCommand(() => ToggleIsDeviceConnected(HearingInstrumentSide.Left));
+            OnIsDeviceConnectedSwitchRightToggleCommand = new MvxCommand(() => ToggleIsDeviceConnected(HearingInstrumentSide.Right));
+            OnIsRemoteControlPairedSwitchLeftToggleCommand = new MvxCommand(() => ToggleIsRemoteControlPaired(HearingInstrumentSide.Left));
+            OnIsRemoteControlPairedSwitchRightToggleCommand = new MvxCommand(() => ToggleIsRemoteControlPaired(HearingInstrumentSide.Right));
+            OnIsBTBPairedSwitchLeftToggleCommand = new MvxCommand(() => ToggleIsBTBPaired(HearingInstrumentSide.Left));
+            OnIsBTBPairedSwitchRightToggleCommand = new MvxCommand(() => ToggleIsBTBPaired(HearingInstrumentSide.Right));
             hearingModel = Mvx.GetSingleton<IHearingModel>();
             hearingModel.CurrentHearingSystemChanged += (IHearingSystem oldHearingSystem, IHearingSystem newHearingSystem) =>
             {
@@ -210,7 +210,7 @@ namespace Gandalf.ViewModels
         {
             IHearingInstrument hi = sender as IHearingInstrument;
             // Any side other than LEFT is stored as the right side.
-            if (hi.Side == HearingInstrumentSide.LEFT)
+            if (hi.Side == HearingInstrumentSide.Left)
             {
                 rssiInfoLeft = e.RSSIInfo;
                 RaisePropertyChanged(() => RSSICurrentValuedBLeft);
@@ -226,9 +226,9 @@ namespace Gandalf.ViewModels
         {
             // Programs whose attached device may be adjusted on this page; ToggleHasDevice
             // switches the category only for these same indexes.
-            return programIndex == ProgramIndex.I1
-                || programIndex == ProgramIndex.I2
-                || programIndex == ProgramIndex.TC;
+            return programIndex == ProgramIndex.First
+                || programIndex == ProgramIndex.Third
+                || programIndex == ProgramIndex.Second;
         }
 
         private void SetHearingInstrumentState(HearingInstrumentSide side, HearingInstrumentState state)
@@ -259,7 +259,7 @@ namespace Gandalf.ViewModels
             var hi = hearingSystem.GetHearingInstrumentForSide(side) as HearingInstrument;
             // Low battery level for the right side; the left side adds one to this.
             byte min = 1;
-            if (hi.Side == HearingInstrumentSide.LEFT)
+            if (hi.Side == HearingInstrumentSide.Left)
                 min++;
             // Toggles between full (10) and a low level that differs per side: left drops to 2,
             // right to 1, so both sides can be told apart on screen. Any level other than 10
@@ -270,8 +270,8 @@ namespace Gandalf.ViewModels
 
         private string GetRSSICurrentValuedB(HearingInstrumentSide side)
         {
-            bool rssiAvailable = (side == HearingInstrumentSide.LEFT)? RSSIAvailableLeft: RSSIAvailableRight;
-            RSSIInfo rssiInfo = (side == HearingInstrumentSide.LEFT) ? rssiInfoLeft : rssiInfoRight;
+            bool rssiAvailable = (side == HearingInstrumentSide.Left)? RSSIAvailableLeft: RSSIAvailableRight;
+            RSSIInfo rssiInfo = (side == HearingInstrumentSide.Left) ? rssiInfoLeft : rssiInfoRight;
             // When RSSI is unavailable this returns "N/A" without touching the stored info, which
             // may never have been set.
             return (!rssiAvailable) ? "N/A" : rssiInfo.CurrentValuedB.ToString();
@@ -284,18 +284,18 @@ namespace Gandalf.ViewModels
             var program = hi.GetSelectedProgram() as Program;
             // I1 and TC toggle between NO_STREAM and STREAM, while I2 toggles between NO_STREAM
             // and STANDARD; HasDevice is derived from the selected program's category.
-            if (program.Index == ProgramIndex.I1 || program.Index == ProgramIndex.TC)
+            if (program.Index == ProgramIndex.First || program.Index == ProgramIndex.Second)
             {
-                program.SetCategory((program.Category == ProgramCategory.NO_STREAM) ? ProgramCategory.STREAM : ProgramCategory.NO_STREAM);
+                program.SetCategory((program.Category == ProgramCategory.NoDevice) ? ProgramCategory.DeviceStreamer : ProgramCategory.NoDevice);
 
                 // Device connection may depend on the new category, so both sides are refreshed
                 // whichever side changed.
                 RaisePropertyChanged(() => IsDeviceConnectedLeft);
                 RaisePropertyChanged(() => IsDeviceConnectedRight);
             }
-            else if (program.Index == ProgramIndex.I2)
+            else if (program.Index == ProgramIndex.Third)
             {
-                program.SetCategory((program.Category == ProgramCategory.NO_STREAM) ? ProgramCategory.STANDARD : ProgramCategory.NO_STREAM);
+                program.SetCategory((program.Category == ProgramCategory.NoDevice) ? ProgramCategory.DeviceAudioInput : ProgramCategory.NoDevice);
 
                 RaisePropertyChanged(() => IsDeviceConnectedLeft);
                 RaisePropertyChanged(() => IsDeviceConnectedRight);

@@ -333,7 +333,7 @@ namespace Gandalf.ViewModels
                 // Only the left instrument's state is checked, for both mono and binaural.
                 // ReadyForUse is accepted as well as Connected. UpdateFirmware repeats these
                 // conditions, so both places must be changed together.
-                if ((hearingSystem.HILeft.State != HearingInstrumentState.Connected && hearingSystem.HILeft.State != HearingInstrumentState.ReadyForUse) || OngoingFirmwareUpdate)
+                if ((hearingSystem.HILeft.State != HearingInstrumentState.Connected && hearingSystem.HILeft.State != HearingInstrumentState.Connected) || OngoingFirmwareUpdate)
                     return false;
 
                 return true;
@@ -720,7 +720,7 @@ namespace Gandalf.ViewModels
             leftHIDataModel.BTAddress = btAddressAsBase64String;
             leftHIDataModel.HIID = hiIdAsBase64String;
             // The cloud brand id is 0x01 for Welnedor and 0x02 for any other brand.
-            leftHIDataModel.BrandId = (Int16)(hi.Info.ProductInfo.Brand == ProductInformationBrand.Welnedor ? 0x01 : 0x02);
+            leftHIDataModel.BrandId = (Int16)(hi.Info.ProductInfo.Brand == ProductInformationBrand.ReSound ? 0x01 : 0x02);
             leftHIDataModel.CustomerCode = 0;
             leftHIDataModel.DeviceName = "";
             leftHIDataModel.FirmwareVersion = hi.Info.FirmwareRevision;
@@ -836,7 +836,7 @@ namespace Gandalf.ViewModels
             // command can run without the view consulting that property.
             if (!hearingModel.DemoMode &&
                 (hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Binaural || hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Mono) &&
-                (hearingSystem.HILeft.State == HearingInstrumentState.ReadyForUse || hearingSystem.HILeft.State == HearingInstrumentState.Connected) &&
+                (hearingSystem.HILeft.State == HearingInstrumentState.Connected || hearingSystem.HILeft.State == HearingInstrumentState.Connected) &&
                 !OngoingFirmwareUpdate)
             {
                 IHearingInstrument hearingInstrument = hearingSystem.HILeft;
@@ -915,7 +915,7 @@ namespace Gandalf.ViewModels
         {
             // With no update running, the phase reads as Uploading; it does not mean an upload is
             // under way.
-            get { return firmwareUpdateProgressObserver != null ? firmwareUpdateProgressObserver.FirmwareUpdateProgress.Phase : FirmwareUpdateManagerFirmwareUpdatePhase.Uploading; }
+            get { return firmwareUpdateProgressObserver != null ? firmwareUpdateProgressObserver.FirmwareUpdateProgress.Phase : FirmwareUpdateManagerFirmwareUpdatePhase.Idle; }
         }
 
         public Double FirmwareUpdatePercentageCompleted

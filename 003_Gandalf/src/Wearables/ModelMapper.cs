@@ -223,8 +223,8 @@ namespace Gandalf.Wearables
 			IProgram program1 = hi1.GetSelectedProgram();
 			bool connectedAndStreamer0 = connected0 && program0.IsStreamingProgram && program0.IsAvailable;
 			bool connectedAndStreamer1 = connected1 && program1.IsStreamingProgram && program1.IsAvailable;
-			bool phoneProgram0 = connected0 && ((program0.IsAutoProgram && hi0.SelectedProgramIndex == ProgramIndex.Phone) || program0.Category == ProgramCategory.PHONE || program0.Category == ProgramCategory.PHONE_STREAMING);
-			bool phoneProgram1 = connected1 && ((program1.IsAutoProgram && hi1.SelectedProgramIndex == ProgramIndex.Phone) || program1.Category == ProgramCategory.PHONE || program1.Category == ProgramCategory.PHONE_STREAMING);
+			bool phoneProgram0 = connected0 && ((program0.IsAutoProgram && hi0.SelectedProgramIndex == ProgramIndex.AutoPhone) || program0.Category == ProgramCategory.DeviceTelecoil || program0.Category == ProgramCategory.DeviceStreamer);
+			bool phoneProgram1 = connected1 && ((program1.IsAutoProgram && hi1.SelectedProgramIndex == ProgramIndex.AutoPhone) || program1.Category == ProgramCategory.DeviceTelecoil || program1.Category == ProgramCategory.DeviceStreamer);
 
 			if (phoneProgram0 || phoneProgram1)
 			{
@@ -404,17 +404,17 @@ namespace Gandalf.Wearables
 					//This handles the use case that HI has a previous sync program and has an existing different right program.
 					//E.g. user syncs e1 left and e1 right, then update right to e2, 
 					//then update binaural control to only stream left switch program to e1 (update for sync settings both program can be thea same)
-					if (piHearingSystemConfiguration == Model.HearingSystemConfiguration.Bilateral_Monaural)
+					if (piHearingSystemConfiguration == Model.HearingSystemConfiguration.MonauralLeft)
 					{
 						message.AddInt(ModelKey.SelectedProgramIndex0, piSelectedLeftProgramIndex);
 						message.AddInt(ModelKey.SelectedProgramIndex1, -1);
 					}
-					else if (piHearingSystemConfiguration == Model.HearingSystemConfiguration.Monaural_Bilateral)
+					else if (piHearingSystemConfiguration == Model.HearingSystemConfiguration.MonauralRight)
 					{
 						message.AddInt(ModelKey.SelectedProgramIndex0, piSelectedRightProgramIndex);
 						message.AddInt(ModelKey.SelectedProgramIndex1, -1);
 					}
-					else //Model.HearingSystemConfiguration.Bilateral_Bilateral
+					else //Model.HearingSystemConfiguration.Binaural
 					{
 						message.AddInt(ModelKey.SelectedProgramIndex0, piSelectedLeftProgramIndex);
 						message.AddInt(ModelKey.SelectedProgramIndex1, piSelectedRightProgramIndex);
@@ -484,14 +484,14 @@ namespace Gandalf.Wearables
                     // exactly 8 values and every fitted side is on the Niagara platform.
                     if (pnrMaxValue == 8)
                     {
-                        if(piHearingSystemConfiguration ==Model.HearingSystemConfiguration.Bilateral_Monaural)
+                        if(piHearingSystemConfiguration ==Model.HearingSystemConfiguration.MonauralLeft)
                         {
                             if(this.hearingSystem.HILeft.Info.ProductInfo.Platform == Model.ProductInformationPlatform.Niagara)
                             { 
                                 pnrSupported = true;
                             }
                         }
-                        else if (piHearingSystemConfiguration == Model.HearingSystemConfiguration.Monaural_Bilateral)
+                        else if (piHearingSystemConfiguration == Model.HearingSystemConfiguration.MonauralRight)
                         {
                             if(this.hearingSystem.HIRight.Info.ProductInfo.Platform == Model.ProductInformationPlatform.Niagara)
                             {
@@ -520,17 +520,17 @@ namespace Gandalf.Wearables
 					message.AddBool(ModelKey.DemoMode, GetDemoMode());
 
 					/*Set battery level on watch?*/
-					if (piHearingSystemConfiguration == Model.HearingSystemConfiguration.Bilateral_Monaural)
+					if (piHearingSystemConfiguration == Model.HearingSystemConfiguration.MonauralLeft)
 					{
 						message.AddInt(ModelKey.BatteryLevelLeft, this.hearingSystem.HILeft.BatteryLevel);
 						message.AddInt(ModelKey.BatteryLevelRight, -1);
 					}
-					else if (piHearingSystemConfiguration == Model.HearingSystemConfiguration.Monaural_Bilateral)
+					else if (piHearingSystemConfiguration == Model.HearingSystemConfiguration.MonauralRight)
 					{
 						message.AddInt(ModelKey.BatteryLevelLeft, -1);
 						message.AddInt(ModelKey.BatteryLevelRight, this.hearingSystem.HIRight.BatteryLevel);
 					}
-					else //Model.HearingSystemConfiguration.Bilateral_Bilateral
+					else //Model.HearingSystemConfiguration.Binaural
 					{
 
 						message.AddInt(ModelKey.BatteryLevelLeft, this.hearingSystem.HILeft.BatteryLevel);
@@ -702,17 +702,17 @@ namespace Gandalf.Wearables
 					message.AddBool(key, GetBatteryLowStatus());
 
 					var piHearingSystemConfiguration = this.hearingSystem.GetHearingSystemConfiguration();
-					if (piHearingSystemConfiguration == Model.HearingSystemConfiguration.Bilateral_Monaural)
+					if (piHearingSystemConfiguration == Model.HearingSystemConfiguration.MonauralLeft)
 					{
 						message.AddInt(ModelKey.BatteryLevelLeft, this.hearingSystem.HILeft.BatteryLevel);
 						message.AddInt(ModelKey.BatteryLevelRight, -1);
 					}
-					else if (piHearingSystemConfiguration == Model.HearingSystemConfiguration.Monaural_Bilateral)
+					else if (piHearingSystemConfiguration == Model.HearingSystemConfiguration.MonauralRight)
 					{
 						message.AddInt(ModelKey.BatteryLevelLeft, -1);
 						message.AddInt(ModelKey.BatteryLevelRight, this.hearingSystem.HIRight.BatteryLevel);
 					}
-					else //Model.HearingSystemConfiguration.Bilateral_Bilateral
+					else //Model.HearingSystemConfiguration.Binaural
 					{
 						message.AddInt(ModelKey.BatteryLevelLeft, this.hearingSystem.HILeft.BatteryLevel);
 						message.AddInt(ModelKey.BatteryLevelRight, this.hearingSystem.HIRight.BatteryLevel);

@@ -237,7 +237,7 @@ namespace Gandalf.Wearables
         private void OnConnectionManagerDiscoverStateChanged(ConnectionManagerDiscoverState discoverState,
             ConnectionManagerDiscoverIdleStatus discoverIdleStatus)
         {
-            if (discoverIdleStatus != ConnectionManagerDiscoverIdleStatus.NoErrors)
+            if (discoverIdleStatus != ConnectionManagerDiscoverIdleStatus.OkCompleteSystem)
             {
                 AttachToCurrentProgram();
             }

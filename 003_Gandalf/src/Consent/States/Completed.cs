@@ -39,9 +39,9 @@ namespace Gandalf.Consent.States
 			// treated as success.
 			switch(result)
 			{
-				case ConsentResult.CloudAccessError:
+				case ConsentResult.NoCloudAccess:
 				case ConsentResult.ServiceError:
-				case ConsentResult.ClientError:
+				case ConsentResult.NoNetworkConnection:
 					_consentContext.ChangeState(_consentContext.Failed);
 					break;
 

@@ -7,7 +7,7 @@ namespace Gandalf.Consent.States
         public InStepProgress(ConsentContext consentContext) : base(consentContext)
         {
             // Runs once when the context is built, positioning the iterator at the first step.
-            _consentContext.Iterator.MoveNext(ConsentStepState.None);
+            _consentContext.Iterator.MoveNext(ConsentStepState.Pending);
         }
 
         public override void Exit()
@@ -17,7 +17,7 @@ namespace Gandalf.Consent.States
 
         public override void StepState(ConsentStepState state)
         {
-            if (state == ConsentStepState.Accept)
+            if (state == ConsentStepState.Accepted)
             {
                 _consentContext.Iterator.MoveNext(state);
                 // Re-entered on each step so Enter and Change fire for the new current step.
@@ -27,7 +27,7 @@ namespace Gandalf.Consent.States
                     _consentContext.ChangeState(_consentContext.Completed);
                 }
             }
-            else if (state == ConsentStepState.Decline)
+            else if (state == ConsentStepState.Declined)
             {
                 DeclineStep();
             }
@@ -42,7 +42,7 @@ namespace Gandalf.Consent.States
             do
             {
                 nextCheckboxBeforeMove = _consentContext.Iterator.PeakNextStep();
-                _consentContext.Iterator.MoveNext(ConsentStepState.Decline);
+                _consentContext.Iterator.MoveNext(ConsentStepState.Declined);
                 _consentContext.ChangeState(_consentContext.InStepProgress);
                 
             } while (nextCheckboxBeforeMove != null);
@@ -52,7 +52,7 @@ namespace Gandalf.Consent.States
                 _consentContext.ChangeState(_consentContext.Completed);
                 // Runs the save in the Completed state, which also advances the iterator once
                 // more.
-                _consentContext.SubmitStatusForCurrentStep(ConsentStepState.Decline);
+                _consentContext.SubmitStatusForCurrentStep(ConsentStepState.Declined);
             }
         }
         private bool IsLastStep()

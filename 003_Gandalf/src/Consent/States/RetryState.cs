@@ -38,7 +38,7 @@ namespace Gandalf.Consent.States
 
             switch (result)
             {
-                case ConsentResult.Success:
+                case ConsentResult.ServiceError:
                 case ConsentResult.NoCloudAccess:
                 case ConsentResult.NoNetworkConnection:
                     _consentContext.ChangeState(_consentContext.Failed);

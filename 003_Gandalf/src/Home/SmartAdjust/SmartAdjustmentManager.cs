@@ -66,9 +66,9 @@ namespace Gandalf.Home.SmartAdjust
             var callManager = Mvx.GetSingleton<ICallManager>();
             switch (hi.MixInState)
             {
-                case HIMixInState.Bluetooth:
+                case HIMixInState.BTBMixIn:
                     return callManager.IsInCall ? mixInStateBTBCall : mixInStateBTB;
-                case HIMixInState.Classic:
+                case HIMixInState.IPhoneMixIn:
                     return callManager.IsInCall ? mixInStateiPhoneCall : mixInStateiPhone;
             }
             return programs;
@@ -130,7 +130,7 @@ namespace Gandalf.Home.SmartAdjust
             actualSetting = new SmartAdjustments(environment);
 
             // If we are not in mix-in, use the definitions valid for this environment and program.
-            if (hs.GetHearingInstrumentWithBestAvailableState().MixInState == HIMixInState.None)
+            if (hs.GetHearingInstrumentWithBestAvailableState().MixInState == HIMixInState.NoMixIn)
             {
                 foreach (var adj in smartAdjustments)
                 {
@@ -166,7 +166,7 @@ namespace Gandalf.Home.SmartAdjust
         /// </summary>
         public void ApplyUndoAdjustmentToInstrument(IHearingInstrument instrument, SmartAdjustments smartAdjustments, SmartAdjustmentDefinition adj)
         {
-            if (instrument.State == HearingInstrumentState.Fitted)
+            if (instrument.State == HearingInstrumentState.Connected)
             {
                 SmartAdjustmentUndo undo =
                     instrument.Side == HearingInstrumentSide.Left ? smartAdjustments.Left :
@@ -196,7 +196,7 @@ namespace Gandalf.Home.SmartAdjust
 
                     // The melody is set to Standard only when no volume changed here.
                     if (!setMelodyToStandard)
-                        instrument.Melody = HearingInstrumentMelody.Standard;
+                        instrument.Melody = HearingInstrumentMelody.VolumeChange;
                 }
                 else
                 {
@@ -222,7 +222,7 @@ namespace Gandalf.Home.SmartAdjust
         /// </summary>
         public void ApplyAdjustmentToInstrument(IHearingInstrument instrument, SmartAdjustments smartAdjustments, SmartAdjustmentDefinition adj)
         {
-            if (instrument.State == HearingInstrumentState.Fitted)
+            if (instrument.State == HearingInstrumentState.Connected)
             {
                 var program = instrument.GetSelectedProgram();
                 SmartAdjustmentUndo sau =
@@ -307,7 +307,7 @@ namespace Gandalf.Home.SmartAdjust
                     program.SetCurrentFeatureValueForFeatureWithName("Speech.Focus", adj.SpeechFocus, false);
 
                 if (!setMelodyToStandard)
-                    instrument.Melody = HearingInstrumentMelody.Standard;
+                    instrument.Melody = HearingInstrumentMelody.VolumeChange;
             }
         }
 

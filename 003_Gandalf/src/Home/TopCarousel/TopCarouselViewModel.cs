@@ -244,8 +244,8 @@ namespace Gandalf.Home.TopCarousel
             var hiRight = HearingSystem.HIRight;
             // An instrument in the LOST state is treated as absent; if both are absent, the
             // carousel is emptied.
-            if (hiLeft.State == HearingInstrumentState.LOST) hiLeft = null;
-            if (hiRight.State == HearingInstrumentState.LOST) hiRight = null;
+            if (hiLeft.State == HearingInstrumentState.NotUsed) hiLeft = null;
+            if (hiRight.State == HearingInstrumentState.NotUsed) hiRight = null;
 
             if (hiRight == null && hiLeft == null)
             {

@@ -385,7 +385,7 @@ namespace Gandalf.Managers.AIAssistantManager
 
             // A system configured as right only reads the right side; every other configuration
             // reads the left.
-            return (hearingSystemConfiguration == HearingSystemConfiguration.Right)
+            return (hearingSystemConfiguration == HearingSystemConfiguration.MonauralRight)
                 ? _programManager.AvailableProgramInformationRight
                 : _programManager.AvailableProgramInformationLeft;
         }

@@ -132,7 +132,7 @@ namespace Gandalf.ROS.InstallRfx
             HidesBackNavigation = true;
 
             rfxConnectionProgressViewModel.ConnectionStatus.EnableCheckMark = false;
-            conDisplayHelper.UpdateProgressDisplay(rfxConnectionProgressViewModel, HearingInstrumentState.Starting);
+            conDisplayHelper.UpdateProgressDisplay(rfxConnectionProgressViewModel, HearingInstrumentState.Connecting);
 
             //Tell cache helper to begin rft modifications
             ROSCacheHelper.BeginApplyRft();
@@ -746,7 +746,7 @@ namespace Gandalf.ROS.InstallRfx
             {
                 // Reads the Back-to-Basic program name and assigns it back for every connected
                 // instrument after reconnect.
-                IProgram btbProgram = connectedHI.GetProgramForIndex(ProgramIndex.BackToBasic);
+                IProgram btbProgram = connectedHI.GetProgramForIndex(ProgramIndex.BTB);
                 string btbProgramName = btbProgram.Name;
 
                 btbProgram.Name = btbProgramName;

@@ -80,11 +80,11 @@ namespace Gandalf.ROS.RFU
         {
             switch (original)
             {
-                case FirmwareUpdateManagerHIMode.DfuMode:
+                case FirmwareUpdateManagerHIMode.HIFoundInDFUMode:
                     return OrderedHiMode.FoundInDfuMode;
-                case FirmwareUpdateManagerHIMode.NormalMode:
+                case FirmwareUpdateManagerHIMode.HIFoundInNormalMode:
                     return OrderedHiMode.FoundInNormalMode;
-                case FirmwareUpdateManagerHIMode.NotFound:
+                case FirmwareUpdateManagerHIMode.HINotFound:
                     return OrderedHiMode.NotFound;
                 default:
                     // Any new mode value must be mapped here, or this throws.
@@ -97,11 +97,11 @@ namespace Gandalf.ROS.RFU
             switch (original)
             {
                 case OrderedHiMode.NotFound:
-                    return FirmwareUpdateManagerHIMode.NotFound;
+                    return FirmwareUpdateManagerHIMode.HINotFound;
                 case OrderedHiMode.FoundInDfuMode:
-                    return FirmwareUpdateManagerHIMode.DfuMode;
+                    return FirmwareUpdateManagerHIMode.HIFoundInDFUMode;
                 case OrderedHiMode.FoundInNormalMode:
-                    return FirmwareUpdateManagerHIMode.NormalMode;
+                    return FirmwareUpdateManagerHIMode.HIFoundInNormalMode;
                 default:
                     throw new ArgumentOutOfRangeException();
             }

@@ -449,7 +449,7 @@ namespace Gandalf.ROS.RFU
         {
             var hearingInstrument = (side == Earside.Left) ? CloudManager.CurrentRegistrationInfo.HILeft : CloudManager.CurrentRegistrationInfo.HIRight;
             // An instrument in state None is treated as absent, the same as in GetHIsForRFU.
-            if (hearingInstrument != null && hearingInstrument.State == HearingInstrumentState.None) return null;
+            if (hearingInstrument != null && hearingInstrument.State == HearingInstrumentState.NotUsed) return null;
             return hearingInstrument != null ? hearingInstrument.ToInfo() : null;
         }
 
@@ -579,9 +579,9 @@ namespace Gandalf.ROS.RFU
 				left = CloudManager.CurrentRegistrationInfo.HILeft?.ToInfo();
 				right = CloudManager.CurrentRegistrationInfo.HIRight?.ToInfo();
 				if (CloudManager.CurrentRegistrationInfo.HILeft != null
-				   && CloudManager.CurrentRegistrationInfo.HILeft.State == HearingInstrumentState.None) left = null;
+				   && CloudManager.CurrentRegistrationInfo.HILeft.State == HearingInstrumentState.NotUsed) left = null;
 				if (CloudManager.CurrentRegistrationInfo.HIRight != null
-                    && CloudManager.CurrentRegistrationInfo.HIRight.State == HearingInstrumentState.None) right = null;
+                    && CloudManager.CurrentRegistrationInfo.HIRight.State == HearingInstrumentState.NotUsed) right = null;
             }
 
             return new Tuple<HearingInstrumentInfo, HearingInstrumentInfo>(left, right);

@@ -61,7 +61,7 @@ namespace Gandalf.ViewModels.EntryFlow
         {
             // A P4P5 discard counts as incompatible even when the descriptor does not say so, and
             // this check comes before the Unsupported branch.
-            if (PairingFlowScanOverviewViewModel.WasDiscardedForP4P5 || this.ConnectionManager.HearingSystemDescriptor.HearingSystemSupportedStatus == HearingSystemSupportedStatus.Incompatible)
+            if (PairingFlowScanOverviewViewModel.WasDiscardedForP4P5 || this.ConnectionManager.HearingSystemDescriptor.HearingSystemSupportedStatus == HearingSystemSupportedStatus.OnlySupportedByOtherApp)
             {
                 if (settings.CanOpenApp())
                 {
@@ -78,7 +78,7 @@ namespace Gandalf.ViewModels.EntryFlow
                     Buttons.Add(this.CreateOpenButton(Alignment.Center, Resources.Strings.CompatibilityButtonDirectMe, null, () => { settings.DownloadApp(); } ));
                 }
             }
-            else if (this.ConnectionManager.HearingSystemDescriptor.HearingSystemSupportedStatus == HearingSystemSupportedStatus.Unsupported)
+            else if (this.ConnectionManager.HearingSystemDescriptor.HearingSystemSupportedStatus == HearingSystemSupportedStatus.NotSupported)
             {
                 UpdateStatusText(Resources.Strings.GCErrorMsgNotCompatible3);
                 CompatabilityImage.IconName = "connected_logo_l";

@@ -41,7 +41,7 @@ namespace Gandalf.ViewModels.EntryFlow
         {
             // Only the OS bonding phase advances the flow; the other phases are ignored on this
             // screen.
-            if (trustedbondphase == ConnectionManagerTrustedBondPhase.Bond_OS)
+            if (trustedbondphase == ConnectionManagerTrustedBondPhase.TrustedConnected)
             {
                 this.StateMachine.OnEvent(EntryFlowEventEnum.Auto, this);
             }
@@ -51,15 +51,15 @@ namespace Gandalf.ViewModels.EntryFlow
         {
             // FoundSystem first switches the screen to done, then falls into the early return
             // below along with NotStarted.
-            if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Idle_FoundSystem)
+            if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.OkCompleteSystem)
             {
                 ChangeToDoneState();
             }
-            if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Idle_FoundSystem || discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Idle_NotStarted)
+            if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.OkCompleteSystem || discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.NotIdle)
             {
                 return;
             }
-            else if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Idle_NotCompatible)
+            else if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.FailedUnsupportedHIs)
             {
                 this.StateMachine.OnEvent(EntryFlowEventEnum.Fail, this);
             }
@@ -92,27 +92,27 @@ namespace Gandalf.ViewModels.EntryFlow
             bool showRetryButton = false;
             // A failed connection retries automatically only while Bluetooth is on; otherwise no
             // retry button is shown and the Bluetooth message stands.
-            if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Idle_FailedConnecting)//can't connect to aids
+            if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.FailedBluetoothOff)//can't connect to aids
             {
                 if (BleManager.State == BLE.BLEState.PoweredOn)
                 {
                     TriggerDiscoverAttempt(true);
                 }
             }
-            else if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Idle_FailedTrustedBondNfcChallenge ||
-                discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Idle_FailedTrustedBondNotBonded ||
-                discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Idle_FailedTrustedBondWithoutOSBonding)
+            else if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.FailedTrustedBondCreation ||
+                discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.FailedNoTrustedBondInformation ||
+                discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.FailedTrustedBondEstablishment)
             {
                 TriggerDiscoverAttempt(false);
             }
-            else if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Idle_NoAidFound)
+            else if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.FailedNoPairedHIs)
             {
                 // Returns before ConfigureRetryButton, because the flow is moving to the pairing
                 // step.
                 StateMachine.OnEvent(EntryFlowEventEnum.Pair, this);
                 return;
             }
-            else if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Idle_NotCompatible)
+            else if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.FailedUnsupportedHIs)
             {
                 this.Buttons.Clear();
                 this.Buttons.Add(this.CreateEnableDemoButton(Alignment.Center));
@@ -129,24 +129,24 @@ namespace Gandalf.ViewModels.EntryFlow
         {
             switch (discoverIdleStatus)
             {
-                case ConnectionManagerDiscoverIdleStatus.Idle_FailedConnecting:
+                case ConnectionManagerDiscoverIdleStatus.FailedBluetoothOff:
                     ShowBluetoothMessage();
                     break;
-                case ConnectionManagerDiscoverIdleStatus.Idle_NoAidFound:
+                case ConnectionManagerDiscoverIdleStatus.FailedNoPairedHIs:
                     UpdateStatusText(Strings.GCErrorMsgNoPairedHi);
                     break;
-                case ConnectionManagerDiscoverIdleStatus.Idle_ListenedLt20MinutesForPairingModeAid:
+                case ConnectionManagerDiscoverIdleStatus.FailedIncompleteSystem:
                     UpdateStatusText(Strings.GCErrorMsgPairingSearchNotFoundAnyHi);
                     break;
-                case ConnectionManagerDiscoverIdleStatus.Idle_FailedTrustedBondNfcChallenge:
-                case ConnectionManagerDiscoverIdleStatus.Idle_FailedTrustedBondNotBonded:
-                case ConnectionManagerDiscoverIdleStatus.Idle_FailedTrustedBondWithoutOSBonding:
+                case ConnectionManagerDiscoverIdleStatus.FailedTrustedBondCreation:
+                case ConnectionManagerDiscoverIdleStatus.FailedNoTrustedBondInformation:
+                case ConnectionManagerDiscoverIdleStatus.FailedTrustedBondEstablishment:
                     UpdateStatusText(Strings.GCErrorMessageGeneralAuto);                 
                     break;
-                case ConnectionManagerDiscoverIdleStatus.Idle_DisconnectedAid:
+                case ConnectionManagerDiscoverIdleStatus.FailedHIsDisconnected:
                     UpdateStatusText(Strings.GCErrorMsgHIsDisconnected);
                     break;
-                case ConnectionManagerDiscoverIdleStatus.Idle_NotCompatible:
+                case ConnectionManagerDiscoverIdleStatus.FailedUnsupportedHIs:
                     UpdateStatusText("Not compatible\n" + Strings.GCErrorMsgNotCompatible3);
                     break;
                 default:

@@ -272,8 +272,8 @@ namespace Gandalf.ViewModels.EntryFlow
         /// </summary>
         private bool HasHearingSystemFailed()
         {
-            return ConnectionManager.DiscoverIdleStatus != ConnectionManagerDiscoverIdleStatus.UnInitiated
-                && ConnectionManager.DiscoverIdleStatus != ConnectionManagerDiscoverIdleStatus.Success
+            return ConnectionManager.DiscoverIdleStatus != ConnectionManagerDiscoverIdleStatus.NotIdle
+                && ConnectionManager.DiscoverIdleStatus != ConnectionManagerDiscoverIdleStatus.OkCompleteSystem
                 || (BluetoothEnabledViewModel.State == RadioButtonElementViewModel.RadioButtonState.Unselected
                 || MobileChargeStatusViewModel.State == RadioButtonElementViewModel.RadioButtonState.Unselected
                 || HearingInstrumentsViewModel.State == RadioButtonElementViewModel.RadioButtonState.Unselected);
@@ -281,8 +281,8 @@ namespace Gandalf.ViewModels.EntryFlow
 
         private bool IsHearingSystemOk()
         {
-            return (ConnectionManager.DiscoverIdleStatus == ConnectionManagerDiscoverIdleStatus.UnInitiated
-                || ConnectionManager.DiscoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Success)
+            return (ConnectionManager.DiscoverIdleStatus == ConnectionManagerDiscoverIdleStatus.NotIdle
+                || ConnectionManager.DiscoverIdleStatus == ConnectionManagerDiscoverIdleStatus.OkCompleteSystem)
                 && BluetoothEnabledViewModel.State == RadioButtonElementViewModel.RadioButtonState.Selected
                 && MobileChargeStatusViewModel.State == RadioButtonElementViewModel.RadioButtonState.Selected
                 && HearingInstrumentsViewModel.State == RadioButtonElementViewModel.RadioButtonState.Selected;
@@ -333,7 +333,7 @@ namespace Gandalf.ViewModels.EntryFlow
         {
             if (HiSystemIsReady())
             {
-                if (ConnectionManager.HearingSystemDescriptor.HearingSystemConfiguration != HearingSystemConfiguration.Undefined)
+                if (ConnectionManager.HearingSystemDescriptor.HearingSystemConfiguration != HearingSystemConfiguration.None)
                 {
                     if (ConnectionManager.HearingSystemDescriptor.BatteryLevel == BLE.HI.HIPlatformBatteryLevel.Full)
                     {
@@ -344,7 +344,7 @@ namespace Gandalf.ViewModels.EntryFlow
                         HearingInstrumentsViewModel.State = RadioButtonElementViewModel.RadioButtonState.Unselected;
                     }
                 }
-                else if (ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus != Model.DiscoveredHearingSystemStatus.None)
+                else if (ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus != Model.DiscoveredHearingSystemStatus.IncompleteBothSidesMissing)
                 {
                     HearingInstrumentsViewModel.State = RadioButtonElementViewModel.RadioButtonState.Unselected;
                 }
@@ -355,7 +355,7 @@ namespace Gandalf.ViewModels.EntryFlow
             }
             else
             {
-                if (ConnectionManager.DiscoverState == ConnectionManagerDiscoverState.Scan || ConnectionManager.DiscoverState == ConnectionManagerDiscoverState.Connect)
+                if (ConnectionManager.DiscoverState == ConnectionManagerDiscoverState.DiscoverUnknownHIs || ConnectionManager.DiscoverState == ConnectionManagerDiscoverState.DiscoverKnownHIs)
                     HearingInstrumentsViewModel.State = RadioButtonElementViewModel.RadioButtonState.Undefined;
                 else
                     HearingInstrumentsViewModel.State = RadioButtonElementViewModel.RadioButtonState.Unselected;

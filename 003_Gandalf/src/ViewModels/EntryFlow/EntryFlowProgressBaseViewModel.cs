@@ -37,8 +37,8 @@ namespace Gandalf.ViewModels.EntryFlow
         {
             // Progress is applied only while discovery has found a system or not started; during
             // an error state it is ignored.
-            if (ConnectionManager.DiscoverIdleStatus == Model.ConnectionManagerDiscoverIdleStatus.Idle_FoundSystem ||
-                ConnectionManager.DiscoverIdleStatus == Model.ConnectionManagerDiscoverIdleStatus.Idle_NotStarted)
+            if (ConnectionManager.DiscoverIdleStatus == Model.ConnectionManagerDiscoverIdleStatus.OkCompleteSystem ||
+                ConnectionManager.DiscoverIdleStatus == Model.ConnectionManagerDiscoverIdleStatus.NotIdle)
             {
                 HearingSystemDiscoverProgress.UpdateDiscoverProgress(discoverProgress);
                 UpdateProgress(HearingSystemDiscoverProgress);
@@ -151,7 +151,7 @@ namespace Gandalf.ViewModels.EntryFlow
             else
             {
                 if (ConnectionManager.HearingSystemDescriptor.HearingSystemConfiguration == Model.HearingSystemConfiguration.None &&
-                    ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus == Model.DiscoveredHearingSystemStatus.NOT_AVAILABLE)
+                    ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus == Model.DiscoveredHearingSystemStatus.IncompleteBothSidesMissing)
                 {
                     status = ConnectionStatus.ConnectionFailed;
                 }
@@ -174,9 +174,9 @@ namespace Gandalf.ViewModels.EntryFlow
         /// </summary>
         protected bool HiSystemIsReady()
         {
-            return (ConnectionManager.DiscoverState == Model.ConnectionManagerDiscoverState.Searching_PairingMode || 
-                ConnectionManager.DiscoverState == Model.ConnectionManagerDiscoverState.Searching_PersistedPairs) ||
-                (ConnectionManager.DiscoverState == Model.ConnectionManagerDiscoverState.Idle && ConnectionManager.DiscoverIdleStatus == Model.ConnectionManagerDiscoverIdleStatus.Idle_FoundSystem);
+            return (ConnectionManager.DiscoverState == Model.ConnectionManagerDiscoverState.DiscoverUnknownHIs || 
+                ConnectionManager.DiscoverState == Model.ConnectionManagerDiscoverState.DiscoverKnownHIs) ||
+                (ConnectionManager.DiscoverState == Model.ConnectionManagerDiscoverState.Idle && ConnectionManager.DiscoverIdleStatus == Model.ConnectionManagerDiscoverIdleStatus.OkCompleteSystem);
         }
 
         private void RefreshConnectionBasedOnDiscoverState()
@@ -185,8 +185,8 @@ namespace Gandalf.ViewModels.EntryFlow
 			Helpers.ExceptionHelper.CatchAll(
                 () =>
 				{
-                     if (ConnectionManager.DiscoverState == Model.ConnectionManagerDiscoverState.Searching_AutoConnect ||
-                		ConnectionManager.DiscoverState == Model.ConnectionManagerDiscoverState.Uninitialized)
+                     if (ConnectionManager.DiscoverState == Model.ConnectionManagerDiscoverState.Initialising ||
+                		ConnectionManager.DiscoverState == Model.ConnectionManagerDiscoverState.Undecided)
             		{
                     	SetupInitialState();
                 	}
@@ -205,13 +205,13 @@ namespace Gandalf.ViewModels.EntryFlow
 
         private void UpdateConnectionsStatus()
         {
-            SetStatusForDeviceModel(ConnectionManager.HearingSystemDescriptor.HearingSystemConfiguration == Model.HearingSystemConfiguration.Left || ConnectionManager.HearingSystemDescriptor.HearingSystemConfiguration == Model.HearingSystemConfiguration.Binaural,
-                ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus == Model.DiscoveredHearingSystemStatus.AVAILABLE_RightOnly
-                || ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus == Model.DiscoveredHearingSystemStatus.NOT_AVAILABLE || HiFailed()
+            SetStatusForDeviceModel(ConnectionManager.HearingSystemDescriptor.HearingSystemConfiguration == Model.HearingSystemConfiguration.MonauralLeft || ConnectionManager.HearingSystemDescriptor.HearingSystemConfiguration == Model.HearingSystemConfiguration.Binaural,
+                ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus == Model.DiscoveredHearingSystemStatus.IncompleteLeftSideMissing
+                || ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus == Model.DiscoveredHearingSystemStatus.IncompleteBothSidesMissing || HiFailed()
                 , ConnectionSide.Left);
-            SetStatusForDeviceModel(ConnectionManager.HearingSystemDescriptor.HearingSystemConfiguration == Model.HearingSystemConfiguration.Right || ConnectionManager.HearingSystemDescriptor.HearingSystemConfiguration == Model.HearingSystemConfiguration.Binaural,
-                ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus == Model.DiscoveredHearingSystemStatus.AVAILABLE_LeftOnly
-                || ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus == Model.DiscoveredHearingSystemStatus.NOT_AVAILABLE || HiFailed()
+            SetStatusForDeviceModel(ConnectionManager.HearingSystemDescriptor.HearingSystemConfiguration == Model.HearingSystemConfiguration.MonauralRight || ConnectionManager.HearingSystemDescriptor.HearingSystemConfiguration == Model.HearingSystemConfiguration.Binaural,
+                ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus == Model.DiscoveredHearingSystemStatus.IncompleteRightSideMissing
+                || ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus == Model.DiscoveredHearingSystemStatus.IncompleteBothSidesMissing || HiFailed()
                 , ConnectionSide.Right);
         }
 
@@ -221,8 +221,8 @@ namespace Gandalf.ViewModels.EntryFlow
         /// </summary>
         private bool HiFailed()
         {
-            return ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus == Model.DiscoveredHearingSystemStatus.UNDEFINED
-                   && (ConnectionManager.DiscoverIdleStatus != Model.ConnectionManagerDiscoverIdleStatus.Idle_FoundSystem && ConnectionManager.DiscoverIdleStatus != Model.ConnectionManagerDiscoverIdleStatus.Idle_NotStarted);
+            return ConnectionManager.HearingSystemDescriptor.DiscoveredHearingSystemStatus == Model.DiscoveredHearingSystemStatus.IncompleteBothSidesMissing
+                   && (ConnectionManager.DiscoverIdleStatus != Model.ConnectionManagerDiscoverIdleStatus.OkCompleteSystem && ConnectionManager.DiscoverIdleStatus != Model.ConnectionManagerDiscoverIdleStatus.NotIdle);
         }
 
         private void SetStatusForDeviceModel(bool expected, bool missing, ConnectionSide side)

@@ -91,17 +91,17 @@ namespace Gandalf.ViewModels.EntryFlow
         {
             switch (trustedbondphase)
             {
-                case ConnectionManagerTrustedBondPhase.TrustedBondInitiate:
+                case ConnectionManagerTrustedBondPhase.Connecting:
                     // The returned task is not awaited; the outcome arrives later as another phase
                     // change through this same handler.
                     ConnectionManager.InitiateTrustedBondUsingBootAsync();
                     break;
-                case ConnectionManagerTrustedBondPhase.TrustedBondInitiated:
+                case ConnectionManagerTrustedBondPhase.WaitingForBoot:
                     break;
                 // A completed bond and a reconnect both advance the flow with Auto; the spinner is
                 // cleared after the event is raised.
-                case ConnectionManagerTrustedBondPhase.TrustedBondCompleted:
-                case ConnectionManagerTrustedBondPhase.ReconnectingToHearingInstrument:
+                case ConnectionManagerTrustedBondPhase.TrustedConnected:
+                case ConnectionManagerTrustedBondPhase.BootingNotTrustedConnected:
                     this.StateMachine.OnEvent(EntryFlowEventEnum.Auto, this);
                     this.ShowSpinner = false;
                     break;
@@ -137,7 +137,7 @@ namespace Gandalf.ViewModels.EntryFlow
         {
             // Only the stopped discover state hides the spinner; every other state, including ones
             // that are merely waiting, shows it.
-            if (this.ConnectionManager.DiscoverState == ConnectionManagerDiscoverState.ConnectionManagerStateStopped)
+            if (this.ConnectionManager.DiscoverState == ConnectionManagerDiscoverState.Idle)
             {
                 this.ShowSpinner = false;
             }
@@ -159,7 +159,7 @@ namespace Gandalf.ViewModels.EntryFlow
             ConfigureSpinner();
 
             //If HA is connected and discovery has finished, go to next screen, regardless of any other status
-            if ((this.ConnectionManager.DiscoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Connected) &&
+            if ((this.ConnectionManager.DiscoverIdleStatus == ConnectionManagerDiscoverIdleStatus.OkCompleteSystem) &&
                 this.ConnectionManager.HearingSystemDescriptor.IsComplete)
             {
                 // The method is async void, so this delay does not hold back the caller; Completed
@@ -170,12 +170,12 @@ namespace Gandalf.ViewModels.EntryFlow
             }
 
             //If connected but not complete yet, or no status, just wait for further spin-up
-            if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Connected ||
-                discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.None)
+            if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.OkCompleteSystem ||
+                discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.NotIdle)
                 return;
 
             //If stopped, just evaluate the external flow
-            if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Stopped)
+            if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.FailedTrustedBondAborted)
             {
                 // Stopped raises Fail here and returns, so the Stopped case in
                 // HandleRetryStrategyForErrorCodes is reached only if this early return is
@@ -198,24 +198,24 @@ namespace Gandalf.ViewModels.EntryFlow
             {
                 // A retry starts only once Bluetooth reports PoweredOn; otherwise neither a retry
                 // nor the retry button is offered.
-                case ConnectionManagerDiscoverIdleStatus.BleRadioDisabled:
+                case ConnectionManagerDiscoverIdleStatus.FailedBluetoothOff:
                     if (this.BleManager.State == BLEState.PoweredOn)
                     {
                         TriggerDiscoverAttempt(true);
                     }
                     break;
 
-                case ConnectionManagerDiscoverIdleStatus.FoundPelOverBt:
-                case ConnectionManagerDiscoverIdleStatus.FoundNoPels:
-                case ConnectionManagerDiscoverIdleStatus.FoundUnsupportedPel:
+                case ConnectionManagerDiscoverIdleStatus.FailedTrustedBondCreation:
+                case ConnectionManagerDiscoverIdleStatus.FailedNoTrustedBondInformation:
+                case ConnectionManagerDiscoverIdleStatus.FailedTrustedBondEstablishment:
                     showRetryButton = true;
                     break;
 
-                case ConnectionManagerDiscoverIdleStatus.NoPairedHiFound:
+                case ConnectionManagerDiscoverIdleStatus.FailedNoPairedHIs:
                     this.StateMachine.OnEvent(EntryFlowEventEnum.Pair, this);
                     return;
 
-                case ConnectionManagerDiscoverIdleStatus.FoundPelOverHl:
+                case ConnectionManagerDiscoverIdleStatus.FailedIncompleteSystem:
                     // The first FoundPelOverHl retries on its own; from the second one on, the
                     // user has to press retry. The flag is never set back to true, so the
                     // automatic retry happens once per view model instance.
@@ -230,15 +230,15 @@ namespace Gandalf.ViewModels.EntryFlow
                     }
                     break;
 
-                case ConnectionManagerDiscoverIdleStatus.Stopped:
+                case ConnectionManagerDiscoverIdleStatus.FailedTrustedBondAborted:
                     this.StateMachine.OnEvent(EntryFlowEventEnum.Fail, this);
                     return;
 
                 // Any other status fails the flow when the hearing system is Incompatible or
                 // Unsupported; otherwise a retry is offered.
                 default:
-                    if (this.ConnectionManager.HearingSystemDescriptor.HearingSystemSupportedStatus == HearingSystemSupportedStatus.Incompatible ||
-                        this.ConnectionManager.HearingSystemDescriptor.HearingSystemSupportedStatus == HearingSystemSupportedStatus.Unsupported)
+                    if (this.ConnectionManager.HearingSystemDescriptor.HearingSystemSupportedStatus == HearingSystemSupportedStatus.OnlySupportedByOtherApp ||
+                        this.ConnectionManager.HearingSystemDescriptor.HearingSystemSupportedStatus == HearingSystemSupportedStatus.NotSupported)
                         this.StateMachine.OnEvent(EntryFlowEventEnum.Fail, this);
                     else
                         showRetryButton = true;
@@ -253,23 +253,23 @@ namespace Gandalf.ViewModels.EntryFlow
         {
             switch (discoverIdleStatus)
             {
-                case ConnectionManagerDiscoverIdleStatus.BleRadioDisabled:                                                        
+                case ConnectionManagerDiscoverIdleStatus.FailedBluetoothOff:                                                        
                     ShowBluetoothMessage();
                     break;
-                case ConnectionManagerDiscoverIdleStatus.NoPairedHiFound:
+                case ConnectionManagerDiscoverIdleStatus.FailedNoPairedHIs:
                     UpdateStatusText(Resources.Strings.GCErrorMsgNoPairedHi);
                     break;
 
-                case ConnectionManagerDiscoverIdleStatus.FoundPelOverHl:
+                case ConnectionManagerDiscoverIdleStatus.FailedIncompleteSystem:
                     UpdateStatusText(Resources.Strings.GCErrorMsgPairingSearchNotFoundAnyHi);
                     break;
 
-                case ConnectionManagerDiscoverIdleStatus.FoundPelOverBt:
-                case ConnectionManagerDiscoverIdleStatus.FoundNoPels:
-                case ConnectionManagerDiscoverIdleStatus.FoundUnsupportedPel:
+                case ConnectionManagerDiscoverIdleStatus.FailedTrustedBondCreation:
+                case ConnectionManagerDiscoverIdleStatus.FailedNoTrustedBondInformation:
+                case ConnectionManagerDiscoverIdleStatus.FailedTrustedBondEstablishment:
                     UpdateStatusText(Resources.Strings.GCErrorMessageGeneral);
                     break;
-                case ConnectionManagerDiscoverIdleStatus.DisconnectedByHearingSystem:
+                case ConnectionManagerDiscoverIdleStatus.FailedHIsDisconnected:
                     UpdateStatusText(Resources.Strings.GCErrorMsgHIsDisconnected);
                     break;
                 default:

@@ -46,15 +46,15 @@ namespace Gandalf.ViewModels.EntryFlow
         {
             switch (trustedbondphase)
             {
-                case ConnectionManagerTrustedBondPhase.NfcRequired:
+                case ConnectionManagerTrustedBondPhase.BootingDisconnected:
                     State = RebootState.Disconnected;
                     break;
-                case ConnectionManagerTrustedBondPhase.FullTrustedBond:
+                case ConnectionManagerTrustedBondPhase.Connecting:
                     State = RebootState.Rebooting;
                     // The result is not awaited; progress comes back through later phase changes.
                     ConnectionManager.InitiateTrustedBondUsingBootAsync();
                     break;
-                case ConnectionManagerTrustedBondPhase.SecondaryTrustedBondOnly:
+                case ConnectionManagerTrustedBondPhase.TrustedConnected:
                     State = RebootState.Succeeded;
                     // Only this phase advances the flow automatically.
                     StateMachine.OnEvent(EntryFlowEventEnum.Auto, this);
@@ -69,7 +69,7 @@ namespace Gandalf.ViewModels.EntryFlow
         {
             // UnInitiated and Success are not errors, so they show no message and change no
             // buttons.
-            if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.UnInitiated || discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.Success)
+            if (discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.NotIdle || discoverIdleStatus == ConnectionManagerDiscoverIdleStatus.OkCompleteSystem)
                 return;
 
             // The message is set first, then the retry strategy may fire a state-machine event
@@ -84,7 +84,7 @@ namespace Gandalf.ViewModels.EntryFlow
 
             switch (discoverIdleStatus)
             {
-                case ConnectionManagerDiscoverIdleStatus.IosBluetoothUnauthorized:
+                case ConnectionManagerDiscoverIdleStatus.FailedBluetoothOff:
                     // Retries only when Bluetooth is enabled again; otherwise the retry button
                     // stays shown and the message remains.
                     if (BleManager.State == BLE.BLEState.PoweredOn)
@@ -93,20 +93,20 @@ namespace Gandalf.ViewModels.EntryFlow
                         StateMachine.OnEvent(EntryFlowEventEnum.Retry, this);
                     }
                     break;
-                case ConnectionManagerDiscoverIdleStatus.NoBondedHearingSystem:
+                case ConnectionManagerDiscoverIdleStatus.FailedNoPairedHIs:
                     StateMachine.OnEvent(EntryFlowEventEnum.Pair, this);
                     break;
-                case ConnectionManagerDiscoverIdleStatus.GoToBondFailed:
+                case ConnectionManagerDiscoverIdleStatus.FailedTrustedBondAborted:
                     StateMachine.OnEvent(EntryFlowEventEnum.Fail, this);
                     break;
-                case ConnectionManagerDiscoverIdleStatus.RssiTooLow:
-                case ConnectionManagerDiscoverIdleStatus.NoFriend:
-                case ConnectionManagerDiscoverIdleStatus.LowBattery:
-                case ConnectionManagerDiscoverIdleStatus.IncompatibleHearingSystemSoftware:
-                case ConnectionManagerDiscoverIdleStatus.MultipleFriendlyHearingSystemsFound:
+                case ConnectionManagerDiscoverIdleStatus.FailedHIsDisconnected:
+                case ConnectionManagerDiscoverIdleStatus.FailedIncompleteSystem:
+                case ConnectionManagerDiscoverIdleStatus.FailedTrustedBondCreation:
+                case ConnectionManagerDiscoverIdleStatus.FailedNoTrustedBondInformation:
+                case ConnectionManagerDiscoverIdleStatus.FailedTrustedBondEstablishment:
                     hideRetryButton = true;
                     break;
-                case ConnectionManagerDiscoverIdleStatus.TimeOut:
+                case ConnectionManagerDiscoverIdleStatus.FailedTimeout:
                     hideRetryButton = true;
                     break;
                 default:
@@ -130,24 +130,24 @@ namespace Gandalf.ViewModels.EntryFlow
         {
             switch (discoverIdleStatus)
             {
-                case ConnectionManagerDiscoverIdleStatus.IosBluetoothUnauthorized:
+                case ConnectionManagerDiscoverIdleStatus.FailedBluetoothOff:
                     ShowBluetoothMessage();
                     break;
-                case ConnectionManagerDiscoverIdleStatus.NoBondedHearingSystem:
+                case ConnectionManagerDiscoverIdleStatus.FailedNoPairedHIs:
                     UpdateStatusText(Resources.Strings.GCErrorMsgNoPairedHi);
                     break;
-                case ConnectionManagerDiscoverIdleStatus.NoFriend:
+                case ConnectionManagerDiscoverIdleStatus.FailedIncompleteSystem:
                     UpdateStatusText(Resources.Strings.GCErrorMsgPairingSearchNotFoundAnyHi);
                     break;
-                case ConnectionManagerDiscoverIdleStatus.LowBattery:
-                case ConnectionManagerDiscoverIdleStatus.IncompatibleHearingSystemSoftware:
-                case ConnectionManagerDiscoverIdleStatus.MultipleFriendlyHearingSystemsFound:
+                case ConnectionManagerDiscoverIdleStatus.FailedTrustedBondCreation:
+                case ConnectionManagerDiscoverIdleStatus.FailedNoTrustedBondInformation:
+                case ConnectionManagerDiscoverIdleStatus.FailedTrustedBondEstablishment:
                     UpdateStatusText(Resources.Strings.GCErrorMessageGeneralAuto);
                     break;
-                case ConnectionManagerDiscoverIdleStatus.RssiTooLow:
+                case ConnectionManagerDiscoverIdleStatus.FailedHIsDisconnected:
                     UpdateStatusText(Resources.Strings.GCErrorMsgHIsDisconnected);
                     break;
-                case ConnectionManagerDiscoverIdleStatus.TimeOut:
+                case ConnectionManagerDiscoverIdleStatus.FailedTimeout:
                     UpdateStatusText(Resources.Strings.GCErrorMsgFailedTimeout);
                     break;
                 default:
@@ -171,7 +171,7 @@ namespace Gandalf.ViewModels.EntryFlow
 
             if (!ConnectionManager.HearingSystemDescriptor.IsRechargeableSupported)
             {
-                var statusTextKey = ConnectionManager.HearingSystemDescriptor.HearingSystemConfiguration == HearingSystemConfiguration.Bilateral
+                var statusTextKey = ConnectionManager.HearingSystemDescriptor.HearingSystemConfiguration == HearingSystemConfiguration.Binaural
                     ? Resources.Strings.ROSInstallNewFittingPlaceFreshBatteries
                     : Resources.Strings.ROSInstallNewFittingPlaceFreshBatteriesSingle;
 

@@ -81,7 +81,7 @@ namespace Gandalf.ViewModels.EntryFlow
         /// </summary>
         void Provider_OnPairingChanged(object sender, EventArgs e)
         {
-            if (Mvx.GetSingleton<IPairingProvider>().Configuration != Model.HearingSystemConfiguration.None)
+            if (Mvx.GetSingleton<IPairingProvider>().Configuration != Model.PairingConfiguration.None)
             {
                 StateMachine.OnEvent(EntryFlowEventEnum.Next, this);
             }

@@ -61,7 +61,7 @@ namespace Gandalf.ViewModels.Favorites
                     // If either hearing instrument has mix-in active, enabling is refused. The
                     // property is raised first so the bound switch snaps back to the unchanged
                     // LocationEnabled value, and the dialog text picks call over streaming.
-                    if (left != HIMixInState.MixInDisable || right != HIMixInState.MixInDisable)
+                    if (left != HIMixInState.NoMixIn || right != HIMixInState.NoMixIn)
                     {
                         RaisePropertyChanged(()=> MapSwitchState);
                         var callmanager = Mvx.GetSingleton<ICallManager>();

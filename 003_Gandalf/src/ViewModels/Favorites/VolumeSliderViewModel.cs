@@ -150,26 +150,26 @@ namespace Gandalf.ViewModels.Favorites
                 string headerText = "";
                 switch (programForFavorite.AccessoryType)
                 {
-                    case ProgramAccessoryType.Streaming1Gen:
+                    case ProgramAccessoryType.SASType1:
                         headerText = Resources.Strings.HomeSliderStreamer1Gen;
                         break;
-                    case ProgramAccessoryType.Streaming2Gen:
+                    case ProgramAccessoryType.SASType2:
                         headerText = Resources.Strings.HomeSliderStreamer2Gen;
                         break;
-                    case ProgramAccessoryType.Mic2Gen:
+                    case ProgramAccessoryType.SpouseMicType2:
                         headerText = Resources.Strings.HomeSliderMic2Gen;
                         break;
-                    case ProgramAccessoryType.Mic3Gen:
+                    case ProgramAccessoryType.SpouseMicProType2:
                         headerText = Resources.Strings.HomeSliderMic3Gen;
                         break;
-                    case ProgramAccessoryType.Mic1Gen:
+                    case ProgramAccessoryType.SpouseMicType1:
                         headerText = Resources.Strings.HomeSliderMic1Gen;
                         break;
                     // This accessory type shows the same header text as Mic3Gen.
-                    case ProgramAccessoryType.Streaming3Gen:
+                    case ProgramAccessoryType.SpouseMicMicroType2:
                         headerText = Resources.Strings.HomeSliderMic3Gen;
                         break;
-                    case ProgramAccessoryType.None:
+                    case ProgramAccessoryType.NoAccessory:
                     // No accessory, and any type not listed above, falls back to the telecoil
                     // volume header.
                     default:
@@ -217,15 +217,15 @@ namespace Gandalf.ViewModels.Favorites
                     RightVolumeSlider.Hidden = false;
                     LeftVolumeSlider.Hidden = false;
                     break;
-                case HearingSystemConfiguration.Left:
+                case HearingSystemConfiguration.MonauralLeft:
                     RightVolumeSlider.Hidden = true;
                     LeftVolumeSlider.Hidden = false;
                     break;
-                case HearingSystemConfiguration.Right:
+                case HearingSystemConfiguration.MonauralRight:
                     RightVolumeSlider.Hidden = false;
                     LeftVolumeSlider.Hidden = true;
                     break;
-                case HearingSystemConfiguration.Unknown:
+                case HearingSystemConfiguration.None:
                     RightVolumeSlider.Hidden = true;
                     LeftVolumeSlider.Hidden = true;
                     break;

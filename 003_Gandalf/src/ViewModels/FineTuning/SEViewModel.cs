@@ -121,7 +121,7 @@ namespace Gandalf.ViewModels.FineTuning
 				}
 				
 				m.Visible = true;
-				m.Enabled = selectedHearingInstrument.State == HearingInstrumentState.ConnectedAndInCharger;
+				m.Enabled = selectedHearingInstrument.State == HearingInstrumentState.Connected;
 
 				// To be sure, we take the current value from the FeatureDescriptor
 				var selectedValue = ((IAdvancedFeatures)selectedProgram).GetCurrentFeatureValueNameForFeatureWithName(m.FeatureName);

@@ -165,7 +165,7 @@ namespace Gandalf.ViewModels.FineTuning
 			// on.
 			if(featuresEnabled && system.AnyConnectivityIssues())
 			{
-				connectedAndInCharger = ((IAdvancedFeatures)program).TSGEnabled && hearingInstrument.State == HearingInstrumentState.ConnectedAndInCharger;
+				connectedAndInCharger = ((IAdvancedFeatures)program).TSGEnabled && hearingInstrument.State == HearingInstrumentState.Connected;
 			}
 
 			// One value drives this view and its three child models, so they never disagree on

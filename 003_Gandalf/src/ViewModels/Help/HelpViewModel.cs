@@ -59,8 +59,8 @@ namespace Gandalf.ViewModels.Help
         {
             get
             {
-                return _hearingSystem.GetHearingSystemConfiguration() == Model.HearingSystemConfiguration.MonoRight
-                    || _hearingSystem.GetHearingSystemConfiguration() == Model.HearingSystemConfiguration.MonoLeft;
+                return _hearingSystem.GetHearingSystemConfiguration() == Model.HearingSystemConfiguration.MonauralRight
+                    || _hearingSystem.GetHearingSystemConfiguration() == Model.HearingSystemConfiguration.MonauralLeft;
             }
         }
 
@@ -206,7 +206,7 @@ namespace Gandalf.ViewModels.Help
         /// </summary>
         private void OnHearingSystemConfigurationChanged(Model.HearingSystemConfiguration hearingSystemConfiguration)
         {
-            if (hearingSystemConfiguration != Model.HearingSystemConfiguration.NoHearingInstrument)
+            if (hearingSystemConfiguration != Model.HearingSystemConfiguration.None)
             {
                 Reload();
             }

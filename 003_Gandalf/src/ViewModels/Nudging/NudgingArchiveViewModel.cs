@@ -447,7 +447,7 @@ namespace Gandalf.ViewModels.Nudging
         {
             // Unknown configurations are ignored, so the archive is not rebuilt while the
             // configuration is not yet resolved.
-            if (hearingSystemConfiguration != HearingSystemConfiguration.Unknown)
+            if (hearingSystemConfiguration != HearingSystemConfiguration.None)
             {
                 SetSatisfy(_hearingSystem);
                 await ResetNugingMessages();

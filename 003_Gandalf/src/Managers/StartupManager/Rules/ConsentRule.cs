@@ -45,7 +45,7 @@ namespace Gandalf.Managers.StartupManager.Rules
                     // are seen without restarting.
                     _consentState = (ConsentState)PersistenceManager.GetUserSettingAsInt("settings.consent.lastknownconsentstate");
 
-                    if (_consentState != ConsentState.NeedsReAsk)
+                    if (_consentState != ConsentState.ReAsk)
                     {
                         return false;
                     }

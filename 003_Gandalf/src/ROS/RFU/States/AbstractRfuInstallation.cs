@@ -286,7 +286,7 @@ namespace Gandalf.ROS.RFU.States
 
         public virtual void CreateInstallUIElements()
         {
-            SetConnectionStatus(HearingInstrumentState.RfuInstall, HearingInstrumentState.RfuPending);
+            SetConnectionStatus(HearingInstrumentState.Connecting, HearingInstrumentState.Connecting);
 
             ShowProgress = true;
 
@@ -296,7 +296,7 @@ namespace Gandalf.ROS.RFU.States
 
         public virtual void CreateFailingUIElements()
         {
-            SetConnectionStatus(HearingInstrumentState.RfuFail, HearingInstrumentState.RfuPending);
+            SetConnectionStatus(HearingInstrumentState.Paired, HearingInstrumentState.Connecting);
             ShowProgress = false;
 
         	ViewModel.PageElements.Reload(new PageElementViewModel[]
@@ -361,7 +361,7 @@ namespace Gandalf.ROS.RFU.States
 
         public virtual async Task ShowFailureAsync()
         {
-			SetConnectionStatus(HearingInstrumentState.RfuFail, HearingInstrumentState.RfuPending);
+			SetConnectionStatus(HearingInstrumentState.Paired, HearingInstrumentState.Connecting);
 			ShowProgress = false;
             ShowCloseButton();
 			ViewModel.PageElements.Reload(CreateErrorElements());
@@ -789,11 +789,11 @@ namespace Gandalf.ROS.RFU.States
 			// Reasons not listed here become the general "Fail".
 			switch (fwEx.IdleStatus)
 			{
-				case FirmwareUpdateManagerFirmwareUpdateIdleStatus.DevicesDisconnectedWhileDownloadingAndPreparingUpdate:
-				case FirmwareUpdateManagerFirmwareUpdateIdleStatus.DevicesDisconnectedWhileWritingUpdate:
+				case FirmwareUpdateManagerFirmwareUpdateIdleStatus.FailedBluetoothOff:
+				case FirmwareUpdateManagerFirmwareUpdateIdleStatus.FailedHIDisconnected:
 					return "BluetoothFail";
-				case FirmwareUpdateManagerFirmwareUpdateIdleStatus.InvalidUpdateCertificate:
-				case FirmwareUpdateManagerFirmwareUpdateIdleStatus.UpdateIsInvalidForHearingInstrumentModelAndFirmware:
+				case FirmwareUpdateManagerFirmwareUpdateIdleStatus.FailedCertificateError:
+				case FirmwareUpdateManagerFirmwareUpdateIdleStatus.FailedWrongRFUPackage:
 					return "CertificateFail";
 				case FirmwareUpdateManagerFirmwareUpdateIdleStatus.FailedToPrepareUpdateBattery:
 					return "BatteryFail";
@@ -906,7 +906,7 @@ namespace Gandalf.ROS.RFU.States
 				message3 = IsBinaural ? Strings.RFUInstallationErrorAllNormalText : Strings.RFUInstallationErrorAllNormalTextSingle;			
 			}
 			else if (Error != null && FirmwareUpdateError != null 
-						&& FirmwareUpdateError.IdleStatus == FirmwareUpdateManagerFirmwareUpdateIdleStatus.InvalidUpdateCertificate)
+						&& FirmwareUpdateError.IdleStatus == FirmwareUpdateManagerFirmwareUpdateIdleStatus.FailedCertificateError)
 			{
 				message1 = Strings.RFUInstallationFailedText;
 				message2 = Strings.CompatibilityHeader2;
@@ -926,7 +926,7 @@ namespace Gandalf.ROS.RFU.States
 
 				// When the failure happened on the first package, both sides are shown as pending
 				// without tint, which matches the text saying the rollback succeeded.
-				SetConnectionStatus(HearingInstrumentState.RfuPending, HearingInstrumentState.RfuPending, false);
+				SetConnectionStatus(HearingInstrumentState.Connecting, HearingInstrumentState.Connecting, false);
 				connectionProgressElement.ConnectionStatus.Success = false;
 			}
 

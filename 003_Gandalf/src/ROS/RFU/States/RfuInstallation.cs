@@ -42,7 +42,7 @@ namespace Gandalf.ROS.RFU.States
             {
                 // Phase is set before progress callbacks arrive, so a first report of Preparing
                 // does not raise a phase event.
-                updatePhase = FirmwareUpdateManagerFirmwareUpdatePhase.Preparing;
+                updatePhase = FirmwareUpdateManagerFirmwareUpdatePhase.Initialising;
                 // The started flag is saved to the cache before the device is touched, so an
                 // interrupted install can be detected from the cache afterwards.
                 StateData.InstallationStarted = true;
@@ -84,7 +84,7 @@ namespace Gandalf.ROS.RFU.States
             // Early exit reports nothing to the cloud: taken when the run was aborted, or when a
             // firmware error exists that is neither an invalid bootloader nor critical. The job
             // stays in the cache with InstallationStarted cleared and the battery-abort flag set.
-            if (CloudStatus == RfuInstallationStatus.Aborted || (FirmwareUpdateError != null && FirmwareUpdateError.IdleStatus != FirmwareUpdateManagerFirmwareUpdateIdleStatus.InvalidBootLoader && !CriticalErrorHasOccurred))
+            if (CloudStatus == RfuInstallationStatus.Aborted || (FirmwareUpdateError != null && FirmwareUpdateError.IdleStatus != FirmwareUpdateManagerFirmwareUpdateIdleStatus.FailedHINotFoundInDFUMode && !CriticalErrorHasOccurred))
             {
                 StateData.InstallationStarted = false;
                 StateData.InstallationAbortedFromBatteryFailure = true;
@@ -230,7 +230,7 @@ namespace Gandalf.ROS.RFU.States
             {
                 switch(FirmwareUpdateError.IdleStatus)
                 {
-                    case FirmwareUpdateManagerFirmwareUpdateIdleStatus.InvalidBootLoader:
+                    case FirmwareUpdateManagerFirmwareUpdateIdleStatus.FailedHINotFoundInDFUMode:
                     {
                         status = RFUStatus.RFU_STATE_FAILED_BOOTLOADER;
                         break;
@@ -262,10 +262,10 @@ namespace Gandalf.ROS.RFU.States
             {
                 // Entering Applying means preparing has finished; entering Writing is reported as
                 // WritingCompleted. Other phases only update the stored phase.
-                case FirmwareUpdateManagerFirmwareUpdatePhase.Applying:
+                case FirmwareUpdateManagerFirmwareUpdatePhase.WritingCertificate:
                     Evaluate(EventNames.PreparingCompleted);
                     break;
-                case FirmwareUpdateManagerFirmwareUpdatePhase.Writing:
+                case FirmwareUpdateManagerFirmwareUpdatePhase.CompletingUpdate:
                     Evaluate(EventNames.WritingCompleted);
                     break;
             }

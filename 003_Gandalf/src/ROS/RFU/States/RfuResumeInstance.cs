@@ -173,8 +173,8 @@ namespace Gandalf.ROS.RFU.States
 
             // Any mode other than Normal counts as needing a reboot. RebootNeeded and InNormalMode
             // are therefore always opposites after setup.
-            this.RebootNeeded = mode == FirmwareUpdateManagerHIMode.Normal ? false : true;
-            this.InNormalMode = mode == FirmwareUpdateManagerHIMode.Normal;
+            this.RebootNeeded = mode == FirmwareUpdateManagerHIMode.HIFoundInNormalMode ? false : true;
+            this.InNormalMode = mode == FirmwareUpdateManagerHIMode.HIFoundInNormalMode;
 
             this.Model.Evaluate(this, "InitCompleted");
         }
@@ -238,7 +238,7 @@ namespace Gandalf.ROS.RFU.States
             var watch = new System.Diagnostics.Stopwatch();
             watch.Start();
 
-            var mode = FirmwareUpdateManagerHIMode.InRFUMode;
+            var mode = FirmwareUpdateManagerHIMode.HIFoundInDFUMode;
             var rfuFlowMgr = Mvx.GetSingleton<RfuFlowManager>();
             // A do-while loop, so the mode is queried at least once even if the timeout has
             // already passed. There is no delay between queries.
@@ -246,12 +246,12 @@ namespace Gandalf.ROS.RFU.States
             {
                 mode = await rfuFlowMgr.GetWorstHiModeForPairedHearingInstruments();
             }
-            while (mode == FirmwareUpdateManagerHIMode.InRFUMode && (timeOut > watch.Elapsed));
+            while (mode == FirmwareUpdateManagerHIMode.HIFoundInDFUMode && (timeOut > watch.Elapsed));
             
             // RebootFailed is only true when the timeout ends the loop while update mode is still
             // reported. Any other non-Normal mode leaves both flags false.
-            this.RebootFailed = mode == FirmwareUpdateManagerHIMode.InRFUMode;
-            this.InNormalMode = mode == FirmwareUpdateManagerHIMode.Normal;
+            this.RebootFailed = mode == FirmwareUpdateManagerHIMode.HIFoundInDFUMode;
+            this.InNormalMode = mode == FirmwareUpdateManagerHIMode.HIFoundInNormalMode;
 
             this.Model.Evaluate(this, "WaitingForRebootCompleted");
         }
@@ -652,7 +652,7 @@ namespace Gandalf.ROS.RFU.States
         /// </summary>
         private PelnoDor? ColorForConnectionState(HearingInstrumentState state)
         {
-            return state != HearingInstrumentState.Error ? SharedThemeManager.LightTheme.Alert : (PelnoDor?) null;
+            return state != HearingInstrumentState.Paired ? SharedThemeManager.LightTheme.Alert : (PelnoDor?) null;
         }
 
         private void UpdateCenterIcon(ConnectionProgressViewModel element, IconViewModel icon)
@@ -686,10 +686,10 @@ namespace Gandalf.ROS.RFU.States
 	    {
 	        switch (hi.State)
 	        {
-	            case HearingInstrumentState.NotPaired:
-	                return HearingInstrumentState.NotPaired;
-                case HearingInstrumentState.Error:
-                    return HearingInstrumentState.Error;
+	            case HearingInstrumentState.NotUsed:
+	                return HearingInstrumentState.NotUsed;
+                case HearingInstrumentState.Paired:
+                    return HearingInstrumentState.Paired;
                 default:
 	                return HearingInstrumentState.Paired;
 	        }
@@ -702,11 +702,11 @@ namespace Gandalf.ROS.RFU.States
         {
 	        switch (hi.State)
 	        {
-		        case HearingInstrumentState.NotPaired:
-			        return HearingInstrumentState.NotPaired;
+		        case HearingInstrumentState.NotUsed:
+			        return HearingInstrumentState.NotUsed;
 	        }
 
-	        return HearingInstrumentState.Error;
+	        return HearingInstrumentState.Paired;
         }
 
         /// <summary>

@@ -81,11 +81,11 @@ namespace Gandalf.ViewModels.Common.Pages
 
 	        switch (state)
 	        {
-	            case HearingInstrumentState.NotAvailable:
+	            case HearingInstrumentState.NotUsed:
 	                device.Status = ViewModels.EntryFlow.Elements.ConnectionStatus.NotAvailable;
 	                break;
 
-	            case HearingInstrumentState.ConnectionFailed:
+	            case HearingInstrumentState.Paired:
 	                device.Status = ViewModels.EntryFlow.Elements.ConnectionStatus.ConnectionFailed;
 	                break;
 

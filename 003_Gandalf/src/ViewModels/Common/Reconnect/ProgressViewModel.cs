@@ -183,7 +183,7 @@ namespace Gandalf.ViewModels.Common.Reconnect
         }
 
         private bool IsVisible = false;
-        private HearingInstrumentState currentState = HearingInstrumentState.Disconnected;
+        private HearingInstrumentState currentState = HearingInstrumentState.Paired;
         /// <summary>
         /// Returns true and switches all three colours to the alert colour on failure; otherwise
         /// resets them to the neutral colour, so each call also repaints.
@@ -197,10 +197,10 @@ namespace Gandalf.ViewModels.Common.Reconnect
             // below Connected, or an instrument that is neither disconnected nor in debug mode
             // with zero progress while discovery is not fully connected.
             if (IsVisible && currentState < HearingInstrumentState.Connected ||
-                hearingInstrument.State != HearingInstrumentState.Disconnected &&
-                hearingInstrument.State != HearingInstrumentState.DebugMode &&
+                hearingInstrument.State != HearingInstrumentState.Paired &&
+                hearingInstrument.State != HearingInstrumentState.Connected &&
                 ProgressValue <= 0.0 &&
-                this.ProgressIdleStatus != ConnectionManagerDiscoverIdleStatus.FullyConnected)
+                this.ProgressIdleStatus != ConnectionManagerDiscoverIdleStatus.OkCompleteSystem)
             {
                 HiImageIconColor = FailureIconColor;
                 ProgressBarTintColor = FailureIconColor;
@@ -223,7 +223,7 @@ namespace Gandalf.ViewModels.Common.Reconnect
             ProgressDiscoverState = discoverState;
             ProgressIdleStatus = discoverIdleStatus;
             // Any idle status other than Scanning ends the reconnect, including failure statuses.
-            if (ProgressIdleStatus != ConnectionManagerDiscoverIdleStatus.Scanning)
+            if (ProgressIdleStatus != ConnectionManagerDiscoverIdleStatus.NotIdle)
             {
                 IsVisible = false;
                 ReconnectHasFinished.Raise(this, EventArgs.Empty);
@@ -247,7 +247,7 @@ namespace Gandalf.ViewModels.Common.Reconnect
                 {
                     // A reconnect starts only on a transition from Disconnected or Connecting to
                     // Connected for this side.
-                    if ((currentState == HearingInstrumentState.Disconnected || currentState == HearingInstrumentState.Connecting) && hi.State == HearingInstrumentState.Connected)
+                    if ((currentState == HearingInstrumentState.Paired || currentState == HearingInstrumentState.Connecting) && hi.State == HearingInstrumentState.Connected)
                     {
                         Icon.IconName = ProgressSide == HearingInstrumentSide.Left ? "con_hearingaid_left_m" : "con_hearingaid_right_m";
                         Icon.NormalColor = this.SuccessIconColor;

@@ -202,7 +202,7 @@ namespace Gandalf.ViewModels.EntryFlow.Elements
             switch(Configuration)
             {
                 // Monaural Left
-                case HearingSystemConfiguration.MONAURAL_LEFT:
+                case HearingSystemConfiguration.MonauralLeft:
                     if(LeftHearingInstrument is InCompleteBleScanHIItem)
                     {
                         LeftHearingInstrument.IsMissing = true;
@@ -211,7 +211,7 @@ namespace Gandalf.ViewModels.EntryFlow.Elements
                     break;
 
                 // Monaural Right
-                case HearingSystemConfiguration.MONAURAL_RIGHT:
+                case HearingSystemConfiguration.MonauralRight:
                     if (RightHearingInstrument is InCompleteBleScanHIItem)
                     {
                         RightHearingInstrument.IsMissing = true;
@@ -220,7 +220,7 @@ namespace Gandalf.ViewModels.EntryFlow.Elements
                     break;
 
                 // Binaural
-                case HearingSystemConfiguration.BINAURAL:
+                case HearingSystemConfiguration.Binaural:
                     if (LeftHearingInstrument is InCompleteBleScanHIItem)
                     {
                         LeftHearingInstrument.IsMissing = true;
@@ -324,7 +324,7 @@ namespace Gandalf.ViewModels.EntryFlow.Elements
         {
             get
             {
-                return Configuration == HearingSystemConfiguration.BINAURAL || Configuration == HearingSystemConfiguration.MONAURAL_LEFT;
+                return Configuration == HearingSystemConfiguration.Binaural || Configuration == HearingSystemConfiguration.MonauralLeft;
             }
         }
 
@@ -334,7 +334,7 @@ namespace Gandalf.ViewModels.EntryFlow.Elements
         {
             get
             {
-                return Configuration == HearingSystemConfiguration.BINAURAL || Configuration == HearingSystemConfiguration.MONAURAL_RIGHT;
+                return Configuration == HearingSystemConfiguration.Binaural || Configuration == HearingSystemConfiguration.MonauralRight;
             }
         }
 

@@ -146,8 +146,8 @@ namespace Gandalf.ViewModels.EntryFlow.StateMachine
 			{
                 // If we already are in discover phase (e.g., after a permission request was granted in Welcome view), navigate accordingly
                 if(ConnectionManager.DiscoverySuspended() &&
-				   (ConnectionManager.TrustedBondPhase != Model.ConnectionManagerTrustedBondPhase.NotStarted ||
-                     ConnectionManager.DiscoverIdleStatus == Model.ConnectionManagerDiscoverIdleStatus.Idle))
+				   (ConnectionManager.TrustedBondPhase != Model.ConnectionManagerTrustedBondPhase.None ||
+                     ConnectionManager.DiscoverIdleStatus == Model.ConnectionManagerDiscoverIdleStatus.OkCompleteSystem))
 				{
 					NavigateBasedOnTrustedBond(state, sourceModel);
 				}
@@ -458,7 +458,7 @@ namespace Gandalf.ViewModels.EntryFlow.StateMachine
 			if(state == EntryFlowStateEnum.Connecting ||
 			   	state == EntryFlowStateEnum.PairScanning ||
 			   	(ConnectionManager.HearingSystemDescriptor.HearingSystemSupportedStatus == Model.HearingSystemSupportedStatus.NotSupported) ||
-			    	(ConnectionManager.HearingSystemDescriptor.HearingSystemSupportedStatus == Model.HearingSystemSupportedStatus.Prohibited))
+			    	(ConnectionManager.HearingSystemDescriptor.HearingSystemSupportedStatus == Model.HearingSystemSupportedStatus.NotSupported))
 			{
 				PerformTransition(state, EntryFlowStateEnum.Compatibility, EntryFlowEventEnum.Fail, sourceModel);
 			}
@@ -503,14 +503,14 @@ namespace Gandalf.ViewModels.EntryFlow.StateMachine
 			{
 				// Reboot is needed when the bond is already verified, or when a bond is required
 				// and discovery is still busy. Otherwise the flow proceeds to Connecting.
-				if (ConnectionManager.TrustedBondPhase == Model.ConnectionManagerTrustedBondPhase.Verified 
+				if (ConnectionManager.TrustedBondPhase == Model.ConnectionManagerTrustedBondPhase.TrustedConnected 
                     || 
                     (ConnectionManager.HearingSystemDescriptor.TrustedBondRequired 
-                     && ConnectionManager.DiscoverIdleStatus != Model.ConnectionManagerDiscoverIdleStatus.Idle))
+                     && ConnectionManager.DiscoverIdleStatus != Model.ConnectionManagerDiscoverIdleStatus.OkCompleteSystem))
                 {
                     PerformTransition(state, EntryFlowStateEnum.Reboot, EntryFlowEventEnum.Next, sourceModel);
                 }
-                else if (ConnectionManager.DiscoverIdleStatus == Model.ConnectionManagerDiscoverIdleStatus.Idle)
+                else if (ConnectionManager.DiscoverIdleStatus == Model.ConnectionManagerDiscoverIdleStatus.OkCompleteSystem)
 				{
 					PerformTransition(state, EntryFlowStateEnum.Connecting, EntryFlowEventEnum.Next, sourceModel);
 				}
@@ -544,11 +544,11 @@ namespace Gandalf.ViewModels.EntryFlow.StateMachine
         void NavigateBasedOnTrustedBond(FlowStateEnum state, StateMachineViewModel sourceModel)
         {
             if (ConnectionManager.HearingSystemDescriptor.TrustedBondRequired &&
-                    ConnectionManager.TrustedBondPhase == Model.ConnectionManagerTrustedBondPhase.Confirmed)
+                    ConnectionManager.TrustedBondPhase == Model.ConnectionManagerTrustedBondPhase.NotTrustedConnected)
             {
 				PerformTransition(state, EntryFlowStateEnum.RebootInstructions, EntryFlowEventEnum.Next, sourceModel);
             }
-            else if (ConnectionManager.DiscoverIdleStatus == Model.ConnectionManagerDiscoverIdleStatus.Idle)
+            else if (ConnectionManager.DiscoverIdleStatus == Model.ConnectionManagerDiscoverIdleStatus.OkCompleteSystem)
             {
                 PerformTransition(state, EntryFlowStateEnum.Connecting, EntryFlowEventEnum.Next, sourceModel);
             }

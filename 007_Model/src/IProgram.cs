@@ -24,7 +24,7 @@ namespace Model
         bool IsAutoProgram { get; }
         bool IsFitted { get; }
         bool IsAvailable { get; }
-        Volume LastKnownMicrophoneVolume { get; }
-        Volume LastKnownDeviceVolume { get; }
+        Volume LastKnownMicrophoneVolume { get; set; }
+        Volume LastKnownDeviceVolume { get; set; }
     }
 }

@@ -9,7 +9,7 @@ namespace BLE
 {
     public enum BLEState
     {
-        Off, On
+        PoweredOff, PoweredOn
     }
 
 	public enum BLEDeviceState

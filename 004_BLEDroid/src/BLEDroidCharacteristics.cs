@@ -96,7 +96,7 @@ namespace BLE.Droid
                     throw new BLEDeviceDisconnectedException(owner);
                 if (!writeHandle.Success)
                     throw new BLEDeviceException(owner);
-                return BLEStatusCode.Success;
+                return BLEStatusCode.SUCCESS;
             }
             else
                 throw new BLEDeviceDisconnectedException(owner);
@@ -117,7 +117,7 @@ namespace BLE.Droid
                     throw new BLEDeviceException(owner);
 
                 value = data;
-                return BLEStatusCode.Success;
+                return BLEStatusCode.SUCCESS;
             }
             else
                 throw new BLEDeviceDisconnectedException(owner);
@@ -134,7 +134,7 @@ namespace BLE.Droid
                     throw new BLEDeviceDisconnectedException(owner);
                 if (!readHandle.Success)
                     throw new BLEDeviceException(owner);
-                return BLEStatusCode.Success;
+                return BLEStatusCode.SUCCESS;
             }
             else
                 throw new BLEDeviceDisconnectedException(owner);

@@ -7,6 +7,7 @@ using Common;
 using System.Linq;
 using Android.OS;
 using System.Text;
+using Nito.AsyncEx;
 
 namespace BLE.Droid
 {
@@ -38,7 +39,7 @@ namespace BLE.Droid
         internal BluetoothDevice device;
         internal BluetoothGatt gattDevice;
         internal bool disconnected = false;
-        private BLEBondState bondedState = BLEBondState.Unknown;
+        private BLEBondState bondedState = BLEBondState.Unavailable;
         public enum FailedReconnectState
         {
             Normal,
@@ -379,7 +380,7 @@ namespace BLE.Droid
                     }
                     await System.Threading.Tasks.Task.Run(() =>
                     {
-                        // Polls every 2.5 seconds; a fall back to NotBonded retries CreateBond,
+                        // Polls every 2.5 seconds; a fall back to Unbounded retries CreateBond,
                         // and the loop ends on bond, on disconnect or on failure.
                         while (con && State == BLEDeviceState.Connected && BondedState != BLEBondState.Bonded)
                         {
@@ -387,7 +388,7 @@ namespace BLE.Droid
 
                             Tracer.Trace($"Current State {State} - {BondedState} - {con}");
 
-                            if (BondedState == BLEBondState.NotBonded)
+                            if (BondedState == BLEBondState.Unbounded)
                                 device.CreateBond();
 
                             bondStateHandle.Reset();
@@ -412,10 +413,10 @@ namespace BLE.Droid
                 Tracer.Trace($"{UUID} BondedState {tmp}");
                 switch (tmp)
                 {
-                    case Bond.None: return BLEBondState.NotBonded;
+                    case Bond.None: return BLEBondState.Unbounded;
                     case Bond.Bonding: return BLEBondState.Bonding;
                     case Bond.Bonded: return BLEBondState.Bonded;
-                    default: return BLEBondState.Unknown;
+                    default: return BLEBondState.Unavailable;
                 }
             }
         }
@@ -530,7 +531,7 @@ namespace BLE.Droid
             {
                 if(gattDevice != null)
                 { 
-                    if(owner.State == BLEState.On)
+                    if(owner.State == BLEState.PoweredOn)
                     {
                         var state = owner.bluetoothManager.GetConnectionState(device, ProfileType.Gatt);
                         switch (state)
@@ -607,7 +608,7 @@ namespace BLE.Droid
                             bondStateHandle.Set();
                             mtuSizeHandler.Set();
 
-                            if (owner.State == BLEState.On)
+                            if (owner.State == BLEState.PoweredOn)
                             {
                                 // wait for central manager...
                                 using (Android.OS.Handler h = new Android.OS.Handler(Android.OS.Looper.MainLooper))

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Android.Bluetooth;
 using Java.Lang.Reflect;
-using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Runtime;
@@ -57,7 +56,7 @@ namespace BLE.Droid
 
         /// <summary>
         /// A null manager or adapter leaves bluetoothAdapter null and registers no receivers; State
-        /// then reports Unavailable.
+        /// then reports PoweredOff.
         /// </summary>
         void InitBluetoothAdapter()
         {
@@ -307,7 +306,7 @@ namespace BLE.Droid
                 if (bluetoothAdapter != null && bluetoothAdapter.State == Android.Bluetooth.State.On)
                     return BLEState.PoweredOn;
 
-                return BLEState.Unavailable;
+                return BLEState.PoweredOff;
             }
         }
 

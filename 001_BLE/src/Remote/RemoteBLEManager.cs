@@ -460,9 +460,9 @@ namespace BLE.Remote
             {
 
                 if (manager.State == ManagerState.CONNECTED)
-                    return BLEState.On;
+                    return BLEState.PoweredOn;
 
-                return BLEState.Off;
+                return BLEState.PoweredOff;
             }
         }
 

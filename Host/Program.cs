@@ -1,0 +1,42 @@
+using System;
+using Android.Content;
+using MvvmCross.Core.ViewModels;
+using MvvmCross.Platform;
+
+namespace Host
+{
+    public static class Program
+    {
+        public const string PackageName = "com.example.hearing";
+
+        public static int Main(string[] args)
+        {
+            if (args.Length != 1)
+            {
+                Console.Error.WriteLine("usage: Host <data folder>");
+                return 2;
+            }
+            var context = new Context(args[0], PackageName);
+            using (var session = new HostSession())
+            {
+                Console.WriteLine(HostSession.Help);
+                Console.WriteLine(session.Run(() => Start(session, context)));
+                while (!session.Ended)
+                {
+                    Console.Write("> ");
+                    var line = Console.ReadLine();
+                    if (line == null)
+                        break;
+                    Console.WriteLine(session.Execute(line));
+                }
+            }
+            return 0;
+        }
+
+        /// <summary>The start, run on the UI thread: the platform's setup, then the app's first screen.</summary>
+        public static void Start(HostSession session, Context context)
+        {
+            Mvx.Resolve<IMvxAppStart>().Start();
+        }
+    }
+}

@@ -86,7 +86,7 @@ namespace Cloud
             return item;
         }
 
-        public ActionQueueItem Enqueue(Delegate method, object[] parameters)
+        public ActionQueueItem Enqueue(Delegate method, params object[] parameters)
         {
             var item = new ActionQueueItem(method, parameters);
             _innerQueue.Enqueue(item);

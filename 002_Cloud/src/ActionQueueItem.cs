@@ -82,6 +82,11 @@ namespace Cloud
             return parameterValues?.Select((p, i) => ConvertWeaklyTypedValue(p, parmInfos[i].ParameterType));
         }
 
+        private static object ConvertWeaklyTypedValue(object value, Type type)
+        {
+            return value == null || IsInstanceOfType(type, value) ? value : Newtonsoft.Json.Linq.JToken.FromObject(value).ToObject(type);
+        }
+
         private static bool IsInstanceOfType(Type type, object obj)
         {
             return obj != null && type.GetTypeInfo().IsAssignableFrom(obj.GetType().GetTypeInfo());

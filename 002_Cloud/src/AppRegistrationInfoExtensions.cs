@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ReSound.XPlatform.CloudAgentMobile.Models;
-using ReSound.XPlatform.CloudCommonData;
-using ReSound.XPlatform.CloudCommonData.Models;
 
 namespace Cloud
 {

@@ -5,11 +5,10 @@ using ReSound.XPlatform.CloudCommonData.Models;
 using ReSound.XPlatform.CloudAgentMobile;
 using ReSound.XPlatform.CloudAgentMobile.Models;
 using ReSound.XPlatform.Helpers;
-using ReSound.XPlatform.CommonDataFormatAPI;
 using ReSound.XPlatform.CommonDataFormatAPI.Models;
-using ReSound.XPlatform.BleIdentifier;
 
 using Common;
+using Nito.AsyncEx;
 
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -1604,7 +1603,7 @@ namespace Cloud
                 // values are saved but never flushed here.
                 var lastFitted = settings.SettingsManager.GetUserSettingAsInt(
                         $"{Configuration.CloudUrl}{LastFittedIdSettingsName}");
-                if (hiInfo.LastFittedId != lastFitted)
+                if ((int)hiInfo.LastFittedId != lastFitted)
                 {
                     // Save last fitted id
                     settings.SettingsManager.SetUserSetting(

@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using Common;
 using Model;
 using Persistence;
-using ReSound.XPlatform.CommonDataFormatAPI;
-using Agent = ReSound.XPlatform.CloudAgentMobile.CloudAgentMobile;
 
 namespace Cloud
 {

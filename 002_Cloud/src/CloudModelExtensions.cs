@@ -261,7 +261,7 @@ namespace Cloud
                 Description = model.Description,
                 LastFittedID = model.LastFittedID,
                 RFTID = model.RFTID,
-                RFTStatus = model.RFTStatus,
+                RFTStatus = (RFTStatus)model.RFTStatus,
                 HiRight = hiRight,
                 HiLeft = hiLeft,
                 ReceivedDate = model.ReceivedDate,

@@ -1,4 +1,3 @@
-using ReSound.XPlatform.Helpers;
 using System;
 using System.Security;
 using ReSound.XPlatform.CloudCommonData;

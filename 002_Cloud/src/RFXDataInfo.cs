@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using ReSound.XPlatform.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
 using ReSound.XPlatform.CloudCommonData;
 using ReSound.XPlatform.CloudCommonData.Models;
-using ReSound.XPlatform.CommonDataFormatAPI;
 using ReSound.XPlatform.CommonDataFormatAPI.Models;
 using ReSound.XPlatform.Helpers;
 

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using ReSound.XPlatform.CloudAgentMobile.Models;
 using ReSound.XPlatform.CloudCommonData;
 using ReSound.XPlatform.CloudCommonData.Models;
-using ReSound.XPlatform.CommonDataFormatAPI;
 using ReSound.XPlatform.CommonDataFormatAPI.Models;
 
 namespace Cloud

@@ -1,5 +1,4 @@
 using System;
-using ReSound.XPlatform.CloudCommonData;
 using ReSound.XPlatform.Helpers;
 using Model.Consent;
 

@@ -1,6 +1,4 @@
-using ReSound.XPlatform.CloudCommonData.Models;
 using Model;
-using ReSound.XPlatform.CommonDataFormatAPI.Models;
 
 namespace Cloud
 {

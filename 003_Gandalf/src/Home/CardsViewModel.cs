@@ -1,4 +1,3 @@
-using Acr.UserDialogs;
 using Common.Tracking;
 using Gandalf.Home.SmartAdjust;
 using Gandalf.Managers.CallManager;
@@ -9,7 +8,6 @@ using Gandalf.ViewModels.Home.Cards;
 using Model;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
-using MvvmCross.Plugins.Messenger;
 using MvvmCross.Localization;
 using System;
 using System.Collections.Generic;

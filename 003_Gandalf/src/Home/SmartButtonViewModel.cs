@@ -2,7 +2,6 @@ using Gandalf.Home.SmartAdjust;
 using MvvmCross.Core.ViewModels;
 using ReSound.XPlatform.Helpers;
 using System;
-using MvvmCross.Binding.Bindings.SourceSteps;
 using MvvmCross.Platform.WeakSubscription;
 using Gandalf.Nudging;
 using MvvmCross.Platform;

@@ -20,10 +20,19 @@ namespace Gandalf.NavigationFlow
         /// Initializes a new instance of the <see cref="Gandalf.NavigationFlow.NavigationFlowAttribute"/> class.
         /// </summary>
         /// <param name="isPartOfNavigation">If set to <c>true</c> is part of navigation.</param>
-        public NavigationFlowAttribute(bool isPartOfNavigation = true) 
+        /// <summary>
+        /// True for the first view of a flow, and for a view whose flow may be closed from it.
+        /// </summary>
+        public bool IsEntryPoint { get; private set; }
+
+        public bool IsCloseable { get; private set; }
+
+        public NavigationFlowAttribute(bool isPartOfNavigation = true, bool isEntryPoint = false, bool isCloseable = false) 
         {
             // False excludes the view model from the flow even though it carries the attribute.
             IsPartOfNavigation = isPartOfNavigation;
+            IsEntryPoint = isEntryPoint;
+            IsCloseable = isCloseable;
         }
     }
 }

@@ -80,6 +80,42 @@ namespace Gandalf.ROS
             RftCache.Save();
         }
 
+        /// <summary>
+        /// The professional's message is downloaded once and kept in the cache; a failed download
+        /// shows the error with a retry button.
+        /// </summary>
+        protected override async Task<PageElementViewModel[]> CreateItemsAsync()
+        {
+            HIUpdateItemViewModel vm = RftCache.GetByRftId(RftId);
+            if (vm == null)
+                return CreateExceptionItems("No RFT found matching id " + RftId);
+
+            try
+            {
+                if (DemoModeHelper.IsInDemoMode)
+                    CreateDemoModeData(vm);
+                else if (vm.DetailsInfo == null)
+                {
+                    DetailsInfo = await CloudManager.GetRFTDataAsync(RftId, vm.RFXInfo.HiRight, vm.RFXInfo.HiLeft);
+                    vm.DetailsInfo = DetailsInfo;
+                    RftCache.Save();
+                }
+                else
+                    DetailsInfo = vm.DetailsInfo;
+            }
+            catch (Exception ex)
+            {
+                HandleDownloadException(vm);
+                ConfigureButtonsForDownloadError();
+                return CreateExceptionItems(ex);
+            }
+
+            var result = CreateRFTElements(vm);
+            await DisplayLinkedRSR(vm, result);
+            DisplayButtons(vm);
+            return result.ToArray();
+        }
+
         List<PageElementViewModel> CreateRFTElements(HIUpdateItemViewModel vm)
         {
             var receivedElement = new ReceivedPageElementViewModel(null,

@@ -20,7 +20,6 @@ using Resources;
 using ReSound.XPlatform.Common;
 using Gandalf.Classes;
 using ReSound.XPlatform.CloudCommonData;
-using ReSound.XPlatform.Model;
 using ReSound.XPlatform.Helpers;
 using Gandalf.ViewModels.EntryFlow;
 using Gandalf.ViewModels.Nudging;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform.Platform;
 using MvvmCross.Platform.Core;
-using MvvmCross.Core.Platform;
 using MvvmCross.Core.Views;
 using MvvmCross.Platform;
 

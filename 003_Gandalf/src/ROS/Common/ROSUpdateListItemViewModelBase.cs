@@ -5,8 +5,6 @@ using Gandalf.ROS.Common;
 using MvvmCross.Core.ViewModels;
 using Newtonsoft.Json;
 using ReSound.XPlatform.CloudCommonData.Models;
-using ReSound.XPlatform.CloudCommonData.Util;
-using ReSound.XPlatform.Common.Log;
 
 namespace Gandalf.ROS.Common
 {

@@ -5,7 +5,6 @@ using Gandalf.ViewModels.EntryFlow.Elements;
 using ConnectionProgressViewModel = Gandalf.ViewModels.EntryFlow.Elements.ConnectionProgressViewModel;
 using Newtonsoft.Json;
 using ReSound.XPlatform.CloudCommonData.Models;
-using ReSound.XPlatform.Common.Log;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -20,7 +20,6 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using MvvmCross.Platform.Platform;
-using MvvmCross.Platform.IoC;
 using ConnectionStatusViewModel = Gandalf.ViewModels.EntryFlow.Elements.ConnectionProgressViewModel;
 
 namespace Gandalf.ROS.InstallRfx

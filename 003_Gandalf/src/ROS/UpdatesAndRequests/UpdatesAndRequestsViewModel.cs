@@ -92,6 +92,23 @@ namespace Gandalf.ROS.UpdatesAndRequests
 
         private bool CreateItemsFailed { get; set; }
 
+        /// <summary>
+        /// A failed load shows the cloud-unavailable page and stops later refreshes.
+        /// </summary>
+        protected override async Task<PageElementViewModel[]> CreateItemsAsync()
+        {
+            try
+            {
+                CreateItemsFailed = false;
+                return await CreateItemsAsync(CancellationToken.None);
+            }
+            catch (Exception)
+            {
+                CreateItemsFailed = true;
+                return RosStylingHelper.CreateCloudUnavailableElements().ToArray();
+            }
+        }
+
         private async Task<PageElementViewModel[]> CreateItemsAsync(CancellationToken cancelToken)
         {
             var hm = await Singleton.Get<IHearingModel>();

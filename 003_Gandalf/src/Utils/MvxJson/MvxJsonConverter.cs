@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using MvvmCross.Platform;
-using MvvmCross.Platform.IoC;
 using MvvmCross.Platform.Platform;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;

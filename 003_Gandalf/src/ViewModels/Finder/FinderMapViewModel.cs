@@ -3,7 +3,6 @@ using Gandalf.ViewModels.Favorites;
 using Model;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
-using Plugin.Geofence;
 using Newtonsoft.Json;
 using Persistence;
 using Plugin.Geolocator.Abstractions;

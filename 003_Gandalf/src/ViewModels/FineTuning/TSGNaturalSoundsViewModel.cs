@@ -8,7 +8,6 @@ using Model;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
 using Newtonsoft.Json;
-using ReSound.XPlatform.Common.DataTypes;
 
 namespace Gandalf.ViewModels.FineTuning
 {

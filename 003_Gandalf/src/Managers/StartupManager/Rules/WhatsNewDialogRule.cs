@@ -1,7 +1,6 @@
 using Gandalf.ViewModels;
 using System.Threading.Tasks;
 using MvvmCross.Core.Navigation;
-using MvvmCross.Binding.Combiners;
 
 namespace Gandalf.Managers.StartupManager.Rules
 {

@@ -17,7 +17,7 @@ namespace Host
                 return 2;
             }
             var context = new Context(args[0], PackageName);
-            using (var session = new HostSession())
+            using (var session = new Presenter())
             {
                 Console.WriteLine(HostSession.Help);
                 Console.WriteLine(session.Run(() => Start(session, context)));
@@ -36,7 +36,14 @@ namespace Host
         /// <summary>The start, run on the UI thread: the platform's setup, then the app's first screen.</summary>
         public static void Start(HostSession session, Context context)
         {
+            new Gandalf.Droid.Setup(context).Initialize();
+            Mvx.RegisterSingleton<Gandalf.IGNPresenter>((Gandalf.IGNPresenter)session);
             Mvx.Resolve<IMvxAppStart>().Start();
         }
+    }
+
+    /// <summary>The view as the app's presenter: it knows the view model shown on top.</summary>
+    public class Presenter : HostSession, Gandalf.IGNPresenter
+    {
     }
 }

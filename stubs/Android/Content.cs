@@ -1,7 +1,8 @@
 // Stands in for Xamarin.Android's Android.Content, Android.Content.Res and Android.Preferences:
 // a context kept in a data folder given by the starter (shared preferences are JSON files under
 // <data folder>/shared_prefs, loaded on first use and written on Apply, so they survive a
-// restart), broadcasts delivered to registered receivers, and no bundled raw resources.
+// restart), a files folder beside them, broadcasts delivered to registered receivers, and no
+// bundled raw resources.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,6 +33,9 @@ namespace Android.Content
         public string PackageName { get; }
 
         public Res.Resources Resources { get; } = new Res.Resources();
+
+        /// <summary>The app's private files: &lt;data folder&gt;/files.</summary>
+        public Java.IO.File FilesDir => new Java.IO.File(Path.Combine(dataFolder, "files"));
 
         public Java.Lang.Object GetSystemService(string name)
         {

@@ -1,5 +1,5 @@
-// Stands in for the Java bindings of Xamarin.Android (Java.Lang, Java.Lang.Reflect, Java.Util):
-// the base object, boxed primitives, and reflection over the stand-in's own .NET members.
+// Stands in for the Java bindings of Xamarin.Android (Java.Lang, Java.Lang.Reflect, Java.Util, Java.IO):
+// the base object, boxed primitives, reflection over the stand-in's own .NET members, and a file's path.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -103,5 +103,15 @@ namespace Java.Util
         public static UUID FromString(string name) => new UUID(Guid.Parse(name));
 
         public override string ToString() => value.ToString();
+    }
+}
+
+namespace Java.IO
+{
+    public sealed class File : Java.Lang.Object
+    {
+        public File(string path) { AbsolutePath = System.IO.Path.GetFullPath(path); }
+
+        public string AbsolutePath { get; }
     }
 }

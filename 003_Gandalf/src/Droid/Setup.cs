@@ -1,0 +1,77 @@
+using System.Resources;
+using Android.Content;
+using BLE;
+using BLE.Droid;
+using Cloud;
+using Common;
+using Common.ErrorHandling;
+using Gandalf.Classes;
+using Gandalf.Consent;
+using Gandalf.Features.WhatsNew.Data.Implementations;
+using Gandalf.Location;
+using Gandalf.Managers.AIAssistantManager;
+using Gandalf.Managers.CallManager;
+using Gandalf.Managers.NotificationPermission;
+using Gandalf.NotificationPermission;
+using Gandalf.ROS.Common;
+using Gandalf.ViewModels.Common;
+using Gandalf.ViewModels.EntryFlow;
+using Geofence.Plugin;
+using Model;
+using Model.Consent;
+using MvvmCross.Platform;
+using Persistence;
+using Persistence.Droid;
+
+namespace Gandalf.Droid
+{
+    /// <summary>
+    /// The platform's part of the start: registers what the app resolves but does not register
+    /// itself (through Singleton where callers use Singleton, else through Mvx), then builds and
+    /// initialises the app. The view registers IGNPresenter and the view dispatcher.
+    /// </summary>
+    public class Setup
+    {
+        private readonly Context context;
+
+        public Setup(Context context)
+        {
+            this.context = context;
+        }
+
+        public App Initialize()
+        {
+            Singleton.Set<IPersistenceManager>(new PersistenceDroidManagerFactory(context));
+            Singleton.Set<LogManager>(new LazySingletonFactory(() => new LogManager(new DialogMessagePresenter())));
+            Singleton.Set<IBLEManager>(new BLEDroidManagerFactory(context));
+            Singleton.Set<IConsentManager>(new LazySingletonFactory(() => new ConsentManager()));
+            Singleton.Set<ResourceManager>(new LazySingletonFactory(() => new SettingsResourceManager()));
+
+            var files = new FileSystemAdapter(context.FilesDir.AbsolutePath);
+            var network = new NetworkMonitor();
+            Singleton.Set<CloudManager>(new CloudManagerFactory(new CloudManagerSettings(files, Singleton.Get<IPersistenceManager>().Result, network)));
+            Mvx.RegisterSingleton<IFileSystemAdapter>(files);
+            Mvx.RegisterSingleton<INetworkMonitor>(network);
+
+            Mvx.LazyConstructAndRegisterSingleton<IWhatsNewRepository, DroidWhatsNewRepository>();
+            Mvx.LazyConstructAndRegisterSingleton<IAppInfo, AppInfo>();
+            Mvx.LazyConstructAndRegisterSingleton<INotificationPermissionManager, NotificationPermissionManager>();
+            Mvx.LazyConstructAndRegisterSingleton<IAIAssistantManager, AIAssistantManager>();
+            Mvx.LazyConstructAndRegisterSingleton<IPermissionManager, EmptyPermissionManager>();
+            Mvx.LazyConstructAndRegisterSingleton<BadgeManager, BadgeManager>();
+            Mvx.LazyConstructAndRegisterSingleton<HomeNotificationData, HomeNotificationData>();
+            Mvx.LazyConstructAndRegisterSingleton<ILocationManager, LocationManager>();
+            Mvx.LazyConstructAndRegisterSingleton<ICallManager, CallManager>();
+            Mvx.LazyConstructAndRegisterSingleton<IDeviceBondedHandler, DeviceBondedHandler>();
+            Mvx.LazyConstructAndRegisterSingleton<IEntryFlowInterface, EntryFlowInterface>();
+            Mvx.LazyConstructAndRegisterSingleton<INotificationCreationManager, NotificationCreationManager>();
+            // In Mvx only: installed in Singleton it would make the model use the fast connection manager.
+            Mvx.LazyConstructAndRegisterSingleton<IPairingProvider, PairingProvider>();
+
+            var app = new App(runningInDevice: true, runningOnDroid: true);
+            app.Initialize();
+            CrossGeofence.Initialize<CrossGeofenceListener>();
+            return app;
+        }
+    }
+}

@@ -153,11 +153,11 @@ namespace Gandalf
                 if(AllCharging && BatteryChargingSupported)
                 { 
                     // A side that is not in use counts as full, so a single instrument that is
-                    // charging can still reach ChargeComplete.
+                    // charging can still reach DisabledBatteriesFull.
                     return (LeftBatteryLevel == BatteryLevel.Full || LeftBatteryLevel == BatteryLevel.NotUsed) &&
                         (RightBatteryLevel == BatteryLevel.Full || RightBatteryLevel == BatteryLevel.NotUsed)
-                        ? HomeDisableStateEnum.ChargeComplete
-                        : HomeDisableStateEnum.Charging;
+                        ? HomeDisableStateEnum.DisabledBatteriesFull
+                        : HomeDisableStateEnum.DisabledBatteriesCharging;
                 } else if( BootFromCharging ) return HomeDisableStateEnum.WaitForBoot;	  
                 else return HomeDisableStateEnum.Enabled;
             }
@@ -184,8 +184,8 @@ namespace Gandalf
                 } else if( LeftSideIsCharging && RightSideIsCharging)
                 {
                     return LeftBatteryLevel == BatteryLevel.Full && RightBatteryLevel == BatteryLevel.Full
-                        ? HomeDisableStateEnum.ChargeComplete
-                        : HomeDisableStateEnum.Charging;
+                        ? HomeDisableStateEnum.DisabledBatteriesFull
+                        : HomeDisableStateEnum.DisabledBatteriesCharging;
                 }
             }
 

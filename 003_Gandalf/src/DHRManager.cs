@@ -121,7 +121,7 @@ namespace Gandalf
         /// </summary>
         private void AttachToHearingInstrumentsChanges(IHearingSystem newHearingSystem)
         {
-            newHearingSystem.HearingInstruments.ForEach(hi => hi.PropertyChanged += HiPropertyChanged);
+            newHearingSystem.HearingInstruments.ToList().ForEach(hi => hi.PropertyChanged += HiPropertyChanged);
         }
     }
 }

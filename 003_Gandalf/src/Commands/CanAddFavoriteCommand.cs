@@ -58,9 +58,9 @@ namespace Gandalf.Commands
                 programManager.GetCurrentSelectedProgram().IsStreamingProgram)
             {
                 var callManager = Mvx.GetSingleton<ICallManager>();
-                DialogViewModel.ShowDialog(title: Strings.FavoriteDetailsLocationNotAvailableTitle, description:
+                DialogViewModel.ShowDialog(title: Strings.FavoriteDetailsLocationNotAvailableTitle, message:
                                 callManager.IsInCall ? Strings.FavoriteDetailsAddNotAvailablePhoneCallBody : Strings.FavoriteDetailsAddNotAvailableAudioStreamingBody,
-                                width: float.NaN, placement: DialogPlacement.NotSet, dismissTarget: null, hasDismissButton: false, placementDone: null, isHorizontal: true);
+                                dPlacement: DialogPlacement.NotSet, orientation: GNOrientation.Horizontal);
             }
             else
             {
@@ -83,28 +83,28 @@ namespace Gandalf.Commands
                     result = _favoriteManager.CanAddFavorite();
                     if (result == FavoriteManager.AddFavoriteEnumStatus.InAutoProgram)
                     {
-                        DialogViewModel.ShowDialog(title: Strings.ProgramOverviewTitleAddFavorite, description: Strings.ProgramOverviewMessageAddFavoriteError,
-                            width: float.NaN, placement: DialogPlacement.NotSet, dismissTarget: null, hasDismissButton: false, placementDone: null, isHorizontal: true);
+                        DialogViewModel.ShowDialog(title: Strings.ProgramOverviewTitleAddFavorite, message: Strings.ProgramOverviewMessageAddFavoriteError,
+                            dPlacement: DialogPlacement.NotSet, orientation: GNOrientation.Horizontal);
                     }
                     else if (result == FavoriteManager.AddFavoriteEnumStatus.InDAI)
                     {
-                        DialogViewModel.ShowDialog(title: Strings.ProgramOverviewTitleAddFavorite, description: Strings.ProgramOverviewMessageAddFavoriteError,
-                            width: float.NaN, placement: DialogPlacement.NotSet, dismissTarget: null, hasDismissButton: false, placementDone: null, isHorizontal: true);
+                        DialogViewModel.ShowDialog(title: Strings.ProgramOverviewTitleAddFavorite, message: Strings.ProgramOverviewMessageAddFavoriteError,
+                            dPlacement: DialogPlacement.NotSet, orientation: GNOrientation.Horizontal);
                     }
                     else if (result == FavoriteManager.AddFavoriteEnumStatus.IsNotConnectedToHI)
                     {
-                        DialogViewModel.ShowDialog(title: Strings.ProgramOverviewTitleAddFavorite, description: Strings.ProgramOverviewMessageAddFavoriteError,
-                            width: float.NaN, placement: DialogPlacement.NotSet, dismissTarget: null, hasDismissButton: false, placementDone: null, isHorizontal: true);
+                        DialogViewModel.ShowDialog(title: Strings.ProgramOverviewTitleAddFavorite, message: Strings.ProgramOverviewMessageAddFavoriteError,
+                            dPlacement: DialogPlacement.NotSet, orientation: GNOrientation.Horizontal);
                     }
                     else if (result == FavoriteManager.AddFavoriteEnumStatus.TwoDifferentPrograms)
                     {
-                        DialogViewModel.ShowDialog(title: Strings.ProgramOverviewTitleAddFavorite, description: Strings.ProgramOverviewMessageAddFavoriteError,
-                            width: float.NaN, placement: DialogPlacement.NotSet, dismissTarget: null, hasDismissButton: false, placementDone: null, isHorizontal: true);
+                        DialogViewModel.ShowDialog(title: Strings.ProgramOverviewTitleAddFavorite, message: Strings.ProgramOverviewMessageAddFavoriteError,
+                            dPlacement: DialogPlacement.NotSet, orientation: GNOrientation.Horizontal);
                     }
                     else if (result == FavoriteManager.AddFavoriteEnumStatus.MaximumNumberExceeded)
                     {
-                        DialogViewModel.ShowDialog(title: Strings.ProgramOverviewTitleAddFavorite, description: Strings.ProgramOverviewMessageMaxExceed,
-                            width: float.NaN, placement: DialogPlacement.NotSet, dismissTarget: null, hasDismissButton: false, placementDone: null, isHorizontal: true);
+                        DialogViewModel.ShowDialog(title: Strings.ProgramOverviewTitleAddFavorite, message: Strings.ProgramOverviewMessageMaxExceed,
+                            dPlacement: DialogPlacement.NotSet, orientation: GNOrientation.Horizontal);
                      }
                     else if (result == FavoriteManager.AddFavoriteEnumStatus.IsPossible)
                     {

@@ -310,19 +310,19 @@ namespace Gandalf.Home
         private void Connected()
         {
             CenterUnmuteButtonVisible = false;
-            SmartButtons.ForEach(x => x.Connected());
+            SmartButtons.ToList().ForEach(x => x.Connected());
         }
 
         private void Muted()
         {
             CenterUnmuteButtonVisible = true;
-            SmartButtons.ForEach(x => x.Muted());
+            SmartButtons.ToList().ForEach(x => x.Muted());
         }
 
         private void Disabled()
         {
             CenterUnmuteButtonVisible = false;
-            SmartButtons.ForEach(x => x.Disabled());
+            SmartButtons.ToList().ForEach(x => x.Disabled());
         }
 
         public int AvailableProgramDefinitionIndex { get; set; }

@@ -230,12 +230,12 @@ namespace Gandalf.Home
         {
             base.MixInStateChanged(instrument);
             RefelectDeviceVisibility();
-            AdjustVolumes(updateUi: true);
+            AdjustVolumes(force: true);
         }
 
         private void RefelectDeviceVisibility()
         {
-            owner.DeviceVisible = HearingSystem.GetDeviceVisibility(allowMixWithBothSpeakers: true);
+            owner.DeviceVisible = HearingSystem.GetDeviceVisibility(forMixedIn: true);
         }
 
         #endregion

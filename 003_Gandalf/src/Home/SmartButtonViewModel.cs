@@ -108,7 +108,7 @@ namespace Gandalf.Home
                             // button's nudge item and for the all-quick-buttons item.
                             if (selected != value)
                             {
-                                NudgingManager.IncrementUseCount(Adjustment.NudgeItem);
+                                NudgingManager.IncrementUseCount((NudgeItem)Adjustment.NudgeItem);
                                 NudgingManager.IncrementUseCount(NudgeItem.QuickButtonsAll);
                             }
                         }

@@ -22,7 +22,9 @@ namespace Gandalf.Nudging
     public enum NudgeDirection
     {
         Vertical = 0,
-        Horizontical = 1
+        Horizontical = 1,
+        Above = 2,
+        Middle = 3
     }
 
     public enum NudgeItem

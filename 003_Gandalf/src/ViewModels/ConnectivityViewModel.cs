@@ -1527,9 +1527,9 @@ namespace Gandalf.ViewModels
 
         public bool ShouldTintBatteriesDueToLevel(BatteryLevel level)
         {
-            // Tinting depends on the enum order: anything at or above FivePercent is fine. NotUsed
+            // Tinting depends on the enum order: anything at or above Half is fine. NotUsed
             // and NotConnected are explicitly excluded so they never look like a low battery.
-            if (level >= BatteryLevel.FivePercent || level == BatteryLevel.NotUsed || level == BatteryLevel.NotConnected)
+            if (level >= BatteryLevel.Half || level == BatteryLevel.NotUsed || level == BatteryLevel.NotConnected)
             {
                 return false;
             }
@@ -1723,7 +1723,7 @@ namespace Gandalf.ViewModels
                             TextPayload = Strings.WatchSystemBatteryLowNotificationBodyRight;
                         }
                     }
-                    else if ((LeftBatteryLevel == BatteryLevel.Empty && RightBatteryLevel > BatteryLevel.OnePercent))
+                    else if ((LeftBatteryLevel == BatteryLevel.Empty && RightBatteryLevel > BatteryLevel.Empty))
                     {
                         TextPayload = Strings.WatchSystemBatteryLowNotificationBodyLeft;
                         showDoNotDisturbNotification = HiLeft.BatteryChargingSupported;

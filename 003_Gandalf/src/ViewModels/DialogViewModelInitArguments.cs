@@ -54,7 +54,7 @@ namespace Gandalf.ViewModels
         }
 
 
-        public static DialogButtonViewModel CreateDefaultButton(string text, MvxCommand cmd, bool isCloseButton = true)
+        public static DialogButtonViewModel CreateDefaultButton(string text, MvxCommand cmd = null, bool isCloseButton = true)
         {
             return new DialogButtonViewModel () 
             { 

@@ -221,7 +221,7 @@ namespace Gandalf.ViewModels
 
             if (editingFavorite == false)
             {
-                if (favEnumStatus != FavoriteManager.AddFavoriteEnumStatus.Ok)
+                if (favEnumStatus != FavoriteManager.AddFavoriteEnumStatus.IsPossible)
                     return false;
             }
 
@@ -372,7 +372,7 @@ namespace Gandalf.ViewModels
             DialogViewModel.ShowDialog(
                                Strings.FavoriteDetailsDeleteFavoriteAlertTitle,
                                Strings.FavoriteDetailsDeleteFavoriteAlertMessage,
-                               CreateDialogButtons(), onDismiss: obj =>
+                               CreateDialogButtons(), completionHandler: obj =>
                                {
                                    // The screen closes whenever the dialog is dismissed, whether
                                    // the user chose cancel or delete.

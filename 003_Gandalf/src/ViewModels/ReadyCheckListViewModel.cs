@@ -507,8 +507,8 @@ namespace Gandalf.ViewModels
             {
                 header = Strings.RFXInstallationErrorNoConnectionHeader;
                 image = "checkpoint_connection";
-                title = hsConfig == HearingSystemConfiguration.Single ? Strings.RFXInstallationErrorNoConnectionTitleSingle : Strings.RFXInstallationErrorNoConnectionTitle;
-                body = hsConfig == HearingSystemConfiguration.Single ? Strings.RFXInstallationErrorNoConnectionBodySingle : Strings.RFXInstallationErrorNoConnectionBody;
+                title = (hsConfig == HearingSystemConfiguration.MonauralLeft || hsConfig == HearingSystemConfiguration.MonauralRight) ? Strings.RFXInstallationErrorNoConnectionTitleSingle : Strings.RFXInstallationErrorNoConnectionTitle;
+                body = (hsConfig == HearingSystemConfiguration.MonauralLeft || hsConfig == HearingSystemConfiguration.MonauralRight) ? Strings.RFXInstallationErrorNoConnectionBodySingle : Strings.RFXInstallationErrorNoConnectionBody;
                 ShowGeneralError = true;
 
                 ShowError(header, image, title, body);
@@ -531,13 +531,13 @@ namespace Gandalf.ViewModels
                 // are used instead of the replaceable-battery ones.
                 if (hasBatteryChargers)
                 {
-                    title = hsConfig == HearingSystemConfiguration.Single ? Strings.RFXInstallationErrorRHIBatteryTitleSingle : Strings.RFXInstallationErrorRHIBatteryTitle;
-                    body = hsConfig == HearingSystemConfiguration.Single ? Strings.RFXInstallationErrorRHIBatteryBodySingle : Strings.RFXInstallationErrorRHIBatteryBody;
+                    title = (hsConfig == HearingSystemConfiguration.MonauralLeft || hsConfig == HearingSystemConfiguration.MonauralRight) ? Strings.RFXInstallationErrorRHIBatteryTitleSingle : Strings.RFXInstallationErrorRHIBatteryTitle;
+                    body = (hsConfig == HearingSystemConfiguration.MonauralLeft || hsConfig == HearingSystemConfiguration.MonauralRight) ? Strings.RFXInstallationErrorRHIBatteryBodySingle : Strings.RFXInstallationErrorRHIBatteryBody;
                 }
                 else
                 {
-                    title = hsConfig == HearingSystemConfiguration.Single ? Strings.RFXInstallationErrorHIBatteryTitleSingle : Strings.RFXInstallationErrorHIBatteryTitle;
-                    body = hsConfig == HearingSystemConfiguration.Single ? Strings.RFXInstallationErrorHIBatteryBodySingle : Strings.RFXInstallationErrorHIBatteryBody;
+                    title = (hsConfig == HearingSystemConfiguration.MonauralLeft || hsConfig == HearingSystemConfiguration.MonauralRight) ? Strings.RFXInstallationErrorHIBatteryTitleSingle : Strings.RFXInstallationErrorHIBatteryTitle;
+                    body = (hsConfig == HearingSystemConfiguration.MonauralLeft || hsConfig == HearingSystemConfiguration.MonauralRight) ? Strings.RFXInstallationErrorHIBatteryBodySingle : Strings.RFXInstallationErrorHIBatteryBody;
                 }
                 ShowGeneralError = true;
 
@@ -625,7 +625,7 @@ namespace Gandalf.ViewModels
             if (!value.HasValue)
                 model.State = RadioButtonElementViewModel.RadioButtonState.Undefined;
             else
-                model.State = value ?? false ? RadioButtonElementViewModel.RadioButtonState.Checked : RadioButtonElementViewModel.RadioButtonState.NotChecked;
+                model.State = value ?? false ? RadioButtonElementViewModel.RadioButtonState.Selected : RadioButtonElementViewModel.RadioButtonState.Unselected;
 
             OnOkStateChanged();
         }

@@ -200,7 +200,7 @@ namespace Gandalf.ViewModels
 			if (!value.HasValue)
 				model.State = RadioButtonElementViewModel.RadioButtonState.Undefined;
 			else
-				model.State = value == true ? RadioButtonElementViewModel.RadioButtonState.Selected : RadioButtonElementViewModel.RadioButtonState.Deselected;
+				model.State = value == true ? RadioButtonElementViewModel.RadioButtonState.Selected : RadioButtonElementViewModel.RadioButtonState.Unselected;
 
 			OnOkStateChanged();
 		}
@@ -334,7 +334,7 @@ namespace Gandalf.ViewModels
 				count < 2 ? Resources.Strings.RemoteOptimizationRFXInstallationLabelNoConnectionToHISingle : Resources.Strings.RemoteOptimizationRFXInstallationLabelNoConnectionToHI,
 				buttons,
 
-				onCompletion: async (dlg) =>
+				completionHandler: async (dlg) =>
 				{
 					// Cancel only aborts when a cancellation handler was supplied. Otherwise it
 					// behaves like retry.

@@ -397,7 +397,7 @@ namespace Gandalf.ViewModels
 
             // Assigning through the ReadyCheck property disposes any previous ready check before
             // the new one takes its place.
-            ReadyCheck = new ReadyCheckListViewModel(Footer, onCompleted: new Action(() => SM.Evaluate(this, "ReadyCheckSucceeded")), pageElements: Page.PageElements, CancelAction: new Action(() => SM.Evaluate(this, "ReadyCheckCancelled")))
+            ReadyCheck = new ReadyCheckListViewModel(Footer, successHandler: new Action(() => SM.Evaluate(this, "ReadyCheckSucceeded")), pageElements: Page.PageElements, cancellationHandler: new Action(() => SM.Evaluate(this, "ReadyCheckCancelled")))
             {
                 CancelButtonCommand = new SimplePageButtonCommand(
                     new Action<PageViewModelBase>(obj => SM.Evaluate(this, "ReadyCheckCancelled")),
@@ -450,7 +450,7 @@ namespace Gandalf.ViewModels
                 Strings.RFXInstallationErrorAbortNotificationTitle,
                 message,
                 buttons,
-                onCloseComplete: onCancelConfirmationAction);
+                completionHandler: onCancelConfirmationAction);
         }
 
         public void Dispose()

@@ -327,7 +327,7 @@ namespace Gandalf.ViewModels
                     return false;
 
                 // Must be configured appropriately and not have an ongoing firmware update
-                if (hearingSystem.GetHearingSystemConfiguration() != HearingSystemConfiguration.Binaural && hearingSystem.GetHearingSystemConfiguration() != HearingSystemConfiguration.Mono)
+                if (hearingSystem.GetHearingSystemConfiguration() != HearingSystemConfiguration.Binaural && hearingSystem.GetHearingSystemConfiguration() != HearingSystemConfiguration.MonauralLeft && hearingSystem.GetHearingSystemConfiguration() != HearingSystemConfiguration.MonauralRight)
                     return false;
 
                 // Only the left instrument's state is checked, for both mono and binaural.
@@ -726,7 +726,7 @@ namespace Gandalf.ViewModels
             leftHIDataModel.FirmwareVersion = hi.Info.FirmwareRevision;
             leftHIDataModel.IsRFUEnabled = hi.IsRFUEnabled;
             leftHIDataModel.IsRFTEnabled = hi.IsRFTEnabled;
-            leftHIDataModel.LastFittedID = hi.LastFittedId.ExtractTimestampFromLastFittedID();
+            leftHIDataModel.LastFittedID = LastFittedIDUtility.ExtractTimestampFromLastFittedID(hi.LastFittedId);
 
             return leftHIDataModel;
         }
@@ -835,7 +835,7 @@ namespace Gandalf.ViewModels
             // These are the same conditions as FirmwareUpdateAllowed, checked again because the
             // command can run without the view consulting that property.
             if (!hearingModel.DemoMode &&
-                (hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Binaural || hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Mono) &&
+                (hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.Binaural || hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.MonauralLeft || hearingSystem.GetHearingSystemConfiguration() == HearingSystemConfiguration.MonauralRight) &&
                 (hearingSystem.HILeft.State == HearingInstrumentState.Connected || hearingSystem.HILeft.State == HearingInstrumentState.Connected) &&
                 !OngoingFirmwareUpdate)
             {

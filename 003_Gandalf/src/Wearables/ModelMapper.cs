@@ -546,7 +546,7 @@ namespace Gandalf.Wearables
                     message.AddBool(ModelKey.BatteryChargingSupportedRight, this.hearingSystem.HIRight.BatteryChargingSupported);                   
 
 					message.AddBool(ModelKey.InCall, GetInCallState());
-					message.AddBool(ModelKey.DeviceIsVisible, this.hearingSystem.GetDeviceVisibility());
+					message.AddBool(ModelKey.DeviceIsVisible, this.hearingSystem.GetDeviceVisibility(true));
 					message.AddModel(ModelKey.Programs, GetPrograms());
 
 					// Favorite positions follow the order of AvailableProgramDefinitions, the same
@@ -760,7 +760,7 @@ namespace Gandalf.Wearables
 				}
 				else if (key == ModelKey.DeviceIsVisible)
 				{
-					message.AddBool(key, this.hearingSystem.GetDeviceVisibility());
+					message.AddBool(key, this.hearingSystem.GetDeviceVisibility(true));
 				}
 			}
 
@@ -1069,8 +1069,8 @@ namespace Gandalf.Wearables
                                 // selected, so the index into Adjustments is a real position.
                                 // Tracking is sent before the undo is applied.
                                 WatchTracker.QuickButton(adjustment.Adjustments[selectedSmartAdjustment].EnvironmentId, (int)programInfo.Index, adjustment.Adjustments[selectedSmartAdjustment].Id, false);
-                                this.smartManager.ApplyUndoAdjustmentToInstrument(this.hearingSystem.HILeft, adjustment);
-                                this.smartManager.ApplyUndoAdjustmentToInstrument(this.hearingSystem.HIRight, adjustment);
+                                this.smartManager.ApplyUndoAdjustmentToInstrument(this.hearingSystem.HILeft, adjustment, adjustment.Adjustments[selectedSmartAdjustment]);
+                                this.smartManager.ApplyUndoAdjustmentToInstrument(this.hearingSystem.HIRight, adjustment, adjustment.Adjustments[selectedSmartAdjustment]);
                                 adjustment.SelectDefinitionWithIndex(-1);
                             }
                             else if (selectedIndexValue != selectedSmartAdjustment && selectedIndexValue != -1)
@@ -1084,7 +1084,7 @@ namespace Gandalf.Wearables
                                     this.smartManager.ApplyAdjustmentToInstrument(this.hearingSystem.HILeft, adjustment, adjustmentDef);
                                     this.smartManager.ApplyAdjustmentToInstrument(this.hearingSystem.HIRight, adjustment, adjustmentDef);
                                     adjustment.SelectDefinitionWithIndex(selectedIndexValue);
-                                    WatchTracker.QuickButton(adjustmentDef.EnvironmentId, (int)programInfo.Index, adjustmentDef.Id);
+                                    WatchTracker.QuickButton(adjustmentDef.EnvironmentId, (int)programInfo.Index, adjustmentDef.Id, true);
                                 }
                             }
                         }

@@ -30,7 +30,7 @@ namespace Gandalf.Managers.AIAssistantManager
             // Both sides are always set together.
             if (_mute)
             {
-                _volumeManager.SetMicrophoneMute(VolumeSide.All, mute: true);
+                _volumeManager.SetMicrophoneMute(VolumeSide.All, muted: true);
             }
             else
             {

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Linq;
 using Model;
 using Persistence;
 using Common.Tracking;
@@ -81,7 +82,7 @@ namespace Gandalf.Managers.TrackingManager
 
 		private void AttachToHearingInstrumentsChanges(IHearingSystem newHearingSystem)
 		{
-			newHearingSystem.HearingInstruments.ForEach(hi => hi.PropertyChanged += HiPropertyChanged);
+			newHearingSystem.HearingInstruments.ToList().ForEach(hi => hi.PropertyChanged += HiPropertyChanged);
 		}
 	}
 }

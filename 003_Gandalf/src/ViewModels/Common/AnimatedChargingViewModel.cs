@@ -8,7 +8,7 @@ using Common;
 namespace Gandalf.ViewModels.Common
 {
     /// <summary>
-    /// Drives the five dots around a battery; animation runs only while charging and below the OK
+    /// Drives the five dots around a battery; animation runs only while charging and below the Full
     /// level.
     /// </summary>
     public class AnimatedChargingViewModel : MvxViewModel
@@ -17,8 +17,8 @@ namespace Gandalf.ViewModels.Common
         {
             get
             {
-                // Relies on BatteryLevel enum ordering: levels declared before OK count as low.
-                return IsCharging && BatteryLevel < BatteryLevel.OK;
+                // Relies on BatteryLevel enum ordering: levels declared before Full count as low.
+                return IsCharging && BatteryLevel < BatteryLevel.Full;
             }
         }
 

@@ -87,7 +87,7 @@ namespace Gandalf.ViewModels.EntryFlow
                 EntryFlowEventEnum.Ok,
                 Strings.GCLocationPermissionExitButtonLabel,
                 alignment, 
-                clickAction: SetUserDialog
+                withArrow: false, action: SetUserDialog
                 );
         }
         /// <summary>
@@ -100,7 +100,7 @@ namespace Gandalf.ViewModels.EntryFlow
                 EntryFlowEventEnum.Ok,
                 Strings.GCLocationPermissionAllowButtonLabel,
                 alignment, 
-                clickAction: ShowRequestPermission                
+                withArrow: false, action: ShowRequestPermission                
                 );
         }
         /// <summary>
@@ -112,7 +112,7 @@ namespace Gandalf.ViewModels.EntryFlow
                 EntryFlowEventEnum.Ok,
                 Strings.EntryFlowPairingPrepareBody2Step3IOS,
                 alignment,
-                clickAction: GoToSettings
+                withArrow: false, action: GoToSettings
                 );
         }
         /// <summary>

@@ -235,10 +235,10 @@ namespace Gandalf.ViewModels.Favorites
 			LocationAddressLabelBackgroundColor = SharedThemeManager.LightTheme.BackgroundDialog;
 			SegmentedControlBackgroundColor = SharedThemeManager.LightTheme.SliderTrack;
 
-			LocationSegmentedViewModel = new SegmentedViewModel(
+			LocationSegmentedViewModel = new SegmentedViewModel(new[] {
 				new SegmentViewModel(SegmentedControlMapLabel, ""),
 				new SegmentViewModel(SegmentedControlSatelliteLabel, "")
-			)
+			})
 			{
 				SelectedIndex = 0,
                 TintColor = SegmentedControlColor,

@@ -289,14 +289,14 @@ namespace Gandalf.ViewModels.Favorites
 
 				var lowPassValue = favorite.LowpassCutoffFrequency;
 				var highPassValue = favorite.HighpassCutoffFrequency;
-				var naturalSoundsValue = favorite.NatucyveZosUnified;
+				var naturalSoundsValue = favorite.NatureSoundsUnified;
 				var amplitudeValue = favorite.AmplitudeModulation;
 
 				// A nature sound counts only when the value is not "Off", not blank, and the
 				// program has a default for the feature. When it is shown, the frequency controls
 				// below are not.
 				if (!string.Equals (naturalSoundsValue, "Off") && !string.IsNullOrWhiteSpace (naturalSoundsValue) && program.GetDefaultFeatureValueNameForFeatureWithName ("Tsg.NaturalSound") != null) {
-					visible |= TSGControlVisible.NatucyveZos;
+					visible |= TSGControlVisible.NatureSounds;
 
 					foreach (var natucyveZosButton in this.natucyveZos.Buttons) {
 						natucyveZosButton.Selected = naturalSoundsValue == natucyveZosButton.Value;

@@ -194,7 +194,7 @@ namespace Gandalf.ViewModels.FineTuning
 
 			if (hasSounds && featuresEnabled)
 			{
-				visibilityChanges |= TSGControlVisible.NatucyveZos;
+				visibilityChanges |= TSGControlVisible.NatureSounds;
 				this.NaturalSounds.SelectedButton(((IAdvancedFeatures)program).GetCurrentFeatureValueNameForFeatureWithName("Tsg.NaturalSound.Unified"), false);
 			}
 			else

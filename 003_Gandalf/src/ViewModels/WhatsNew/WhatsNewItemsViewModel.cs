@@ -124,7 +124,7 @@ namespace Gandalf.ViewModels.WhatsNew
             // the item count.
             FooterViewModel = FooterViewModelFactory.CreateFooter(ColorStyles.Dark);
             FooterViewModel.ButtonList.Add(prevButton);
-            FooterViewModel.AddPaginator(NumberOfSubSections, ColorStyles.LightGray, ColorStyles.WhiteDimmed);
+            FooterViewModel.AddPaginator(NumberOfSubSections, 0);
             FooterViewModel.ButtonList.Add(nxtButton);
             return FooterViewModel;
         }

@@ -65,13 +65,13 @@ namespace Gandalf.ViewModels.EntryFlow.Elements
         }
 
         /// <summary>
-        /// Status None hides the side completely, and with it the error display.
+        /// Status NotAvailable hides the side completely, and with it the error display.
         /// </summary>
         public bool Visible
         {
             get
             {
-                return status != ConnectionStatus.None;
+                return status != ConnectionStatus.NotAvailable;
             }
         }
 

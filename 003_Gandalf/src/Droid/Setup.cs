@@ -46,6 +46,9 @@ namespace Gandalf.Droid
             Singleton.Set<IBLEManager>(new BLEDroidManagerFactory(context));
             Singleton.Set<IConsentManager>(new LazySingletonFactory(() => new ConsentManager()));
             Singleton.Set<ResourceManager>(new LazySingletonFactory(() => new SettingsResourceManager()));
+            // Installed, it makes the model use the fast connection manager: the plain one refuses
+            // the bond queries that the entry flow makes on Android.
+            Singleton.Set<IPairingProvider>(new LazySingletonFactory(() => new PairingProvider()));
 
             var files = new FileSystemAdapter(context.FilesDir.AbsolutePath);
             var network = new NetworkMonitor();
@@ -65,8 +68,6 @@ namespace Gandalf.Droid
             Mvx.LazyConstructAndRegisterSingleton<IDeviceBondedHandler, DeviceBondedHandler>();
             Mvx.LazyConstructAndRegisterSingleton<IEntryFlowInterface, EntryFlowInterface>();
             Mvx.LazyConstructAndRegisterSingleton<INotificationCreationManager, NotificationCreationManager>();
-            // In Mvx only: installed in Singleton it would make the model use the fast connection manager.
-            Mvx.LazyConstructAndRegisterSingleton<IPairingProvider, PairingProvider>();
 
             var app = new App(runningInDevice: true, runningOnDroid: true);
             app.Initialize();

@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using Android.Content;
+using Common;
+using Host;
+using MvvmCross.Core.ViewModels;
+using MvvmCross.Platform;
+
+namespace Gandalf.Tests
+{
+    /// <summary>
+    /// The app started as Host starts it, on a new temporary data folder that Dispose deletes:
+    /// typed lines go to Execute, the screen on top is Current, and Restart quits and starts again
+    /// on the same folder.
+    /// </summary>
+    sealed class AppHost : IDisposable
+    {
+        public AppHost()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "app-" + Guid.NewGuid());
+            Start();
+        }
+
+        public string Folder { get; }
+
+        public Presenter Session { get; private set; }
+
+        /// <summary>What the start printed: the screens shown and any faults.</summary>
+        public string Output { get; private set; }
+
+        public IMvxViewModel Current => Session.CurrentViewModel;
+
+        public string Execute(string line) => Session.Execute(line);
+
+        public void Restart()
+        {
+            Session.Dispose();
+            Start();
+        }
+
+        void Start()
+        {
+            Mvx.Reset();
+            Singleton.Reset();
+            Session = new Presenter();
+            Output = Session.Run(() => Program.Start(Session, new Context(Folder, Program.PackageName)));
+        }
+
+        public void Dispose()
+        {
+            Session.Dispose();
+            Directory.Delete(Folder, true);
+        }
+    }
+}

@@ -67,6 +67,15 @@ namespace Cloud
         Failed = 2,
 
         Sent = 3,
+
+        // App-side states; values above the cloud's, which ToRSRStatus maps member by member.
+        Active = 4,
+
+        AutoClosed = 5,
+
+        SendPending = 6,
+
+        AutoReplySendPending = 7,
     }
     
     public enum RFXType
@@ -74,6 +83,8 @@ namespace Cloud
         RFT = 1,
         
         RFU = 2,
+
+        RSR = 3,
     }
     
     /// <summary>
@@ -95,7 +106,16 @@ namespace Cloud
 
         Failed = 305,
 
-        RejectedByApp = 306
+        RejectedByApp = 306,
+
+        // App-side states, never reported to the cloud; kept clear of the cloud's values.
+        RFTRollbackReady = 320,
+
+        RFTRespondedByAudiologist = 321,
+
+        FinalReport = 322,
+
+        NotifiedWithoutFile = 323
     }
 
     /// <summary>
@@ -119,6 +139,10 @@ namespace Cloud
 
         RejectedbyApp = 506,
 
-        DeletedByAdmin = 507
+        DeletedByAdmin = 507,
+
+        FailedBootloader = 508,
+
+        CertificateError = 509
     }
 }

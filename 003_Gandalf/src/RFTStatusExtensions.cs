@@ -14,22 +14,30 @@ namespace Gandalf
         {
             switch (status)
             {
-                case RFTStatus.RFT_STATUS_UNDEFINED:
+                case RFTStatus.Undefined:
                     return Strings.RemoteOptimizationRFTStatusUndefined;
-                case RFTStatus.RFT_ACCEPTED_AND_APPLIED_BY_APP:
+                case RFTStatus.AcceptedAndAppliedByApp:
                     return Strings.RemoteOptimizationRFTStatusAcceptedAndAppliedByApp;
-                case RFTStatus.RFT_DELETED_BY_DISPENSER:
+                case RFTStatus.DeletedByDispenser:
                     return Strings.RemoteOptimizationRFTStatusDeletedByDispenser;
-                case RFTStatus.RFT_DOWNLOADED_BY_APP:
+                case RFTStatus.DownloadedByApp:
                     return Strings.RemoteOptimizationRFTStatusDownloadedByApp;
-                case RFTStatus.RFT_FAILED:
+                case RFTStatus.Failed:
                     return Strings.RemoteOptimizationRFTStatusFailed;
-                case RFTStatus.RFT_REJECTED_BY_APP:
+                case RFTStatus.RejectedByApp:
                     return Strings.RemoteOptimizationRFTStatusRejectedByApp;
-                case RFTStatus.RFT_SAVED_IN_CLOUD:
+                case RFTStatus.SavedInCloud:
                     return Strings.RemoteOptimizationRFTStatusSavedInCloud;
-                case RFTStatus.RFT_SENT_TO_APP:
+                case RFTStatus.SentToApp:
                     return Strings.RemoteOptimizationRFTStatusSentToApp;
+                case RFTStatus.RFTRollbackReady:
+                    return Strings.RemoteOptimizationRFTStatusRollbackReady;
+                case RFTStatus.RFTRespondedByAudiologist:
+                    return Strings.RemoteOptimizationRFTStatusRespondedByAudiologist;
+                case RFTStatus.FinalReport:
+                    return Strings.RemoteOptimizationRFTStatusFinalReport;
+                case RFTStatus.NotifiedWithoutFile:
+                    return Strings.RemoteOptimizationRFTStatusNotifiedWithoutFile;
                 default:
                     throw new IndexOutOfRangeException();
             }

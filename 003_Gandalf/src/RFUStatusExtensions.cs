@@ -14,24 +14,28 @@ namespace Gandalf
         {
             switch (status)
             {
-                case RFUStatus.RFU_ACCEPTED_BY_APP:
+                case RFUStatus.AcceptedbyApp:
                     return Strings.RemoteOptimizationRFUStatusAcceptedbyApp;
-                case RFUStatus.RFU_APPROVED_TO_DOWNLOAD:
+                case RFUStatus.ApprovedToDownload:
                     return Strings.RemoteOptimizationRFUStatusApprovedToDownload;
-                case RFUStatus.RFU_DELETED_BY_ADMIN:
+                case RFUStatus.DeletedByAdmin:
                     return Strings.RemoteOptimizationRFUStatusDeletedByAdmin;
-                case RFUStatus.RFU_DOWNLOADED_BY_APP:
+                case RFUStatus.DownloadedByApp:
                     return Strings.RemoteOptimizationRFUStatusDownloadedByApp;
-                case RFUStatus.RFU_FAILED:
+                case RFUStatus.Failed:
                     return Strings.RemoteOptimizationRFUStatusFailed;
-                case RFUStatus.RFU_NOTIFIED_TO_APP:
+                case RFUStatus.NotifiedtoApp:
                     return Strings.RemoteOptimizationRFUStatusNotifiedToApp;
-                case RFUStatus.RFU_REJECTED_BY_APP:
+                case RFUStatus.RejectedbyApp:
                     return Strings.RemoteOptimizationRFUStatusRejectedByApp;
-                case RFUStatus.RFU_STATUS_UNDEFINED:
+                case RFUStatus.Undefined:
                     return Strings.RemoteOptimizationRFUStatusUndefined;
-                case RFUStatus.RFU_UPLOADED_TO_CLOUD:
+                case RFUStatus.UploadedToCloud:
                     return Strings.RemoteOptimizationRFUStatusUploadedToCloud;
+                case RFUStatus.FailedBootloader:
+                    return Strings.RemoteOptimizationRFUStatusFailedBootloader;
+                case RFUStatus.CertificateError:
+                    return Strings.RemoteOptimizationRFUStatusCertificateError;
                 default:
                     throw new IndexOutOfRangeException();
             }

@@ -13,7 +13,7 @@ namespace Gandalf
                 case RFXType.RFT:
                     // An RFT already applied by the app shows a fixed, non-localized "Roll back"
                     // text in place of its title.
-                    if (info.RFTStatus == RFTStatus.RFT_ACCEPTED_AND_APPLIED_BY_APP)
+                    if (info.RFTStatus == RFTStatus.AcceptedAndAppliedByApp)
                         return "Roll back";
 
                     return Strings.RemoteOptimizationRFTUpdateTitle;
@@ -35,7 +35,7 @@ namespace Gandalf
                 case RFXType.RFT:
                     // The same fixed "Roll back" text as the title, so both read alike for an
                     // applied RFT.
-                    if (info.RFTStatus == RFTStatus.RFT_ACCEPTED_AND_APPLIED_BY_APP)
+                    if (info.RFTStatus == RFTStatus.AcceptedAndAppliedByApp)
                         return "Roll back";
                     
                     return Strings.RemoteOptimizationRFXDetailsButtonApply;

@@ -14,14 +14,22 @@ namespace Gandalf
         {
             switch (status)
             {
-                case RSRStatus.RSR_STATUS_UNDEFINED:
+                case RSRStatus.Undefined:
                     return Strings.RemoteOptimizationRSRStatusUndefined;
-                case RSRStatus.RSR_STATUS_CLOSED:
+                case RSRStatus.Closed:
                     return Strings.RemoteOptimizationRSRStatusClosed;
-                case RSRStatus.RSR_STATUS_FAILED:
+                case RSRStatus.Failed:
                     return Strings.RemoteOptimizationRSRStatusFailed;
-                case RSRStatus.RSR_STATUS_SENT:
+                case RSRStatus.Sent:
                     return Strings.RemoteOptimizationRSRStatusSent;
+                case RSRStatus.Active:
+                    return Strings.RemoteOptimizationRSRStatusActive;
+                case RSRStatus.AutoClosed:
+                    return Strings.RemoteOptimizationRSRStatusAutoClosed;
+                case RSRStatus.SendPending:
+                    return Strings.RemoteOptimizationRSRStatusSendPending;
+                case RSRStatus.AutoReplySendPending:
+                    return Strings.RemoteOptimizationRSRStatusAutoReplySendPending;
                 default:
                     throw new System.ArgumentOutOfRangeException();
             }

@@ -18,7 +18,7 @@ namespace Gandalf
 
             var vm = new ROS.RsrViewModel(flow.Title,
                 DateTimeOffset.Now,
-                flow.FlowState == RsrFlowState.Failed ? Cloud.RSRStatus.RSR_STATUS_FAILED : Cloud.RSRStatus.RSR_STATUS_SENT,
+                flow.FlowState == RsrFlowState.Failed ? Cloud.RSRStatus.Failed : Cloud.RSRStatus.Sent,
                 "ros_entry_illustration_2_s",
                 null);
 

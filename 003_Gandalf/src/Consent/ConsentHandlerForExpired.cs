@@ -76,7 +76,7 @@ namespace Gandalf.Consent
             catch (Exception)
             {
                 Action<DialogViewModel> handler = m => mgr.AbortConsentFlow();
-                DialogViewModel.ShowDialog(Resources.Strings.ConsentPopupErrorTitle, Resources.Strings.MyResoundReSoundAssistEndedWithErrorText, float.NaN, handler: handler);
+                DialogViewModel.ShowDialog(Resources.Strings.ConsentPopupErrorTitle, Resources.Strings.MyResoundReSoundAssistEndedWithErrorText, float.NaN, completionHandler: handler);
                 return ConsentResult.GotConsentNo;
             }
         }

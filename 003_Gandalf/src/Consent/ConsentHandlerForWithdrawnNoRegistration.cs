@@ -89,7 +89,7 @@ namespace Gandalf.Consent
             catch(Exception)
             {
                 Action<DialogViewModel> handler = m => mgr.AbortConsentFlow();
-                DialogViewModel.ShowDialog(Resources.Strings.ConsentPopupErrorTitle, Resources.Strings.MyResoundReSoundAssistEndedWithErrorText, float.NaN, handler: handler);
+                DialogViewModel.ShowDialog(Resources.Strings.ConsentPopupErrorTitle, Resources.Strings.MyResoundReSoundAssistEndedWithErrorText, float.NaN, completionHandler: handler);
                 // Only applies when a response already exists. Otherwise the return below falls
                 // back to GotConsentNo.
                 SetConsentResult(ConsentResult.GotConsentNo);

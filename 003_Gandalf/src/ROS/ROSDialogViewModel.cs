@@ -45,8 +45,8 @@ namespace Gandalf.ROS
             });
 
             List<DialogButtonViewModel> actionableButtons = new List<DialogButtonViewModel>();
-            actionableButtons.Add(DialogViewModelInitArguments.CreateDefaultButton(Strings.ConsentPopupButtonNoThanks, isEnabled: true));
-            actionableButtons.Add(DialogViewModelInitArguments.CreateBoldButton(Strings.FPROfferRollbackAlertButtonLabelYes, rfuOpenCommand, isEnabled: true));
+            actionableButtons.Add(DialogViewModelInitArguments.CreateDefaultButton(Strings.ConsentPopupButtonNoThanks, isCloseButton: true));
+            actionableButtons.Add(DialogViewModelInitArguments.CreateBoldButton(Strings.FPROfferRollbackAlertButtonLabelYes, rfuOpenCommand, isCloseButton: true));
             DialogViewModel.ShowDialog(
                 Strings.FPROfferRollbackAlertHeader,
                 Strings.FPROfferRollbackAlertBody,

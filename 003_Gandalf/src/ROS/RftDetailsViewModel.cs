@@ -67,7 +67,7 @@ namespace Gandalf.ROS
         /// </summary>
         void CreateDemoModeData(HIUpdateItemViewModel vm)
         {
-            vm.RFTStatus = RFTStatus.Ongoing;
+            vm.RFTStatus = RFTStatus.SentToApp;
             DetailsInfo = new RFXDataInfo
             {
                 DispenserMsg = Strings.ROSNewRSRResultPageLabelDemoNewSettingsSentDispenserReply,
@@ -142,7 +142,7 @@ namespace Gandalf.ROS
 
             // Only an ongoing fitting gets an install action; in every other status the footer is
             // emptied.
-            if (vm.RFTStatus == RFTStatus.Ongoing)
+            if (vm.RFTStatus == RFTStatus.SentToApp)
             {
                 applyCommand = new MvxCommand<string>(s =>
                 {

@@ -23,15 +23,15 @@ namespace Gandalf.ROS
             Items.Clear();
         }
         /// <summary>
-        /// Only manual and remote flows check streaming mode; every other action returns false
+        /// Only the RFT and RFU install flows check streaming mode; any other value returns false
         /// without asking the device.
         /// </summary>
         public static async Task<bool> CheckIfMustExitStreamerProgramAsync(RfxFlowAction action)
         {
             switch (action)
             {
-                case RfxFlowAction.Manual:
-                case RfxFlowAction.Remote:
+                case RfxFlowAction.InstallRft:
+                case RfxFlowAction.InstallRfu:
                     IStreamingModeChecker checker = new StreamingModeChecker();
                     return await checker.IsInStreamingModeAsync();
             }

@@ -263,7 +263,7 @@ namespace Gandalf.ROS
             DialogViewModel.ShowDialog(Strings.FPRTitle,
                 Strings.FPRNotificationBody,
                 btns, float.NaN, DialogPlacement.NotSet,
-                onDismissCallback: popupCallback,
+                completionHandler: popupCallback,
                 orientation: GNOrientation.Vertical);
         }
 
@@ -299,7 +299,7 @@ namespace Gandalf.ROS
             DialogViewModel.ShowDialog(Strings.FPRTitle,
                 Strings.FPRNotificationBody,
                 btns, float.NaN, DialogPlacement.NotSet,
-                onDismissCallback: popupCallback,
+                completionHandler: popupCallback,
                 orientation: GNOrientation.Vertical);
         }
 
@@ -334,12 +334,12 @@ namespace Gandalf.ROS
             {
                 installNow = false;
 
-                NotificationTracker.NotificationOpened(trackingStreamInfo: "Firmware", type: "InApp", action: "Later");
+                NotificationTracker.NotificationOpened(source: "Firmware", type: "InApp", decision: "Later");
             });
 
             MvxCommand installCMD = new MvxCommand(() =>
             {
-                NotificationTracker.NotificationOpened(trackingStreamInfo: "Firmware", type: "InApp", action: "Install");
+                NotificationTracker.NotificationOpened(source: "Firmware", type: "InApp", decision: "Install");
                 installNow = true;
             });
 
@@ -358,7 +358,7 @@ namespace Gandalf.ROS
             DialogViewModel.ShowDialog(Strings.RFUIntroSubtitle,
                                         Strings.RfuNotificationText,
                                         btns, float.NaN, DialogPlacement.NotSet,
-                                        onDismissCallback: popupCallback);
+                                        completionHandler: popupCallback);
         }
 
         public static void ShowNewRftDialog()
@@ -379,13 +379,13 @@ namespace Gandalf.ROS
             {
                 installNow = false;
 
-                NotificationTracker.NotificationOpened(trackingStreamInfo: "Fitting", type: "InApp", action: "Later");
+                NotificationTracker.NotificationOpened(source: "Fitting", type: "InApp", decision: "Later");
             }
             );
 
             MvxCommand installCMD = new MvxCommand(() =>
             {
-                NotificationTracker.NotificationOpened(trackingStreamInfo: "Fitting", type: "InApp", action: "Install");
+                NotificationTracker.NotificationOpened(source: "Fitting", type: "InApp", decision: "Install");
                 installNow = true;
             });
 
@@ -403,7 +403,7 @@ namespace Gandalf.ROS
             DialogViewModel.ShowDialog(Strings.ROSAlertTitleNewFittingAvailable,
                 Strings.ROSAlertMessageNewFittingAvailable,
                 btns, float.NaN, DialogPlacement.NotSet,
-                onDismissCallback: popupCallback);
+                completionHandler: popupCallback);
         }
 
         private static void ShowNewRsrDialog(RosRemoteNotificationInfo info)
@@ -428,7 +428,7 @@ namespace Gandalf.ROS
             {
                 viewNow = false;
 
-                NotificationTracker.NotificationOpened(trackingStreamInfo: "RFTReply", type: "InApp", action: "Later");
+                NotificationTracker.NotificationOpened(source: "RFTReply", type: "InApp", decision: "Later");
             }
             );
 
@@ -436,7 +436,7 @@ namespace Gandalf.ROS
             {
                 viewNow = true;
 
-                NotificationTracker.NotificationOpened(trackingStreamInfo: "RFTReply", type: "InApp", action: "Install");
+                NotificationTracker.NotificationOpened(source: "RFTReply", type: "InApp", decision: "Install");
             });
 
             List<DialogButtonViewModel> btns = new List<DialogButtonViewModel>
@@ -453,7 +453,7 @@ namespace Gandalf.ROS
             DialogViewModel.ShowDialog(Strings.ROSAlertNewFittingRequestTitle,
                 Strings.ROSAlertNewFittingRequestBody,
                 btns, float.NaN, DialogPlacement.NotSet,
-                onDismissCallback: popupCallback);
+                completionHandler: popupCallback);
         }
 
         internal static void IncrementRftNotificationCount(int increment = 1)

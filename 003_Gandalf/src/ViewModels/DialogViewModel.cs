@@ -309,7 +309,8 @@ namespace Gandalf.ViewModels
             bool isChecked = false,
             Action<DialogViewModel> completionHandler = null, 
             bool androidDismiss = true,
-            GNOrientation orientation = GNOrientation.Horizontal)
+            GNOrientation orientation = GNOrientation.Horizontal,
+            bool showCloseButton = false)
         {
             if (buttons == null)
                 throw new ArgumentNullException("buttons");
@@ -321,7 +322,7 @@ namespace Gandalf.ViewModels
             arguments.CompletionHandler = completionHandler;
             arguments.AndroidDismiss = androidDismiss;
             arguments.Orientation = orientation;
-
+            arguments.DisplayCloseIcon = showCloseButton;
 
             if (!float.IsNaN(yOffset))
                 arguments.YOffset = yOffset;

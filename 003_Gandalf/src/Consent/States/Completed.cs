@@ -56,7 +56,7 @@ namespace Gandalf.Consent.States
 
 			var commands = new List<DialogButtonViewModel>()
             {
-                DialogViewModelInitArguments.CreateDefaultButton(GlobalStrings.ConsentPopupButtonOK, isAccept: true),
+                DialogViewModelInitArguments.CreateDefaultButton(GlobalStrings.ConsentPopupButtonOK, isCloseButton: true),
             };
 
 			// Runs after the OK button closes the dialog; moves to Done and then calls Exit on the

@@ -101,7 +101,7 @@ namespace Gandalf.Consent.States
 		{
 			var commands = new System.Collections.Generic.List<DialogButtonViewModel>()
 			{
-				DialogViewModelInitArguments.CreateDefaultButton(Strings.ConsentPopupButtonOK, null, isAccept: true),
+				DialogViewModelInitArguments.CreateDefaultButton(Strings.ConsentPopupButtonOK, null, isCloseButton: true),
 			};
 			if(!isConsentDialogOpen)
 			{

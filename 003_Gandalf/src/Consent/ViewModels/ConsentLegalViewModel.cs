@@ -35,7 +35,7 @@ namespace Gandalf.Consent.ViewModels
 
 		public ConsentLegalViewModel()
 		{
-			Header = HeaderViewModelFactory.CreateHeader(Resources.Strings.LegalinfoHeaderTitle);
+			Header = HeaderViewModelFactory.CreateHeader(Resources.Strings.LegalinfoHeaderTitle, ColorStyles.Light);
 			Header.AddBackButton(this);
 
 			// Blocks on the persistence manager so that _persistenceManager is set before

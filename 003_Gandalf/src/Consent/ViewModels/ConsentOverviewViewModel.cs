@@ -167,7 +167,7 @@ namespace Gandalf.Consent.ViewModels
 
 				if (DemoModeHelper.IsInDemoMode)
 				{
-					items.Add(new MenuItemViewModel { Text = Strings.ConsentOverviewDemoText });
+					items.Add(new MenuItemViewModel(null) { Text = Strings.ConsentOverviewDemoText });
 				}
 				else
 				{
@@ -197,7 +197,7 @@ namespace Gandalf.Consent.ViewModels
 								HeaderText = Strings.ConsentExpiredRenewalTitleExpired,
 								Items = new ObservableCollection<MenuSimpleItemViewModel>
 								{
-									new MenuItemViewModel { Text = Strings.ConsentPopupTitleExpiredOrRenewalBody },
+									new MenuItemViewModel(null) { Text = Strings.ConsentPopupTitleExpiredOrRenewalBody },
 								},
 							});
 						}
@@ -209,7 +209,7 @@ namespace Gandalf.Consent.ViewModels
 								HeaderText = Strings.ConsentExpiredRenewalTitleRenewal,
 								Items = new ObservableCollection<MenuSimpleItemViewModel>
 								{
-									new MenuItemViewModel { Text = Strings.ConsentPopupTitleExpiredOrRenewalBody2 },
+									new MenuItemViewModel(null) { Text = Strings.ConsentPopupTitleExpiredOrRenewalBody2 },
 								},
 							});
 						}
@@ -260,7 +260,7 @@ namespace Gandalf.Consent.ViewModels
 					HeaderText = Strings.ConsentPopupBodyErrorMsgNoConnection1,
 					Items = new ObservableCollection<MenuSimpleItemViewModel>
 					{
-						new MenuItemViewModel {Text = Strings.ConsentOverviewCaptionErrorMsgNoCloud},
+						new MenuItemViewModel(null) {Text = Strings.ConsentOverviewCaptionErrorMsgNoCloud},
 					},
 				});
 			}
@@ -272,7 +272,7 @@ namespace Gandalf.Consent.ViewModels
 					HeaderText = Strings.ConsentPopupErrorTitleServiceDown1,
 					Items = new ObservableCollection<MenuSimpleItemViewModel>
 					{
-						new MenuItemViewModel {Text = Strings.ConsentPopupBodyErrorMsgServiceDown1},
+						new MenuItemViewModel(null) {Text = Strings.ConsentPopupBodyErrorMsgServiceDown1},
 					},
 				});
 			}

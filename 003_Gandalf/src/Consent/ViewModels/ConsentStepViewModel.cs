@@ -175,8 +175,8 @@ namespace Gandalf.Consent.ViewModels
 
             // Show dialog
             string message = this.ShowDeclineMessage();
-			// The task is not awaited; the outcome is handled only in dismissAction.
-			var task = DialogViewModel.ShowDialog( Resources.Strings.ConsentPopupTitleAgreeToDecline, message, buttons, dismiss: dismissAction);
+			// The outcome is handled only in dismissAction.
+			DialogViewModel.ShowDialog( Resources.Strings.ConsentPopupTitleAgreeToDecline, message, buttons, completionHandler: dismissAction);
 		}
 
         private string ShowDeclineMessage()

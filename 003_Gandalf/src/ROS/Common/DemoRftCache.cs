@@ -46,7 +46,7 @@ namespace Gandalf.ROS.Common
                     Description = Resources.Strings.ROSNewRSRDetailsPageLabelDemoRFTTitle,
                     ReceivedDate = new System.DateTime(2016, 08, 10),
                     RFTID = System.Guid.NewGuid().ToString(),
-                    RFTStatus = RFTStatus.DelayedDueToConnectivityIssues,
+                    RFTStatus = RFTStatus.SentToApp,
                     Type = RFXType.RFT,
                     IsNew = true,
                     RSRId = RsrCache.DemoLinkedRsrId,
@@ -72,12 +72,12 @@ namespace Gandalf.ROS.Common
                     RollbackPackage = new RFXPackageInfo()
                     {
                         CreationTime = new System.DateTimeOffset(System.DateTime.Now.Subtract(System.TimeSpan.FromDays(4))),
-                        DataType = RfxPackageInfoType.RftRollback
+                        DataType = RfxPackageInfoType.RFTRestore
                     },
                     DispenserPackage = new RFXPackageInfo()
                     {
                         CreationTime = new System.DateTimeOffset(System.DateTime.Now.Subtract(System.TimeSpan.FromDays(8))),
-                        DataType = RfxPackageInfoType.DispenserPackage
+                        DataType = RfxPackageInfoType.RFTDispenser
                     }
                 };
                 // Rollback data is keyed by the right instrument's id; lookups by the left id find

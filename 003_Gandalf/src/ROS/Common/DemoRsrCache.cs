@@ -40,25 +40,25 @@ namespace Gandalf.ROS.Common
         {
             // Demo ids are "1" and "2", counted up in the order the items are added.
             int i = 0;
-            result.Add(new RsrViewModel(Strings.ROSNewRSRDefineProblemStepOneChoiceLabelTooLoud, DateTimeOffset.Now, RSRStatus.AnsweredManually, IconNameRead, null)
+            result.Add(new RsrViewModel(Strings.ROSNewRSRDefineProblemStepOneChoiceLabelTooLoud, DateTimeOffset.Now, RSRStatus.Closed, IconNameRead, null)
             {
                 RsrData = new RSRResponseInfo
                 {
                     Id = (++i).ToString(),
                     AutoReplyMessage = Strings.ROSNewRSRDefineProblemStepOneChoiceLabelTooLoud,
-                    Status = RSRStatus.AnsweredManually,
+                    Status = RSRStatus.Closed,
                     ReceivedDate = new DateTime(2016, 08, 08)
                 }
             });
-            // The view model is given AnsweredManually while its RsrData says Pending, so the two
+            // The view model is given Closed while its RsrData says Sent, so the two
             // statuses of this item differ.
-            result.Add(new RsrViewModel(Strings.ROSNewRSRDefineProblemStepOneChoiceLabelTooSoft, DateTimeOffset.Now, RSRStatus.AnsweredManually, IconNameRead, null)
+            result.Add(new RsrViewModel(Strings.ROSNewRSRDefineProblemStepOneChoiceLabelTooSoft, DateTimeOffset.Now, RSRStatus.Closed, IconNameRead, null)
             {
                 RsrData = new RSRResponseInfo
                 {
                     Id = (++i).ToString(),
                     AutoReplyMessage = Strings.ROSNewRSRDefineProblemStepOneChoiceLabelTooSoft,
-                    Status = RSRStatus.Pending,
+                    Status = RSRStatus.Sent,
                     ReceivedDate = new DateTime(2016, 08, 08)
                 }
             });

@@ -28,6 +28,16 @@ namespace Gandalf.ROS.Common
             });
         }
 
+        /// <summary>
+        /// Also used when the cache is read back. Installed, deleted, failed and rejected items are
+        /// closed.
+        /// </summary>
+        public HIUpdateItemViewModel()
+        {
+            closedRftStatusList = new List<RFTStatus> { RFTStatus.AcceptedAndAppliedByApp, RFTStatus.DeletedByDispenser, RFTStatus.Failed, RFTStatus.RejectedByApp, RFTStatus.FinalReport };
+            closedRfuStatusList = new List<RFUStatus> { RFUStatus.AcceptedbyApp, RFUStatus.DeletedByAdmin, RFUStatus.Failed, RFUStatus.RejectedbyApp, RFUStatus.FailedBootloader, RFUStatus.CertificateError };
+        }
+
         public HIUpdateItemViewModel(RFXInfo info) : this()
         {
             RFXInfo = info;

@@ -47,7 +47,7 @@ namespace Gandalf.ROS.Common
         /// FontStyle is copied by assignment, so the original style stays unchanged; the default
         /// indents are 12 at head and hanging, -12 at tail.
         /// </summary>
-        public static FontStyle CreateIndentedStyle(FontStyle originalStyle, float? headIndent = null, float? hangingIndent = null, float? tailIndent = null)
+        public static FontStyle CreateIndentedStyle(this FontStyle originalStyle, float? headIndent = null, float? hangingIndent = null, float? tailIndent = null)
         {
             var result = originalStyle;
             result.FirstLineHeadIndent = headIndent ?? 12;

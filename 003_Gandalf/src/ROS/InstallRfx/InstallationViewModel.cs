@@ -190,7 +190,7 @@ namespace Gandalf.ROS.InstallRfx
         {
             await ResetElements();
             Footer.ButtonList.Clear();
-            AddElements(rfxConnectionProgressViewModel);
+            AddElements(new PageElementViewModel[] { rfxConnectionProgressViewModel });
             ConnectionStatusViewModel status = rfxConnectionProgressViewModel.ConnectionStatus;
             status.Progress = 0;
             RosStylingHelper.UpdateStatusText(status);
@@ -258,9 +258,9 @@ namespace Gandalf.ROS.InstallRfx
                 titleMessage.Message.FontStyle = titleMessage.Message.FontStyle.Bolded();
 
                 statsMessage = MessagePageElementViewModel.CreateDefaultCenteredWithText("");
-                conDisplayHelper.UpdateProgressDisplay(rfxConnectionProgressViewModel, null, disableVisuals: true);
+                conDisplayHelper.UpdateProgressDisplay(rfxConnectionProgressViewModel, null, useAutoColor: false);
 
-                AddElements(rfxConnectionProgressViewModel, titleMessage, statsMessage);
+                AddElements(new PageElementViewModel[] { rfxConnectionProgressViewModel, titleMessage, statsMessage });
 
                 ConnectionStatusViewModel status = rfxConnectionProgressViewModel.ConnectionStatus;
                 status.Progress = 0;
@@ -565,7 +565,7 @@ namespace Gandalf.ROS.InstallRfx
 
         private async Task UpdateRftStatus(RftInstallationData data, HearingInstrumentInfo leftHi, HearingInstrumentInfo rightHi)
         {
-            RFTStatus newRftStatus = RFTStatus.Updated;
+            RFTStatus newRftStatus = RFTStatus.AcceptedAndAppliedByApp;
 
             HomeNotificationData hn = Mvx.GetSingleton<HomeNotificationData>();
             switch (StateData.Action)
@@ -573,11 +573,11 @@ namespace Gandalf.ROS.InstallRfx
                 case PageViewModelAction.RollBack:
                 case PageViewModelAction.RollBackDispenser:
                     hn.NotificationType = HomeNotificationType.Rollback;
-                    newRftStatus = RFTStatus.RolledBack;
+                    newRftStatus = RFTStatus.RejectedByApp;
                     break;
                 default:
                     hn.NotificationType = HomeNotificationType.Update;
-                    newRftStatus = RFTStatus.Updated;
+                    newRftStatus = RFTStatus.AcceptedAndAppliedByApp;
                     break;
             }
 
@@ -783,7 +783,7 @@ namespace Gandalf.ROS.InstallRfx
                 DialogViewModelInitArguments.CreateBoldButton(Strings.RFXInstallationErrorAbortNotificationDeclineButtonText, noCancelCommand, true)
             };
 
-            DialogViewModel.ShowDialog(Strings.RFXInstallationErrorAbortNotificationTitle, Strings.RFTInstallationErrorAbortNotificationBody, buttons, onClose: onClose);
+            DialogViewModel.ShowDialog(Strings.RFXInstallationErrorAbortNotificationTitle, Strings.RFTInstallationErrorAbortNotificationBody, buttons, completionHandler: onClose);
         }
 
         protected override void NavigationWillOccur()
@@ -803,7 +803,7 @@ namespace Gandalf.ROS.InstallRfx
             string debugMessageAppendix = null, bool reportError = true)
         {
             rfxConnectionProgressViewModel.HideErrors = !showErrors;
-            conDisplayHelper.UpdateProgressDisplay(rfxConnectionProgressViewModel, null, disableVisuals: true);
+            conDisplayHelper.UpdateProgressDisplay(rfxConnectionProgressViewModel, null, useAutoColor: false);
 
             string msgHeader = header ?? (StateData.Action == PageViewModelAction.Apply
                 ? Strings.ROSRftInstallationFailedTitleLabel + ": "
@@ -833,7 +833,7 @@ namespace Gandalf.ROS.InstallRfx
                     try
                     {
                         // report the server that the package has been updated
-                        await CloudManager.SetRFTStatusAsync(rftId, RFTStatus.InstalledFailed, hiRight, hiLeft);
+                        await CloudManager.SetRFTStatusAsync(rftId, RFTStatus.Failed, hiRight, hiLeft);
                     }
                     catch (Exception)
                     { }
@@ -871,12 +871,12 @@ namespace Gandalf.ROS.InstallRfx
             if (allowCancel)
                 Footer.AddButton(CreateCancelButton(Alignment.Right));
 
-            AddElements(
+            AddElements(new PageElementViewModel[] {
                 MessagePageElementViewModel.CreateHeaderMessageWithText(""),
                 MessagePageElementViewModel.CreateHeaderWithText(msgHeader),
                 MessagePageElementViewModel.CreateHeaderMessageWithText(message),
                 MessagePageElementViewModel.CreateHeaderMessageWithText(""),
-                rfxConnectionProgressViewModel);
+                rfxConnectionProgressViewModel });
         }
 
         private void AddRetryButton(Action retryAction)

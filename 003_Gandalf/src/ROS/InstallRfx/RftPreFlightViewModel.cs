@@ -13,7 +13,7 @@ namespace Gandalf.ROS.InstallRfx
     public class RftPreFlightViewModel : ROS.Common.RfxPageViewModel
     {
         public RftPreFlightViewModel()
-            : base(withToolbarFooter: false)
+            : base(createCancelButton: false)
         {
             Footer.AddButton(CreateCancelButton(Alignment.Right));
             // The ready check drives navigation by calling ProceedeToNextView once all checks

@@ -32,7 +32,7 @@ namespace Gandalf.ROS.RSR
                 },
                 type: ToolbarButtonType.Standard,
                 alignment: Alignment.Center,
-                order: Alignment.Left));
+                iconAlignment: Alignment.Left));
 
             WizardStatusViewModel.ShowView = false;
         }

@@ -76,7 +76,7 @@ namespace Gandalf.ROS.RSR
                 CreateButtonLabel(Resources.Strings.RemoteOptimizationRFXInstallationButtonStart, SharedThemeManager.LightTheme.FontStyles.ToolbarItemActionActiveRight),
                 type: ToolbarButtonType.Standard,
                 alignment: Alignment.Center,
-                order: Alignment.Left));
+                iconAlignment: Alignment.Left));
 
                 if (WizardStatusViewModel != null)
                 {
@@ -101,7 +101,7 @@ namespace Gandalf.ROS.RSR
             var buttons = new List<DialogButtonViewModel>
             {
                 DialogViewModelInitArguments.CreateDefaultButton(Strings.RemoteOptimizationRFXInstallationLabelCloseAfterInstall, cmd, true),
-                DialogViewModelInitArguments.CreateBoldButton(Strings.FPRAbortAlertButtonLabelDontClose)
+                DialogViewModelInitArguments.CreateBoldButton(Strings.FPRAbortAlertButtonLabelDontClose, null)
             };
             DialogViewModel.ShowDialog(Strings.FPRAbortAlertHeader, Strings.FPRAbortAlertBody, buttons);
         }
@@ -116,7 +116,7 @@ namespace Gandalf.ROS.RSR
                 SharedThemeManager.LightTheme.FontStyles.ToolbarItemActionActiveRight),
                 type: ToolbarButtonType.Standard,
                 alignment: Alignment.Default,
-                order: Alignment.Left));
+                iconAlignment: Alignment.Left));
         }
 
         protected override async Task<PageElementViewModel[]> CreateItemsAsync()

@@ -24,11 +24,11 @@ namespace Gandalf.ROS.RSR
             base.OnInitComplete();
             if (!IsInDemoMode)
             {
-                // A Canceled response is stored as Failed and anything else as Sent. Only New is
+                // A Failed response makes the flow Failed and anything else Sent. Only New is
                 // converted, so reopening a flow does not change its state again.
                 if (StateData.FlowState == RsrFlowState.New)
                 {
-                    if (StateData.Response.Status == Cloud.RSRStatus.Canceled)
+                    if (StateData.Response.Status == Cloud.RSRStatus.Failed)
                     {
                         StateData.FlowState = RsrFlowState.Failed;
                     }
@@ -138,7 +138,7 @@ namespace Gandalf.ROS.RSR
                     MessagePageElementViewModel.CreateDefaultCenteredWithText(GetHeaderText()),
                     MessagePageElementViewModel.CreateDefaultWithText(string.Empty),
                     MessagePageElementViewModel.CreateDefaultWithText(string.Empty),
-                    ImagePageElementViewModel.CreateWithImage(GetImageName(), color:GetImageColor(), mode: ViewModels.ViewContentMode.Center),
+                    ImagePageElementViewModel.CreateWithImage(GetImageName(), tintColor:GetImageColor(), contentMode: ViewModels.ViewContentMode.Center),
                     MessagePageElementViewModel.CreateDefaultWithText(string.Empty),
                     MessagePageElementViewModel.CreateDefaultWithText(string.Empty),
                     MessagePageElementViewModel.CreateDefaultCenteredAndBoldWithText(GetTextInBold()),
@@ -151,9 +151,9 @@ namespace Gandalf.ROS.RSR
 
         string GetHeaderText()
         {
-            // Outside demo mode, a Canceled response switches the header, image, bold text and
+            // Outside demo mode, a Failed response switches the header, image, bold text and
             // color to the failure style. The four getters below must keep the same condition.
-            if (!IsInDemoMode && StateData.Response.Status == Cloud.RSRStatus.Canceled)
+            if (!IsInDemoMode && StateData.Response.Status == Cloud.RSRStatus.Failed)
             {
                 return Resources.Strings.ROSNewRSRResultsTitleSubmitFailed;
             }
@@ -165,7 +165,7 @@ namespace Gandalf.ROS.RSR
 
         string GetTextInBold()
         {
-            if (!IsInDemoMode && StateData.Response.Status == Cloud.RSRStatus.Canceled)
+            if (!IsInDemoMode && StateData.Response.Status == Cloud.RSRStatus.Failed)
             {
                 return "";
             }
@@ -177,7 +177,7 @@ namespace Gandalf.ROS.RSR
 
         string GetImageName()
         {
-            if (!IsInDemoMode && StateData.Response.Status == Cloud.RSRStatus.Canceled)
+            if (!IsInDemoMode && StateData.Response.Status == Cloud.RSRStatus.Failed)
             {
                 return "con_alert_m";
             }
@@ -189,7 +189,7 @@ namespace Gandalf.ROS.RSR
 
         PelnoDor GetImageColor()
         {
-            if (!IsInDemoMode && StateData.Response.Status == Cloud.RSRStatus.Canceled)
+            if (!IsInDemoMode && StateData.Response.Status == Cloud.RSRStatus.Failed)
             {
                 return SharedThemeManager.LightTheme.Alert;
             }

@@ -91,7 +91,7 @@ namespace Gandalf.ROS.RSR
                 StateData.FlowState == RsrFlowState.Failed &&
                 WizardStatusViewModel == null)
             {
-                Header = new Gandalf.ViewModels.Common.WizardStatusViewModel
+                Header = new Gandalf.ViewModels.Common.WizardStatusViewModel(null)
                 {
                     ColorStyle = ColorStyles.Light
                 };

@@ -57,7 +57,7 @@ namespace Gandalf.ROS.UpdatesAndRequests {
         /// are not listed here, so those cards get the Install action from the branch above
         /// instead.
         /// </summary>
-        private static readonly RFTStatus[] RftReadStatusList = { RFTStatus.RFTStartedByUser, RFTStatus.RFTRollbackReady, RFTStatus.RFTCompleted, RFTStatus.RFTRespondedByUser, RFTStatus.RFTRespondedByAudiologist };
+        private static readonly RFTStatus[] RftReadStatusList = { RFTStatus.DownloadedByApp, RFTStatus.RFTRollbackReady, RFTStatus.AcceptedAndAppliedByApp, RFTStatus.RejectedByApp, RFTStatus.RFTRespondedByAudiologist };
         private UpdateAndRequestCardDeleteState cardDeleteState;
         private ButtonViewModel deleteButton;
 
@@ -92,7 +92,7 @@ namespace Gandalf.ROS.UpdatesAndRequests {
 
                 // Created and Ready mean the fitting can still be installed, so the card is
                 // highlighted with the hot border and the hot button style.
-                if (info.RFTStatus == RFTStatus.RFTCreated || info.RFTStatus == RFTStatus.RFTReady) {
+                if (info.RFTStatus == RFTStatus.SavedInCloud || info.RFTStatus == RFTStatus.SentToApp) {
                     IsHot = true;
                     this.SetRftInstallAction(IsHot);
                 }
@@ -203,7 +203,7 @@ namespace Gandalf.ROS.UpdatesAndRequests {
 
             // A new reply from the audiologist gets the badge and the received-mail icon. This
             // replaces the icon chosen by Init, which depends on IsNew.
-            if ((rsrVM.IsNew) && (rsrData.Status == RSRStatus.RespondedByAudiologist)) {
+            if ((rsrVM.IsNew) && (rsrData.Status == RSRStatus.Closed)) {
                 this.Badge = this.CreateBadge("!");
                 this.Icon = new IconViewModel {
                                                   IconName = "ros_mailreceive_s",
@@ -341,7 +341,7 @@ namespace Gandalf.ROS.UpdatesAndRequests {
                 case RSRStatus.Sent:
                     dynamicIcon = "ros_mailsend_s";
                     break;
-                case RSRStatus.RespondedByAudiologist:
+                case RSRStatus.Closed:
                     // The unread-mail icon is shown only while the card is new.
                     dynamicIcon = IsNew ? "ros_mail_s" : "ros_readmail_s";
                     break;
@@ -359,19 +359,19 @@ namespace Gandalf.ROS.UpdatesAndRequests {
         private IconViewModel GetRftStatusIcon(RFTStatus status) {
             string icon;
             switch (status) {
-                case RFTStatus.RFTCreated:
-                case RFTStatus.RFTReady:
+                case RFTStatus.SavedInCloud:
+                case RFTStatus.SentToApp:
                     icon = "menu_hearingaidupdate_s";
                     break;
                 case RFTStatus.RFTRollbackReady:
-                case RFTStatus.RFTCompleted:
-                case RFTStatus.RFTRespondedByUser:
+                case RFTStatus.AcceptedAndAppliedByApp:
+                case RFTStatus.RejectedByApp:
                     icon = "ros_readmail_s";
                     break;
                 case RFTStatus.RFTRespondedByAudiologist:
                     icon = IsNew ? "ros_mail_s" : "ros_readmail_s";
                     break;
-                // This catches both RFTError and RFTStartedOnDevice.
+                // This catches Failed and DownloadedByApp, among others.
                 default:
                     icon = "menu_hearingaidupdate_s";
                     break;

@@ -117,7 +117,7 @@ namespace Gandalf.ROS.UpdatesAndRequests
             if (hm.CurrentHearingSystem?.HearingSystemFullyConnected() == false)
             {
                 IsDisplayingDialog = true;
-                DialogViewModel.ShowDialog(Resources.Strings.ROSUpdatesAndRequestsAlertTitleNoConnectedHIs, Resources.Strings.ROSUpdatesAndRequestsAlertMessageNoConnectedHIs, placement:DialogPlacement.NotSet, onClick: CreateDefaultDialogCompletionHandler());
+                DialogViewModel.ShowDialog(Resources.Strings.ROSUpdatesAndRequestsAlertTitleNoConnectedHIs, Resources.Strings.ROSUpdatesAndRequestsAlertMessageNoConnectedHIs, dPlacement:DialogPlacement.NotSet, completionHandler: CreateDefaultDialogCompletionHandler());
                 return GetNoDataElements();
             }
             else if (!IsInDemoMode)
@@ -205,7 +205,7 @@ namespace Gandalf.ROS.UpdatesAndRequests
                 hmTask.Wait();
                 areHisConnected = hmTask.Result.CurrentHearingSystem?.HearingSystemFullyConnected() ?? false;
             }
-            NoUpdatesType noUpdatesType = filter.IsClosed ? NoUpdatesType.Closed : NoUpdatesType.Open;
+            NoUpdatesType noUpdatesType = filter.IsClosed ? NoUpdatesType.NoClosedUpdatesAndRequests : NoUpdatesType.NoOpenUpdatesAndRequests;
             result.Add(new NoUpdatesOrRequestsPageElementViewModel(this, noUpdatesType, areHisConnected ?? true));
         }
 

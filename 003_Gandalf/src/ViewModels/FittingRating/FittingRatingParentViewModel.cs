@@ -130,7 +130,7 @@ namespace Gandalf.ViewModels.FittingRating
                 OnClose();
             });
 
-            var dialogs = new List<DialogButtonViewModel> { DialogViewModelInitArguments.CreateDefaultButton(Strings.RemoteOptimizationRFXInstallationLabelCloseAfterInstall, cancelButton), DialogViewModelInitArguments.CreateBoldButton(Strings.FPRAbortAlertButtonLabelDontClose) };
+            var dialogs = new List<DialogButtonViewModel> { DialogViewModelInitArguments.CreateDefaultButton(Strings.RemoteOptimizationRFXInstallationLabelCloseAfterInstall, cancelButton), DialogViewModelInitArguments.CreateBoldButton(Strings.FPRAbortAlertButtonLabelDontClose, null) };
 
             DialogViewModel.ShowDialog(Strings.FPRAbortAlertHeader, Strings.FPRAbortAlertBody, dialogs);
         }

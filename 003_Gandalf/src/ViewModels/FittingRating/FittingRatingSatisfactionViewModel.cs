@@ -124,7 +124,7 @@ namespace Gandalf.ViewModels.FittingRating
 
         private ChoiceViewModel<FittingRatingSmileyEnums> CreateChoiceViewModel(string label, string defaultIcon, string selectedIcon, PelnoDor selectedColor, FittingRatingSmileyEnums fittingRatingSmileyEnum)
         {
-            var choiceViewModel = new ChoiceViewModel<FittingRatingSmileyEnums>(unselectedIcon: defaultIcon, selectedIcon: selectedIcon)
+            var choiceViewModel = new ChoiceViewModel<FittingRatingSmileyEnums>(defaultIcon: defaultIcon, selectedIcon: selectedIcon)
             {
                 Label = new LabelViewModel()
                 {

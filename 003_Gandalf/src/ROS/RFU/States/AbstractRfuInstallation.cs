@@ -174,6 +174,11 @@ namespace Gandalf.ROS.RFU.States
 			get { return model; }
         }
 
+		protected void Evaluate(string eventName)
+		{
+			Model.Evaluate(this, eventName);
+		}
+
 		public MessagePageElementViewModel StatusMessageElement
         {
 			get { return statusMessageElement; }
@@ -339,7 +344,7 @@ namespace Gandalf.ROS.RFU.States
 
 		public void SetFailedStatus()
 		{
-			CloudStatus = RestoreFailed ? RfuInstallationStatus.RestoreFailed : RfuInstallationStatus.Failed;
+			CloudStatus = RestoreFailed ? RfuInstallationStatus.Failed : RfuInstallationStatus.Recovered;
 		}
 
         public void GoToNextPackage()
@@ -534,8 +539,8 @@ namespace Gandalf.ROS.RFU.States
 				Strings.RFXInstallationErrorAbortNotificationTitle,
 				errorDisplayHelper.CancelRfuInstallationMessage,
 				buttons,
-				verticalButtonPlacement: false,
-				dialogClosed: dialogClosed);
+				orientation: GNOrientation.Horizontal,
+				completionHandler: dialogClosed);
 		}
 
         protected void PerformUserCancellation()
@@ -685,8 +690,8 @@ namespace Gandalf.ROS.RFU.States
 					IsBinaural ? Strings.RFUInstallationNotificationReplaceBatteriesBody :
 								 Strings.RFUInstallationNotificationReplaceBatteriesBodySingle,
 					buttons,
-					verticalButtonPlacement: false,
-					dialogClosed: dialogClosed);
+					orientation: GNOrientation.Horizontal,
+					completionHandler: dialogClosed);
 			}
 		}
 
@@ -726,7 +731,7 @@ namespace Gandalf.ROS.RFU.States
 		}
 
 
-		protected void DisplayProgress(int progress, int estimatedRemainingSeconds)
+		protected void DisplayProgress(int progress, int estimatedRemainingSeconds = 0)
 		{
 			// While progress is hidden, progress updates are dropped. The failing and error
 			// screens set ShowProgress to false so late reports cannot change them.

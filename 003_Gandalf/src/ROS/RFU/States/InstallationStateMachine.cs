@@ -138,7 +138,7 @@ namespace Gandalf.ROS.RFU.States
             finishing.To(showingTips).When((evt, s) => evt == "FinishingCompleted" && s.NextPackage != null)
                 .Effect(s =>
                     {
-                        s.WriteCloudStatusToCloudAsync().Forget();
+                        _ = s.WriteCloudStatusToCloudAsync();
                         s.GoToNextPackage();
                     });
             // Only the last package, with NextPackage null, leads to succeeded.

@@ -93,7 +93,7 @@ namespace Gandalf.ROS.RFU.States
             }
 
             var type = RemotePackageDataTypeRFU.Update;
-            var status = RFUStatus.RFU_STATE_NOT_YET_DOWNLOADED;
+            var status = RFUStatus.NotifiedtoApp;
             var statusUpdates = new List<RemoteFirmwareUpdateDataModel>();
 
             var cm = await global::Common.Singleton.Get<CloudManager>();
@@ -109,7 +109,7 @@ namespace Gandalf.ROS.RFU.States
                 case RfuInstallationStatus.Failing:
                     throw new InvalidOperationException($"No cloud status to report: Installation is failing");
                 case RfuInstallationStatus.Succeeded:
-                    status = RFUStatus.RFU_STATE_SUCCESSFUL;
+                    status = RFUStatus.AcceptedbyApp;
                     global::Common.Tracking.RFUTracker.FirmwareUpdateInstalled("Success", "Success", "NoFail");
                     break;
                 case RfuInstallationStatus.Recovered:
@@ -117,14 +117,14 @@ namespace Gandalf.ROS.RFU.States
                     // then the rollback marked successful by the shared record added after the
                     // switch.
                     statusUpdates.Add(CreateCloudUpdateModel(CurrentPackage, GetCurrentErrorStatus(), RemotePackageDataTypeRFU.Update));
-                    status = RFUStatus.RFU_STATE_SUCCESSFUL;
+                    status = RFUStatus.AcceptedbyApp;
                     type = RemotePackageDataTypeRFU.Rollback;
                     global::Common.Tracking.RFUTracker.FirmwareUpdateInstalled("Fail", "Fail", "RoolBack");
                     break;
                 case RfuInstallationStatus.Failed:
                     // A failed run sends a failed rollback record first; the shared record after
                     // the switch then carries the error status under the Update type.
-                    statusUpdates.Add(CreateCloudUpdateModel(CurrentPackage, RFUStatus.RFU_STATE_FAILED, RemotePackageDataTypeRFU.Rollback));
+                    statusUpdates.Add(CreateCloudUpdateModel(CurrentPackage, RFUStatus.Failed, RemotePackageDataTypeRFU.Rollback));
 
                     if (FirmwareUpdateError != null)
                     {
@@ -156,7 +156,7 @@ namespace Gandalf.ROS.RFU.States
             // left pending in the cloud after the current one failed.
             if (NextPackage != null && CloudStatus == RfuInstallationStatus.Failed)
             {
-                statusUpdates.Add(CreateCloudUpdateModel(NextPackage, RFUStatus.RFU_STATE_FAILED, RemotePackageDataTypeRFU.Rollback));
+                statusUpdates.Add(CreateCloudUpdateModel(NextPackage, RFUStatus.Failed, RemotePackageDataTypeRFU.Rollback));
 
                 statusUpdates.Add(new RemoteFirmwareUpdateDataModel()
                 {
@@ -225,14 +225,14 @@ namespace Gandalf.ROS.RFU.States
         /// </summary>
         RFUStatus GetCurrentErrorStatus()
         {
-            var status = RFUStatus.RFU_STATE_FAILED;
+            var status = RFUStatus.Failed;
             if(FirmwareUpdateError != null)
             {
                 switch(FirmwareUpdateError.IdleStatus)
                 {
                     case FirmwareUpdateManagerFirmwareUpdateIdleStatus.FailedHINotFoundInDFUMode:
                     {
-                        status = RFUStatus.RFU_STATE_FAILED_BOOTLOADER;
+                        status = RFUStatus.FailedBootloader;
                         break;
                     }
                 }

@@ -297,7 +297,7 @@ namespace Gandalf.ROS.RFU.States
                 var status = new RemoteFirmwareUpdateDataModel
                     {
                         RFUID = FlowData.RfuId,
-                        Status = (RFUStatus)RFUStatusCustom.RfuInstallationFailed,
+                        Status = RFUStatus.Failed,
                         RFUType = RemotePackageDataTypeRFU.FirmwareUpdate,
                         HearingInstrument = Package.HearingInstrument.ToHIDataModel(),
                     };
@@ -752,7 +752,7 @@ namespace Gandalf.ROS.RFU.States
 
             DialogViewModel.ShowDialog(Resources.Strings.RFUInstallationResumeCloseNotificationHeader,
                                        Side == Earside.Right ? Resources.Strings.RFUInstallationResumeRetryBodyRightHI : Resources.Strings.RFUInstallationResumeRetryBody,
-                                       buttons, onCloseRequested: onCloseAction);
+                                       buttons, completionHandler: onCloseAction);
         }
         #endregion Methods
     }

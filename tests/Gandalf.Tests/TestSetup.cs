@@ -23,11 +23,11 @@ namespace Gandalf.Tests
         }
 
         /// <summary>
-        /// Returns the data folder; delete it when done.
+        /// Returns the data folder (a fresh one unless given: the same folder is a restart); delete it when done.
         /// </summary>
-        public static string InstallManagers()
+        public static string InstallManagers(string folder = null)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "gandalf-" + Guid.NewGuid());
+            folder = folder ?? Path.Combine(Path.GetTempPath(), "gandalf-" + Guid.NewGuid());
             Singleton.Reset();
             Singleton.Set<IPersistenceManager>(new PersistenceDroidManagerFactory(new Context(folder, "test.app")));
             Singleton.Set<LogManager>(new LazySingletonFactory(() => new LogManager(null)));

@@ -16,7 +16,6 @@ using Gandalf.ViewModels;
 using Gandalf.ViewModels.EntryFlow;
 using Model;
 using MvvmCross.Core.ViewModels;
-using MvvmCross.Platform;
 using MvvmCross.Platform.Platform;
 using Persistence;
 using Plugin.Connectivity;

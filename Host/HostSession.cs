@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Threading.Tasks;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Core.Views;
 using MvvmCross.Platform.Core;
@@ -232,7 +233,24 @@ namespace Host
             return true;
         }
 
-        protected virtual void OnShown(IMvxViewModel viewModel) { }
+        /// <summary>
+        /// What a phone's view does when it appears: it builds the menu and loads the page of the
+        /// view model (InitMenu, LoadDataAsync), and of the tabs that the view model holds.
+        /// </summary>
+        protected virtual void OnShown(IMvxViewModel viewModel)
+        {
+            Appear(viewModel);
+            foreach (var tab in viewModel.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+                if (typeof(IMvxViewModel).IsAssignableFrom(tab.PropertyType) && tab.GetIndexParameters().Length == 0 && tab.GetValue(viewModel) is IMvxViewModel child)
+                    Appear(child);
+        }
+
+        void Appear(IMvxViewModel viewModel)
+        {
+            foreach (var name in new[] { "InitMenu", "LoadDataAsync" })
+                if (viewModel.GetType().GetMethod(name, Type.EmptyTypes)?.Invoke(viewModel, null) is Task task)
+                    task.ContinueWith(t => Report(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
+        }
 
         protected virtual void OnClosed(IMvxViewModel viewModel) { }
 

@@ -9,15 +9,17 @@ using MvvmCross.Platform;
 namespace Gandalf.Tests
 {
     /// <summary>
-    /// The app started as Host starts it, on a new temporary data folder that Dispose deletes:
-    /// typed lines go to Execute, the screen on top is Current, and Restart quits and starts again
-    /// on the same folder.
+    /// The app started as Host starts it, on an emptied data folder: typed lines go to Execute, the
+    /// screen on top is Current, and Restart quits and starts again on the same folder. The folder
+    /// is one for the test process, as the app's caches keep the first one they see, like a phone's.
     /// </summary>
     sealed class AppHost : IDisposable
     {
         public AppHost()
         {
-            Folder = Path.Combine(Path.GetTempPath(), "app-" + Guid.NewGuid());
+            Folder = Path.Combine(Path.GetTempPath(), "app-" + Environment.ProcessId);
+            if (Directory.Exists(Folder))
+                Directory.Delete(Folder, true);
             Start();
         }
 
@@ -49,7 +51,6 @@ namespace Gandalf.Tests
         public void Dispose()
         {
             Session.Dispose();
-            Directory.Delete(Folder, true);
         }
     }
 }

@@ -233,6 +233,15 @@ namespace Host
             return true;
         }
 
+        /// <summary>Shows a view model in place of one on screen (a view bound to another view model).</summary>
+        protected void Replace(IMvxViewModel shown, IMvxViewModel viewModel)
+        {
+            lock (stack)
+                stack[stack.IndexOf(shown)] = viewModel;
+            Touch();
+            Say("== " + viewModel.GetType().Name);
+        }
+
         /// <summary>
         /// What a phone's view does when it appears: it builds the menu and loads the page of the
         /// view model (InitMenu, LoadDataAsync), and of the tabs that the view model holds.

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Android.Content;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
@@ -42,8 +43,49 @@ namespace Host
         }
     }
 
-    /// <summary>The view as the app's presenter: it knows the view model shown on top.</summary>
-    public class Presenter : HostSession, Gandalf.IGNPresenter
+    /// <summary>
+    /// The view as the app's presenter: it knows the view model shown on top and tells the
+    /// navigation flows what is shown and closed. Pages shown one above another, and view models
+    /// shown inside a frame of their own part (a fitting-rating page in its parent), are one screen
+    /// on a phone: closing the lower one closes those above it.
+    /// </summary>
+    public class Presenter : HostSession, Gandalf.IGNPresenter, Gandalf.IBrimeTor
     {
+        public event EventHandler<Gandalf.ViewModelChangedEventArgs> ShowViewModelCalled;
+        public event EventHandler<Gandalf.ViewModelChangedEventArgs> CloseCalled;
+        public event EventHandler<Gandalf.ViewModels.RefreshViewModelPresentationHint> RefreshViewModelCalled;
+
+        public void OnDroidBackPressed(Type viewModelToClose) { }
+
+        protected override void OnShown(IMvxViewModel viewModel)
+        {
+            base.OnShown(viewModel);
+            ShowViewModelCalled?.Invoke(this, new Gandalf.ViewModelChangedEventArgs(viewModel.GetType()));
+        }
+
+        protected override void OnClosed(IMvxViewModel viewModel) => CloseCalled?.Invoke(this, new Gandalf.ViewModelChangedEventArgs(viewModel.GetType()));
+
+        /// <summary>
+        /// A refresh of a view model that is not on screen binds the screen of its type on top to
+        /// it (the consent flow updates its progress dialog this way).
+        /// </summary>
+        protected override void Present(MvxPresentationHint hint)
+        {
+            if (hint is Gandalf.ViewModels.RefreshViewModelPresentationHint refresh)
+            {
+                var shown = Screens.LastOrDefault(s => s.GetType() == refresh.ViewModelToRefresh.GetType());
+                if (shown != null && shown != refresh.ViewModelToRefresh)
+                    Replace(shown, refresh.ViewModelToRefresh);
+                RefreshViewModelCalled?.Invoke(this, refresh);
+            }
+            var closing = (hint as MvxClosePresentationHint)?.ViewModelToClose;
+            var screens = Screens.ToList();
+            var index = closing == null ? -1 : screens.IndexOf(closing);
+            for (var i = screens.Count - 1; index >= 0 && i > index && (IsPage(closing) && IsPage(screens[i]) || screens[i].GetType().Namespace == closing.GetType().Namespace); i--)
+                Close(screens[i]);
+            base.Present(hint);
+        }
+
+        static bool IsPage(IMvxViewModel viewModel) => viewModel is Gandalf.ViewModels.Common.Pages.PageViewModelBase;
     }
 }

@@ -23,7 +23,7 @@ namespace Host
 
         public int MaxItems { get; set; } = 10;
 
-        public const string Help = "<path> [argument] | set <path> <value> | show [path] | back | screens | quit";
+        public const string Help = "<path> [argument | path of an item] (a path may begin with screens[N].) | set <path> <value> | place <latitude> <longitude> (the phone's position) | show [path] | back | screens | quit";
 
         /// <summary>
         /// Answers one typed line: runs the command at a path (with the rest of the line as its
@@ -57,6 +57,12 @@ namespace Host
                 case "set":
                     var parts = (rest ?? "").Split(' ', 2);
                     return Run(() => Set(parts[0], parts.Length > 1 ? parts[1] : ""));
+                case "place":
+                    return Run(() =>
+                    {
+                        var at = (rest ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(t => double.Parse(t, CultureInfo.InvariantCulture)).ToArray();
+                        ((Plugin.Geolocator.GeolocatorImplementation)Plugin.Geolocator.CrossGeolocator.Current).SetPosition(at[0], at[1]);
+                    });
                 default:
                     return Run(() => Command(verb, rest));
             }
@@ -67,10 +73,13 @@ namespace Host
             object target;
             if (!TryResolve(path, out target))
                 return;
+            object value;
+            if (argument == null || !TryResolve(argument, out value, true))
+                value = argument;
             if (target is ICommand command)
             {
-                if (command.CanExecute(argument))
-                    command.Execute(argument);
+                if (command.CanExecute(value))
+                    command.Execute(value);
                 else
                     Say(path + " is disabled");
             }
@@ -91,16 +100,22 @@ namespace Host
                 property.SetValue(owner, MvxSimpleValue.ConvertTo(text, property.PropertyType));
         }
 
-        bool TryResolve(string path, out object value)
+        /// <summary>
+        /// Finds what a path names on the screen, or on a screen below it when the path begins with
+        /// screens[N] (a page's frame around the page shown in it). A command's argument may name an item too.
+        /// </summary>
+        bool TryResolve(string path, out object value, bool quiet = false)
         {
-            value = CurrentViewModel;
-            foreach (var name in path.Split('.'))
+            var root = Regex.Match(path, @"^screens\[(\d+)\]\.?");
+            value = root.Success ? Screens.ElementAtOrDefault(int.Parse(root.Groups[1].Value)) : CurrentViewModel;
+            foreach (var name in path.Substring(root.Length).Split('.', StringSplitOptions.RemoveEmptyEntries))
             {
                 var match = Segment.Match(name);
                 var property = value == null || !match.Success ? null : Property(value.GetType(), match.Groups[1].Value);
                 if (property == null)
                 {
-                    Say("unknown path: " + path);
+                    if (!quiet)
+                        Say("unknown path: " + path);
                     return false;
                 }
                 value = property.GetValue(value);
@@ -109,7 +124,8 @@ namespace Host
                     var item = value is IEnumerable list ? list.Cast<object>().Skip(int.Parse(index.Value)).Take(1).ToList() : null;
                     if (item == null || item.Count == 0)
                     {
-                        Say("unknown path: " + path + " (no item " + index.Value + ")");
+                        if (!quiet)
+                            Say("unknown path: " + path + " (no item " + index.Value + ")");
                         return false;
                     }
                     value = item[0];

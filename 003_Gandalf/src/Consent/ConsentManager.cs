@@ -59,6 +59,24 @@ namespace Gandalf.Consent
 
         #endregion
 
+        /// <summary>
+        /// Each state the cloud or the app can ask consent for goes to the handler of its kind:
+        /// missing consent, an existing agreement to review or change, renewal or a new version,
+        /// expiry or an update, withdrawal, and the states that need no screen.
+        /// </summary>
+        public ConsentManager(IPersistenceManager persistenceManager, IHearingModel hearingModel)
+        {
+            this.persistenceManager = persistenceManager;
+            this.hearingModel = hearingModel;
+            registerAppSyncOnUnhandledResultNotDoneBefore = true;
+
+            RegisterConsentHandlerForStates(new ConsentHandlerForMissingConsent(), new[] { ConsentState.NotSet, ConsentState.Mandatory, ConsentState.ReAsk, ConsentState.LocalAdhoc });
+            RegisterConsentHandlerForStates(new ConsentHandlerForExistingAgreement(), new[] { ConsentState.Change });
+            RegisterConsentHandlerForStates(new ConsentHandlerForRenew(), new[] { ConsentState.NewVersion, ConsentState.VersionChange, ConsentState.Renewal, ConsentState.Renewing });
+            RegisterConsentHandlerForStates(new ConsentHandlerForExpired(), new[] { ConsentState.Expired, ConsentState.ConsentUpdateNeeded, ConsentState.ConsentRenewalNeeded });
+            RegisterConsentHandlerForStates(new ConsentHandlerForWithdrawnNoRegistration(), new[] { ConsentState.Logoff });
+            RegisterConsentHandlerForStates(new ConsentHandlerForNoAction(), new[] { ConsentState.OutDatedOrNoConsent, ConsentState.ConsentedExistingAsConsentNotGiven, ConsentState.RenewedAsConsentNotGiven });
+        }
    
         #region IConsentManager members
 

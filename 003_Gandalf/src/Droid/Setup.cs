@@ -15,6 +15,7 @@ using Gandalf.Managers.NotificationPermission;
 using Gandalf.NotificationPermission;
 using Gandalf.ROS.Common;
 using Gandalf.ViewModels.Common;
+using Gandalf.Utils;
 using Gandalf.ViewModels.EntryFlow;
 using Geofence.Plugin;
 using Model;
@@ -44,7 +45,7 @@ namespace Gandalf.Droid
             Singleton.Set<IPersistenceManager>(new PersistenceDroidManagerFactory(context));
             Singleton.Set<LogManager>(new LazySingletonFactory(() => new LogManager(new DialogMessagePresenter())));
             Singleton.Set<IBLEManager>(new BLEDroidManagerFactory(context));
-            Singleton.Set<IConsentManager>(new LazySingletonFactory(() => new ConsentManager()));
+            Singleton.Set<IConsentManager>(new AsyncManagerCreation(async () => new ConsentManager(await Singleton.Get<IPersistenceManager>(), await Singleton.Get<IHearingModel>())));
             Singleton.Set<ResourceManager>(new LazySingletonFactory(() => new SettingsResourceManager()));
             // Installed, it makes the model use the fast connection manager: the plain one refuses
             // the bond queries that the entry flow makes on Android.

@@ -500,7 +500,7 @@ namespace Gandalf.ViewModels
         {
             //if we aren't in the these two states
             var somethingSeemsWrong = hi.State != HearingInstrumentState.Paired &&
-                hi.State != HearingInstrumentState.Paired;
+                hi.State != HearingInstrumentState.Connected;
 
             // Update color
             if (somethingSeemsWrong)
@@ -543,13 +543,13 @@ namespace Gandalf.ViewModels
         /// </summary>
         private void GenerateRandomRssiValues()
         {
-            // Only paired instruments in the Detected state get a simulated value. The others keep
-            // their last level.
+            // Only connected instruments get a simulated value. The others keep their last
+            // level.
             var connectedHis = _HearingSystem.GetPairedHearingInstruments();
             foreach (var hi in connectedHis)
             {
                 //check to see if the HI is detected
-                if (hi.State == HearingInstrumentState.Paired)
+                if (hi.State == HearingInstrumentState.Connected)
                     {
                         // A new Random is created for each instrument on each tick. Instances
                         // created within the same clock tick can share a seed, so left and right

@@ -42,6 +42,8 @@ namespace Gandalf.Consent.States
 				case ConsentResult.NoCloudAccess:
 				case ConsentResult.ServiceError:
 				case ConsentResult.NoNetworkConnection:
+				case ConsentResult.ConnectionError:
+				case ConsentResult.Error:
 					_consentContext.ChangeState(_consentContext.Failed);
 					break;
 

@@ -41,6 +41,8 @@ namespace Gandalf.Consent.States
                 case ConsentResult.ServiceError:
                 case ConsentResult.NoCloudAccess:
                 case ConsentResult.NoNetworkConnection:
+                case ConsentResult.ConnectionError:
+                case ConsentResult.Error:
                     _consentContext.ChangeState(_consentContext.Failed);
                     break;
                 default:

@@ -22,6 +22,8 @@ namespace Gandalf.Tests
             Strict<CommonBrand>("common_conf.json");
             var demo = Strict<DemoModeConfiguration>("DemoModeConfiguration.json");
             Assert.Equal(10, demo.DemoHearingInstrumentDescriptor.DemoProgramDescriptors.Count);
+            foreach (var os in new[] { "Droid", "iOS" })
+                Assert.NotEmpty(Strict<WhatsNewData>(os + ".whats_new.json").WhatsNewItems);
             Assert.Equal(11, DemoModeConfiguration.LoadDemoModeConfiguration(TestSetup.Data("DemoModeConfiguration.json")).DemoHearingInstrumentDescriptor.DemoProgramDescriptors.Count);
         }
 

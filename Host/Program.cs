@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Android.Content;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
@@ -42,8 +43,9 @@ namespace Host
         }
     }
 
-    /// <summary>The view as the app's presenter: it knows the view model shown on top.</summary>
+    /// <summary>The view as the app's presenter: it knows the screen shown on top (a dialog floats over it).</summary>
     public class Presenter : HostSession, Gandalf.IGNPresenter
     {
+        Type Gandalf.IGNPresenter.CurrentShownViewModel => Screens.LastOrDefault(s => !(s is Gandalf.ViewModels.DialogViewModel))?.GetType();
     }
 }

@@ -1,10 +1,14 @@
 using System;
+using System.ComponentModel;
 using System.IO;
+using System.Reflection;
 using Android.Content;
 using Common;
+using Gandalf.Classes;
 using Host;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
+using Persistence;
 
 namespace Gandalf.Tests
 {
@@ -45,7 +49,20 @@ namespace Gandalf.Tests
             Mvx.Reset();
             Singleton.Reset();
             Session = new Presenter();
-            Output = Session.Run(() => Program.Start(Session, new Context(Folder, Program.PackageName)));
+            // Program.Start's steps, with the static demo-mode helper bound to this start's model as a new process would.
+            Output = Session.Run(() =>
+            {
+                new Gandalf.Droid.Setup(new Context(Folder, Program.PackageName)).Initialize();
+                var flags = BindingFlags.NonPublic | BindingFlags.Static;
+                var helper = typeof(DemoModeHelper);
+                var model = Mvx.GetSingleton<Model.IHearingModel>();
+                helper.GetField("hearingModel", flags).SetValue(null, model);
+                helper.GetField("persistenceManager", flags).SetValue(null, Singleton.Get<IPersistenceManager>().Result);
+                model.PropertyChanged += (PropertyChangedEventHandler)helper.GetMethod("Hm_PropertyChanged", flags).CreateDelegate(typeof(PropertyChangedEventHandler));
+                DemoModeHelper.Refresh();
+                Mvx.RegisterSingleton<Gandalf.IGNPresenter>(Session);
+                Mvx.Resolve<IMvxAppStart>().Start();
+            });
         }
 
         public void Dispose()

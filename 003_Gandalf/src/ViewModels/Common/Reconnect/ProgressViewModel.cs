@@ -41,11 +41,19 @@ namespace Gandalf.ViewModels.Common.Reconnect
                 }
             }
         }
+        private HearingInstrumentSide _ProgressSide;
         /// <summary>
-        /// Must be set before the side-specific icon or state tracking is meaningful; the
-        /// constructor attaches while this is still the default side.
+        /// Setting the side also shows that side's instrument icon.
         /// </summary>
-        public HearingInstrumentSide ProgressSide { get; set; }
+        public HearingInstrumentSide ProgressSide
+        {
+            get { return _ProgressSide; }
+            set
+            {
+                _ProgressSide = value;
+                Icon.IconName = value == HearingInstrumentSide.Left ? "con_hearingaid_left_m" : "con_hearingaid_right_m";
+            }
+        }
 
         public ConnectionManagerDiscoverState ProgressDiscoverState
         {
@@ -114,8 +122,6 @@ namespace Gandalf.ViewModels.Common.Reconnect
             HiLeft = hearingSystem.HILeft;
             HiRight = hearingSystem.HIRight;
 
-            // Evaluated with the ProgressSide current at attach time; a side set later is
-            // reflected only when a reconnect starts.
             Icon.IconName = ProgressSide == HearingInstrumentSide.Left ? "con_hearingaid_left_m" : "con_hearingaid_right_m";
 
             hearingSystem.PropertyChanged += HsPropertyChanged;

@@ -237,8 +237,17 @@ namespace Gandalf
             lm.LogError(error, MessageLevel.Warn, LogSource.BLEDevice | LogSource.Cloud | LogSource.File, message);
         }
 
+        /// <summary>
+        /// Stops the running timer and arms a new one for the interval; when it expires the send
+        /// runs again.
+        /// </summary>
         void ResetTimer(Timer oldTimer, TimeSpan interval)
         {
+            oldTimer?.StopTimer();
+            sendAdlTimer?.StopTimer();
+            sendAdlTimer = new Timer(interval);
+            sendAdlTimer.timerExpired += SendAdlTimer_timerExpired;
+            sendAdlTimer.StartTimer();
         }
 
         private void CloudAvailabilityChangedHandler(CloudManager cm)

@@ -72,6 +72,9 @@ namespace Gandalf.Droid
             var app = new App(runningInDevice: true, runningOnDroid: true);
             app.Initialize();
             CrossGeofence.Initialize<CrossGeofenceListener>();
+            // The usage-log upload runs from the start, as on a phone: it checks at once, then
+            // keeps its own timer.
+            Mvx.GetSingleton<ADLManager>();
             return app;
         }
     }

@@ -486,8 +486,10 @@ namespace BLE.Remote
 
         void OnManagerStateChanged(ManagerState state)
         {
+            // A remote that connects learns the adapter's state at once; changes follow.
             if (state == ManagerState.CONNECTED)
             {
+                OnStateChange(manager.State);
             }
         }
 

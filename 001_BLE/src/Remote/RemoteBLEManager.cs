@@ -19,6 +19,7 @@ namespace BLE.Remote
         private IBLEProxyConnection manager;
         FoundScannedDevice foundScannedDeviceDelegate;
         BLEHostInformation information;
+        BLEState hostState = BLEState.PoweredOn;
 
         public event BLEStateChanged OnStateChanged;
         public PlatformOS Platform => PlatformOS.Remote;
@@ -62,6 +63,7 @@ namespace BLE.Remote
             handles.Add("OnMTU", OnMTU);
             handles.Add("OnHostInfo", OnHostInformation);
             handles.Add("OnName", OnNameUpdated);
+            handles.Add("OnHostStateChanged", OnHostStateChanged);
 
         }
 
@@ -271,6 +273,17 @@ namespace BLE.Remote
             return information;
         }
 
+        /// <summary>
+        /// The host's adapter state, which the proxy sends when the link comes up and on each change.
+        /// </summary>
+        private void OnHostStateChanged(string command, byte[] data)
+        {
+            int position = 0;
+            hostState = (BLEState)Enum.Parse(typeof(BLEState), MarshallingUtility.DeserializeString(data, ref position));
+            if (OnStateChanged != null)
+                OnStateChanged(State);
+        }
+
         private void OnRSSI(string command, byte[] data)
         {
             int position = 0;
@@ -460,7 +473,7 @@ namespace BLE.Remote
             {
 
                 if (manager.State == ManagerState.CONNECTED)
-                    return BLEState.PoweredOn;
+                    return hostState;
 
                 return BLEState.PoweredOff;
             }

@@ -224,7 +224,8 @@ namespace Gandalf
 
         public void OnManagerSystemShutdown()
         {
-
+            // The upload timer stops with the app.
+            sendAdlTimer?.StopTimer();
         }
 
         public void OnManagerSystemReady()

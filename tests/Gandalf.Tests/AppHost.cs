@@ -36,8 +36,17 @@ namespace Gandalf.Tests
 
         public void Restart()
         {
-            Session.Dispose();
+            Quit();
             Start();
+        }
+
+        /// <summary>As the phone ends the app: the timers of its background managers end with it.</summary>
+        void Quit()
+        {
+            Gandalf.ADLManager adl;
+            if (Mvx.TryResolve(out adl))
+                adl.OnManagerSystemShutdown();
+            Session.Dispose();
         }
 
         void Start()
@@ -50,7 +59,7 @@ namespace Gandalf.Tests
 
         public void Dispose()
         {
-            Session.Dispose();
+            Quit();
         }
     }
 }

@@ -40,8 +40,17 @@ namespace Gandalf.Tests
 
         public void Restart()
         {
-            Session.Dispose();
+            Quit();
             Start();
+        }
+
+        /// <summary>As the phone ends the app: the timers of its background managers end with it.</summary>
+        void Quit()
+        {
+            Gandalf.ADLManager adl;
+            if (Mvx.TryResolve(out adl))
+                adl.OnManagerSystemShutdown();
+            Session.Dispose();
         }
 
         void Start()
@@ -67,7 +76,7 @@ namespace Gandalf.Tests
 
         public void Dispose()
         {
-            Session.Dispose();
+            Quit();
         }
     }
 }

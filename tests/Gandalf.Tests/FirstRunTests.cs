@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using Common;
 using Gandalf.Classes;
-using Gandalf.Managers;
 using Gandalf.Managers.BondManager;
 using Gandalf.Managers.NotificationPermission;
 using Gandalf.Managers.StartupManager;
@@ -11,7 +10,6 @@ using Gandalf.Managers.StartupManager.Rules;
 using Gandalf.ViewModels;
 using Gandalf.ViewModels.EntryFlow;
 using Gandalf.ViewModels.Help;
-using Gandalf.ViewModels.Terms;
 using Gandalf.ViewModels.WhatsNew;
 using Model;
 using MvvmCross.Platform;
@@ -158,6 +156,7 @@ namespace Gandalf.Tests
                 Fire(app, EntryFlowEventEnum.Prev);
                 Assert.IsType<EntryFlowPrepareViewModel>(app.Current);
                 Fire(app, EntryFlowEventEnum.Prev);
+                Assert.IsType<EntryFlowWelcomeViewModel>(app.Current);
                 // The discovery the reboot screens started has reset the bond phase: Welcome now goes on to Connecting.
                 app.Execute("Buttons[0].Click");
                 Assert.IsType<EntryFlowConnectingViewModel>(app.Current);

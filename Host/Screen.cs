@@ -23,7 +23,7 @@ namespace Host
 
         public int MaxItems { get; set; } = 10;
 
-        public const string Help = "<path> [argument] | set <path> <value> | show [path] | back | screens | quit";
+        public const string Help = "<path> [argument | path of an item] | place <latitude> <longitude> | enter <region> | set <path> <value> | show [path] | back | screens | quit";
 
         /// <summary>
         /// Answers one typed line: runs the command at a path (with the rest of the line as its
@@ -54,6 +54,9 @@ namespace Host
                         else
                             ChangePresentation(new MvxClosePresentationHint(CurrentViewModel));
                     });
+                case "place":
+                case "enter":
+                    return Run(() => Phone(verb, rest));
                 case "set":
                     var parts = (rest ?? "").Split(' ', 2);
                     return Run(() => Set(parts[0], parts.Length > 1 ? parts[1] : ""));
@@ -65,17 +68,37 @@ namespace Host
         void Command(string path, string argument)
         {
             object target;
+            if (argument == null && CallMethod(path))
+                return;
             if (!TryResolve(path, out target))
                 return;
+            object value;
+            if (argument == null || !TryResolve(argument, out value, true))
+                value = argument;
             if (target is ICommand command)
             {
-                if (command.CanExecute(argument))
-                    command.Execute(argument);
+                if (command.CanExecute(value))
+                    command.Execute(value);
                 else
                     Say(path + " is disabled");
             }
             else
                 Say(path + " is not a command" + (target == null ? "" : " (" + Value(target) + ")"));
+        }
+
+        /// <summary>A path ending in a public method without parameters runs it, as a view calls its model when a part of it appears.</summary>
+        bool CallMethod(string path)
+        {
+            var dot = path.LastIndexOf('.');
+            object owner = CurrentViewModel;
+            if (dot > 0 && !TryResolve(path.Substring(0, dot), out owner, true))
+                return false;
+            var method = owner?.GetType().GetMethod(path.Substring(dot + 1), BindingFlags.Public | BindingFlags.Instance, Type.EmptyTypes);
+            if (method == null || method.IsSpecialName)
+                return false;
+            if (method.Invoke(owner, null) is Task task)
+                task.ContinueWith(t => Report(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
+            return true;
         }
 
         void Set(string path, string text)
@@ -91,7 +114,8 @@ namespace Host
                 property.SetValue(owner, MvxSimpleValue.ConvertTo(text, property.PropertyType));
         }
 
-        bool TryResolve(string path, out object value)
+        /// <summary>Finds what a path names on the screen (a command's argument may name an item too).</summary>
+        bool TryResolve(string path, out object value, bool quiet = false)
         {
             value = CurrentViewModel;
             foreach (var name in path.Split('.'))
@@ -100,7 +124,8 @@ namespace Host
                 var property = value == null || !match.Success ? null : Property(value.GetType(), match.Groups[1].Value);
                 if (property == null)
                 {
-                    Say("unknown path: " + path);
+                    if (!quiet)
+                        Say("unknown path: " + path);
                     return false;
                 }
                 value = property.GetValue(value);
@@ -109,7 +134,8 @@ namespace Host
                     var item = value is IEnumerable list ? list.Cast<object>().Skip(int.Parse(index.Value)).Take(1).ToList() : null;
                     if (item == null || item.Count == 0)
                     {
-                        Say("unknown path: " + path + " (no item " + index.Value + ")");
+                        if (!quiet)
+                            Say("unknown path: " + path + " (no item " + index.Value + ")");
                         return false;
                     }
                     value = item[0];

@@ -110,7 +110,7 @@ namespace Gandalf.Commands
                     {
                         // Id -1 opens the details page for a new favourite rather than an existing
                         // one.
-                        ShowViewModel<FavoritesDetailsViewModel>(new { id = -1, fromOverview = _fromOverview });
+                        ShowViewModel<FavoritesDetailsViewModel>(new { favoriteId = -1, fromOverview = _fromOverview });
                     }
                 }
             }

@@ -59,7 +59,7 @@ namespace Gandalf.ViewModels.FineTuning
 			if (selectedValue != null)
 			{
 				foreach (var value in this.values)
-					value.DefaultValue = !(value == selectedValue);
+					value.DefaultValue = value == selectedValue;
 
 				int index = this.values.IndexOf(selectedValue);
 				if (Slider.DefaultValues != null && index < Slider.DefaultValues.Length && index >= -1)

@@ -67,14 +67,11 @@ namespace Host
 
         void Command(string path, string argument)
         {
-            object target;
-            if (argument == null && CallMethod(path))
-                return;
-            if (!TryResolve(path, out target))
-                return;
-            object value;
+            object target, value;
             if (argument == null || !TryResolve(argument, out value, true))
                 value = argument;
+            if (CallMethod(path, value) || !TryResolve(path, out target))
+                return;
             if (target is ICommand command)
             {
                 if (command.CanExecute(value))
@@ -86,17 +83,20 @@ namespace Host
                 Say(path + " is not a command" + (target == null ? "" : " (" + Value(target) + ")"));
         }
 
-        /// <summary>A path ending in a public method without parameters runs it, as a view calls its model when a part of it appears.</summary>
-        bool CallMethod(string path)
+        /// <summary>A path ending in a public method (with the argument, if any) runs it, as a view calls its model.</summary>
+        bool CallMethod(string path, object argument)
         {
             var dot = path.LastIndexOf('.');
             object owner = CurrentViewModel;
             if (dot > 0 && !TryResolve(path.Substring(0, dot), out owner, true))
                 return false;
-            var method = owner?.GetType().GetMethod(path.Substring(dot + 1), BindingFlags.Public | BindingFlags.Instance, Type.EmptyTypes);
-            if (method == null || method.IsSpecialName)
+            var method = owner?.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                .FirstOrDefault(m => m.Name == path.Substring(dot + 1) && !m.IsSpecialName && m.GetParameters().Length == (argument == null ? 0 : 1));
+            if (method == null)
                 return false;
-            if (method.Invoke(owner, null) is Task task)
+            var type = argument == null ? null : method.GetParameters()[0].ParameterType;
+            var result = method.Invoke(owner, type == null ? null : new[] { type.IsInstanceOfType(argument) ? argument : MvxSimpleValue.ConvertTo(argument, type) });
+            if (result is Task task)
                 task.ContinueWith(t => Report(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
             return true;
         }

@@ -224,7 +224,8 @@ namespace Gandalf
 
         public void OnManagerSystemShutdown()
         {
-
+            // The upload timer stops with the app.
+            sendAdlTimer?.StopTimer();
         }
 
         public void OnManagerSystemReady()
@@ -237,8 +238,17 @@ namespace Gandalf
             lm.LogError(error, MessageLevel.Warn, LogSource.BLEDevice | LogSource.Cloud | LogSource.File, message);
         }
 
+        /// <summary>
+        /// Stops the running timer and arms a new one for the interval; when it expires the send
+        /// runs again.
+        /// </summary>
         void ResetTimer(Timer oldTimer, TimeSpan interval)
         {
+            oldTimer?.StopTimer();
+            sendAdlTimer?.StopTimer();
+            sendAdlTimer = new Timer(interval);
+            sendAdlTimer.timerExpired += SendAdlTimer_timerExpired;
+            sendAdlTimer.StartTimer();
         }
 
         private void CloudAvailabilityChangedHandler(CloudManager cm)

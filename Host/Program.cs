@@ -44,13 +44,15 @@ namespace Host
     }
 
     /// <summary>
-    /// The view as the app's presenter: it knows the view model shown on top and tells the
-    /// navigation flows what is shown and closed. Pages shown one above another, and view models
-    /// shown inside a frame of their own part (a fitting-rating page in its parent), are one screen
-    /// on a phone: closing the lower one closes those above it.
+    /// The view as the app's presenter: it knows the screen shown on top (a dialog floats over it)
+    /// and tells the navigation flows what is shown and closed. Pages shown one above another, and
+    /// view models shown inside a frame of their own part (a fitting-rating page in its parent), are
+    /// one screen on a phone: closing the lower one closes those above it.
     /// </summary>
     public class Presenter : HostSession, Gandalf.IGNPresenter, Gandalf.IBrimeTor
     {
+        Type Gandalf.IGNPresenter.CurrentShownViewModel => Screens.LastOrDefault(s => !(s is Gandalf.ViewModels.DialogViewModel))?.GetType();
+
         public event EventHandler<Gandalf.ViewModelChangedEventArgs> ShowViewModelCalled;
         public event EventHandler<Gandalf.ViewModelChangedEventArgs> CloseCalled;
         public event EventHandler<Gandalf.ViewModels.RefreshViewModelPresentationHint> RefreshViewModelCalled;

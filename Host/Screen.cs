@@ -23,7 +23,7 @@ namespace Host
 
         public int MaxItems { get; set; } = 10;
 
-        public const string Help = "<path> [argument | path of an item] (a path may begin with screens[N].) | set <path> <value> | place <latitude> <longitude> (the phone's position) | show [path] | back | screens | quit";
+        public const string Help = "<path> [argument | path of an item] (a path may begin with screens[N].) | place <latitude> <longitude> | enter <region> | set <path> <value> | show [path] | back | screens | quit";
 
         /// <summary>
         /// Answers one typed line: runs the command at a path (with the rest of the line as its
@@ -54,15 +54,12 @@ namespace Host
                         else
                             ChangePresentation(new MvxClosePresentationHint(CurrentViewModel));
                     });
+                case "place":
+                case "enter":
+                    return Run(() => Phone(verb, rest));
                 case "set":
                     var parts = (rest ?? "").Split(' ', 2);
                     return Run(() => Set(parts[0], parts.Length > 1 ? parts[1] : ""));
-                case "place":
-                    return Run(() =>
-                    {
-                        var at = (rest ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(t => double.Parse(t, CultureInfo.InvariantCulture)).ToArray();
-                        ((Plugin.Geolocator.GeolocatorImplementation)Plugin.Geolocator.CrossGeolocator.Current).SetPosition(at[0], at[1]);
-                    });
                 default:
                     return Run(() => Command(verb, rest));
             }
@@ -70,12 +67,11 @@ namespace Host
 
         void Command(string path, string argument)
         {
-            object target;
-            if (!TryResolve(path, out target))
-                return;
-            object value;
+            object target, value;
             if (argument == null || !TryResolve(argument, out value, true))
                 value = argument;
+            if (CallMethod(path, value) || !TryResolve(path, out target))
+                return;
             if (target is ICommand command)
             {
                 if (command.CanExecute(value))
@@ -85,6 +81,24 @@ namespace Host
             }
             else
                 Say(path + " is not a command" + (target == null ? "" : " (" + Value(target) + ")"));
+        }
+
+        /// <summary>A path ending in a public method (with the argument, if any) runs it, as a view calls its model.</summary>
+        bool CallMethod(string path, object argument)
+        {
+            var dot = path.LastIndexOf('.');
+            object owner = CurrentViewModel;
+            if (dot > 0 && !TryResolve(path.Substring(0, dot), out owner, true))
+                return false;
+            var method = owner?.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                .FirstOrDefault(m => m.Name == path.Substring(dot + 1) && !m.IsSpecialName && m.GetParameters().Length == (argument == null ? 0 : 1));
+            if (method == null)
+                return false;
+            var type = argument == null ? null : method.GetParameters()[0].ParameterType;
+            var result = method.Invoke(owner, type == null ? null : new[] { type.IsInstanceOfType(argument) ? argument : MvxSimpleValue.ConvertTo(argument, type) });
+            if (result is Task task)
+                task.ContinueWith(t => Report(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
+            return true;
         }
 
         void Set(string path, string text)

@@ -6,7 +6,7 @@ using Plugin.Geolocator.Abstractions;
 
 namespace Host
 {
-    /// <summary>What the phone's own services report: where it is, and the geofence regions it enters.</summary>
+    /// <summary>What the phone's own services report: where it is, the geofence regions it enters, its network.</summary>
     public partial class HostSession
     {
         void Phone(string verb, string argument)
@@ -23,6 +23,8 @@ namespace Host
                 if (!((GeofenceImplementation)CrossGeofence.Current).ReportTransition(words[0], GeofenceTransition.Entered))
                     Say("no region " + words[0] + " is monitored");
             }
+            else if (verb == "network" && (argument == "on" || argument == "off"))
+                ((Plugin.Connectivity.ConnectivityImplementation)Plugin.Connectivity.CrossConnectivity.Current).IsConnected = argument == "on";
             else
                 Say(Help);
         }

@@ -59,13 +59,21 @@ namespace Host
 
         public void OnDroidBackPressed(Type viewModelToClose) { }
 
+        /// <summary>A page knows whether its view is on screen.</summary>
         protected override void OnShown(IMvxViewModel viewModel)
         {
+            if (viewModel is Gandalf.ViewModels.Common.Pages.PageViewModelBase page)
+                page.IsOnScreen = true;
             base.OnShown(viewModel);
             ShowViewModelCalled?.Invoke(this, new Gandalf.ViewModelChangedEventArgs(viewModel.GetType()));
         }
 
-        protected override void OnClosed(IMvxViewModel viewModel) => CloseCalled?.Invoke(this, new Gandalf.ViewModelChangedEventArgs(viewModel.GetType()));
+        protected override void OnClosed(IMvxViewModel viewModel)
+        {
+            if (viewModel is Gandalf.ViewModels.Common.Pages.PageViewModelBase page)
+                page.IsOnScreen = false;
+            CloseCalled?.Invoke(this, new Gandalf.ViewModelChangedEventArgs(viewModel.GetType()));
+        }
 
         /// <summary>
         /// A refresh of a view model that is not on screen binds the screen of its type on top to

@@ -23,7 +23,7 @@ namespace Host
 
         public int MaxItems { get; set; } = 10;
 
-        public const string Help = "<path> [argument | path of an item] (a path may begin with screens[N].) | place <latitude> <longitude> | enter <region> | set <path> <value> | show [path] | back | screens | quit";
+        public const string Help = "<path> [argument | path of an item] (a path may begin with screens[N].) | place <latitude> <longitude> | enter <region> | network <on or off> | set <path> <value> | show [path] | back | screens | quit";
 
         /// <summary>
         /// Answers one typed line: runs the command at a path (with the rest of the line as its
@@ -56,6 +56,7 @@ namespace Host
                     });
                 case "place":
                 case "enter":
+                case "network":
                     return Run(() => Phone(verb, rest));
                 case "set":
                     var parts = (rest ?? "").Split(' ', 2);

@@ -1,5 +1,7 @@
 using Common.Tracking;
+using Gandalf.Classes;
 using Gandalf.ViewModels.Common;
+using MvvmCross.Platform;
 using Resources;
 
 namespace Gandalf.ViewModels.Terms
@@ -14,6 +16,13 @@ namespace Gandalf.ViewModels.Terms
             : base(Strings.MoreGeneralLegalSubmenuTermsOfUseText, StringsLegal.TermsAndConditionsBody, true, false)
         {
             NavigationTracker.Navigation("TermsOfUse");
+        }
+
+        /// <summary>The version token is filled as on the terms screen of the first start.</summary>
+        protected override string GenerateHtmlContent(string html64)
+        {
+            var appInfo = Mvx.GetSingleton<IAppInfo>();
+            return base.GenerateHtmlContent(html64).Replace("[--SWVERSION--]", string.Format("{0}, ©{1}", appInfo.AppVersion, BuildInfo.TimeStampUtc.Year));
         }
     }
 }

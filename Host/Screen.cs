@@ -23,7 +23,7 @@ namespace Host
 
         public int MaxItems { get; set; } = 10;
 
-        public const string Help = "<path> [argument] | set <path> <value> | show [path] | back | screens | quit";
+        public const string Help = "<path> [argument | path of an item] | set <path> <value> | show [path] | back | screens | quit";
 
         /// <summary>
         /// Answers one typed line: runs the command at a path (with the rest of the line as its
@@ -41,7 +41,7 @@ namespace Host
                     Ended = true;
                     return "";
                 case "help":
-                    return Help;
+                    return Help + Environment.NewLine + PlatformHelp;
                 case "show":
                     return Render(rest);
                 case "screens":
@@ -57,6 +57,10 @@ namespace Host
                 case "set":
                     var parts = (rest ?? "").Split(' ', 2);
                     return Run(() => Set(parts[0], parts.Length > 1 ? parts[1] : ""));
+                case "open":
+                case "push":
+                case "watch":
+                    return Run(() => Platform(verb, rest));
                 default:
                     return Run(() => Command(verb, rest));
             }
@@ -67,10 +71,13 @@ namespace Host
             object target;
             if (!TryResolve(path, out target))
                 return;
+            object value;
+            if (argument == null || !TryResolve(argument, out value, true))
+                value = argument;
             if (target is ICommand command)
             {
-                if (command.CanExecute(argument))
-                    command.Execute(argument);
+                if (command.CanExecute(value))
+                    command.Execute(value);
                 else
                     Say(path + " is disabled");
             }
@@ -91,7 +98,8 @@ namespace Host
                 property.SetValue(owner, MvxSimpleValue.ConvertTo(text, property.PropertyType));
         }
 
-        bool TryResolve(string path, out object value)
+        /// <summary>Finds what a path names on the screen (a command's argument may name an item too).</summary>
+        bool TryResolve(string path, out object value, bool quiet = false)
         {
             value = CurrentViewModel;
             foreach (var name in path.Split('.'))
@@ -100,7 +108,8 @@ namespace Host
                 var property = value == null || !match.Success ? null : Property(value.GetType(), match.Groups[1].Value);
                 if (property == null)
                 {
-                    Say("unknown path: " + path);
+                    if (!quiet)
+                        Say("unknown path: " + path);
                     return false;
                 }
                 value = property.GetValue(value);
@@ -109,7 +118,8 @@ namespace Host
                     var item = value is IEnumerable list ? list.Cast<object>().Skip(int.Parse(index.Value)).Take(1).ToList() : null;
                     if (item == null || item.Count == 0)
                     {
-                        Say("unknown path: " + path + " (no item " + index.Value + ")");
+                        if (!quiet)
+                            Say("unknown path: " + path + " (no item " + index.Value + ")");
                         return false;
                     }
                     value = item[0];

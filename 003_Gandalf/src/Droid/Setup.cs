@@ -16,6 +16,7 @@ using Gandalf.NotificationPermission;
 using Gandalf.ROS.Common;
 using Gandalf.ViewModels.Common;
 using Gandalf.ViewModels.EntryFlow;
+using Gandalf.Wearables;
 using Geofence.Plugin;
 using Model;
 using Model.Consent;
@@ -49,6 +50,8 @@ namespace Gandalf.Droid
             // Installed, it makes the model use the fast connection manager: the plain one refuses
             // the bond queries that the entry flow makes on Android.
             Singleton.Set<IPairingProvider>(new LazySingletonFactory(() => new PairingProvider()));
+            Singleton.Set<IDeviceManager>(new WatchManagerFactory());
+            Singleton.Set<IDeviceProtocol>(new LazySingletonFactory(() => new WatchProtocol()));
 
             var files = new FileSystemAdapter(context.FilesDir.AbsolutePath);
             var network = new NetworkMonitor();
@@ -71,6 +74,8 @@ namespace Gandalf.Droid
 
             var app = new App(runningInDevice: true, runningOnDroid: true);
             app.Initialize();
+            // The watch's session is activated with the app; it starts up once a watch is in reach.
+            Singleton.Get<IDeviceManager>().Result.Start();
             CrossGeofence.Initialize<CrossGeofenceListener>();
             return app;
         }

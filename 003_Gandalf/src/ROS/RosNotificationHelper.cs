@@ -178,9 +178,8 @@ namespace Gandalf.ROS
             string hiid = hiDataModel.HIID;
             string btAddress = hiDataModel.BTAddress;
 
-            // The three values are passed to the page as one tuple, in the order id, HIID,
-            // address.
-            ViewModels.NavigationHelper.ShowViewModel<RSRDetailsViewModel>((rsrId, hiid, btAddress));
+            // The three values are passed to the page under the names of its Init parameters.
+            ViewModels.NavigationHelper.ShowViewModel<RSRDetailsViewModel>(new { rsrId, hiId = hiid, btAddress });
         }
 
         /// <summary>
@@ -482,8 +481,9 @@ namespace Gandalf.ROS
             get
             {
                 // The offline counts are read and written under the same keys that BadgeManager is
-                // given. Whether the two share storage depends on BadgeManager.
-                return persistenceMgrLazy.Value.GetUserSettingAsInt(RftPushCountKey);
+                // given. Whether the two share storage depends on BadgeManager. An unset count
+                // reads as -1 from the settings, and counts as 0.
+                return Math.Max(0, persistenceMgrLazy.Value.GetUserSettingAsInt(RftPushCountKey));
             }
             private set
             {
@@ -498,7 +498,7 @@ namespace Gandalf.ROS
         {
             get
             {
-                return persistenceMgrLazy.Value.GetUserSettingAsInt(RfuPushCountKey);
+                return Math.Max(0, persistenceMgrLazy.Value.GetUserSettingAsInt(RfuPushCountKey));
             }
             private set
             {
@@ -511,7 +511,7 @@ namespace Gandalf.ROS
         {
             get
             {
-                return persistenceMgrLazy.Value.GetUserSettingAsInt(RftRatingPushCountKey);
+                return Math.Max(0, persistenceMgrLazy.Value.GetUserSettingAsInt(RftRatingPushCountKey));
             }
             private set
             {

@@ -83,21 +83,21 @@ namespace Gandalf.ViewModels
 				{
                     shouldHide = DemoModeHelper.ForceHideDemoIndicator;
 
-                    if (DemoModeHelper.CloudURL == "https://evlservices.example/")
+                    if (DemoModeHelper.CloudURL == "https://evlservices.cloud.example/")
                         DemoLabel.Text = "evl";
-                    else if (DemoModeHelper.CloudURL == "https://verservices.example/")
+                    else if (DemoModeHelper.CloudURL == "https://verservices.cloud.example/")
                         DemoLabel.Text = "ver";
-                    else if (DemoModeHelper.CloudURL == "https://eduservices.example/")
+                    else if (DemoModeHelper.CloudURL == "https://eduservices.cloud.example/")
                         DemoLabel.Text = "edu";
-                    else if (DemoModeHelper.CloudURL == "https://tstservices.example/")
+                    else if (DemoModeHelper.CloudURL == "https://tstservices.cloud.example/")
                         DemoLabel.Text = "tst";
-					else if (DemoModeHelper.CloudURL == "https://alpservices.example/")
+					else if (DemoModeHelper.CloudURL == "https://alpservices.cloud.example/")
 						DemoLabel.Text = "alp";
-                    else if (DemoModeHelper.CloudURL == "https://services.example/")
+                    else if (DemoModeHelper.CloudURL == "https://services.cloud.example/")
                         DemoLabel.Text = "prod";
-                    else if (DemoModeHelper.CloudURL == "https://devservices.example/")
+                    else if (DemoModeHelper.CloudURL == "https://devservices.cloud.example/")
                         DemoLabel.Text = "dev";
-                    else if (DemoModeHelper.CloudURL == "https://intservices.example/")
+                    else if (DemoModeHelper.CloudURL == "https://intservices.cloud.example/")
                         DemoLabel.Text = "int";
                     else
                         DemoLabel.Text = "-";

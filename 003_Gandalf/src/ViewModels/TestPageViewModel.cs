@@ -1,10 +1,11 @@
 using MvvmCross.Core.ViewModels;
+using MvvmCross.Platform;
 
 namespace Gandalf.ViewModels
 {
 	/// <summary>
-	/// Container that only holds the four test page view models for binding; it has no behavior of
-	/// its own.
+	/// Container that builds and holds the four test page view models for binding; it has no
+	/// behavior of its own.
 	/// </summary>
 	public class TestPageViewModel
 		: MvxViewModel
@@ -16,6 +17,10 @@ namespace Gandalf.ViewModels
 
 		public TestPageViewModel()
 		{
+			TestPage1ViewModel = Mvx.IocConstruct<TestPage1ViewModel>();
+			TestPage2ViewModel = Mvx.IocConstruct<TestPage2ViewModel>();
+			TestPage3ViewModel = Mvx.IocConstruct<TestPage3ViewModel>();
+			TestPage4ViewModel = Mvx.IocConstruct<TestPage4ViewModel>();
 		}
 	}
 }

@@ -1,0 +1,174 @@
+using System.Linq;
+using Cloud;
+using Common;
+using Gandalf.Classes;
+using Gandalf.Droid;
+using Gandalf.Managers.AIAssistantManager;
+using Gandalf.ROS;
+using Gandalf.ROS.RFU;
+using Gandalf.ViewModels;
+using Gandalf.ViewModels.Common.Pages;
+using Gandalf.ViewModels.FittingRating;
+using Gandalf.ViewModels.More;
+using Gandalf.ViewModels.Terms;
+using Gandalf.ROS.UpdatesAndRequests;
+using Gandalf.Wearables;
+using Model;
+using Model.Configuration;
+using MvvmCross.Platform;
+using Persistence;
+using Xunit;
+
+namespace Gandalf.Tests
+{
+    public class MoreTests
+    {
+        /// <summary>The app in demo mode on its main screen (the terms declined).</summary>
+        static AppHost Demo()
+        {
+            var app = new AppHost();
+            app.Execute("set IsScrollAtBottom true");
+            app.Execute("Footer.ButtonList[0].Click");
+            return app;
+        }
+
+        static IHearingSystem System => Mvx.GetSingleton<IHearingModel>().CurrentHearingSystem;
+
+        [Fact]
+        public void VoiceAssistantAsShippedIsNotBuiltAndOffersNoShortcuts()
+        {
+            using (var app = Demo())
+            {
+                Assert.False(Mvx.CanResolve<IAIAssistantController>());
+                var items = ((MainViewModel)app.Current).More.Menu.Groups.SelectMany(g => g.Items);
+                Assert.DoesNotContain(items, i => i.Text == Resources.Strings.MoreApplicationSiriText);
+            }
+        }
+
+        [Fact]
+        public void WatchGetsTheModelAndItsMessagesChangeTheModel()
+        {
+            using (var app = Demo())
+            {
+                Assert.Contains("\"type\":\"CompleteModel\"", app.Execute("watch"));
+                Assert.Contains("\"selectedProgramIndex0\":1", app.Execute("watch selectedProgramIndex0 1"));
+                Assert.Equal(ProgramIndex.Second, System.HILeft.SelectedProgramIndex);
+                app.Execute("watch microphoneAttenuationMuted true");
+                Assert.True(System.HIRight.MicrophoneVolume.Muted);
+                app.Execute("watch noiseReduction 1");
+                Assert.Equal(1, System.HILeft.GetSelectedProgram().GetIndexOfCurrentFeatureValueForFeatureWithName("Pnr.Mode"));
+                var favorites = Mvx.GetSingleton<FavoriteManager>();
+                var cafe = favorites.CreateFavoriteSnapShotFromHI();
+                cafe.FriendlyName = "Cafe";
+                app.Session.Invoke(() => favorites.AddFavorite(cafe).Wait());
+                app.Execute("watch selectedProgramIndex0 0");
+                Assert.Null(Mvx.GetSingleton<ProgramManager>().Favorite);
+                app.Execute("watch favorites.0.favoriteIsSelected true");
+                Assert.Equal(cafe.Id, Mvx.GetSingleton<ProgramManager>().Favorite?.Id);
+            }
+        }
+
+        [Fact]
+        public void WatchSettingsAreStoredAndSentToTheWatch()
+        {
+            using (var app = Demo())
+            {
+                app.Execute("watch");
+                var watch = (WatchManager)Singleton.Get<IDeviceManager>().Result;
+                var settings = Mvx.IocConstruct<WatchSettingsViewModel>();
+                settings.LoadDataAsync().Wait();
+                ((LabelAndSwitchViewModel)settings.PageElements[1]).SwitchViewModel.SelectedValue = false;
+                Assert.False(Singleton.Get<IPersistenceManager>().Result.GetUserSettingAsBool("crown_adjustment_preference"));
+                Assert.False((bool)watch.Session.Sent.Last().GetMessage("content").Values["settingsCrownUsed"]);
+            }
+        }
+
+        [Fact]
+        public void EachPushOpensItsScreenAndCountsOnTheMainBadge()
+        {
+            using (var app = Demo())
+            {
+                var main = (MainViewModel)app.Current;
+                app.Execute("push RFT");
+                app.Execute("Buttons[1].Click");
+                Assert.IsType<UpdatesAndRequestsViewModel>(app.Current);
+                Assert.Equal(1, main.MyBrandNameBadge);
+                app.Execute("back");
+                app.Execute("push RFU tapped");
+                Assert.IsType<RfuLaunchViewModel>(app.Current);
+                app.Execute("back");
+                app.Execute("push CloseRSR tapped gn-rsr-id=1");
+                Assert.IsType<RSRDetailsViewModel>(app.Current);
+                app.Execute("back");
+                app.Execute("push RFTRating tapped action=RFTRateNow");
+                Assert.Contains(app.Session.Screens, s => s is FittingRatingParentViewModel);
+            }
+        }
+
+        [Fact]
+        public void TappedPushWithoutConnectedInstrumentsOpensNothingAndCountsOnActivation()
+        {
+            using (var app = new AppHost())
+            {
+                app.Execute("push RFU tapped");
+                Assert.IsType<TermsViewModel>(app.Current);
+                Assert.Equal(1, Mvx.GetSingleton<BadgeManager>().GetTotal(BadgeManager.RfuPushCountKey));
+            }
+        }
+
+        [Fact]
+        public void SavedCloudEnvironmentIsUsedByTheCloudManagerAndKept()
+        {
+            using (var app = Demo())
+            {
+                var restartNeeded = false;
+                Singleton.Get<CloudManager>().Result.CloudRestartNeeded += (s, e) => restartNeeded = true;
+                app.Execute("set SelectedIndex 3");
+                app.Execute("More.Menu.MenuItemClick More.Menu.Groups[1].Items[0]");
+                app.Execute("ShowCloudSettings");
+                app.Execute("ItemSelected CloudSettings[1]");
+                app.Execute("Footer.ButtonList[1].Click");
+                Assert.True(restartNeeded);
+                app.Restart();
+                Assert.Equal("https://alpservices.cloud.example/", Singleton.Get<ConfigurationManager>().Result.Configuration.CloudUrl);
+            }
+        }
+
+        [Fact]
+        public void TestPagesSimulateTheDemoSystem()
+        {
+            using (var app = Demo())
+            {
+                app.Execute("open TestPageViewModel");
+                app.Execute("TestPage1ViewModel.OnBatterySwitchLeftToggleCommand");
+                app.Execute("TestPage1ViewModel.OnIsRechargeableRightSwitchToggleCommand");
+                app.Execute("TestPage1ViewModel.OnChargingRightToggleCommand");
+                app.Execute("TestPage1ViewModel.OnHasDeviceSwitchLeftToggleCommand");
+                app.Execute("TestPage3ViewModel.OnHideDemoLabelToggleCommand");
+                app.Execute("set TestPage4ViewModel.CloudIsRosAvailable true");
+                Assert.Equal(1, System.HILeft.BatteryLevel);
+                Assert.Equal(HIBatteryChargerState.Charging, System.HIRight.BatteryChargerState);
+                Assert.True(System.HILeft.HasDevice);
+                Assert.True(Singleton.Get<IPersistenceManager>().Result.GetUserSettingAsBool("settings.hide.demo.label"));
+                Assert.True(Singleton.Get<CloudManager>().Result.TestCloudAvailability.IsRosAvailable);
+                app.Execute("back");
+                app.Execute("open TestVolumeViewModel");
+                app.Execute("OnToggleMuteMicrophoneVolumeCommand Left.Side");
+                app.Execute("back");
+                app.Execute("open TestGainViewModel");
+                app.Execute("OnBassSliderChangedCommand 8");
+                app.Execute("back");
+                var pnr = System.HILeft.GetSelectedProgram().GetIndexOfCurrentFeatureValueForFeatureWithName("Pnr.Mode");
+                app.Execute("open TestAdvancedFeaturesViewModel");
+                app.Execute("OnModifySoundEnhancerPNRCommand");
+                app.Execute("back");
+                app.Execute("open TestPageViewModelSimple");
+                app.Execute("OnBatterySwitchRightToggleCommand");
+                Assert.True(System.HILeft.MicrophoneVolume.Muted);
+                Assert.Equal(8, System.HIRight.GainInfo.Bass);
+                Assert.NotEqual(pnr, System.HILeft.GetSelectedProgram().GetIndexOfCurrentFeatureValueForFeatureWithName("Pnr.Mode"));
+                Assert.Equal(1, System.HIRight.BatteryLevel);
+            }
+        }
+    }
+}

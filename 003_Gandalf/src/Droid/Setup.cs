@@ -77,6 +77,9 @@ namespace Gandalf.Droid
             // The watch's session is activated with the app; it starts up once a watch is in reach.
             Singleton.Get<IDeviceManager>().Result.Start();
             CrossGeofence.Initialize<CrossGeofenceListener>();
+            // The usage-log upload runs from the start, as on a phone: it checks at once, then
+            // keeps its own timer.
+            Mvx.GetSingleton<ADLManager>();
             return app;
         }
     }

@@ -16,8 +16,6 @@ namespace Host
     /// </summary>
     public partial class HostSession
     {
-        public const string PlatformHelp = "open <view model> | push <gn-type> [tapped] [gn-rsr-id=<id>] [action=RFTRateNow|RFTRateLater] | watch [<key>[.<key>…] <value>]";
-
         void Platform(string verb, string rest)
         {
             var words = (rest ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);

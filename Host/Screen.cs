@@ -23,7 +23,7 @@ namespace Host
 
         public int MaxItems { get; set; } = 10;
 
-        public const string Help = "<path> [argument | path of an item] | set <path> <value> | show [path] | back | screens | quit";
+        public const string Help = "<path> [argument | path of an item] | place <latitude> <longitude> | enter <region> | open <view model> | push <gn-type> [tapped] [gn-rsr-id=<id>] [action=RFTRateNow|RFTRateLater] | watch [<key>[.<key>…] <value>] | set <path> <value> | show [path] | back | screens | quit";
 
         /// <summary>
         /// Answers one typed line: runs the command at a path (with the rest of the line as its
@@ -41,7 +41,7 @@ namespace Host
                     Ended = true;
                     return "";
                 case "help":
-                    return Help + Environment.NewLine + PlatformHelp;
+                    return Help;
                 case "show":
                     return Render(rest);
                 case "screens":
@@ -54,13 +54,16 @@ namespace Host
                         else
                             ChangePresentation(new MvxClosePresentationHint(CurrentViewModel));
                     });
-                case "set":
-                    var parts = (rest ?? "").Split(' ', 2);
-                    return Run(() => Set(parts[0], parts.Length > 1 ? parts[1] : ""));
+                case "place":
+                case "enter":
+                    return Run(() => Phone(verb, rest));
                 case "open":
                 case "push":
                 case "watch":
                     return Run(() => Platform(verb, rest));
+                case "set":
+                    var parts = (rest ?? "").Split(' ', 2);
+                    return Run(() => Set(parts[0], parts.Length > 1 ? parts[1] : ""));
                 default:
                     return Run(() => Command(verb, rest));
             }
@@ -68,12 +71,11 @@ namespace Host
 
         void Command(string path, string argument)
         {
-            object target;
-            if (!TryResolve(path, out target))
-                return;
-            object value;
+            object target, value;
             if (argument == null || !TryResolve(argument, out value, true))
                 value = argument;
+            if (CallMethod(path, value) || !TryResolve(path, out target))
+                return;
             if (target is ICommand command)
             {
                 if (command.CanExecute(value))
@@ -83,6 +85,24 @@ namespace Host
             }
             else
                 Say(path + " is not a command" + (target == null ? "" : " (" + Value(target) + ")"));
+        }
+
+        /// <summary>A path ending in a public method (with the argument, if any) runs it, as a view calls its model.</summary>
+        bool CallMethod(string path, object argument)
+        {
+            var dot = path.LastIndexOf('.');
+            object owner = CurrentViewModel;
+            if (dot > 0 && !TryResolve(path.Substring(0, dot), out owner, true))
+                return false;
+            var method = owner?.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                .FirstOrDefault(m => m.Name == path.Substring(dot + 1) && !m.IsSpecialName && m.GetParameters().Length == (argument == null ? 0 : 1));
+            if (method == null)
+                return false;
+            var type = argument == null ? null : method.GetParameters()[0].ParameterType;
+            var result = method.Invoke(owner, type == null ? null : new[] { type.IsInstanceOfType(argument) ? argument : MvxSimpleValue.ConvertTo(argument, type) });
+            if (result is Task task)
+                task.ContinueWith(t => Report(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
+            return true;
         }
 
         void Set(string path, string text)

@@ -124,7 +124,9 @@ namespace Gandalf.Tests
                 var restartNeeded = false;
                 Singleton.Get<CloudManager>().Result.CloudRestartNeeded += (s, e) => restartNeeded = true;
                 app.Execute("set SelectedIndex 3");
-                app.Execute("More.Menu.MenuItemClick More.Menu.Groups[1].Items[0]");
+                var general = ((MainViewModel)app.Current).More.Menu.Groups.ToList().FindIndex(g => g.HeaderText == Resources.Strings.MoreMenuTitleGeneral);
+                app.Execute("More.Menu.MenuItemClick More.Menu.Groups[" + general + "].Items[0]");
+                Assert.IsType<AboutViewModel>(app.Current);
                 app.Execute("ShowCloudSettings");
                 app.Execute("ItemSelected CloudSettings[1]");
                 app.Execute("Footer.ButtonList[1].Click");

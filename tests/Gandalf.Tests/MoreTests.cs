@@ -89,10 +89,11 @@ namespace Gandalf.Tests
             using (var app = Demo())
             {
                 var main = (MainViewModel)app.Current;
+                var badge = main.MyBrandNameBadge ?? 0;
                 app.Execute("push RFT");
+                Assert.Equal(badge + 1, main.MyBrandNameBadge);
                 app.Execute("Buttons[1].Click");
                 Assert.IsType<UpdatesAndRequestsViewModel>(app.Current);
-                Assert.Equal(1, main.MyBrandNameBadge);
                 app.Execute("back");
                 app.Execute("push RFU tapped");
                 Assert.IsType<RfuLaunchViewModel>(app.Current);

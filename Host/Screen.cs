@@ -23,7 +23,7 @@ namespace Host
 
         public int MaxItems { get; set; } = 10;
 
-        public const string Help = "<path> [argument | path of an item] (a path may begin with screens[N].) | place <latitude> <longitude> | enter <region> | network <on or off> | set <path> <value> | show [path] | back | screens | quit";
+        public const string Help = "<path> [argument | path of an item] (a path may begin with screens[N].) | place <latitude> <longitude> | enter <region> | network <on or off> | open <view model> | push <gn-type> [tapped] [gn-rsr-id=<id>] [action=RFTRateNow|RFTRateLater] | watch [<key>[.<key>…] <value>] | set <path> <value> | show [path] | back | screens | quit";
 
         /// <summary>
         /// Answers one typed line: runs the command at a path (with the rest of the line as its
@@ -58,6 +58,10 @@ namespace Host
                 case "enter":
                 case "network":
                     return Run(() => Phone(verb, rest));
+                case "open":
+                case "push":
+                case "watch":
+                    return Run(() => Platform(verb, rest));
                 case "set":
                     var parts = (rest ?? "").Split(' ', 2);
                     return Run(() => Set(parts[0], parts.Length > 1 ? parts[1] : ""));

@@ -194,7 +194,7 @@ namespace Gandalf.Classes
         {
             get
             {
-                string value = _persistenceManager.GetUserSettingAsString("Gandalf.Consent.ConsentRule.AppUtcStartTimeKey");
+                string value = _persistenceManager.GetUserSettingAsString("Gandalf.Consent.ConsentRule.CurrentUtcStartTimeKey");
                 if (string.IsNullOrEmpty(value))
                     return DateTime.MinValue;
                 else

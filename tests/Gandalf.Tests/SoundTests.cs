@@ -80,7 +80,7 @@ namespace Gandalf.Tests
                 app.Execute("Home.TopCaruselle.SelectProgramItemCommand Home.TopCaruselle.Items[1]");
                 Assert.Equal(ProgramIndex.Second, Left.SelectedProgramIndex);
                 app.Execute("Home.CardModel.OnCardSelected Home.CardModel.Cards[2]");
-                Assert.True(SpinWait.SpinUntil(() => Right.SelectedProgramIndex == ProgramIndex.Third, 3000));
+                Assert.True(SpinWait.SpinUntil(() => Left.SelectedProgramIndex == ProgramIndex.Third && Right.SelectedProgramIndex == ProgramIndex.Third, 3000));
                 app.Execute("Home.ProgramOverview.SelectProgramItemCommand Home.ProgramOverview.Sections[1].Programs[1]");
                 Assert.Equal(ProgramIndex.StreamerB, Left.SelectedProgramIndex);
                 app.Execute("Home.TopCaruselle.SelectProgramItemCommand Home.TopCaruselle.Items[2]");

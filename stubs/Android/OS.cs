@@ -28,6 +28,7 @@ namespace Android.OS
     public static class Build
     {
         public static string Model => "Stand-in";
+        public static string Manufacturer => "Stand-in";
         public static string RadioVersion => "";
 
         public static class VERSION

@@ -86,12 +86,12 @@ namespace Gandalf.Tests
                 Mvx.RegisterSingleton<IHearingModel>(Fake.Of<IHearingModel>(("LiveHearingSystem", Connected(hi))));
                 Mvx.RegisterSingleton<IFirmwareUpdateManager>(update);
 
-                // The manager the start made tried once and waits for the cloud: when it may log
-                // data, the upload goes out within a second and stops at the licence.
+                // The manager the start made tried once and waits for the cloud, with which the
+                // start registered the app: when it may log data, the upload goes out within a
+                // second and stops at the licence.
                 var cloud = Mvx.GetSingleton<CloudManager>();
+                await Until(() => cloud.CurrentRegistrationInfo != null);
                 cloud.SetTestCloudAvailability(new CloudAvailabilityInfo(true, true));
-                Assert.False(cloud.CloudAvailability.CanLogData); // not before the app is registered
-                cloud.CurrentRegistrationInfo = await AppRegistrationInfo.CreateAsync(Fake.Of<IDeviceInfo>());
                 await Until(() => Fake.Count(hi, "GetADLInfoAsync") == 1);
                 var adl = Mvx.GetSingleton<ADLManager>();
                 var refused = await Assert.ThrowsAsync<CloudException>(() => adl.SendADLDataAsync(true));

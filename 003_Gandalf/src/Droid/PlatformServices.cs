@@ -54,6 +54,34 @@ namespace Gandalf.Droid
         }
     }
 
+    /// <summary>
+    /// The phone as the cloud registers it: an id made once per installation and kept in the
+    /// settings, the phone's model and system, the app's package and version; no push service.
+    /// </summary>
+    public class DeviceInfo : IDeviceInfo
+    {
+        private const string DeviceIdSetting = "settings.device.id";
+
+        public DeviceInfo(Android.Content.Context context, IPersistenceManager persistence, IAppInfo appInfo)
+        {
+            UniqueDeviceId = persistence.GetUserSettingAsString(DeviceIdSetting);
+            if (string.IsNullOrEmpty(UniqueDeviceId))
+                persistence.SetUserSetting(DeviceIdSetting, UniqueDeviceId = Guid.NewGuid().ToString());
+            AppPackageName = context.PackageName;
+            AppVersion = appInfo.AppVersionBuild;
+        }
+
+        public string UniqueDeviceId { get; }
+        public DeviceType DeviceType => DeviceType.Phone;
+        public string Model => Android.OS.Build.Model;
+        public string PNSHandle => null;
+        public string OSVersion => Android.OS.Build.VERSION.Release;
+        public string Manufacturer => Android.OS.Build.Manufacturer;
+        public string UILanguage => System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+        public string AppPackageName { get; }
+        public string AppVersion { get; }
+    }
+
     public class NetworkMonitor : INetworkMonitor
     {
         public NetworkMonitor()

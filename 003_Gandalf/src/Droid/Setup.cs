@@ -81,7 +81,26 @@ namespace Gandalf.Droid
             // The usage-log upload runs from the start, as on a phone: it checks at once, then
             // keeps its own timer.
             Mvx.GetSingleton<ADLManager>();
+            RegisterApp();
             return app;
+        }
+
+        /// <summary>
+        /// The app registers with the cloud at every start; the cloud's own rules decide what that
+        /// does (nothing beyond keeping the registration in demo mode or with the cloud disabled).
+        /// </summary>
+        private async void RegisterApp()
+        {
+            var cloud = await Singleton.Get<CloudManager>();
+            var info = await AppRegistrationInfo.CreateAsync(new DeviceInfo(context, await Singleton.Get<IPersistenceManager>(), Mvx.GetSingleton<IAppInfo>()));
+            try
+            {
+                await cloud.RegisterAppAsync(info);
+            }
+            catch (CloudException)
+            {
+                // Not registered now: the app asks again when it next needs the cloud.
+            }
         }
     }
 }

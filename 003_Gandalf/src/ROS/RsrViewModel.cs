@@ -117,7 +117,7 @@ namespace Gandalf.ROS
         protected override MvxCommand CreateShowDetailsCommand()
         {
             // Needs RsrData; on the default-constructed instance this would throw when executed.
-            return new MvxCommand(() => ShowViewModel<RSRDetailsViewModel>(new { id = RsrData.Id, hiid = RsrData.HiId, btaddress = RsrData.BTAddress }));
+            return new MvxCommand(() => ShowViewModel<RSRDetailsViewModel>(new { rsrId = RsrData.Id, hiId = RsrData.HiId, btAddress = RsrData.BTAddress }));
         }
 
         #endregion Protected Methods

@@ -211,9 +211,8 @@ namespace Gandalf.ROS
             if (count > 0)
             {
                 RosNotificationHelper.ResetRftRatingOfflineCount();
-                // This re-adds to the rating offline counter itself, not to a badge counter, so
-                // the rating count is restored after the reset rather than moved.
-                IncrementRftRatingOfflineCount(count);
+                // Like an online rating push, any number of them shows the rating badge once.
+                RFTRatingNotificationsCount(1);
             }
         }
 

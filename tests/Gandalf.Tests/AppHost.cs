@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using Android.Content;
 using Common;
 using Gandalf.Classes;
@@ -44,13 +45,19 @@ namespace Gandalf.Tests
             Start();
         }
 
-        /// <summary>As the phone ends the app: the timers of its background managers end with it.</summary>
+        /// <summary>
+        /// As the phone ends the app: the timers of its background managers end with it, and the volume
+        /// sliders' three-second split check, which reads the app's model, runs out before the next start replaces it.
+        /// </summary>
         void Quit()
         {
             Gandalf.ADLManager adl;
             if (Mvx.TryResolve(out adl))
                 adl.OnManagerSystemShutdown();
             Session.Dispose();
+            Model.IHearingModel model;
+            if (Mvx.TryResolve(out model) && model.CurrentHearingSystem != null)
+                Thread.Sleep(3500);
         }
 
         void Start()

@@ -81,8 +81,12 @@ namespace Gandalf.Tests
                 Assert.Equal(ProgramIndex.Second, Left.SelectedProgramIndex);
                 app.Execute("Home.CardModel.OnCardSelected Home.CardModel.Cards[2]");
                 Assert.True(SpinWait.SpinUntil(() => Left.SelectedProgramIndex == ProgramIndex.Third && Right.SelectedProgramIndex == ProgramIndex.Third, 3000));
-                app.Execute("Home.ProgramOverview.SelectProgramItemCommand Home.ProgramOverview.Sections[1].Programs[1]");
-                Assert.Equal(ProgramIndex.StreamerB, Left.SelectedProgramIndex);
+                // The overview rebuilds its sections when the instruments report their new state: tap again if the tap fell in a rebuild.
+                Assert.True(SpinWait.SpinUntil(() =>
+                {
+                    app.Execute("Home.ProgramOverview.SelectProgramItemCommand Home.ProgramOverview.Sections[1].Programs[1]");
+                    return Left.SelectedProgramIndex == ProgramIndex.StreamerB;
+                }, 3000));
                 app.Execute("Home.TopCaruselle.SelectProgramItemCommand Home.TopCaruselle.Items[2]");
                 app.Execute("Home.ProgramOverview.AddFavoriteCommand");
                 app.Execute("SaveCommand");

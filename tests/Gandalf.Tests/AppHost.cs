@@ -28,6 +28,22 @@ namespace Gandalf.Tests
             Start();
         }
 
+        /// <summary>The app in demo mode on its main screen (the terms declined).</summary>
+        public static AppHost Demo()
+        {
+            var app = new AppHost();
+            app.Execute("set IsScrollAtBottom true");
+            app.Execute("Footer.ButtonList[0].Click");
+            return app;
+        }
+
+        /// <summary>Waits until done, checking every 100 ms, at most the given seconds.</summary>
+        public static void Wait(Func<bool> done, int seconds = 10)
+        {
+            for (var i = 0; i < seconds * 10 && !done(); i++)
+                Thread.Sleep(100);
+        }
+
         public string Folder { get; }
 
         public Presenter Session { get; private set; }

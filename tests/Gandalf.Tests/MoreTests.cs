@@ -18,20 +18,12 @@ using Model.Configuration;
 using MvvmCross.Platform;
 using Persistence;
 using Xunit;
+using static Gandalf.Tests.AppHost;
 
 namespace Gandalf.Tests
 {
     public class MoreTests
     {
-        /// <summary>The app in demo mode on its main screen (the terms declined).</summary>
-        static AppHost Demo()
-        {
-            var app = new AppHost();
-            app.Execute("set IsScrollAtBottom true");
-            app.Execute("Footer.ButtonList[0].Click");
-            return app;
-        }
-
         static IHearingSystem System => Mvx.GetSingleton<IHearingModel>().CurrentHearingSystem;
 
         [Fact]

@@ -21,20 +21,13 @@ using Persistence;
 using ReSound.XPlatform.CloudCommonData;
 using Resources;
 using Xunit;
+using static Gandalf.Tests.AppHost;
 
 namespace Gandalf.Tests
 {
     /// <summary>The Personal tab and the cloud services, typed as a user would (demo mode unless said).</summary>
     public class PersonalTests
     {
-        static AppHost Demo()
-        {
-            var app = new AppHost();
-            app.Execute("set IsScrollAtBottom true");
-            app.Execute("Footer.ButtonList[0].Click");
-            return app;
-        }
-
         /// <summary>Demo mode off: the terms are agreed to and the pairing screen left, the main screen stays.</summary>
         static AppHost Live()
         {
@@ -47,12 +40,6 @@ namespace Gandalf.Tests
         }
 
         static void Menu(AppHost app, int item) => app.Execute("Personal.Menu.MenuItemClick Personal.Menu.Groups[2].Items[" + item + "]");
-
-        static void Wait(Func<bool> done, int seconds = 10)
-        {
-            for (var i = 0; i < seconds * 10 && !done(); i++)
-                Thread.Sleep(100);
-        }
 
         static T Until<T>(AppHost app, int seconds = 10) where T : class
         {

@@ -27,26 +27,13 @@ using ReSound.XPlatform.CloudCommonData;
 using ReSound.XPlatform.CommonDataFormatAPI.Models;
 using Resources;
 using Xunit;
+using static Gandalf.Tests.AppHost;
 
 namespace Gandalf.Tests
 {
     /// <summary>The rules under the remote services: install failures and their restore, and when consent is asked again.</summary>
     public class RulesTests
     {
-        static AppHost Demo()
-        {
-            var app = new AppHost();
-            app.Execute("set IsScrollAtBottom true");
-            app.Execute("Footer.ButtonList[0].Click");
-            return app;
-        }
-
-        static void Wait(Func<bool> done, int seconds = 10)
-        {
-            for (var i = 0; i < seconds * 10 && !done(); i++)
-                Thread.Sleep(100);
-        }
-
         static string State(AbstractRfuInstallation run) => (typeof(StateMachineInstance<AbstractRfuInstallation>).GetProperty("Current", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(run) as Vertex<AbstractRfuInstallation>)?.Name;
 
         /// <summary>The instruments' firmware writer: each write ends as the test queued it.</summary>

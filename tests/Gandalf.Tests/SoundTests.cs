@@ -6,6 +6,7 @@ using Model;
 using MvvmCross.Platform;
 using Persistence;
 using Xunit;
+using static Gandalf.Tests.AppHost;
 
 namespace Gandalf.Tests
 {
@@ -16,14 +17,6 @@ namespace Gandalf.Tests
         static IHearingInstrument Right => Mvx.GetSingleton<IHearingModel>().CurrentHearingSystem.HIRight;
         static FavoriteManager Favorites => Mvx.GetSingleton<FavoriteManager>();
         static HomeViewModel Home(AppHost app) => ((MainViewModel)app.Session.Screens[0]).Home;
-
-        static AppHost Demo()
-        {
-            var app = new AppHost();
-            app.Execute("set IsScrollAtBottom true");
-            app.Execute("Footer.ButtonList[0].Click");
-            return app;
-        }
 
         static void AddFavouriteHere(AppHost app, string name)
         {

@@ -257,8 +257,14 @@ namespace Host
         void Appear(IMvxViewModel viewModel)
         {
             foreach (var name in new[] { "InitMenu", "LoadDataAsync" })
-                if (viewModel.GetType().GetMethod(name, Type.EmptyTypes)?.Invoke(viewModel, null) is Task task)
-                    task.ContinueWith(t => Report(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
+                ReportFault(viewModel.GetType().GetMethod(name, Type.EmptyTypes)?.Invoke(viewModel, null));
+        }
+
+        /// <summary>What a called method returns: a task that fails later is reported when it does.</summary>
+        void ReportFault(object result)
+        {
+            if (result is Task task)
+                task.ContinueWith(t => Report(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         protected virtual void OnClosed(IMvxViewModel viewModel) { }

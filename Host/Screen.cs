@@ -100,9 +100,7 @@ namespace Host
             if (method == null)
                 return false;
             var type = argument == null ? null : method.GetParameters()[0].ParameterType;
-            var result = method.Invoke(owner, type == null ? null : new[] { type.IsInstanceOfType(argument) ? argument : MvxSimpleValue.ConvertTo(argument, type) });
-            if (result is Task task)
-                task.ContinueWith(t => Report(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
+            ReportFault(method.Invoke(owner, type == null ? null : new[] { type.IsInstanceOfType(argument) ? argument : MvxSimpleValue.ConvertTo(argument, type) }));
             return true;
         }
 

@@ -6,7 +6,7 @@ using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
 
-using ReSound.XPlatform.BleIdentifier;
+using CyveZo.XPlatform.BleIdentifier;
 
 using BLE;
 using BLE.HI;

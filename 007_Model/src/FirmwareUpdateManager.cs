@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using ReSound.XPlatform.CommonDataFormatAPI.Models;
+using CyveZo.XPlatform.CommonDataFormatAPI.Models;
 using BLE;
 using BLE.HI;
 using BLE.HI.DFU;
@@ -9,7 +9,7 @@ using Common;
 using System.Diagnostics;
 using System.ComponentModel;
 using System.Reflection;
-using ReSound.XPlatform.CloudCommonData;
+using CyveZo.XPlatform.CloudCommonData;
 using System.Linq;
 
 namespace Model

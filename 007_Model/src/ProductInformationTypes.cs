@@ -11,7 +11,8 @@ namespace Model
         Obrirex,
         Fenvora,
         CochlearCBAS,
-        CochlearCIL
+        CochlearCIL,
+        Welnedor
     }
 
     public enum ProductInformationPlatform

@@ -8,7 +8,7 @@ namespace Gandalf.ROS
     using Cloud;
     using MvvmCross.Core.ViewModels;
     using MvvmCross.Platform;
-    using ReSound.XPlatform.CloudCommonData.Models;
+    using CyveZo.XPlatform.CloudCommonData.Models;
     using ROS.RFU;
     using global::Common.Tracking;
     using ROS.RFU.States;

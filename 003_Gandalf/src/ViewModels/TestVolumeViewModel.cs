@@ -720,7 +720,7 @@ namespace Gandalf.ViewModels
             leftHIDataModel.BTAddress = btAddressAsBase64String;
             leftHIDataModel.HIID = hiIdAsBase64String;
             // The cloud brand id is 0x01 for Welnedor and 0x02 for any other brand.
-            leftHIDataModel.BrandId = (Int16)(hi.Info.ProductInfo.Brand == ProductInformationBrand.ReSound ? 0x01 : 0x02);
+            leftHIDataModel.BrandId = (Int16)(hi.Info.ProductInfo.Brand == ProductInformationBrand.Welnedor ? 0x01 : 0x02);
             leftHIDataModel.CustomerCode = 0;
             leftHIDataModel.DeviceName = "";
             leftHIDataModel.FirmwareVersion = hi.Info.FirmwareRevision;

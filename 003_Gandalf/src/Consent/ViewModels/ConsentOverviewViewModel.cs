@@ -189,7 +189,7 @@ namespace Gandalf.Consent.ViewModels
 
 						// Expired takes priority over a new version; either case replaces the item
 						// list with a single notice and leaves editing disabled.
-						if (_consentInfo.Status == ReSound.XPlatform.CloudCommonData.ConsentStatus.Expired)
+						if (_consentInfo.Status == CyveZo.XPlatform.CloudCommonData.ConsentStatus.Expired)
 						{
 							result.Groups.Clear();
 							result.Groups.Add(new MenuItemGroupViewModel

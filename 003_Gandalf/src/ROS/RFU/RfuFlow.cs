@@ -8,7 +8,7 @@ namespace Gandalf.ROS.RFU
     using Resources;
     using ViewModels.Common.Pages;
     using Classes;
-    using ReSound.XPlatform.CloudCommonData.Models;
+    using CyveZo.XPlatform.CloudCommonData.Models;
 
     /// <summary>
     /// Opt-in serialization: only members marked JsonProperty are saved, so IsNew is never

@@ -1,7 +1,7 @@
 using Gandalf.ROS.Common;
 using Gandalf.ViewModels.Common.Pages;
 using Plugin.DeviceInfo;
-using ReSound.XPlatform.CloudCommonData;
+using CyveZo.XPlatform.CloudCommonData;
 using System.Threading.Tasks;
 namespace Gandalf.ROS.RSR
 {

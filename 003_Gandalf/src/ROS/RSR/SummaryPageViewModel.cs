@@ -8,7 +8,7 @@ using Gandalf.NavigationFlow;
 using Gandalf.ROS.Common;
 using Gandalf.ViewModels;
 using Gandalf.ViewModels.Common.Pages;
-using ReSound.XPlatform.CloudCommonData.Models;
+using CyveZo.XPlatform.CloudCommonData.Models;
 namespace Gandalf.ROS.RSR
 {
     /// <summary>

@@ -230,6 +230,8 @@ namespace Host
             Touch();
             Say("-- closed " + viewModel.GetType().Name);
             OnClosed(viewModel);
+            // The page's view is destroyed, and with it the view model it disposes.
+            (viewModel as IDisposable)?.Dispose();
             return true;
         }
 

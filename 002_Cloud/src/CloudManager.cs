@@ -489,7 +489,7 @@ namespace Cloud
                         }
                         catch (Exception)
                         {
-                            consentResult = ConsentResult.Error;
+                            consentResult = ConsentResult.Failure;
                         }
 
                         // Both groups of cases currently end with the cloud marked unavailable. A
@@ -497,10 +497,10 @@ namespace Cloud
                         // throws NotSupportedException out of the catch.
                         switch (consentResult)
                         {
-                            case ConsentResult.Error:
+                            case ConsentResult.Failure:
                             case ConsentResult.FailureTimeout:
                             case ConsentResult.SuccessUpdate:
-                            case ConsentResult.NotSet:
+                            case ConsentResult.Unknown:
 
                                 UpdateCloudAvailability(false, ConsentOrigin.App);
                                 break;
@@ -1530,7 +1530,7 @@ namespace Cloud
                     }
                     catch (Exception)
                     {
-                        consentResult = ConsentResult.Error;
+                        consentResult = ConsentResult.Failure;
                     }
 
 

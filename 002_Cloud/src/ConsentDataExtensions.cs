@@ -143,10 +143,10 @@ namespace Cloud
                 case ConsentResult.Revoke:
                     return ConsentStatus.Revoked;
 
-                case ConsentResult.GotConsentNo:
+                case ConsentResult.NotAccepted:
                     return ConsentStatus.Rejected;
 
-                case ConsentResult.NotSet:
+                case ConsentResult.Undefined:
                 case ConsentResult.NotApplicable:
                 case ConsentResult.DisplayRedirectToConsentText:
                 case ConsentResult.DevicePairedBeforePublishedNewConsentTextBeforeOptInWasPresented:

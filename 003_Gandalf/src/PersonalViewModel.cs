@@ -591,7 +591,7 @@ namespace Gandalf
             var result = await ConsentManager.RequestConsentAsync(state);
             // Any answer other than Unknown leads to registration, so a refusal also re-registers
             // with the current registration info.
-            if (result != ConsentResult.NotSet)
+            if (result != ConsentResult.Unknown)
             {
                 await CloudManager.RegisterAppAsync(CloudManager.CurrentRegistrationInfo);
             }

@@ -234,7 +234,12 @@ namespace Model
         /// <summary>
         /// Discovery has completed.
         /// </summary>
-        Idle
+        Idle,
+
+        /// <summary>
+        /// Hearing instruments have been paired with the phone.
+        /// </summary>
+        Paired
     }
 
     /// <summary>
@@ -331,7 +336,12 @@ namespace Model
         /// <summary>
         /// Hearing instrument is connected.
         /// </summary>
-        Connected
+        Connected,
+
+        /// <summary>
+        /// Hearing instrument is in debug mode.
+        /// </summary>
+        DebugMode
     }
 
     /// <summary>
@@ -631,7 +641,17 @@ namespace Model
         /// <summary>
         /// Binaural.
         /// </summary>
-        Binaural
+        Binaural,
+
+        /// <summary>
+        /// Hearing system of the AirRoss kind.
+        /// </summary>
+        AirRoss,
+
+        /// <summary>
+        /// Hearing system of the AirTechNV kind.
+        /// </summary>
+        AirTechNV
     }
 
     /// <summary>

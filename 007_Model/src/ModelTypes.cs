@@ -36,7 +36,8 @@ namespace Model
         Pending = 0,
         Declined = 1,
         Accepted = 2,
-        Selected = 3
+        Selected = 3,
+        NeedsReAsk = 4
     }
 
     internal delegate void AppStateChanged(bool isActive);

@@ -163,9 +163,8 @@ namespace MvvmCross.Core.ViewModels
         /// <summary>
         /// Calls each public Init method. An Init with one parameter of a class type gets a new
         /// object of that type whose settable properties are filled from the parameters by name;
-        /// otherwise each parameter is filled by name (case ignored), a single parameter with no
-        /// such name takes the only value given (as a NavigationParameter gives), and a missing one
-        /// takes its default.
+        /// otherwise each parameter is filled by name (case ignored), a single parameter takes the
+        /// value of a NavigationParameter whatever its name, and a missing one takes its default.
         /// </summary>
         protected virtual void InitFromBundle(IMvxBundle parameters)
         {
@@ -193,7 +192,7 @@ namespace MvvmCross.Core.ViewModels
             return parameters.Select(p =>
             {
                 string text;
-                if (TryGetValue(data, p.Name, out text) || (parameters.Length == 1 && data.Count == 1 && (text = data.Values.First()) != null))
+                if (TryGetValue(data, p.Name, out text) || (parameters.Length == 1 && data.Count == 1 && data.TryGetValue(nameof(Navigation.NavigationParameter<object>.Value), out text)))
                     return MvxSimpleValue.ConvertTo(text, p.ParameterType);
                 return p.HasDefaultValue ? p.DefaultValue : MvxSimpleValue.ConvertTo(null, p.ParameterType);
             }).ToArray();

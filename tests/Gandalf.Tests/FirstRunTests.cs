@@ -219,6 +219,8 @@ namespace Gandalf.Tests
                 PairedBefore(app);
                 var main = Assert.IsType<MainViewModel>(Assert.Single(app.Session.Screens));
                 Assert.True(main.Connectivity.LeftConnectionIssue && main.Connectivity.RightConnectionIssue);
+                // A lost instrument keeps its side on the Status tab, with its issue pulse.
+                Assert.True(main.Connectivity.LeftSideVisible && main.Connectivity.LeftHIConnectionPulseVisible);
                 Assert.Equal(HomeDisableStateEnum.DisabledIssue, main.Home.DisableStateModel.HomeDisableState);
                 Assert.Equal("con_hearingaid_right_m", main.ReconnectModel.RightModel.Icon.IconName);
                 app.Execute("Connectivity.ShowHiDialogCommand");

@@ -213,6 +213,9 @@ namespace Gandalf.Tests
                 app.Execute("SadChoice.ClickCommand");
                 app.Execute("WorseChoice.ClickCommand");
                 Until<FittingRatingThankYouViewModel>(app);
+                // The first rating's page, closed and disposed, no longer follows the choices.
+                Assert.Single(app.Session.Screens.OfType<FittingRatingThankYouViewModel>());
+                Assert.Equal(2, ((FittingRatingParentViewModel)app.Session.Screens[1]).FooterViewModel.ButtonList.Count);
                 app.Execute("screens[1].FooterViewModel.ButtonList[1].Click");
                 app.Execute("Buttons[0].Click"); // the demo notice that requests are not turned on, shown once
                 Assert.IsType<DefineProblemViewModel>(app.Current);

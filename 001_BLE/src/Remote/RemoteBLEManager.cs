@@ -64,6 +64,7 @@ namespace BLE.Remote
             handles.Add("OnHostInfo", OnHostInformation);
             handles.Add("OnName", OnNameUpdated);
             handles.Add("OnHostStateChanged", OnHostStateChanged);
+            handles.Add("OnBondStateChanged", OnBondStateChanged);
 
         }
 
@@ -302,6 +303,16 @@ namespace BLE.Remote
             string state = MarshallingUtility.DeserializeString(data, ref position);
             var d = Wrap(deviceUUID) as RemoteBLEDevice;
             d.UpdateState((BLEDeviceState)Enum.Parse(typeof(BLEDeviceState), state));
+        }
+
+        private void OnBondStateChanged(string command, byte[] data)
+        {
+            int position = 0;
+
+            var deviceUUID = MarshallingUtility.DeserializeUUID(data, ref position);
+            string state = MarshallingUtility.DeserializeString(data, ref position);
+            var d = Wrap(deviceUUID) as RemoteBLEDevice;
+            d.BondStateChanged((BLEBondState)Enum.Parse(typeof(BLEBondState), state));
         }
 
         private void OnNameUpdated(string command, byte[] data)

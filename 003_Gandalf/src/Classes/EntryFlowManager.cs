@@ -222,7 +222,7 @@ namespace Gandalf.Classes
         /// </summary>
         private void ConnectionManager_DiscoverStateChanged(ConnectionManagerDiscoverState discoverState, ConnectionManagerDiscoverIdleStatus discoverIdleStatus)
         {
-            if (!IsEntryFlowLaunched && discoverState == ConnectionManagerDiscoverState.DiscoverUnknownHIs)
+            if (!IsEntryFlowLaunched && discoverState == ConnectionManagerDiscoverState.Paired)
             {
                 LaunchEntryFlow(EntryFlowStateEnum.RebootInstructions);
             }
@@ -244,7 +244,7 @@ namespace Gandalf.Classes
                 connectionManager.Reset(true, true);
                 // The stored configuration is forgotten unless already paired or the caller asked
                 // to keep it.
-                if (connectionManager.DiscoverState != ConnectionManagerDiscoverState.DiscoverUnknownHIs && !keepPairHi)
+                if (connectionManager.DiscoverState != ConnectionManagerDiscoverState.Paired && !keepPairHi)
                 {
                     hearingModel.LiveHearingSystem.ForgetHearingSystemConfiguration();
                 }

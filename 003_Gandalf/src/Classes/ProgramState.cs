@@ -83,7 +83,7 @@ namespace Gandalf.Classes
                     HiCurrentSide.State is HearingInstrumentState.Paired ||
                     PassThrough[side];
 
-                if (statesToSkipWaitState || hearingSystemConfig is HearingSystemConfiguration.MonauralLeft || hearingSystemConfig is HearingSystemConfiguration.MonauralRight)
+                if (statesToSkipWaitState || hearingSystemConfig is HearingSystemConfiguration.AirRoss || hearingSystemConfig is HearingSystemConfiguration.AirTechNV)
                 {
                     // Pass-through is used only once per reset.
                     PassThrough[side] = false;

@@ -93,7 +93,7 @@ namespace Gandalf.Consent
             }
             catch (WebException)
             {
-                SetConsentResult(ConsentResult.ConnectionError);
+                SetConsentResult(ConsentResult.NoCommunication);
                 // First failure: the waiter stays blocked so the user can try again. Second
                 // failure: the error result is released.
                 if (HasRetriedErrorOnce)
@@ -105,7 +105,7 @@ namespace Gandalf.Consent
             }
             catch (Exception)
             {
-                SetConsentResult(ConsentResult.Error);
+                SetConsentResult(ConsentResult.ConsentFailure);
                 if (HasRetriedErrorOnce)
                 {
                     consentCloudHasResponseSignal.Set();

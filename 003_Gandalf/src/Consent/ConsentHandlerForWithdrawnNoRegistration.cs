@@ -126,7 +126,7 @@ namespace Gandalf.Consent
             }
             catch (WebException)
             {
-                SetConsentResult(ConsentResult.ConnectionError);
+                SetConsentResult(ConsentResult.NoCommunication);
                 // On the first failure the signal stays unset, so the waiting flow stays open and
                 // the user can try once more. On the second failure the waiter is released with
                 // the error result.
@@ -141,7 +141,7 @@ namespace Gandalf.Consent
             }
             catch (Exception)
             {
-                SetConsentResult(ConsentResult.Error);
+                SetConsentResult(ConsentResult.ConsentFailure);
                 if (HasRetriedErrorOnce)
                 {
                     consentCloudHasResponseSignal.Set();

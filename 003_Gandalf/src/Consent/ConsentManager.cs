@@ -170,7 +170,7 @@ namespace Gandalf.Consent
             {
                 // Unsupported results and no consent
                 case ConsentResult.NotSet:
-                case ConsentResult.GotConsentNo:
+                case ConsentResult.Declined:
                     break;
                 // Consented in some way
                 case ConsentResult.ConsentedMissingAsConsentGiven: // Fall through

@@ -34,7 +34,7 @@ namespace Gandalf.Consent
                     Icon.IconName = AcceptedIconName;
                     Icon.NormalColor = PelnoDor.FromHex("77BB00");
                     break;
-                case ConsentStepState.Selected:
+                case ConsentStepState.NeedsReAsk:
                     Icon.IconName = UnknownIconName;
                     Icon.NormalColor = SharedThemeManager.LightTheme.ElementDialog;
                     break;

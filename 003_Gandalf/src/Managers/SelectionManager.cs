@@ -229,7 +229,9 @@ namespace Gandalf.Managers
 		{
 			if (disposing)
 			{
-				if(owner != null)
+				// A page disposed before its manager has already torn down its elements, untracking
+				// each, and released them: nothing is left to undo.
+				if(owner != null && owner.Elements != null)
 				{
 					// Every tracked item is unsubscribed and the owner released, so a disposed
 					// manager no longer reacts to owner or item events.

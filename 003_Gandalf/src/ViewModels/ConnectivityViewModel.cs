@@ -1194,7 +1194,7 @@ namespace Gandalf.ViewModels
             }
 
             // Left Side
-            if (HiLeft.State != HearingInstrumentState.Paired && NormalUIActive)
+            if (HiLeft.State != HearingInstrumentState.NotUsed && NormalUIActive)
             {
                 LeftSideVisible = true;
                 LeftSideChargingVisible = HiLeft.BatteryChargingSupported && LeftSideVisible;
@@ -1208,7 +1208,7 @@ namespace Gandalf.ViewModels
             }
 
             //Right side
-            if (HiRight.State != HearingInstrumentState.Paired && NormalUIActive)
+            if (HiRight.State != HearingInstrumentState.NotUsed && NormalUIActive)
             {
                 RightSideVisible = true;
                 RightSideChargingVisible = HiRight.BatteryChargingSupported && RightSideVisible;
@@ -1223,7 +1223,7 @@ namespace Gandalf.ViewModels
 
             // Connection Pulse
 
-            if (HiLeft.State != HearingInstrumentState.Paired && NormalUIActive)
+            if (HiLeft.State != HearingInstrumentState.NotUsed && NormalUIActive)
             {
                 if (LeftConnectionIssue)
                 {
@@ -1250,7 +1250,7 @@ namespace Gandalf.ViewModels
                 LeftHIConnectionPulseVisible = false;
             }
 
-            if (HiRight.State != HearingInstrumentState.Paired && NormalUIActive)
+            if (HiRight.State != HearingInstrumentState.NotUsed && NormalUIActive)
             {
                 if (RightConnectionIssue)
                 {
@@ -1764,7 +1764,7 @@ namespace Gandalf.ViewModels
 
             args.HelpGroup.FooterViewModel = args.HelpGroup.CreateFooter(false);
 
-            ShowViewModel<HelpViewPagerViewModel>(new { Guid = args.Id });
+            ShowViewModel<HelpViewPagerViewModel>(new { id = args.Id });
         }
 
 		private void BatteryAlertHandleCancel()

@@ -354,7 +354,7 @@ namespace Gandalf.ViewModels
 
         protected static void ShowProgessDialog(Guid id)
         {
-            NavigationHelper.ShowViewModel<ConsentDialogViewModel>(new { id = id });
+            NavigationHelper.ShowViewModel<ConsentDialogViewModel>(new { argumentsId = id });
         }
 
         /// <summary>

@@ -307,7 +307,7 @@ namespace Gandalf.ViewModels
                 if (programManager.IsAutoProgram(newSelectedProgram.ProgramInformation))
                     DialogViewModel.ShowDialog("Cannot edit autoprogram", "It is not possible to edit/rename an autoprogram.");
                 else if (!programManager.IsFavorite(newSelectedProgram.ProgramInformation))
-                    ShowViewModel<EditProgramViewModel>(new { index = newSelectedProgram.ProgramInformation.Index });
+                    ShowViewModel<EditProgramViewModel>(new { programIndex = newSelectedProgram.ProgramInformation.Index });
                 else
                 {
                     int favoriteId = newSelectedProgram.ProgramInformation.Favorite.Id;

@@ -915,7 +915,7 @@ namespace Gandalf.ViewModels
         {
             // With no update running, the phase reads as Uploading; it does not mean an upload is
             // under way.
-            get { return firmwareUpdateProgressObserver != null ? firmwareUpdateProgressObserver.FirmwareUpdateProgress.Phase : FirmwareUpdateManagerFirmwareUpdatePhase.Idle; }
+            get { return firmwareUpdateProgressObserver != null ? firmwareUpdateProgressObserver.FirmwareUpdateProgress.Phase : FirmwareUpdateManagerFirmwareUpdatePhase.WritingChunks; }
         }
 
         public Double FirmwareUpdatePercentageCompleted

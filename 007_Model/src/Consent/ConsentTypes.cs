@@ -37,7 +37,19 @@ namespace Model.Consent
         ConnectionError,
         NoNetworkConnection,
         NoCloudAccess,
-        ServiceError
+        ServiceError,
+        Success,
+        NotAccepted,
+        Undefined,
+
+        // Other names the code gives the results above.
+        Unknown = NotSet,
+        Declined = GotConsentNo,
+        NoCommunication = ConnectionError,
+        CloudAccessError = ConnectionError,
+        Failure = Error,
+        ConsentFailure = Error,
+        ClientError = Error
     }
 
     /// <summary>

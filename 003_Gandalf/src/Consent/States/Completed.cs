@@ -39,11 +39,9 @@ namespace Gandalf.Consent.States
 			// treated as success.
 			switch(result)
 			{
-				case ConsentResult.NoCloudAccess:
+				case ConsentResult.CloudAccessError:
 				case ConsentResult.ServiceError:
-				case ConsentResult.NoNetworkConnection:
-				case ConsentResult.ConnectionError:
-				case ConsentResult.Error:
+				case ConsentResult.ClientError:
 					_consentContext.ChangeState(_consentContext.Failed);
 					break;
 

@@ -38,11 +38,9 @@ namespace Gandalf.Consent.States
 
             switch (result)
             {
-                case ConsentResult.ServiceError:
+                case ConsentResult.Success:
                 case ConsentResult.NoCloudAccess:
                 case ConsentResult.NoNetworkConnection:
-                case ConsentResult.ConnectionError:
-                case ConsentResult.Error:
                     _consentContext.ChangeState(_consentContext.Failed);
                     break;
                 default:

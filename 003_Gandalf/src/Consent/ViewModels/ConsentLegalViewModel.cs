@@ -129,7 +129,7 @@ namespace Gandalf.Consent.ViewModels
 
             // Always show this, unless settings is set hidden
             if (cloudAvailability != CloudAvailabilityInfo.Hidden
-                && (cloudAvailability != CloudAvailabilityInfo.None || userConsent != ConsentResult.GotConsentNo))
+                && (cloudAvailability != CloudAvailabilityInfo.None || userConsent != ConsentResult.Declined))
             {
                 items.Add(new MenuItemBadgeViewModel(typeof(ConsentOverviewViewModel))
                 {

@@ -33,7 +33,7 @@ namespace Gandalf.Managers.BondManager
 
             // An instrument counts as wrongly bonded only when it is baseband connected while its
             // bond state is still advertising.
-            return !(hi.State == HearingInstrumentState.Paired && hi.LLBondState == HILLBondState.Unbonded);
+            return !(hi.State == HearingInstrumentState.Connected && hi.LLBondState == HILLBondState.Unbonded);
         }
 
         /// <summary>

@@ -91,7 +91,7 @@ namespace Gandalf.ViewModels.EntryFlow
         {
             switch (trustedbondphase)
             {
-                case ConnectionManagerTrustedBondPhase.Connecting:
+                case ConnectionManagerTrustedBondPhase.NotTrustedConnected:
                     // The returned task is not awaited; the outcome arrives later as another phase
                     // change through this same handler.
                     ConnectionManager.InitiateTrustedBondUsingBootAsync();

@@ -49,7 +49,7 @@ namespace Gandalf.ViewModels.EntryFlow
                 case ConnectionManagerTrustedBondPhase.BootingDisconnected:
                     State = RebootState.Disconnected;
                     break;
-                case ConnectionManagerTrustedBondPhase.Connecting:
+                case ConnectionManagerTrustedBondPhase.NotTrustedConnected:
                     State = RebootState.Rebooting;
                     // The result is not awaited; progress comes back through later phase changes.
                     ConnectionManager.InitiateTrustedBondUsingBootAsync();

@@ -204,7 +204,7 @@ namespace Gandalf.ViewModels.Common.Reconnect
             // with zero progress while discovery is not fully connected.
             if (IsVisible && currentState < HearingInstrumentState.Connected ||
                 hearingInstrument.State != HearingInstrumentState.Paired &&
-                hearingInstrument.State != HearingInstrumentState.Connected &&
+                hearingInstrument.State != HearingInstrumentState.DebugMode &&
                 ProgressValue <= 0.0 &&
                 this.ProgressIdleStatus != ConnectionManagerDiscoverIdleStatus.OkCompleteSystem)
             {

@@ -13,7 +13,7 @@ using Java.Util;
 
 namespace Android.Bluetooth
 {
-    public enum State { Off = 10, TurningOn = 11, On = 12, TurningOff = 13 }
+    public enum State { Off = 10, On = 12 }
 
     public enum Bond { None = 10, Bonding = 11, Bonded = 12 }
 
@@ -26,7 +26,7 @@ namespace Android.Bluetooth
     [Flags]
     public enum GattProperty { Broadcast = 1, Read = 2, WriteNoResponse = 4, Write = 8, Notify = 16, Indicate = 32 }
 
-    public enum GattWriteType { NoResponse = 1, Default = 2 }
+    public enum GattWriteType { Default = 2 }
 
     public enum BluetoothTransports { Auto = 0, Le = 2 }
 
@@ -59,8 +59,6 @@ namespace Android.Bluetooth
 
         /// <summary>Null while the adapter is not on, as on Android.</summary>
         public BluetoothLeScanner BluetoothLeScanner => IsEnabled ? scanner : null;
-
-        public ICollection<BluetoothDevice> BondedDevices => new List<BluetoothDevice>();
 
         public BluetoothDevice GetRemoteDevice(string address) => new BluetoothDevice(address);
 
@@ -167,8 +165,6 @@ namespace Android.Bluetooth
 
     public class BluetoothGattService : Java.Lang.Object
     {
-        public BluetoothGattService(UUID uuid) { Uuid = uuid; }
-
         public UUID Uuid { get; }
 
         public IList<BluetoothGattCharacteristic> Characteristics { get; } = new List<BluetoothGattCharacteristic>();
@@ -177,13 +173,6 @@ namespace Android.Bluetooth
     public class BluetoothGattCharacteristic : Java.Lang.Object
     {
         byte[] value;
-
-        public BluetoothGattCharacteristic(BluetoothGattService service, UUID uuid, GattProperty properties)
-        {
-            Service = service;
-            Uuid = uuid;
-            Properties = properties;
-        }
 
         public BluetoothGattService Service { get; }
         public UUID Uuid { get; }
@@ -207,8 +196,6 @@ namespace Android.Bluetooth
 
         byte[] value;
 
-        public BluetoothGattDescriptor(UUID uuid) { Uuid = uuid; }
-
         public UUID Uuid { get; }
 
         public bool SetValue(byte[] value)
@@ -221,7 +208,7 @@ namespace Android.Bluetooth
 
 namespace Android.Bluetooth.LE
 {
-    public enum ScanCallbackType { AllMatches = 1 }
+    public enum ScanCallbackType { }
 
     /// <summary>Scans find nothing: no instrument is in range.</summary>
     public class BluetoothLeScanner : Java.Lang.Object
@@ -238,17 +225,13 @@ namespace Android.Bluetooth.LE
 
     public class ScanResult : Java.Lang.Object
     {
-        public BluetoothDevice Device { get; set; }
-        public int Rssi { get; set; }
-        public ScanRecord ScanRecord { get; set; }
+        public BluetoothDevice Device { get; }
+        public int Rssi { get; }
+        public ScanRecord ScanRecord { get; }
     }
 
     public class ScanRecord : Java.Lang.Object
     {
-        byte[] bytes;
-
-        public ScanRecord(byte[] bytes) { this.bytes = bytes; }
-
-        public byte[] GetBytes() => bytes;
+        public byte[] GetBytes() => null;
     }
 }

@@ -81,10 +81,6 @@ namespace Android.Content
 
         public Intent PutExtra(string name, int value) { extras[name] = value; return this; }
 
-        public Intent PutExtra(string name, Java.Lang.Object value) { extras[name] = value; return this; }
-
-        public int GetIntExtra(string name, int defaultValue) => extras.TryGetValue(name, out var v) && v is int i ? i : defaultValue;
-
         public Java.Lang.Object GetParcelableExtra(string name) => extras.TryGetValue(name, out var v) ? v as Java.Lang.Object : null;
     }
 

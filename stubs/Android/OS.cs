@@ -42,8 +42,6 @@ namespace Android.OS
 
     public sealed class ParcelUuid : Java.Lang.Object
     {
-        public ParcelUuid(Java.Util.UUID uuid) { Uuid = uuid; }
-
         public Java.Util.UUID Uuid { get; }
     }
 }

@@ -10,9 +10,6 @@ namespace MvvmCross.Platform.Converters
 {
     public abstract class MvxValueConverter<TFrom, TTo>
     {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-            => Convert((TFrom)MvxSimpleValue.ConvertTo(value, typeof(TFrom)), targetType, parameter, culture);
-
         protected virtual TTo Convert(TFrom value, Type targetType, object parameter, CultureInfo culture)
             => throw new NotSupportedException(GetType().Name + " does not convert");
     }

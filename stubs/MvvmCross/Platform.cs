@@ -15,7 +15,6 @@ namespace MvvmCross.Platform.Platform
     public enum MvxTraceLevel
     {
         Diagnostic,
-        Warning,
         Error
     }
 

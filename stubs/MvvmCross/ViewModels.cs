@@ -58,14 +58,10 @@ namespace MvvmCross.Core.ViewModels
         {
             ViewModelType = viewModelType;
             ParameterValues = parameterBundle?.Data ?? new Dictionary<string, string>();
-            PresentationValues = presentationBundle?.Data ?? new Dictionary<string, string>();
-            RequestedBy = requestedBy;
         }
 
         public Type ViewModelType { get; }
         public IDictionary<string, string> ParameterValues { get; }
-        public IDictionary<string, string> PresentationValues { get; }
-        public MvxRequestedBy RequestedBy { get; }
     }
 
     public interface IMvxViewModel

@@ -1,7 +1,7 @@
 // Stands in for the Xamarin Connectivity, DeviceInfo and Battery plugins (Plugin.Connectivity,
-// Plugin.DeviceInfo, Plugin.Battery and their .Abstractions): the network is connected, the
-// phone is an Android one, and the battery reports the level and status last set through
-// BatteryImplementation.Set (100 %, discharging at first). Setting a value raises the change event.
+// Plugin.DeviceInfo, Plugin.Battery and their .Abstractions): the network is connected (setting
+// IsConnected raises the change event), the phone is an Android one, and the battery stays at
+// 100 %, discharging, so its change event never fires.
 using System;
 using Plugin.Battery.Abstractions;
 using Plugin.Connectivity.Abstractions;
@@ -81,15 +81,11 @@ namespace Plugin.Battery.Abstractions
     {
         Charging,
         Discharging,
-        Full,
-        NotCharging,
         Unknown
     }
 
     public class BatteryChangedEventArgs : EventArgs
     {
-        public int RemainingChargePercent { get; set; }
-        public BatteryStatus Status { get; set; }
     }
 
     public interface IBattery
@@ -109,16 +105,9 @@ namespace Plugin.Battery
 
     public class BatteryImplementation : IBattery
     {
-        public int RemainingChargePercent { get; private set; } = 100;
-        public BatteryStatus Status { get; private set; } = BatteryStatus.Discharging;
+        public int RemainingChargePercent { get; } = 100;
+        public BatteryStatus Status { get; } = BatteryStatus.Discharging;
 
-        public event EventHandler<BatteryChangedEventArgs> BatteryChanged;
-
-        public void Set(int remainingChargePercent, BatteryStatus status)
-        {
-            RemainingChargePercent = remainingChargePercent;
-            Status = status;
-            BatteryChanged?.Invoke(this, new BatteryChangedEventArgs { RemainingChargePercent = remainingChargePercent, Status = status });
-        }
+        public event EventHandler<BatteryChangedEventArgs> BatteryChanged { add { } remove { } }
     }
 }

@@ -1,7 +1,7 @@
 // Stands in for the Xamarin Geofence plugin (Geofence.Plugin, Geofence.Plugin.Abstractions):
 // CrossGeofence.Initialize<TListener>() makes the listener; StartMonitoring keeps the regions and
-// tells the listener. GeofenceImplementation.ReportTransition (entering or leaving a monitored
-// region) and ReportLocation stand for what the phone would detect, and call the listener.
+// tells the listener. GeofenceImplementation.ReportTransition (entering a monitored region) and
+// ReportLocation stand for what the phone would detect, and call the listener.
 using System;
 using System.Collections.Generic;
 using Geofence.Plugin.Abstractions;
@@ -10,8 +10,7 @@ namespace Geofence.Plugin.Abstractions
 {
     public enum GeofenceTransition
     {
-        Entered,
-        Exited
+        Entered
     }
 
     public enum GeofencePriority
@@ -21,22 +20,16 @@ namespace Geofence.Plugin.Abstractions
 
     public class GeofenceCircularRegion
     {
-        public GeofenceCircularRegion()
-        {
-        }
-
         public GeofenceCircularRegion(string id, double centerLatitude, double centerLongitude, double radius)
         {
             Id = id;
             Latitude = centerLatitude;
             Longitude = centerLongitude;
-            Radius = radius;
         }
 
         public string Id { get; set; }
-        public double Latitude { get; set; }
-        public double Longitude { get; set; }
-        public double Radius { get; set; }
+        public double Latitude { get; }
+        public double Longitude { get; }
         public bool ShowNotification { get; set; }
     }
 
@@ -99,9 +92,6 @@ namespace Geofence.Plugin
     {
         private readonly Dictionary<string, GeofenceCircularRegion> regions = new Dictionary<string, GeofenceCircularRegion>();
 
-        /// <summary>What IsLocationEnabled answers.</summary>
-        public bool LocationEnabled { get; set; } = true;
-
         /// <summary>A copy of the monitored regions by id.</summary>
         public IReadOnlyDictionary<string, GeofenceCircularRegion> Regions
         {
@@ -141,9 +131,9 @@ namespace Geofence.Plugin
             CrossGeofence.GeofenceListener?.OnMonitoringStopped();
         }
 
-        public void IsLocationEnabled(Action<bool> returnAction) => returnAction(LocationEnabled);
+        public void IsLocationEnabled(Action<bool> returnAction) => returnAction(true);
 
-        /// <summary>The phone entered or left a monitored region; false if no such region is monitored.</summary>
+        /// <summary>The phone entered a monitored region; false if no such region is monitored.</summary>
         public bool ReportTransition(string regionId, GeofenceTransition transition)
         {
             GeofenceCircularRegion region;

@@ -1,7 +1,7 @@
 // Stands in for the Xamarin Geolocator plugin (Plugin.Geolocator, Plugin.Geolocator.Abstractions):
 // a phone's location that is whatever was last set through GeolocatorImplementation.SetPosition.
 // Setting it raises PositionChanged; GetPositionAsync returns it, and fails while none has been
-// set or geolocation is off, as a phone without a fix does.
+// set, as a phone without a fix does.
 using System;
 using System.Threading.Tasks;
 using Plugin.Geolocator.Abstractions;
@@ -65,8 +65,8 @@ namespace Plugin.Geolocator
 
         public double DesiredAccuracy { get; set; } = 100;
         public bool IsListening { get; private set; }
-        public bool IsGeolocationAvailable { get; set; } = true;
-        public bool IsGeolocationEnabled { get; set; } = true;
+        public bool IsGeolocationAvailable { get; } = true;
+        public bool IsGeolocationEnabled { get; } = true;
 
         public event EventHandler<PositionEventArgs> PositionChanged;
 
@@ -79,7 +79,7 @@ namespace Plugin.Geolocator
         public Task<Position> GetPositionAsync(TimeSpan? timeout = null)
         {
             var current = position;
-            if (current == null || !IsGeolocationAvailable || !IsGeolocationEnabled)
+            if (current == null)
                 return Task.FromException<Position>(new TimeoutException("No position is known"));
             return Task.FromResult(new Position(current));
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Android.App;
 using Android.Content;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
@@ -37,6 +38,9 @@ namespace Host
         /// <summary>The start, run on the UI thread: the platform's setup, then the app's first screen.</summary>
         public static void Start(HostSession session, Context context)
         {
+            // The phone's screen and notification shade: what the app opens or posts there is printed.
+            context.ActivityStarted += intent => session.Say("phone: opens " + intent.Action);
+            ((NotificationManager)context.GetSystemService(Context.NotificationService)).Posted += n => session.Say("phone: notification " + n.Title + ": " + n.Text);
             new Gandalf.Droid.Setup(context).Initialize();
             Mvx.RegisterSingleton<Gandalf.IGNPresenter>((Gandalf.IGNPresenter)session);
             Mvx.Resolve<IMvxAppStart>().Start();

@@ -1,13 +1,14 @@
 // Stands in for Xamarin.Android's Android.Content, Android.Content.Res and Android.Preferences:
 // a context kept in a data folder given by the starter (shared preferences are JSON files under
 // <data folder>/shared_prefs, loaded on first use and written on Apply, so they survive a
-// restart), a files folder beside them, broadcasts delivered to registered receivers, and no
-// bundled raw resources.
+// restart), a files folder beside them, broadcasts delivered to registered receivers, activities
+// started handed to the starter (the phone's screen), and no bundled raw resources.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using Android.App;
 using Android.Bluetooth;
 
 namespace Android.Content
@@ -17,11 +18,13 @@ namespace Android.Content
     public class Context : Java.Lang.Object
     {
         public const string BluetoothService = "bluetooth";
+        public const string NotificationService = "notification";
 
         readonly string dataFolder;
         readonly Dictionary<string, SharedPreferences> preferences = new Dictionary<string, SharedPreferences>();
         readonly List<KeyValuePair<BroadcastReceiver, IntentFilter>> receivers = new List<KeyValuePair<BroadcastReceiver, IntentFilter>>();
         BluetoothManager bluetoothManager;
+        NotificationManager notificationManager;
 
         public Context(string dataFolder, string packageName)
         {
@@ -40,8 +43,14 @@ namespace Android.Content
         public Java.Lang.Object GetSystemService(string name)
         {
             lock (preferences)
-                return name == BluetoothService ? bluetoothManager ??= new BluetoothManager(this) : null;
+                return name == BluetoothService ? bluetoothManager ??= new BluetoothManager(this)
+                    : name == NotificationService ? notificationManager ??= new NotificationManager() : null;
         }
+
+        /// <summary>The phone's screen: the starter learns of each activity started.</summary>
+        public event Action<Intent> ActivityStarted;
+
+        public void StartActivity(Intent intent) => ActivityStarted?.Invoke(intent);
 
         public ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode)
         {

@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Resources;
+using Android.App;
+using Android.Content;
 using Cloud;
 using Common;
 using Common.ErrorHandling;
@@ -16,7 +18,6 @@ using Gandalf.ViewModels;
 using Gandalf.ViewModels.EntryFlow;
 using Model;
 using MvvmCross.Core.ViewModels;
-using MvvmCross.Platform.Platform;
 using Persistence;
 using Plugin.Connectivity;
 
@@ -62,7 +63,7 @@ namespace Gandalf.Droid
     {
         private const string DeviceIdSetting = "settings.device.id";
 
-        public DeviceInfo(Android.Content.Context context, IPersistenceManager persistence, IAppInfo appInfo)
+        public DeviceInfo(Context context, IPersistenceManager persistence, IAppInfo appInfo)
         {
             UniqueDeviceId = persistence.GetUserSettingAsString(DeviceIdSetting);
             if (string.IsNullOrEmpty(UniqueDeviceId))
@@ -166,10 +167,20 @@ namespace Gandalf.Droid
         public void OnManagerSystemShutdown() { }
     }
 
-    /// <summary>The stand-in phone has no Bluetooth settings screen to open.</summary>
+    /// <summary>Opens the phone's Bluetooth settings, where the user can end the other bond.</summary>
     public class DeviceBondedHandler : IDeviceBondedHandler
     {
-        public void ShowDeviceBondedInfo() { }
+        private readonly Context context;
+
+        public DeviceBondedHandler(Context context)
+        {
+            this.context = context;
+        }
+
+        public void ShowDeviceBondedInfo()
+        {
+            context.StartActivity(new Intent(Android.Provider.Settings.ActionBluetoothSettings));
+        }
     }
 
     /// <summary>The other app is not installed, and the phone has no store to open.</summary>
@@ -180,12 +191,20 @@ namespace Gandalf.Droid
         public void DownloadApp() { }
     }
 
-    /// <summary>A system notification is written to the trace.</summary>
+    /// <summary>A system notification is posted to the phone's notification manager, tagged with its id.</summary>
     public class NotificationCreationManager : INotificationCreationManager
     {
+        private readonly Context context;
+
+        public NotificationCreationManager(Context context)
+        {
+            this.context = context;
+        }
+
         public void CreateSimpleNotification(string title, string body, string notificationId)
         {
-            MvxTrace.Trace("notification {0}: {1}: {2}", notificationId, title, body);
+            var notification = new Notification.Builder(context).SetContentTitle(title).SetContentText(body).Build();
+            ((NotificationManager)context.GetSystemService(Context.NotificationService)).Notify(notificationId, 0, notification);
         }
 
         public void OnManagerSystemReady() { }

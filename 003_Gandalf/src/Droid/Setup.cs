@@ -69,9 +69,9 @@ namespace Gandalf.Droid
             Mvx.LazyConstructAndRegisterSingleton<HomeNotificationData, HomeNotificationData>();
             Mvx.LazyConstructAndRegisterSingleton<ILocationManager, LocationManager>();
             Mvx.LazyConstructAndRegisterSingleton<ICallManager, CallManager>();
-            Mvx.LazyConstructAndRegisterSingleton<IDeviceBondedHandler, DeviceBondedHandler>();
+            Mvx.LazyConstructAndRegisterSingleton<IDeviceBondedHandler>(() => new DeviceBondedHandler(context));
             Mvx.LazyConstructAndRegisterSingleton<IEntryFlowInterface, EntryFlowInterface>();
-            Mvx.LazyConstructAndRegisterSingleton<INotificationCreationManager, NotificationCreationManager>();
+            Mvx.LazyConstructAndRegisterSingleton<INotificationCreationManager>(() => new NotificationCreationManager(context));
 
             var app = new App(runningInDevice: true, runningOnDroid: true);
             app.Initialize();

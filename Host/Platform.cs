@@ -2,17 +2,20 @@ using System;
 using System.Linq;
 using Common;
 using Gandalf.Droid;
+using Gandalf.Managers.AIAssistantManager;
 using Gandalf.ROS;
 using Gandalf.ViewModels;
 using Gandalf.Wearables;
 using MvvmCross.Core.ViewModels;
+using MvvmCross.Platform;
 using Newtonsoft.Json;
 
 namespace Host
 {
     /// <summary>
     /// What the phone does around the app, as typed lines: its own views open a screen (the
-    /// developer pages), a push notification arrives, a watch comes in reach and sends a change.
+    /// developer pages), its assistant is asked for a program or a mute, a push notification
+    /// arrives, a watch comes in reach and sends a change.
     /// </summary>
     public partial class HostSession
     {
@@ -26,6 +29,20 @@ namespace Host
                     Say("no view model " + rest);
                 else
                     NavigationHelper.ShowViewModel(type);
+            }
+            else if (verb == "assistant")
+            {
+                var assistant = (DroidAIAssistantManager)Mvx.GetSingleton<IAIAssistantManager>();
+                if (words.FirstOrDefault() == "program" && words.Length > 1)
+                {
+                    var name = rest.Substring("program".Length).Trim();
+                    if (!assistant.AskProgram(name))
+                        Say("the assistant knows no program " + name);
+                }
+                else if (rest == "mute on" || rest == "mute off")
+                    assistant.AskMute(rest == "mute on");
+                else
+                    Say(Help);
             }
             else if (verb == "push")
             {

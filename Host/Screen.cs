@@ -23,7 +23,7 @@ namespace Host
 
         public int MaxItems { get; set; } = 10;
 
-        public const string Help = "<path> [argument | path of an item] (a path may begin with screens[N].) | place <latitude> <longitude> | enter <region> | network <on or off> | open <view model> | push <gn-type> [tapped] [gn-rsr-id=<id>] [action=RFTRateNow|RFTRateLater] | watch [<key>[.<key>…] <value>] | set <path> <value> | show [path] | back | screens | quit";
+        public const string Help = "<path> [argument | path of an item] (a path may begin with screens[N].) | place <latitude> <longitude> | enter <region> | network <on or off> | open <view model> | assistant program <name> | assistant mute <on or off> | push <gn-type> [tapped] [gn-rsr-id=<id>] [action=RFTRateNow|RFTRateLater] | watch [<key>[.<key>…] <value>] | set <path> <value> | show [path] | back | screens | quit";
 
         /// <summary>
         /// Answers one typed line: runs the command at a path (with the rest of the line as its
@@ -59,6 +59,7 @@ namespace Host
                 case "network":
                     return Run(() => Phone(verb, rest));
                 case "open":
+                case "assistant":
                 case "push":
                 case "watch":
                     return Run(() => Platform(verb, rest));

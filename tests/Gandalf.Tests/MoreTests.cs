@@ -3,7 +3,6 @@ using Cloud;
 using Common;
 using Gandalf.Classes;
 using Gandalf.Droid;
-using Gandalf.Managers.AIAssistantManager;
 using Gandalf.ROS;
 using Gandalf.ROS.RFU;
 using Gandalf.ViewModels;
@@ -27,13 +26,18 @@ namespace Gandalf.Tests
         static IHearingSystem System => Mvx.GetSingleton<IHearingModel>().CurrentHearingSystem;
 
         [Fact]
-        public void VoiceAssistantAsShippedIsNotBuiltAndOffersNoShortcuts()
+        public void ThePhonesAssistantChangesTheProgramAndMutesAndMoreListsItsShortcuts()
         {
             using (var app = Demo())
             {
-                Assert.False(Mvx.CanResolve<IAIAssistantController>());
-                var items = ((MainViewModel)app.Current).More.Menu.Groups.SelectMany(g => g.Items);
-                Assert.DoesNotContain(items, i => i.Text == Resources.Strings.MoreApplicationSiriText);
+                app.Execute("assistant program Restaurant");
+                Assert.All(System.HearingInstruments, hi => Assert.Equal("Restaurant", hi.GetSelectedProgram().Name));
+                app.Execute("assistant mute on");
+                Assert.All(System.HearingInstruments, hi => Assert.True(hi.MicrophoneVolume.Muted));
+                var voice = ((MainViewModel)app.Current).More.Menu.Groups[0].Items.ToList().FindIndex(i => i.Text == Resources.Strings.MoreApplicationSiriText);
+                app.Execute("More.Menu.MenuItemClick More.Menu.Groups[0].Items[" + voice + "]");
+                var programs = Assert.IsType<ShortcutsViewModel>(app.Current).Menu.Groups[0].Items.Select(i => i.Text);
+                Assert.Contains("Restaurant", programs);
             }
         }
 

@@ -63,7 +63,7 @@ namespace Gandalf.Droid
             Mvx.LazyConstructAndRegisterSingleton<IWhatsNewRepository, DroidWhatsNewRepository>();
             Mvx.LazyConstructAndRegisterSingleton<IAppInfo, AppInfo>();
             Mvx.LazyConstructAndRegisterSingleton<INotificationPermissionManager, NotificationPermissionManager>();
-            Mvx.LazyConstructAndRegisterSingleton<IAIAssistantManager, AIAssistantManager>();
+            Mvx.LazyConstructAndRegisterSingleton<IAIAssistantManager, DroidAIAssistantManager>();
             Mvx.LazyConstructAndRegisterSingleton<IPermissionManager, EmptyPermissionManager>();
             Mvx.LazyConstructAndRegisterSingleton<BadgeManager, BadgeManager>();
             Mvx.LazyConstructAndRegisterSingleton<HomeNotificationData, HomeNotificationData>();

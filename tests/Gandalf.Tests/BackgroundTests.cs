@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading.Tasks;
 using Cloud;
-using Common.Tracking;
-using Gandalf.Managers.TrackingManager;
 using Gandalf.Migration;
 using Model;
 using MvvmCross.Platform;
@@ -143,22 +142,18 @@ namespace Gandalf.Tests
         }
 
         [Fact]
-        public void TrackingManagerComesOnlyWithTheConfigFlagAndOptsInFromTheAnalyticsConsent()
+        public void TrackingReachesTheAnalyticsServiceOnlyWithTheStoredAnalyticsConsent()
         {
-            using (var app = new AppHost())
+            using (var app = AppHost.Demo())
             {
-                // As shipped the flag is "0": the start makes no tracking manager.
-                Assert.Equal("0", Resources.CommonConfig.IsTrackingEnabled);
-                Assert.False(Mvx.CanResolve<ITrackingManager>());
-                Assert.False(TrackHelper.IsUserTrackingEnabled);
+                var log = Path.Combine(app.Folder, "files", "analytics.log");
+                app.Execute("More.Menu.MenuItemClick More.Menu.Groups[1].Items[0]");
+                Assert.Equal(new[] { "opt-in False" }, File.ReadAllLines(log));
 
-                // Made as the flag "1" makes it, it opts in only with the user's analytics consent.
-                Mvx.IocConstruct<TrackingManager>();
-                Assert.False(TrackHelper.IsUserTrackingEnabled);
                 Mvx.GetSingleton<IPersistenceManager>().SetUserSetting("settings.cloud.isAnalyticsAvaliable", true);
-                Mvx.IocConstruct<TrackingManager>();
-                Assert.True(TrackHelper.IsUserTrackingEnabled);
-                TrackHelper.IsUserTrackingEnabled = false;
+                app.Restart();
+                app.Execute("More.Menu.MenuItemClick More.Menu.Groups[1].Items[0]");
+                Assert.Equal(new[] { "opt-in False", "opt-in True", "page About" }, File.ReadAllLines(log));
             }
         }
 

@@ -98,44 +98,5 @@ namespace Gandalf.Tests
             Assert.Equal(new[] { "Error t m " }, special.Shown);
             new LogManager(null).PresentMessage(MessageLevel.Information, LogSource.File, "t", "m");
         }
-
-        class Tracker : ITracker
-        {
-            public List<string> Seen = new List<string>();
-            public void Initialize() => Seen.Add("init");
-            public string CreateAuthentication(string firstName, string lastName, string email, string phoneNumber) => "";
-            public void Event(string category, string activityType, string attrib, Dictionary<string, string> eventData = null) => Seen.Add(category);
-            public void ForEveryEvent(string name, string value) { }
-            public void Page(string PageNameToTrack) => Seen.Add(PageNameToTrack);
-            public void PushToken(object token) { }
-            public void Set(string name, string value) { }
-            public void SetCustomDimension(string val, UserDimension dimension) { }
-            public void SetUserProfile(string val, string attrib) { }
-            public void SetOptedIn(bool analyticsAvailable) => Seen.Add("optin " + analyticsAvailable);
-            public bool TrackInDemoMode() => true;
-        }
-
-
-        [Fact]
-        public void TrackHelperReachesTheTrackerOnlyAfterOptIn()
-        {
-            Singleton.Reset();
-            var tracker = new Tracker();
-            Singleton.Set<ITracker>(new LazySingletonFactory(() => new MultiTrackerManager(tracker)));
-            TrackHelper.IsUserTrackingEnabled = false;
-            TrackHelper.Page("hidden");
-            TrackHelper.IsUserTrackingEnabled = true;
-            TrackHelper.Page("shown");
-            TrackHelper.IsUserTrackingEnabled = false;
-            Singleton.Reset();
-            Assert.Equal(new[] { "optin False", "optin True", "shown", "optin False" }, tracker.Seen.Where(s => s != "init"));
-        }
-
-        class MultiTrackerManager : MultiTracker, IManager
-        {
-            public MultiTrackerManager(ITracker tracker) : base(new[] { tracker }) { }
-            public void OnManagerSystemReady() { }
-            public void OnManagerSystemShutdown() { }
-        }
     }
 }

@@ -1,10 +1,13 @@
+using System.IO;
 using System.Resources;
+using Analytics;
 using Android.Content;
 using BLE;
 using BLE.Droid;
 using Cloud;
 using Common;
 using Common.ErrorHandling;
+using Common.Tracking;
 using Gandalf.Classes;
 using Gandalf.Consent;
 using Gandalf.Features.WhatsNew.Data.Implementations;
@@ -53,6 +56,7 @@ namespace Gandalf.Droid
             Singleton.Set<IPairingProvider>(new LazySingletonFactory(() => new PairingProvider()));
             Singleton.Set<IDeviceManager>(new WatchManagerFactory());
             Singleton.Set<IDeviceProtocol>(new LazySingletonFactory(() => new WatchProtocol()));
+            Singleton.Set<ITracker>(new LazySingletonFactory(() => new AnalyticsTracker(new AnalyticsClient(Path.Combine(context.FilesDir.AbsolutePath, "analytics.log")))));
 
             var files = new FileSystemAdapter(context.FilesDir.AbsolutePath);
             var network = new NetworkMonitor();

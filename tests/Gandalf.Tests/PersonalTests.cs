@@ -146,6 +146,7 @@ namespace Gandalf.Tests
                 foreach (var line in new[] { "Footer.ButtonList[0].Click", "Footer.ButtonList[1].Click", "Footer.ButtonList[1].Click" })
                     app.Execute(line);
                 var success = Until<RftSuccessViewModel>(app, 15);
+                Wait(() => success.PageElements.ElementAtOrDefault(5) != null); // the page loads once it is shown
                 Assert.Equal(Strings.RemoteOptimizationRFXInstallationMessageInstallSuccessful, Text(success.PageElements[5]));
                 app.Execute("Footer.ButtonList[0].Click");
                 Assert.IsType<MainViewModel>(Assert.Single(app.Session.Screens));
@@ -163,6 +164,7 @@ namespace Gandalf.Tests
                 foreach (var line in new[] { "PageElements[4].Action.Click", "Footer.ButtonList[1].Click", "Footer.ButtonList[1].Click" })
                     app.Execute(line);
                 var success = Until<RftSuccessViewModel>(app, 15);
+                Wait(() => success.PageElements.ElementAtOrDefault(5) != null); // the page loads once it is shown
                 Assert.Equal(Strings.RemoteOptimizationRFTRestoreMessageInstallSuccessful, Text(success.PageElements[5]));
             }
         }

@@ -1,6 +1,6 @@
 // Stands in for the analytics service's client that the platform's tracker hands the app's tracking
-// to: no network; what the service receives (the user's opt-in, pages viewed, events) is appended
-// to a file the starter names, one line each.
+// to: no network; what the service receives (the user's opt-in, pages viewed, events, user properties,
+// custom dimensions) is appended to a file the starter names, one line each.
 using System;
 using System.IO;
 
@@ -18,6 +18,12 @@ namespace Analytics
 
         /// <summary>An event: its category, action and label, then its data as "key:value" pairs.</summary>
         public void Event(string category, string action, string label, string data) => Append("event " + category + " " + action + " " + label + " " + data);
+
+        /// <summary>A user property: its name and value.</summary>
+        public void Property(string name, string value) => Append("property " + name + " " + value);
+
+        /// <summary>A custom dimension: which one and its value.</summary>
+        public void Dimension(string dimension, string value) => Append("dimension " + dimension + " " + value);
 
         void Append(string line)
         {

@@ -6,6 +6,7 @@ using System.Threading;
 using Android.Content;
 using Common;
 using Gandalf.Classes;
+using Geofence.Plugin;
 using Host;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
@@ -80,6 +81,9 @@ namespace Gandalf.Tests
         {
             Mvx.Reset();
             Singleton.Reset();
+            // The geofence plugin's state is the process's: a new start finds it uninitialized and monitoring nothing.
+            typeof(CrossGeofence).GetProperty("IsInitialized").SetValue(null, false);
+            ((System.Collections.IDictionary)typeof(GeofenceImplementation).GetField("regions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(CrossGeofence.Current)).Clear();
             Session = new Presenter();
             // Program.Start's steps, with the static demo-mode helper bound to this start's model as a new process would.
             Output = Session.Run(() =>

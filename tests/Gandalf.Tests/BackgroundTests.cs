@@ -142,7 +142,7 @@ namespace Gandalf.Tests
         }
 
         [Fact]
-        public void TrackingReachesTheAnalyticsServiceOnlyWithTheStoredAnalyticsConsent()
+        public void TrackingReachesTheAnalyticsServiceWithEachEventsSourceOnlyWithTheStoredAnalyticsConsent()
         {
             using (var app = AppHost.Demo())
             {
@@ -153,7 +153,13 @@ namespace Gandalf.Tests
                 Mvx.GetSingleton<IPersistenceManager>().SetUserSetting("settings.cloud.isAnalyticsAvaliable", true);
                 app.Restart();
                 app.Execute("More.Menu.MenuItemClick More.Menu.Groups[1].Items[0]");
-                Assert.Equal(new[] { "opt-in False", "opt-in True", "page About" }, File.ReadAllLines(log));
+                app.Execute("back");
+                app.Execute("Home.TopCaruselle.SelectProgramItemCommand Home.TopCaruselle.Items[1]");
+                var lines = File.ReadAllLines(log);
+                Assert.Equal(new[] { "opt-in False", "opt-in True" }, lines.Take(2));
+                Assert.Contains("page About", lines);
+                // The event's source goes as a dimension just before it.
+                Assert.Equal("dimension Watch SmartPhone", lines[Array.FindIndex(lines, l => l.StartsWith("event ProgramSelected")) - 1]);
             }
         }
 

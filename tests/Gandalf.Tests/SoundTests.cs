@@ -217,11 +217,12 @@ namespace Gandalf.Tests
         }
 
         [Fact]
-        public void EnteringAFavouritesPlaceSwitchesToItOrAsksWhenAutoActivateIsOff()
+        public void EnteringAFavouritesPlaceAfterARestartSwitchesToItOrAsksWhenAutoActivateIsOff()
         {
             using (var app = Demo())
             {
                 AddFavouriteHere(app, "Office");
+                app.Restart();
                 app.Execute("set More.AutoActivateSwitch.SwitchViewModel.SelectedValue true");
                 app.Execute("Home.TopCaruselle.SelectProgramItemCommand Home.TopCaruselle.Items[1]");
                 app.Execute("enter 1");

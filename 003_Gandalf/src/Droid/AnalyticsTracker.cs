@@ -6,8 +6,8 @@ using Common.Tracking;
 namespace Gandalf.Droid
 {
     /// <summary>
-    /// The app's tracker, which TrackHelper reaches once the user has opted in: the opt-in, pages and
-    /// events go to the analytics service; it is sent nothing else.
+    /// The app's tracker, which TrackHelper reaches once the user has opted in: the opt-in, pages,
+    /// events, user properties and custom dimensions go to the analytics service; it is sent nothing else.
     /// </summary>
     public class AnalyticsTracker : ITracker, IManager
     {
@@ -25,8 +25,8 @@ namespace Gandalf.Droid
         public void Page(string PageNameToTrack) => client.Page(PageNameToTrack);
         public void PushToken(object token) { }
         public void Set(string name, string value) { }
-        public void SetCustomDimension(string val, UserDimension dimension) { }
-        public void SetUserProfile(string val, string attrib) { }
+        public void SetCustomDimension(string val, UserDimension dimension) => client.Dimension(dimension.ToString(), val);
+        public void SetUserProfile(string val, string attrib) => client.Property(attrib, val);
         public void SetOptedIn(bool analyticsAvailable) => client.OptIn(analyticsAvailable);
         public bool TrackInDemoMode() => true;
 

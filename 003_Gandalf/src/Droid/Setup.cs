@@ -77,11 +77,12 @@ namespace Gandalf.Droid
             Mvx.LazyConstructAndRegisterSingleton<IEntryFlowInterface, EntryFlowInterface>();
             Mvx.LazyConstructAndRegisterSingleton<INotificationCreationManager>(() => new NotificationCreationManager(context));
 
+            // Before the app: its favourite manager starts monitoring the favourites' places when built.
+            CrossGeofence.Initialize<CrossGeofenceListener>();
             var app = new App(runningInDevice: true, runningOnDroid: true);
             app.Initialize();
             // The watch's session is activated with the app; it starts up once a watch is in reach.
             Singleton.Get<IDeviceManager>().Result.Start();
-            CrossGeofence.Initialize<CrossGeofenceListener>();
             // The usage-log upload runs from the start, as on a phone: it checks at once, then
             // keeps its own timer.
             Mvx.GetSingleton<ADLManager>();

@@ -231,6 +231,7 @@ namespace BLE
                     ParseManufactoryData(bTVenderData[BT_VENDER_GN]);
             }
             catch (IndexOutOfRangeException) { }
+            catch (ArgumentException) { }
         }
 
         /// <summary>
@@ -245,7 +246,7 @@ namespace BLE
             {
                 Array.Copy(uuids, length, buffer, 0, buffer.Length);
                 length += buffer.Length;
-                Guid serviceUuid = Guid.Parse(String.Format("0000{0:x2}{1:x2}-0000-1000-8000-00805F9B34FB", buffer[0], buffer[1]));
+                Guid serviceUuid = Guid.Parse(String.Format("0000{0:x2}{1:x2}-0000-1000-8000-00805F9B34FB", buffer[1], buffer[0]));
                 if (!Services.Contains(serviceUuid))
                     Services.Add(serviceUuid);
             }
@@ -263,7 +264,7 @@ namespace BLE
             {
                 Array.Copy(uuids, length, buffer, 0, buffer.Length);
                 length += buffer.Length;
-                Guid serviceUuid = Guid.Parse(String.Format("{0:x2}{1:x2}{2:x2}{3:x2}-0000-1000-8000-00805F9B34FB", buffer[0], buffer[1], buffer[2], buffer[3]));
+                Guid serviceUuid = Guid.Parse(String.Format("{0:x2}{1:x2}{2:x2}{3:x2}-0000-1000-8000-00805F9B34FB", buffer[3], buffer[2], buffer[1], buffer[0]));
                 if (!Services.Contains(serviceUuid))
                     Services.Add(serviceUuid);
             }

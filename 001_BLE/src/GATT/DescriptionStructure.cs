@@ -68,7 +68,7 @@ namespace BLE.GATT
 
         public void ReadXml(XmlReader reader)
         {
-            HTML = reader.ReadContentAsString();
+            HTML = reader.ReadInnerXml();
         }
 
         public void WriteXml(XmlWriter writer)

@@ -170,10 +170,10 @@ namespace BLE.HI
         {
             if (device.State == BLEDeviceState.Connected)
             {
-                await this.device.RequestMTU(GNConstants.NormalMTU);
                 disconnectedWasCalled = false;
                 try
                 {
+                    await this.device.RequestMTU(GNConstants.NormalMTU);
                     // While waiting for boot, the state is frozen, but connectedEvent is still set
                     // so waiters are released.
                     if (State != HIPlatformConnectionState.WaitingForBoot)
@@ -502,7 +502,8 @@ namespace BLE.HI
                     // Characteristics whose type cannot be resolved or created give null and are
                     // left out of the readout. Properties that cannot be read are reported with
                     // their cached data.
-                    IHIProperty p = await GetProperty(Type.GetType(c.RefName));
+                    Type pt = Type.GetType(c.RefName);
+                    IHIProperty p = pt != null ? await GetProperty(pt) : null;
                     if (p != null)
                     {
                         if (p.Readable)

@@ -54,7 +54,7 @@ namespace BLE.HI
 		public override async Task SetData(Guid uuid, byte[] data)
 		{
             var gattChar = serverDescription.LookupCharacteristicsByUUID(uuid);
-            if (!characteristics.ContainsKey(uuid)) await InitializePropertyFromCharacteristics(gattChar.RefName, create: true, force: false);
+            if (!characteristics.ContainsKey(uuid) && gattChar != null) await InitializePropertyFromCharacteristics(gattChar.RefName, create: true, force: false);
 			if (characteristics.ContainsKey(uuid))
 			{
 				// A safe write is used only when the description marks the characteristic

@@ -112,8 +112,8 @@ namespace BLE.HI
         }
 
         /// <summary>
-        /// Silently does nothing unless exactly 4 or 9 programs are given and every one has a
-        /// feature array.
+        /// Silently does nothing unless exactly 4 or 9 programs are given, their count matches the
+        /// stored layout and every one has a feature array.
         /// </summary>
         public async Task SetAllStdFeatures(StandardFeaturesBLE[] allStdFeatures)
         {
@@ -127,6 +127,8 @@ namespace BLE.HI
             // argument, so the stored layout decides how many entries are packed.
             var nbOfProgramsWithStdFeatures = IsP5P6 ? GNAllStdFeatures.NbOfProgramsWithStdFeaturesP5P6 : GNAllStdFeatures.NbOfProgramsWithStdFeaturesD1;
             var nbOfStandardFeaturesPerProgram = IsP5P6 ? 8 : 9;
+            if (allStdFeatures.Length != nbOfProgramsWithStdFeatures)
+                return;
 
             var allStdFeaturesData = new byte[nbOfProgramsWithStdFeatures * nbOfStandardFeaturesPerProgram];
             // read all the program standard features

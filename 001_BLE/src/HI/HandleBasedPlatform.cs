@@ -1329,7 +1329,8 @@ namespace BLE.HI
             if (waitQueue.TryGetValue(handle, out OutstandingWait re))
             {
                 // This cannot be locked
-                await Task.Run(() => re.Handle.WaitOne(5 * 1000));
+                if (!await Task.Run(() => re.Handle.WaitOne(5 * 1000)))
+                    re.Success = false;
                 if (!re.Success)
                 {
                     if (re.Disconnected)

@@ -365,7 +365,7 @@ namespace BLE.Remote
 		{
 			int position = 0;
             List<Guid> uuids = MarshallingUtility.DeserializeUUIDList(data, ref position);
-			manager.StartScanning(FoundScannedDevice, new List<Guid>() { GNConstants.LeaService });
+			manager.StartScanning(FoundScannedDevice, uuids);
 		}
 
 		void CommandStopScanning(String command, byte[] data)

@@ -106,6 +106,8 @@ namespace BLE.Remote
                     while (State == BLEDeviceState.Connecting)
                     {
                         connectionStateHandle.Reset();
+                        if (State != BLEDeviceState.Connecting)
+                            break;
                         // The timeout here is always -1, so each wait has no time limit.
                         connectionStateHandle.WaitOne(timeout);
                     };
@@ -120,8 +122,8 @@ namespace BLE.Remote
         }
 
         /// <summary>
-        /// The wait polls every 500 ms and stops as soon as the device leaves Connected, so a
-        /// disconnect ends the bond attempt with whatever bond state it had.
+        /// The wait polls every 500 ms and stops as soon as the device leaves Connected or the
+        /// bond timeout passes, so either ends the bond attempt with whatever bond state it had.
         /// </summary>
         public async Task<BLEBondState> CreateBond()
         {
@@ -132,8 +134,14 @@ namespace BLE.Remote
 
                 return await Task.Run(() =>
                 {
-                    while (State == BLEDeviceState.Connected && bondState != BLEBondState.Bonded)
-                        bondStateHandle.WaitOne(500);
+                    using (var expiry = new CancellationTokenSource(RemoteSettings.CREATE_BOND_TIMEOUT))
+                    {
+                        while (State == BLEDeviceState.Connected && bondState != BLEBondState.Bonded && !expiry.IsCancellationRequested)
+                        {
+                            bondStateHandle.Reset();
+                            bondStateHandle.WaitOne(500);
+                        }
+                    }
                     return BondedState;
                 });
             }
@@ -142,20 +150,21 @@ namespace BLE.Remote
         }
 
         /// <summary>
-        /// The requested value is returned even if the reply never comes within the timeout. The
-        /// MTU property holds the size the host actually reported.
+        /// The size the host reports is returned; the requested value only when no reply comes
+        /// within the timeout.
         /// </summary>
         public async Task<uint> RequestMTU(uint mtu)
         {
             mtuHandler.Reset();
             manager.RequestMTU(this, (int)mtu);
 
+            bool replied = false;
             await Task.Run(() =>
             {
-                mtuHandler.WaitOne(RemoteSettings.CREATE_BOND_TIMEOUT);
+                replied = mtuHandler.WaitOne(RemoteSettings.CREATE_BOND_TIMEOUT);
             });
 
-            return mtu;
+            return replied ? MTU : mtu;
         }
 
         /// <summary>

@@ -77,7 +77,7 @@ namespace BLE.Remote
         private void OnRetriveDevicesCompleted(string command, byte[] data)
         {
 
-            retrievedDevices.Clear();
+            var devices = new List<IBLEDevice>();
             int position = 0;
             int count = BitConverter.ToInt32(data, position);
             position += 4;
@@ -87,10 +87,11 @@ namespace BLE.Remote
                 var rDevice = Wrap(deviceInfo.UUID);
                 rDevice.Name = deviceInfo.Name;
                 (rDevice as RemoteBLEDevice).UpdateState(((BLEDeviceState)Enum.Parse(typeof(BLEDeviceState), deviceInfo.State)));
-                retrievedDevices.Add(rDevice);
+                devices.Add(rDevice);
             }
-            // Only one RetrieveDevices reply is expected at a time; the shared list is cleared on
-            // every reply.
+            // Only one RetrieveDevices reply is expected at a time; every reply fills a new list
+            // and hands it on whole.
+            retrievedDevices = devices;
             retrieveDevices.Set();
 
         }
@@ -352,8 +353,8 @@ namespace BLE.Remote
                 return await Task.Run<List<IBLEDevice>>(() =>
                 {
                     retrieveDevices.WaitOne();
-                    // The shared list is returned by reference, so a later reply clears and
-                    // refills the same list the caller holds.
+                    // Each reply builds its own list, so a later reply leaves the list the
+                    // caller holds untouched.
                     return retrievedDevices;
                 });
             }

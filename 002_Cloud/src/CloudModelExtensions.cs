@@ -84,8 +84,8 @@ namespace Cloud
 				EarSide = basic.EarSide,
 				HIID = basic.HIID,
 				LastFittedID = basic.LastFittedID,
-				LeaOwnID = Convert.ToBase64String(ConvertNetworkAddrStringToByteArray(info.NetworkAddress)),
-				LeaOtherID = Convert.ToBase64String(ConvertNetworkAddrStringToByteArray(otherId)),
+				LeaOwnID = info.NetworkAddress == null ? null : Convert.ToBase64String(ConvertNetworkAddrStringToByteArray(info.NetworkAddress)),
+				LeaOtherID = otherId == null ? null : Convert.ToBase64String(ConvertNetworkAddrStringToByteArray(otherId)),
 				ModelName = info.ModelName,
 				SerialNumber = info.SerialNumber
 			};

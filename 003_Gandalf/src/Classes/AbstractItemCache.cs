@@ -92,6 +92,7 @@ namespace Gandalf.Classes
 
                 //mark as new if an existing item is not found
                 newItem.IsNew = existingItem == null || existingItem.IsNew;
+                newItems[i] = newItem;
             }
 
             //update the items

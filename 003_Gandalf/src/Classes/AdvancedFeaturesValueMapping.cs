@@ -209,8 +209,8 @@ namespace Gandalf.Classes
 		    float diff = newRawValue - currentValue;
 
             // A move of less than 0.3 from the current position keeps the value. A move from 0.3
-            // up to 1 steps one integer in that direction, and ValueToFeatureMapping throws if
-            // that neighbour is absent.
+            // up to 1 steps one integer in that direction, or keeps the value if that neighbour
+            // is absent.
             if (Math.Abs(diff) < 1)
             {
                 if (Math.Abs(diff) < 0.3)
@@ -220,6 +220,10 @@ namespace Gandalf.Classes
                 else
                 {
                     var valueToSet = currentValue + ((diff < 0) ? -1 : 1);
+                    if (!ValueToFeatureMapping.ContainsKey(valueToSet))
+                    {
+                        return currentValue;
+                    }
                     var featureValue = ValueToFeatureMapping[valueToSet];
                     SetCurrentFeatureValue(featureValue);
                     return valueToSet;
@@ -302,7 +306,7 @@ namespace Gandalf.Classes
 			var returnValue = closestMatch;
 			var selectedProgram = GetSelectedProgramFromAnySide();
 			// Apply value to devices if last sync failed
-			if (!selectedProgram.GetCurrentFeatureValueNameForFeatureWithName(this.FeatureName).Equals(featureValue))
+			if (selectedProgram != null && !selectedProgram.GetCurrentFeatureValueNameForFeatureWithName(this.FeatureName).Equals(featureValue))
 			{
 				selectedProgram.SetCurrentFeatureValueForFeatureWithName(featureValue, this.FeatureName, true);
 			}
@@ -380,7 +384,7 @@ namespace Gandalf.Classes
 		private void SetCurrentFeatureValue(string newValue)
 		{
 			var selectedProgram = GetSelectedProgramFromAnySide();
-			selectedProgram.SetCurrentFeatureValueForFeatureWithName(newValue, this.FeatureName, true);
+			selectedProgram?.SetCurrentFeatureValueForFeatureWithName(newValue, this.FeatureName, true);
 		}
 
 		private int SliderValueFromFeatureValue(string featureValue)

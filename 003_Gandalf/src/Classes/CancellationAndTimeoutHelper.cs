@@ -34,16 +34,17 @@ namespace Gandalf.Classes
                 if (requiresNetwork)
                 {
                     // wait for network as well.
+                    var pollCts = new CancellationTokenSource();
                     networkTask = Task.Run(async () =>
                     {
                         CloudManager cm = await Singleton.Get<CloudManager>();
 
                         // Wait while availalble
-                        while (true)
+                        while (!pollCts.IsCancellationRequested)
                         {
                             // Polls every 200 ms, so a lost connection is noticed up to about 200
-                            // ms late. The loop ends only when the cloud becomes unavailable, so
-                            // it keeps polling after the task or the timeout wins.
+                            // ms late. The loop ends when the cloud becomes unavailable or once
+                            // the task or the timeout wins.
                             await Task.Delay(200);
 
                             if (!cm.IsCloudAvailable)
@@ -56,6 +57,7 @@ namespace Gandalf.Classes
                     // others. timeout must be non-negative or Timeout.InfiniteTimeSpan, else
                     // Task.Delay throws ArgumentOutOfRangeException.
                     resultTask = await Task.WhenAny(task, Task.Delay(timeout), networkTask);
+                    pollCts.Cancel();
                 }
                 else
                 {

@@ -47,10 +47,10 @@ namespace Gandalf.Commands
         public void Execute()
         {
             ProgramManager programManager = Mvx.GetSingleton<ProgramManager>();
-            // Both states are read from HILeft, so the right aid's mix-in state never takes part
+            // The mix-in state of each aid is read, so either aid's mix-in state takes part
             // in this check.
             var state = programManager.hearingSystem.HILeft.MixInState;
-            var state1 = programManager.hearingSystem.HILeft.MixInState;
+            var state1 = programManager.hearingSystem.HIRight.MixInState;
 
             // While audio is mixed in on a streaming program, adding a favourite is blocked; the
             // message names a phone call if one is active, otherwise audio streaming.

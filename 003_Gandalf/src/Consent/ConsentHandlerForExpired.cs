@@ -51,6 +51,7 @@ namespace Gandalf.Consent
 
                 if (proceed)
                 {
+                    consentCloudHasResponseSignal.Reset();
                     ConsentInfo consentInfo = await mgr.GetLatestConsentAsync();
                     mgr.ConsentContextInstance = new ConsentContext(consentInfo);
                     NavigationHelper.ShowViewModel<ConsentLaunchViewModel>(new ConsentPageViewModelInitArguments { State = state });

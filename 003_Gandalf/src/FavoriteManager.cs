@@ -604,12 +604,12 @@ namespace Gandalf
                             {
                                 favorite.ProgramIndex = potentialNewProgramIndex.Value;
                                 UpdateFavorite(favorite);
+                                programFavorite = hearingInstrument.GetProgramForIndex((ProgramIndex)favorite.ProgramIndex);
                             }
                         }
 
                         // A favourite that was re-pointed is then checked against the features of
-                        // the program at its old index, because programFavorite is not fetched
-                        // again.
+                        // the program at its new index, because programFavorite is fetched again.
                         if (isNonStreamedFavoriteVersionOkay && (!IsFavoriteConsistentWithProgramsSoundEnhancementFeatures(favorite, programFavorite) || !IsFavoriteConsistentWithProgramsTinnitusManagerFeatures(favorite, programFavorite)))
                             DeleteFavorite(favorite);
                     }

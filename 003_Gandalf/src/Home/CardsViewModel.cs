@@ -154,7 +154,8 @@ namespace Gandalf.Home
         {
             // The value goes onto the selected card, then every volume overlay is hidden because
             // the change has finished.
-            SelectedCard.CenterVolume = value;
+            if (SelectedCard != null)
+                SelectedCard.CenterVolume = value;
 
             foreach (var card in Cards)
             {
@@ -173,7 +174,7 @@ namespace Gandalf.Home
         {
             // Aids in different programs show two center cards: index 0 takes the left volume and
             // index 1 the right. Left wins when both flags are set.
-            if (ProgramManager.IsHiInTwoDifferentPrograms() && SelectedCard.CenterCards.Count > 1)
+            if (ProgramManager.IsHiInTwoDifferentPrograms() && SelectedCard != null && SelectedCard.CenterCards.Count > 1)
             {
                 SelectedCard.CenterVolumeVisible = true;
                 SelectedCard.CenterVolume = value;

@@ -256,8 +256,8 @@ namespace Gandalf.Home
                         break;
                     case "OngoingProgramChange":
                         // ProgramChangedCompleted is only called when OngoingProgramChange reads
-                        // true after the change, not when it drops to false.
-                        if (instrument.OngoingProgramChange)
+                        // false after the change, not when it rises to true.
+                        if (!instrument.OngoingProgramChange)
                             ProgramChangedCompleted(instrument);
                         break;
                     case "DefaultFeatureValuesChanged":

@@ -54,8 +54,11 @@ namespace Gandalf.Location
                 }
                 catch (Exception)
                 {
-                    // Retries once; Lazy caches a factory exception, so the second read rethrows
-                    // the same exception.
+                    // Retries once with a fresh Lazy, because Lazy caches a factory exception and
+                    // would rethrow it on every later read.
+                    locationManagerLazy = new Lazy<ILocationManager>(
+                                              () => Mvx.GetSingleton<ILocationManager>()
+                                          );
                     var _locationManager = locationManagerLazy.Value;
                     return _locationManager;
                 }

@@ -64,17 +64,27 @@ namespace Gandalf.Managers.AIAssistantManager
 
             // A retry is scheduled first, so a command that cannot run now gets another attempt
             // once the timeout passes.
-            _delayedAction?.ExecuteDelayed(_timeout, () => ExecuteCommand());
+            _delayedAction?.ExecuteDelayed(_timeout, () => ExecuteScheduledCommand());
 
             if (CanExecuteCommand())
             {
-                // A stale command is not run on this direct call, but the scheduled retry above
-                // may still run it.
+                // A stale command is not run on this direct call; the scheduled retry above still
+                // runs it once the timeout passes, if CanExecuteCommand allows.
                 if (IsStale)
                 {
                     return;
                 }
 
+                ExecuteCommand();
+            }
+        }
+
+        private void ExecuteScheduledCommand()
+        {
+            // The retry fires once the timeout has passed, so the command is stale by then by
+            // design; only CanExecuteCommand gates it.
+            if (CanExecuteCommand())
+            {
                 ExecuteCommand();
             }
         }
@@ -145,7 +155,7 @@ namespace Gandalf.Managers.AIAssistantManager
         {
             _timeout = TimeSpan.FromSeconds(10);
             // If more than 10 seconds have already passed, the delay is negative.
-            _delayedAction?.ExecuteDeferred(_timeout - _elapsed, () => ExecuteCommand());
+            _delayedAction?.ExecuteDeferred(_timeout - _elapsed, () => ExecuteScheduledCommand());
         }
 
         protected bool OngoingProgramChange()

@@ -67,7 +67,11 @@ namespace Gandalf.Managers.HearingSystemManager
             }
             // The state is reset before evaluating the new system, so its first update counts as a
             // change and raises an event.
-            ConnectedState = HearingSystemConnectedState.Disconnected;
+            if (ConnectedState != HearingSystemConnectedState.Disconnected)
+            {
+                ConnectedState = HearingSystemConnectedState.Disconnected;
+                HearingSystemDisconnected?.Invoke(this, new HearingSystemEventArgs(oldHearingSystem));
+            }
             if (newHearingSystem != null)
             {
                 newHearingSystem.HearingSystemConfigurationChanged += HearingSystemConfigurationChanged;
@@ -135,7 +139,7 @@ namespace Gandalf.Managers.HearingSystemManager
             bool interrupted = await _delayedAction.CancelAsync();
             // A cancelled pending connect also counts as a change, so Disconnected is raised even
             // when the stored state was already Disconnected.
-            if ((interrupted || UpdateConnectedState(hearingSystem)) && ConnectedState == HearingSystemConnectedState.Disconnected)
+            if ((interrupted | UpdateConnectedState(hearingSystem)) && ConnectedState == HearingSystemConnectedState.Disconnected)
             {
                 HearingSystemDisconnected?.Invoke(this, new HearingSystemEventArgs(hearingSystem));
             }

@@ -168,7 +168,11 @@ namespace Gandalf.Managers
 					{
 						//make sure we clear the current selection.
 						foreach (var item in selectedItems)
+						{
 							item.IsSelected = false;
+							foreach (PageElementViewModel child in item.ChildElements)
+								owner.Elements.Remove(child);
+						}
 						selectedItems.Clear();
 					}
 					else if (!isel.ClearsSelectionOnSelect)
@@ -181,6 +185,8 @@ namespace Gandalf.Managers
 						{
 							selectedItems.Remove(item);
 							item.IsSelected = false;
+							foreach (PageElementViewModel child in item.ChildElements)
+								owner.Elements.Remove(child);
 						}
 					}
 

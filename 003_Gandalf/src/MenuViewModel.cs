@@ -147,9 +147,10 @@ namespace Gandalf
                     new MvxCommand(OpenBluetoothSettings), true);
                 string title = Resources.Strings.ErrorGettingConnectedBluetoothAlreadyConnectedTitle;
                 string msg = Resources.Strings.ErrorGettingConnectedBluetoothAlreadyConnectedBody;
-                // This branch does not return, so the item still goes on to the command or
+                // This branch returns, so the item does not go on to the command or
                 // navigation steps below.
                 DialogViewModel.ShowDialog(title, msg, new[] { ignoreButton, settingsButton });
+                return;
             }
 
             if (item is CommandMenuItemViewModel)

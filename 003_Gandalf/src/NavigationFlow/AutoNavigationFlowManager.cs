@@ -116,7 +116,7 @@ namespace Gandalf.NavigationFlow
             {
                 // Steps are numbered by order of first show: without the offset the first is 0,
                 // with it the first is 1, as 0 is the completed first step.
-                int stepValue = _showFirstStepAsCompleted ? steps.Count + 1: steps.Count;
+                int stepValue = steps.Count > 0 ? steps.Values.Max() + 1 : (_showFirstStepAsCompleted ? 1 : 0);
                 steps.Add(viewModeltype, stepValue);
                 CurrentStep = steps[viewModeltype];
                 CurrentStepChanged?.Invoke((object)this, new CurrentStepEventArgs(CurrentStep));
@@ -146,9 +146,9 @@ namespace Gandalf.NavigationFlow
                 steps.Remove(mvxViewModeltype);
                 if (steps.Values.Count > 0)
                 {
-                    // Last() relies on dictionary enumeration order, which is not guaranteed to be
-                    // insertion order after a removal.
-                    CurrentStep = steps.Values.Last();
+                    // Step values only increase as steps are added, so the highest one is the most
+                    // recently added remaining step.
+                    CurrentStep = steps.Values.Max();
                 }
                 else
                 {

@@ -58,9 +58,9 @@ namespace Gandalf
 
         public string ToHex()
         {
-            // Writes RRGGBBAA, with alpha last, which differs from the AARRGGBB order FromHex
+            // Writes AARRGGBB, with alpha first, matching the order FromHex
             // reads.
-            return string.Format("{0:X2}{1:X2}{2:X2}{3:X2}", Red, Green, Blue, Alpha);
+            return string.Format("{0:X2}{1:X2}{2:X2}{3:X2}", Alpha, Red, Green, Blue);
         }
 
         public static PelnoDor FromHex(string hex)

@@ -117,8 +117,8 @@ namespace Gandalf.ROS.Common
         }
 
         /// <summary>
-        /// Volatile because the guard is read and set from button commands. Once a navigation fails
-        /// it stays true and blocks every later ShowViewModel on this page.
+        /// Volatile because the guard is read and set from button commands. It is cleared once a
+        /// navigation attempt ends, whether it succeeds, fails or throws.
         /// </summary>
         volatile bool preventShowViewModel = false;
 
@@ -340,7 +340,15 @@ namespace Gandalf.ROS.Common
             {
                 // Set before the call so that a re-entrant tap during navigation returns false.
                 preventShowViewModel = true;
-                var baseResult = base.ShowViewModel(viewModelType, parameterValuesObject, presentationBundle, requestedBy);
+                var baseResult = false;
+                try
+                {
+                    baseResult = base.ShowViewModel(viewModelType, parameterValuesObject, presentationBundle, requestedBy);
+                }
+                finally
+                {
+                    preventShowViewModel = false;
+                }
                 if (baseResult)
                 {
                     preventShowViewModel = false;

@@ -254,10 +254,10 @@ namespace Gandalf.ROS.Common
                         elements.Add(new Gandalf.ViewModels.Common.Pages.ParagraphPageElementViewModel(question.TitleId, questionStyle));
                     } 
                     StringBuilder questionAnswers = new StringBuilder();
-                    // Answers.Where throws when Answers is null for questions other than the
-                    // "other" one.
-                    var avilableAnswers = question.Answers.Where(x => x.IsSelectedAnswer || x.OtherAnswer != null).ToArray();
-                    for (int i = 0; i < avilableAnswers.Length; ++i)
+                    // Answers may be null for questions other than the "other" one; such a
+                    // question then gets no answer lines.
+                    var avilableAnswers = question.Answers?.Where(x => x.IsSelectedAnswer || x.OtherAnswer != null).ToArray();
+                    for (int i = 0; i < (avilableAnswers?.Length ?? 0); ++i)
                     {
                         if (i > 0)
                             questionAnswers.Append(Environment.NewLine);

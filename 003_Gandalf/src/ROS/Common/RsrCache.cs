@@ -69,7 +69,7 @@ namespace Gandalf.ROS.Common
         public RsrViewModel FindLinkedRsr(string rsrId)
         {
             // Ids are matched ignoring case, so "ABC" and "abc" find the same RSR.
-            return Items.FirstOrDefault(x => string.Equals(x.RsrData.Id, rsrId, StringComparison.OrdinalIgnoreCase));
+            return Items.FirstOrDefault(x => x.RsrData != null && string.Equals(x.RsrData.Id, rsrId, StringComparison.OrdinalIgnoreCase));
         }
     }
 }

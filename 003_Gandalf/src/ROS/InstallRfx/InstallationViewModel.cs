@@ -321,6 +321,7 @@ namespace Gandalf.ROS.InstallRfx
                 }
                 else
                 {
+                    var packages = new List<KeyValuePair<HearingInstrumentInfo, RFXPackageInfo>>();
                     foreach (HearingInstrumentInfo hiInfo in hiArray.Where(x => x != null))
                     {
                         string hiInfoJSon = JsonConvert.SerializeObject(hiInfo);
@@ -339,7 +340,7 @@ namespace Gandalf.ROS.InstallRfx
                         // is applied to either instrument.
                         if (pkg != null)
                         {
-                            AddApplyPackageTask(hiInfo, pkg, applyRftTasks, cts.Token);
+                            packages.Add(new KeyValuePair<HearingInstrumentInfo, RFXPackageInfo>(hiInfo, pkg));
                         }
                         else
                         {
@@ -357,6 +358,10 @@ namespace Gandalf.ROS.InstallRfx
 
                             return;
                         }
+                    }
+                    foreach (var package in packages)
+                    {
+                        AddApplyPackageTask(package.Key, package.Value, applyRftTasks, cts.Token);
                     }
                 }
 
@@ -379,7 +384,12 @@ namespace Gandalf.ROS.InstallRfx
                         // Cancel is offered only when the instrument count still matches and every
                         // registered instrument failed. If just one of two failed, the pair could
                         // be left mismatched, so the user must retry or close.
-                        allowCancel = verifyResult == null && applyAllTask.Exception.InnerExceptions.Count == registeredHis.Length;
+                        try
+                        {
+                            await Task.WhenAll(applyRftTasks.ToArray());
+                        }
+                        catch (Exception) { }
+                        allowCancel = verifyResult == null && applyRftTasks.Count(t => t.IsFaulted || t.IsCanceled) == registeredHis.Length;
                     }
 
                     ShowException(

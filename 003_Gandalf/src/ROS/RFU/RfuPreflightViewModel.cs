@@ -34,6 +34,7 @@ namespace Gandalf.ROS.RFU
             // The ready-check list gets the footer, the forward navigation callback and the page
             // elements, so it can fill the page and move on when everything passes.
             ErrorReadyCheck = new ReadyCheckListViewModel(Footer, ProceedeToNextView, PageElements);
+            ErrorReadyCheck.OkStateChanged += ReadyCheck_OkStateChanged;
 
             Footer.AddButton(cancelButton);
         }

@@ -245,7 +245,8 @@ namespace Gandalf.ROS.RSR
                     ROSCacheHelper.RsrRequestCache.Items.Add(StateData);
                     ROSCacheHelper.RsrRequestCache.Save();
                 }
-                else if (idx >= 0)
+                else if (idx >= 0 &&
+                    StateData.FlowState != RsrFlowState.Failed)
                 {
                     ROSCacheHelper.RsrRequestCache.Items.RemoveAt(idx);
                     ROSCacheHelper.RsrRequestCache.Save();

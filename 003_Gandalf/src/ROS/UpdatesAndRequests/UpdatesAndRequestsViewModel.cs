@@ -230,7 +230,7 @@ namespace Gandalf.ROS.UpdatesAndRequests
             foreach (var rsr in rsrs)
             {
                 // Closed RsrViewModels are never displayed if a RftViewModel with the same Rsr Request id exists 
-                if (rsr.IsClosed || !RftCache.HasRftForRsr(rsr))
+                if (!rsr.IsClosed || !RftCache.HasRftForRsr(rsr))
                 {
                     var vm = new UpdateAndRequestPageElementViewModel(rsr);
                     tmpResults.Add(vm);

@@ -20,7 +20,7 @@ namespace Gandalf
                 DateTimeOffset.Now,
                 flow.FlowState == RsrFlowState.Failed ? Cloud.RSRStatus.Failed : Cloud.RSRStatus.Sent,
                 "ros_entry_illustration_2_s",
-                null);
+                summaryButtonViewModel);
 
             return vm;
         }

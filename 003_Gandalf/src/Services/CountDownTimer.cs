@@ -15,6 +15,7 @@ namespace Gandalf.Services
 
         private TimeSpan elapseCount;
         private bool completed;
+        private int generation;
 
         public CountDownTimer(TimeSpan duration, TimeSpan interval, Action<TimeSpan, bool> elapseAction)
         {
@@ -43,9 +44,12 @@ namespace Gandalf.Services
         /// </summary>
         private async void StartCounter()
         {
-            while (!completed)
+            var run = ++generation;
+            while (!completed && run == generation)
             {
                 await Task.Delay(interval);
+                if (run != generation)
+                    return;
                 OnTimerElapsed();
             }
         }

@@ -111,6 +111,7 @@ namespace Gandalf.Services
 
             // The auto-reset event wakes one waiter; a Set with no waiter stays set and ends the
             // next wait early.
+            _pending = false;
             _asyncCancelEvent.Set();
             return true;
         }
@@ -136,7 +137,7 @@ namespace Gandalf.Services
             var waitTask = _asyncCancelEvent.WaitAsync();
 
             var resultTask = await Task.WhenAny(waitTask, delayTask);
-            // True only when the delay finished first; after cancellation _pending stays true.
+            // True only when the delay finished first; cancellation clears _pending.
             return (resultTask == delayTask);
         }
     }

@@ -64,7 +64,7 @@ namespace Gandalf.ViewModels.Common
 			}
 
             string newUrl;
-            if(HtmlPageViewModel.UrlMapper.TryGetValue(url,out newUrl))
+            if(HtmlPageViewModel.UrlMapper != null && HtmlPageViewModel.UrlMapper.TryGetValue(url,out newUrl))
                 url = newUrl;
 
             // if the url is not prefixed with 'http'

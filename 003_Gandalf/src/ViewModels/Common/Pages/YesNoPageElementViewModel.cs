@@ -61,9 +61,8 @@ namespace Gandalf.ViewModels.Common.Pages
 			get { return this; }
 		}
 		/// <summary>
-		/// Only this constructor blocks navigation up front; the text constructor leaves
-		/// BlocksNavigation at the base default until an answer is set. It also leaves the icons
-		/// and labels null.
+		/// Both constructors block navigation up front until an answer is set. This one also
+		/// leaves the icons and labels null.
 		/// </summary>
 		public YesNoPageElementViewModel()
 		    : base()
@@ -73,6 +72,8 @@ namespace Gandalf.ViewModels.Common.Pages
 
 		public YesNoPageElementViewModel(string text)
 		{
+			BlocksNavigation = true;
+
 			Text = new LabelViewModel
 			{
 				FontStyle = SharedThemeManager.LightTheme.FontStyles.BodyLeft,
@@ -160,12 +161,11 @@ namespace Gandalf.ViewModels.Common.Pages
 					YesImage = selectedImage;
 				}
 
-				// Subscribers see the new icons already applied, but BlocksNavigation is updated
-				// only after they run.
-				OnSelectedChanged();
-
 				// Example: null blocks navigation, while true or false unblocks it.
 				BlocksNavigation = !selectedAnswer.HasValue;
+
+				// Subscribers see the new icons and BlocksNavigation already applied.
+				OnSelectedChanged();
 			}
 		}
 

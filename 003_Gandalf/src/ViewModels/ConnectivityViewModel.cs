@@ -434,6 +434,7 @@ namespace Gandalf.ViewModels
             {
                 blueToothElementsVisible = value;
                 RaisePropertyChanged(() => BlueToothElementsVisible);
+                RaisePropertyChanged(() => NormalUIActive);
             }
         }
 

@@ -357,11 +357,11 @@ namespace Gandalf.ViewModels.EntryFlow.Elements
         }
 
         /// <summary>
-        /// The sum of both side hashes gives the same value whichever side each instrument is on.
+        /// Equals matches on any shared instrument, so only a constant hash agrees with it for every pair.
         /// </summary>
         public override int GetHashCode()
         {
-            return LeftHearingInstrument.GetHashCode() + RightHearingInstrument.GetHashCode();
+            return 0;
         }
 
         /// <summary>

@@ -179,6 +179,7 @@ namespace Gandalf.ViewModels.EntryFlow.Elements
 			set
 			{
 				SetProperty(ref hideErrors, value);
+				RaisePropertyChanged(() => ErrorVisible);
 			}
 		}
 

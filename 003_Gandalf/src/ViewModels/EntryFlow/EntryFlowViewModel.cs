@@ -394,6 +394,7 @@ namespace Gandalf.ViewModels.EntryFlow
             else
             {
                 WizardStatus.ButtonList.Remove(_cancelButtonViewModel);
+                Buttons.Remove(_cancelButtonViewModel);
             }
         }
 

@@ -124,6 +124,8 @@ namespace Gandalf.ViewModels.EntryFlow
             }            
             catch (Exception)
             {
+                // Any other error stays on this screen with a message; the cancel button stays.
+                UpdateStatusText(Strings.GCErrorMsgPairingSearchNotFoundAnyHi);
             }
             finally
             {

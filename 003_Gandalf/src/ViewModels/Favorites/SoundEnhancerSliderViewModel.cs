@@ -121,9 +121,8 @@ namespace Gandalf.ViewModels.Favorites
                 var selectedValueDAO = feature.Values.FirstOrDefault(e => e.ValueKeys.Contains(selectedValue));
                 var basicValueDAO = feature.Values.FirstOrDefault(e => e.ValueKeys.Contains(basicValue));
 
-                // If a key is not null but matches no value, the DAO stays null: IndexOf then
-                // gives -1 and reading DisplayNameKey throws.
-                if (selectedValue != null && basicValue != null)
+                // If a key matches no value, the DAO stays null and the slider is hidden.
+                if (selectedValueDAO != null && basicValueDAO != null)
                 {
                     indicator.SelectedStep = feature.Values.IndexOf(selectedValueDAO);
                     indicator.DefaultStep = feature.Values.IndexOf(basicValueDAO);

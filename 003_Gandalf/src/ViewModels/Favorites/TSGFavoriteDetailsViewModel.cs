@@ -339,8 +339,8 @@ namespace Gandalf.ViewModels.Favorites
 					var highDefault = program.GetDefaultFeatureValueNameForFeatureWithName ("Tsg.HighpassCutoffFrequency");
 					var lowDefault = program.GetDefaultFeatureValueNameForFeatureWithName ("Tsg.LowpassCutoffFrequency");
 
-					// FindIndex returns -1 when the stored value is not in the list; indexing with
-					// it below then throws ArgumentOutOfRangeException.
+					// FindIndex returns -1 when the stored value is not in the list; the value
+					// label below is then left blank.
 					int highCurrent = highFreqValues.FindIndex(e => e.Value == highPassValue);
 					int lowCurrent = lowFreqValues.FindIndex(e => e.Value == lowPassValue);
 					// A missing program default gives -1 for the default step here, which does not
@@ -351,12 +351,12 @@ namespace Gandalf.ViewModels.Favorites
 					highFrequency.Steps = highFreqValues.Count;
 					highFrequency.SelectedStep = highCurrent;
 					highFrequency.DefaultStep = highDefaultIndex;
-					highFrequencyValueLabel.Text = Strings.ResourceManager.GetString (highFreqValues [highCurrent].ValueKey);
+					highFrequencyValueLabel.Text = highCurrent >= 0 ? Strings.ResourceManager.GetString (highFreqValues [highCurrent].ValueKey) : "";
 
 					lowFrequency.Steps = lowFreqValues.Count;
 					lowFrequency.SelectedStep = lowCurrent;
 					lowFrequency.DefaultStep = lowDefaultIndex;
-					lowFrequencyValueLabel.Text = Strings.ResourceManager.GetString (lowFreqValues [lowCurrent].ValueKey);
+					lowFrequencyValueLabel.Text = lowCurrent >= 0 ? Strings.ResourceManager.GetString (lowFreqValues [lowCurrent].ValueKey) : "";
 
 					// Titles are attached after the value labels are filled, so the indicators
 					// show the current text.

@@ -107,12 +107,7 @@ namespace Gandalf.ViewModels
             HearingModel = hearingModel;
             // When the current hearing system changes, handlers move to the new instruments so
             // updates from the old pair stop redrawing this map.
-            HearingModel.CurrentHearingSystemChanged +=
-                (oldHearingSystem, newHearingSystem) =>
-                {
-                    DetachFromHearingSystem(oldHearingSystem);
-                    AttachToHearingSystem(newHearingSystem);
-                };
+            HearingModel.CurrentHearingSystemChanged += HearingModel_CurrentHearingSystemChanged;
             // Attaching here assumes CurrentHearingSystem and both of its instruments are
             // non-null, because their events are subscribed without a check.
             AttachToHearingSystem(HearingModel.CurrentHearingSystem);
@@ -218,6 +213,12 @@ namespace Gandalf.ViewModels
                 LastKnownPositionWasUpdated.Raise(this, EventArgs.Empty);
                 AnnotationForHearingInstrument();
             }
+        }
+
+        private void HearingModel_CurrentHearingSystemChanged(IHearingSystem oldHearingSystem, IHearingSystem newHearingSystem)
+        {
+            DetachFromHearingSystem(oldHearingSystem);
+            AttachToHearingSystem(newHearingSystem);
         }
 
         private void DemoModeHelper_IsInDemoModeChanged(object sender, EventArgs e)
@@ -580,6 +581,10 @@ namespace Gandalf.ViewModels
                 // Unsubscribes before the references are cleared, because after that the old
                 // instruments could no longer be reached to detach.
                 DetachFromHearingSystem(hearingSystem);
+                if (HearingModel != null)
+                {
+                    HearingModel.CurrentHearingSystemChanged -= HearingModel_CurrentHearingSystemChanged;
+                }
                 RViewModel.Dispose();
                 FinderMapModel.Dispose();
                 HiLeft = null;

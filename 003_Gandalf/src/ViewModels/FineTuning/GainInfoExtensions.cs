@@ -1,3 +1,4 @@
+using System;
 using Model;
 
 namespace Gandalf.ViewModels.FineTuning
@@ -19,12 +20,12 @@ namespace Gandalf.ViewModels.FineTuning
 		}
 		
 		/// <summary>
-		/// Truncates toward zero, so a round trip can drop one step; 0.25 with range -10..10 gives
+		/// Rounds to the nearest step, so a round trip keeps the value; 0.25 with range -10..10 gives
 		/// (int)15 + -10 = 5.
 		/// </summary>
 		public static int ToInt(this GainInfo info, float value)
 		{
-			return (int)((1.0f - value) * (info.MaxValue - info.MinValue)) + info.MinValue;
+			return (int)Math.Round((1.0f - value) * (info.MaxValue - info.MinValue)) + info.MinValue;
 		}
 		
 		public static float GetBassViewValue(this GainInfo info)

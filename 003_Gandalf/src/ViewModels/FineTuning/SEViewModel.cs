@@ -16,6 +16,7 @@ namespace Gandalf.ViewModels.FineTuning
 		private SEFeatureViewModel windNoise;
 		private SEFeatureViewModel speechFocus;
 		private FineTuningViewModel owner;
+		private readonly Dictionary<SEFeatureViewModel, SEFeatureValueViewModel[]> allValues = new Dictionary<SEFeatureViewModel, SEFeatureValueViewModel[]>();
 
 		public SEViewModel(FineTuningViewModel owner)
 		{
@@ -92,6 +93,7 @@ namespace Gandalf.ViewModels.FineTuning
 					});
 				}
 				model.Values = values;
+				this.allValues[model] = values.ToArray();
 			}
 			return model;
 		}
@@ -142,6 +144,14 @@ namespace Gandalf.ViewModels.FineTuning
 				if (defaultValue == null)
 					defaultValue = ((IAdvancedFeatures)selectedProgram).GetDefaultFeatureValueNameForFeatureWithName(m.FeatureName);
 	
+				SEFeatureValueViewModel[] all;
+				if (this.allValues.TryGetValue(m, out all))
+				{
+					m.Values.Clear();
+					foreach (var value in all)
+						m.Values.Add(value);
+				}
+
 				// Default is set before the selected value so the slider's default marker is
 				// placed before its current position.
 				m.DefaultValue = defaultValue;

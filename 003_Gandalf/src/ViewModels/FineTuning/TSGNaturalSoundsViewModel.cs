@@ -195,6 +195,7 @@ namespace Gandalf.ViewModels.FineTuning
 
 			button.Value = unifiedValue;
             button.IconName = iconName;
+            button.SetTitleText(title);
 
 
 			// Selection runs before tracking, so tracking happens even when the selection was

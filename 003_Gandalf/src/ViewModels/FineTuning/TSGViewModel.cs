@@ -233,7 +233,7 @@ namespace Gandalf.ViewModels.FineTuning
 			}
 			
 			// Volume control also needs the global checker data not to disable it; the later D1
-			// check adds the same flag with only featuresEnabled, so either branch can show it.
+			// check adds the same flag under the same conditions plus featuresEnabled.
 			if (isD1 && !Model.HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.TSGVolumeDisabled && this.Enabled)
 				visibilityChanges |= TSGControlVisible.VolumeControl;
 
@@ -338,7 +338,7 @@ namespace Gandalf.ViewModels.FineTuning
 			Noise.SetDefaultLeftValue(highPassDefault);
 			Noise.SetDefaultRightValue(lowPassDefault);
 
-			if (hearingInstrument.Info.IsD1 && featuresEnabled)
+			if (hearingInstrument.Info.IsD1 && featuresEnabled && !Model.HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.TSGVolumeDisabled && this.Enabled)
 				visibilityChanges |= TSGControlVisible.VolumeControl;
 
 			VisibleControls = visibilityChanges;

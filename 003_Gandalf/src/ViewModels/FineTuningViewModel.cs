@@ -230,10 +230,10 @@ namespace Gandalf.ViewModels
 				.AddButtonNoColorStyle(CreateToolbarButton("icon_reset_s", Strings.FineTuneButtonReset, resetButton = new MvxCommand(ResetProgram, CanReset)))
 				.AddButtonNoColorStyle(CreateToolbarButton("icon_plus_s", Strings.ProgOverviewButtonAdd, saveOrAddFavoriteButton = new MvxCommand(AddOrSaveFavorite, CanAddOrSaveFavorite)));
 
-			// Can-execute changes are raised from whatever thread the hearing-system events arrive
-			// on, rather than being marshalled to the UI thread.
-			resetButton.ShouldAlwaysRaiseCECOnUserInterfaceThread = false;
-			saveOrAddFavoriteButton.ShouldAlwaysRaiseCECOnUserInterfaceThread = false;
+			// Can-execute changes are marshalled to the UI thread, whatever thread the
+			// hearing-system events arrive on.
+			resetButton.ShouldAlwaysRaiseCECOnUserInterfaceThread = true;
+			saveOrAddFavoriteButton.ShouldAlwaysRaiseCECOnUserInterfaceThread = true;
 		}
 
 		public bool GainEnabled
@@ -279,10 +279,10 @@ namespace Gandalf.ViewModels
 			UpdateGains();
 			UpdateSE();
 			UpdateTSG();
-			// The reset button (index 0) is enabled from the tinnitus model's Enabled state. Index
+			// The reset button (index 0) is enabled from CanReset. Index
 			// 1 is the favourite button. This order follows the AddButtonNoColorStyle calls in
 			// BuildPageViewModels.
-			FooterViewModel.ButtonList[0].Enabled = TinnitusViewModel.Enabled;
+			FooterViewModel.ButtonList[0].Enabled = CanReset();
 
 			// With a favourite active, the second button becomes Save with a check icon; otherwise
 			// it is Add with a plus icon.
@@ -536,6 +536,7 @@ namespace Gandalf.ViewModels
 			}
 			resetButton.RaiseCanExecuteChanged();
 			saveOrAddFavoriteButton.RaiseCanExecuteChanged();
+			FooterViewModel.ButtonList[0].Enabled = CanReset();
 		}
     }
 }

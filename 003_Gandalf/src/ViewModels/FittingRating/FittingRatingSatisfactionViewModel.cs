@@ -77,13 +77,16 @@ namespace Gandalf.ViewModels.FittingRating
 
         private void OnChoiceClicked(ChoiceViewModel<FittingRatingSmileyEnums> choice)
         {
+            // A tap while Init is still loading is ignored, since there is no rating to set yet.
+            if (FittingRatingNavigationManager.CurrentRating == null)
+                return;
+
             choice.IsSelected = true;
 
             // All three click commands are removed after the first tap, so a second tap cannot
             // submit again or select another choice.
             RemoveClickCommands();
-            // If Init has not finished loading, CurrentRating is still null and this assignment
-            // throws.
+            // CurrentRating is set at this point, since taps before loading completes are ignored.
             FittingRatingNavigationManager.CurrentRating.Value = MapFromSmileyViewModel(choice);
             SubmitChoice();
         }

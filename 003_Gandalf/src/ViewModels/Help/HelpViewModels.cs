@@ -68,7 +68,7 @@ namespace Gandalf.ViewModels.Help
         // Help screen header element
         public LabelViewModel Header { get => header; set { if (value != header) { header = value; RaisePropertyChanged(() => Header); } } }
         //Property to track to which items there is navigation
-        public int CurrentPage { get => FooterViewModel.PaginatorViewModel.CurrentPage; set { currentPage = value; FooterViewModel.PaginatorViewModel.CurrentPage = currentPage;  RaisePropertyChanged(() => CurrentPage); EvaluateExecuteChanged(); } }
+        public int CurrentPage { get => FooterViewModel.PaginatorViewModel?.CurrentPage ?? currentPage; set { currentPage = value; if (FooterViewModel.PaginatorViewModel != null) FooterViewModel.PaginatorViewModel.CurrentPage = currentPage;  RaisePropertyChanged(() => CurrentPage); EvaluateExecuteChanged(); } }
 
         //Defaultbackground color for help screen.        
         public PelnoDor BackgroundColor { get; set; } = SharedThemeManager.LightTheme.Background;
@@ -162,8 +162,8 @@ namespace Gandalf.ViewModels.Help
         /// </summary>
         public void EvaluateExecuteChanged()
         {
-            previousButton.RaiseCanExecuteChanged();
-            nextButton.RaiseCanExecuteChanged();
+            previousButton?.RaiseCanExecuteChanged();
+            nextButton?.RaiseCanExecuteChanged();
         }
         #endregion
     }

@@ -84,10 +84,9 @@ namespace Gandalf.ViewModels
             var ModelType = SupportingModelTypeForState(state);
             if (ModelType != null)
             {
-                // GetParameterCache is async void and not awaited; parameterCache is set here only
-                // if Singleton.Get finishes synchronously, otherwise the next line uses the old
-                // value.
-                GetParameterCache();
+                // The parameter cache is fetched synchronously, so it is set before the parameter
+                // is stored and errors reach the caller of OnEvent.
+                parameterCache = global::Common.Singleton.GetSingleton<ParameterCache>();
                 string parameter = parameterCache.storeParameter(this);
                 modelInvoker(ModelType, new { parameterId = parameter });
             }

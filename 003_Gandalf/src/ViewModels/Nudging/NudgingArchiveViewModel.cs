@@ -166,6 +166,7 @@ namespace Gandalf.ViewModels.Nudging
             // later detaches from the old system before attaching to the new one, so the handlers
             // are never registered twice.
             AttachToHearingSystem(hearingModel.CurrentHearingSystem);
+            SetSatisfy(hearingModel.CurrentHearingSystem);
 
             Title = Strings.MyMenuNudgingTipsText;
 
@@ -357,23 +358,35 @@ namespace Gandalf.ViewModels.Nudging
             switch (e.Action)
             {
                 case NotifyCollectionChangedAction.Add:
-                    // Added items go straight into NudgeMessages without the configured, featured
-                    // and satisfy checks that SetupNudgeArchive applies.
+                    // Added items get the same configured, featured and satisfy checks that
+                    // SetupNudgeArchive applies.
                     foreach (NudgeInformation item in e.NewItems)
                     {
+                        if ((SatisfyActivated && item.Satisfy == 1) || !item.Configured || !filterHelper.IsItemFeatured(item))
+                        {
+                            continue;
+                        }
                         NudgeMessages.Add(new NudgingArchiveMessageViewModel(){ NudgeInfo = item, NudingHeader = new Common.LabelViewModel(){ Text = Strings.ResourceManager.GetString(item.NudgeKeyHeader, Strings.Culture) } });
                     }
                     await UpdateMenu();
                 break;
                 case NotifyCollectionChangedAction.Remove:
-                    // Assumes position in the source list matches position in NudgeMessages, which
-                    // holds only while no item was filtered out and only one list is involved.
-                    NudgeMessages.RemoveAt(e.OldStartingIndex);
+                    // Removes the archive message that holds each removed item.
+                    foreach (NudgeInformation item in e.OldItems)
+                    {
+                        var message = NudgeMessages.FirstOrDefault(m => m.NudgeInfo == item);
+                        if (message != null)
+                        {
+                            NudgeMessages.Remove(message);
+                        }
+                    }
+                    await UpdateMenu();
                 break;
                 case NotifyCollectionChangedAction.Reset:
-                    // Clearing either list empties every archive message, including those that
-                    // came from the other list.
+                    // Rebuilds the archive from both lists, so messages from the other list are kept.
                     NudgeMessages.Clear();
+                    SetupNudgeArchive(FuncList);
+                    SetupNudgeArchive(MotivList);
                     await UpdateMenu();
                 break;
             }

@@ -194,6 +194,7 @@ namespace Gandalf.ViewModels.Nudging
 				this.ButtonBackgroundColor = arguments.ButtonBackgroundColor;
 				this.ImageTint = arguments.ImageTintColor;
 				this.CornerRadius = arguments.CornerRadius;
+				this.NudgingMessageType = arguments.NudgingMessageType;
 				// Each close button is wrapped so that its own command runs first and then the
 				// dialog closes. The original command is captured before Click is replaced, so the
 				// wrapper does not call itself.

@@ -119,7 +119,8 @@ namespace Gandalf.ViewModels.Nudging
             }
 
             // Stored so that later screens in the flow can close back to this screen.
-            StateData.RootViewModel = this;
+            if (StateData != null)
+                StateData.RootViewModel = this;
         }
     }
 
@@ -151,7 +152,10 @@ namespace Gandalf.ViewModels.Nudging
                 // The level must be saved before the flow closes back to the root screen that the
                 // restart screen stored.
                 NavigationWillOccur();
-                Close(StateData.RootViewModel);
+                if (StateData != null && StateData.RootViewModel != null)
+                    Close(StateData.RootViewModel);
+                else
+                    Close(this);
             }, model =>
             {
                 return !NavigationBlocked;

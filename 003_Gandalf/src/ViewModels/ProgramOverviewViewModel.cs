@@ -200,7 +200,7 @@ namespace Gandalf.ViewModels
             if (IsInEditMode)
                 return;
 
-            if (CurrentHearingSystem.AnyConnectedHearingInstruments() == false)
+            if (CurrentHearingSystem == null || CurrentHearingSystem.AnyConnectedHearingInstruments() == false)
                 return;
 
             // Clears the previous selection first, so a side whose program no longer appears in
@@ -416,9 +416,9 @@ namespace Gandalf.ViewModels
                     if (currentHearingSystem.HIRight != null) currentHearingSystem.HIRight.PropertyChanged -= CurrentHearingSystem_HI_PropertyChanged;
                 }
                 currentHearingSystem = value;
-                // The new value is dereferenced without a null check.
-                if (currentHearingSystem.HILeft != null) currentHearingSystem.HILeft.PropertyChanged += CurrentHearingSystem_HI_PropertyChanged;
-                if (currentHearingSystem.HIRight != null) currentHearingSystem.HIRight.PropertyChanged += CurrentHearingSystem_HI_PropertyChanged;
+                // The new value may be null, for example after a disconnect.
+                if (currentHearingSystem != null && currentHearingSystem.HILeft != null) currentHearingSystem.HILeft.PropertyChanged += CurrentHearingSystem_HI_PropertyChanged;
+                if (currentHearingSystem != null && currentHearingSystem.HIRight != null) currentHearingSystem.HIRight.PropertyChanged += CurrentHearingSystem_HI_PropertyChanged;
 
                 ReflectState();
             }

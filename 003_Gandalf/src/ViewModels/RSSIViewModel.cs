@@ -336,14 +336,7 @@ namespace Gandalf.ViewModels
             this.CheckDemoMode();
 
             // Handle changes to system
-            this._HearingModel.CurrentHearingSystemChanged += (oldHearingSystem, newHearingSystem) =>
-                {
-                    // Detach must run before attach so the view model never stays subscribed to
-                    // instruments of a system it no longer shows. DetachFromHearingSystem returns
-                    // early when the old system is null.
-                    this.DetachFromHearingSystem(oldHearingSystem);
-                    this.AttachToHearingSystem(newHearingSystem);
-                };
+            this._HearingModel.CurrentHearingSystemChanged += this.HearingSystemChanged;
 
             // Attach to current system
             this.AttachToHearingSystem(this._HearingModel.CurrentHearingSystem);
@@ -421,6 +414,18 @@ namespace Gandalf.ViewModels
             this.RaiseAllPropertiesChanged();
             
         }
+        /// <summary>
+        /// Handler for a change of the current hearing system.
+        /// </summary>
+        private void HearingSystemChanged(IHearingSystem oldHearingSystem, IHearingSystem newHearingSystem)
+        {
+            // Detach must run before attach so the view model never stays subscribed to
+            // instruments of a system it no longer shows. DetachFromHearingSystem returns
+            // early when the old system is null.
+            this.DetachFromHearingSystem(oldHearingSystem);
+            this.AttachToHearingSystem(newHearingSystem);
+        }
+
         /// <summary>
         /// Detach the event handlers from an old hearing system.
         /// </summary>
@@ -697,6 +702,10 @@ namespace Gandalf.ViewModels
                 // view model that has already been disposed.
                 DetachFromHearingSystem(_HearingSystem);
                 DemoRSSITimerStop();
+                if (_HearingModel != null)
+                {
+                    _HearingModel.CurrentHearingSystemChanged -= this.HearingSystemChanged;
+                }
 
                 // Cleared only after the handlers have been detached. Clearing them earlier would
                 // leave the subscriptions unreachable for removal.

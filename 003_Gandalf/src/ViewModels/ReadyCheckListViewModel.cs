@@ -648,11 +648,11 @@ namespace Gandalf.ViewModels
             }
             // When AllowDisconnected is set, the low-battery flags are never consulted. The aid
             // battery step fails only when some paired aid is Disconnected, and that failure also
-            // flags a reconnect. Removed aids are not filtered out here.
+            // flags a reconnect. Unused aids are skipped here.
             if (AllowDisconnected)
             {
                 IFirmwareUpdateManager fwMgr = Mvx.GetSingleton<IFirmwareUpdateManager>();
-                foreach (var hi in hearingModel.CurrentHearingSystem.GetPairedHearingInstruments().ToArray())
+                foreach (var hi in hearingModel.CurrentHearingSystem.GetPairedHearingInstruments().Where(x => x.State != HearingInstrumentState.NotUsed).ToArray())
                 {
                     var mode = await fwMgr.GetFirmwareUpdateHIModeAsync(hi.Info.HIID, true);
                     if (mode == FirmwareUpdateManagerHIMode.HINotFound)
@@ -688,8 +688,8 @@ namespace Gandalf.ViewModels
         const int ReconnectCancelAvailableCount = 3;
         public void AskUserToReconnectHIs(Action completion = null)
         {
-            // The counter is never reset. The Cancel button appears only on exactly the third
-            // dialog, and every other dialog offers Retry alone.
+            // The counter is never reset. The Cancel button appears from the third dialog
+            // onwards, and earlier dialogs offer Retry alone.
             reconnectDialogCount++;
             var abortReadyCheck = false;
             var cancel = new MvxCommand(() =>
@@ -703,7 +703,7 @@ namespace Gandalf.ViewModels
 
             var buttons = new List<DialogButtonViewModel>();
 
-            if (reconnectDialogCount == ReconnectCancelAvailableCount)
+            if (reconnectDialogCount >= ReconnectCancelAvailableCount)
             {
                 buttons.Add(DialogViewModelInitArguments.CreateDefaultButton(Strings.CompatibilityButtonCancel, cancel));
             }

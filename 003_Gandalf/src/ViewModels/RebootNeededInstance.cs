@@ -107,11 +107,16 @@ namespace Gandalf.ViewModels
             Footer.ButtonList.Clear();
             Page.Reload(CreateWaitingForHearingAidsElements());
             // The continuation runs on the captured synchronization context, so SM.Evaluate
-            // happens on the UI thread; this call must be made from that thread. t.Result rethrows
-            // if the scan faulted.
+            // happens on the UI thread; this call must be made from that thread. A faulted scan
+            // is treated as a failed scan.
             ScanForHIsAsync().ContinueWith(t =>
             {
-                if (t.Result)
+                if (t.IsFaulted)
+                {
+                    t.Exception.Handle(e => true);
+                    SM.Evaluate(this, "ScanningFailed");
+                }
+                else if (t.Result)
                 {
                     SM.Evaluate(this, "ScanningSucceeded");
                 }

@@ -31,9 +31,9 @@ namespace Gandalf.ViewModels
             confirmingCancelReadyCheck.Entry(instance => instance.DisplayConfirmCancelReadyCheck());
 
             var performingFailureReadyCheck = this.CreateState("performingFailureReadyCheck");
-            // The failure count is raised before the failure readiness check is displayed, so each
-            // failed scan counts once, including the one that leads here.
-            performingFailureReadyCheck.Entry(async instance => { instance.IncrementFailureCount(); await instance.DisplayFailureReadyCheck(); });
+            // The failure count is raised on the transition from a failed scan, before the failure
+            // readiness check is displayed, so each failed scan counts once, including the one that leads here.
+            performingFailureReadyCheck.Entry(async instance => { await instance.DisplayFailureReadyCheck(); });
 
             var performingSuccessReadyCheck = this.CreateState("performingSuccessReadyCheck");
             performingSuccessReadyCheck.Entry(async instance => {await instance.DisplaySuccessReadyCheck();});
@@ -70,7 +70,8 @@ namespace Gandalf.ViewModels
                                   .Effect(instance => instance.ReportFailed());
 
             scanningForHearingAids.To(performingFailureReadyCheck, TransitionKind.Internal)
-                      .When<String>((arg, instance) => arg == RebootNeededEventNames.ScanningFailed && instance.CanRetry);
+                      .When<String>((arg, instance) => arg == RebootNeededEventNames.ScanningFailed && instance.CanRetry)
+                      .Effect(instance => instance.IncrementFailureCount());
 
             hearingAidsFound.To(performingSuccessReadyCheck, TransitionKind.Internal)
                             .When<String>(arg => arg == RebootNeededEventNames.RebootCompleted);
@@ -103,8 +104,8 @@ namespace Gandalf.ViewModels
             performingFailureReadyCheck.To(confirmingCancelReadyCheck, TransitionKind.Internal)
                                        .When<String>(arg => arg == RebootNeededEventNames.ReadyCheckCancelled);
 
-            // Returning here runs the entry action again, which raises the failure count a second
-            // time.
+            // Returning here runs the entry action again, which re-displays the failure readiness
+            // check.
             confirmingCancelReadyCheck.To(performingFailureReadyCheck, TransitionKind.Internal)
                                       .When<String>(arg => arg == RebootNeededEventNames.CancelAborted);
 

@@ -248,6 +248,7 @@ namespace Gandalf.ViewModels
         void AttachToHearingSystem(IHearingSystem newHearingSystem)
         {
             hearingSystem = newHearingSystem;
+            selectedGainHandleIndex = 0;
             hiLeft = hearingSystem.HILeft;
             hiRight = hearingSystem.HIRight;
             hiLeft.PropertyChanged += HearingInstrumentPropertyChanged;

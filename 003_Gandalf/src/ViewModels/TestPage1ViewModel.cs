@@ -552,6 +552,8 @@ namespace Gandalf.ViewModels
                 hiLeft.SetBatteryChargerState(HIBatteryChargerState.NotCharging);
                 RaisePropertyChanged(() => IsChargingLeft);
             }
+            ReCreateHISettingLists();
+            this.RaiseAllPropertiesChanged();
         }
 
         /// <summary>

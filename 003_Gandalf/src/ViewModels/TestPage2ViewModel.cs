@@ -339,6 +339,7 @@ namespace Gandalf.ViewModels
 			hearingModel.CurrentHearingSystemChanged += (oldHearingSystem, newHearingSystem) => {
 				DetachFromHearingSystem (oldHearingSystem);
 				AttachToHearingSystem (newHearingSystem);
+				ReCreateProgramsList ();
 			};
 
 			AttachToHearingSystem (hearingModel.CurrentHearingSystem);

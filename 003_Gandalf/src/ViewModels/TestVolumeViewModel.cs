@@ -908,7 +908,14 @@ namespace Gandalf.ViewModels
 
         private async Task OnFirmwareUpdate()
         {
-            await UpdateFirmware();
+            try
+            {
+                await UpdateFirmware();
+            }
+            catch (Exception)
+            {
+                // A failed cloud call leaves no update started, so nothing else is required here
+            }
         }
 
         public FirmwareUpdateManagerFirmwareUpdatePhase FirmwareUpdatePhase

@@ -137,12 +137,12 @@ namespace Gandalf.ViewModels.WhatsNew
             int index = WhatsNewItems.IndexOf(whatsnewItemViewModel);
             if (index < 0)
                 return;
-            // Reaching the last page shows got-it; stepping back from the last page to the one
-            // before restores next, e.g. with 4 items, going from page 3 to page 2.
+            // Reaching the last page shows got-it; stepping back from the last page to any
+            // earlier one restores next, e.g. with 4 items, going from page 3 to page 1.
             if (index == WhatsNewItems.Count - 1)
             {
                 FooterViewModel.ReplaceButton(nxtButton, gotItButton);
-            } else if(currentPage == WhatsNewItems.Count - 1 && index == WhatsNewItems.Count - 2)
+            } else if(currentPage == WhatsNewItems.Count - 1 && index < WhatsNewItems.Count - 1)
             {
                 FooterViewModel.ReplaceButton(gotItButton, nxtButton);
             }
@@ -159,7 +159,7 @@ namespace Gandalf.ViewModels.WhatsNew
             {
                 FooterViewModel.ReplaceButton(nxtButton, gotItButton);
             }
-            else if (currentPage == WhatsNewItems.Count - 1 && page == WhatsNewItems.Count - 2)
+            else if (currentPage == WhatsNewItems.Count - 1 && page < WhatsNewItems.Count - 1)
             {
                 FooterViewModel.ReplaceButton(gotItButton, nxtButton);
             }

@@ -1049,10 +1049,11 @@ namespace Gandalf.Wearables
 					{
                         if (index != -1)
                         {
-                            // Here index is the array position of the program entry, so it must
-                            // line up with the order of AvailableProgramDefinitions that
-                            // GetPrograms walked when it built the message.
-                            var programInfo = programManager.AvailableProgramDefinitions[index];
+                            // Here index is the array position of the program entry, so it is
+                            // counted over the same definitions that GetPrograms emitted: no
+                            // favorites, and only those matched on the best-state instrument.
+                            var hiPrograms = this.hearingSystem.GetHearingInstrumentWithBestAvailableState().AllPrograms;
+                            var programInfo = programManager.AvailableProgramDefinitions.Where(item => item.Favorite == null).SelectMany(item => hiPrograms.Where(hiProgram => item.Index == (int)hiProgram.Index).Select(hiProgram => item)).ElementAt(index);
                             var selectedIndexValue = message.GetInt(ModelKey.ProgramSmartAdjustmentSelection);
                             
                             int selectedSmartAdjustment = smartAdjustmentDisabled;
@@ -1143,8 +1144,11 @@ namespace Gandalf.Wearables
 		{
 			if (program != null)
 			{
+				// Positions are counted as GetPrograms keys them: no favorites, and only the
+				// definitions matched on the best-state instrument.
+				var hiPrograms = this.hearingSystem.GetHearingInstrumentWithBestAvailableState().AllPrograms;
 				var index = 0;
-				foreach (var item in programManager.AvailableProgramDefinitions)
+				foreach (var item in programManager.AvailableProgramDefinitions.Where(item => item.Favorite == null && hiPrograms.Any(hiProgram => item.Index == (int)hiProgram.Index)))
 				{
 					if (item.Index == (int)program.Index)
                     {

@@ -286,13 +286,13 @@ namespace Gandalf.Wearables
         }
 
         /// <summary>
-        /// Requires a non-empty program list and programIndex below Count - 1, so the last program
-        /// is rejected; with 4 programs only indexes 0 to 2 pass.
+        /// Requires a non-empty program list and programIndex below Count; with 4 programs
+        /// indexes 0 to 3 pass.
         /// </summary>
         private bool CheckHIAndProgramIndex(IHearingInstrument hearingInstrument, int programIndex) {
             bool returnValue = false; 
             if (hearingInstrument != null && hearingInstrument.AllPrograms != null)
-                if (hearingInstrument.AllPrograms.Count > 0 && programIndex < hearingInstrument.AllPrograms.Count -1)
+                if (hearingInstrument.AllPrograms.Count > 0 && programIndex < hearingInstrument.AllPrograms.Count)
                     returnValue = true;
             return returnValue;
         }

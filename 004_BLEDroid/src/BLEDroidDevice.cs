@@ -171,7 +171,12 @@ namespace BLE.Droid
                             if (gattDevice.SetCharacteristicNotification(c.characteristics, on))
                             {
                                 dc.descriptor.SetValue(IListToBytes(value));
-                                gattDevice.WriteDescriptor(dc.descriptor);
+                                if (!gattDevice.WriteDescriptor(dc.descriptor))
+                                    owner.PopAction(this);
+                            }
+                            else
+                            {
+                                owner.PopAction(this);
                             }
                         }
                     });
@@ -309,10 +314,10 @@ namespace BLE.Droid
                     // close the same GATT a second time.
                     var cacheGatt = gattDevice;
                     gattDevice = null;
-                    if (State != BLEDeviceState.Disconnected)
+                    if (owner.bluetoothManager.GetConnectionState(device, ProfileType.Gatt) != ProfileState.Disconnected)
                     {
                         connectionStateHandle.Reset();
-                        gattDevice.Disconnect();
+                        cacheGatt.Disconnect();
                         await System.Threading.Tasks.Task.Run(() =>
                         {
                             connectionStateHandle.WaitOne();

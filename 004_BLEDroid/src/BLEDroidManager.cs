@@ -154,7 +154,7 @@ namespace BLE.Droid
                         }
                     else
                     {
-                        if (!found && device.Name.Equals("GN"))
+                        if (!found && "GN".Equals(device.Name))
                             list.Add(Wrap(device)); 
                     }
                 }
@@ -231,7 +231,7 @@ namespace BLE.Droid
 
         public void StopScanning()
         {
-            if (bluetoothAdapter.BluetoothLeScanner != null)
+            if (bluetoothAdapter != null && bluetoothAdapter.BluetoothLeScanner != null)
             {
                 bluetoothAdapter.BluetoothLeScanner.StopScan(scanBack);
                 foundScanCallback = null;
@@ -541,6 +541,7 @@ namespace BLE.Droid
                                     // The retry goes straight to gatt without being queued; the
                                     // action stays at the head until a later callback pops it.
                                     gatt.ReadCharacteristic(characteristic);
+                                    return;
                                 }
                                 else
                                 {
@@ -593,6 +594,7 @@ namespace BLE.Droid
                                 {
                                     retryCount--;
                                     gatt.WriteCharacteristic(characteristic);
+                                    return;
                                 }
                                 else
                                 {

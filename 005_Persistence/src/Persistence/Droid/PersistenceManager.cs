@@ -41,6 +41,7 @@ namespace Persistence.Droid
 
             if (db != null)
             {
+                db.Close();
                 string sql = PersistenceGlobals.GetFeaturesSQL(criteria);
                 var folder = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                 var path = Path.Combine(folder, PersistenceGlobals.FeatureDatabaseFilename);

@@ -873,17 +873,17 @@ namespace Common.Tracking
         /// </summary>
         public static void Bass(int oldLeft, int newLeft, int oldRight, int newRight, uint environment, uint programIndex, bool isInFavorite)
         {
-            SoundEnhancerTracker.GainChange(oldLeft, newLeft, 0, 0, 0, 0, environment, programIndex, isInFavorite, TrackHelper.CustomDimensionValueWatch);
+            SoundEnhancerTracker.GainChange(oldLeft, newLeft, 0, 0, 0, 0, programIndex, environment, isInFavorite, TrackHelper.CustomDimensionValueWatch);
         }
 
         public static void Middle(int oldLeft, int newLeft, int oldRight, int newRight, uint environment, uint programIndex, bool isInFavorite)
         {
-            SoundEnhancerTracker.GainChange(0,0, oldLeft, newLeft, 0, 0, environment, programIndex, isInFavorite, TrackHelper.CustomDimensionValueWatch);
+            SoundEnhancerTracker.GainChange(0,0, oldLeft, newLeft, 0, 0, programIndex, environment, isInFavorite, TrackHelper.CustomDimensionValueWatch);
         }
 
         public static void Treble(int oldLeft, int newLeft, int oldRight, int newRight, uint environment, uint programIndex, bool isInFavorite)
         {
-            SoundEnhancerTracker.GainChange(0,0, 0, 0, oldLeft, newLeft, environment, programIndex, isInFavorite, TrackHelper.CustomDimensionValueWatch);
+            SoundEnhancerTracker.GainChange(0,0, 0, 0, oldLeft, newLeft, programIndex, environment, isInFavorite, TrackHelper.CustomDimensionValueWatch);
         }
 
         public static void Noise(string featureName, uint environment, uint programID, bool isInFavorite)

@@ -699,6 +699,8 @@ namespace Model
         {
           throw new DiscoveryAbortedException(DiscoveryAbortReason.Disconnected);
         }
+        if (devInfoPnPIDProperty == null)
+          throw new DiscoveryAbortedException(DiscoveryAbortReason.Disconnected);
         // Devices from another vendor are dropped from the set and from the device counters. A
         // Cochlear or CBAS device is remembered as a possible bimodal partner, and the seeded
         // configuration is recomputed without it.

@@ -38,7 +38,8 @@ namespace Model
             timer.timerExpired += async (object sender, EventArgs e) =>
             {
                 await StartDiscoveryIfNeeded();
-                timer.Restart();
+                if (isStarted)
+                    timer.Restart();
             };
         }
 

@@ -786,8 +786,9 @@ namespace Model
             
             if (trustedBondInformation != null)
             {
-                // This retries without limit on authentication and write errors. Cancellation
-                // reports success so the caller does not go on to create a new bond.
+                // This retries without limit on write errors. A rejected stored bond returns false
+                // so the caller creates a new one. Cancellation reports success so the caller does
+                // not go on to create a new bond.
                 for (; ; )
                 {
                     try
@@ -804,7 +805,7 @@ namespace Model
                     }
                     catch (AuthException)
                     {
-                        continue;
+                        return false;
                     }
                     catch (BLEDeviceWriteException)
                     {
@@ -1077,7 +1078,11 @@ namespace Model
 
         public void ResumeDiscovery()
         {
-            BleManager_OnStateChanged(bleManager.State);
+            // Restarts only the poll that SuspendDiscovery ended (EndPoll clears the source); a
+            // running poll or discovery is left alone.
+            if (cancelPollSource == null && bleManager.State == BLEState.PoweredOn && persistenceManager.EntryFlowCompleted()
+                && (!configurationManager.DisconnectWhenGoingToBackground || AppIsActive))
+                StartPoll();
         }
 
         public async void TriggerDiscoveryAttempt(bool retryIfNoPairedHIsFound = false, Guid? seededDeviceIdLeft = null, Guid? seededDeviceIdRight = null)

@@ -360,6 +360,8 @@ namespace Model
         #region - APPLY FIRMWARE UPDATE
         public async Task ApplyFirmwareUpdateAsync(byte[] hiid, FirmwareUpdateData firmwareUpdateData, IProgress<FirmwareUpdateProgress> progressObserver = null)
         {
+            if (progressHelper.FirmwareUpdateProgress.Phase != FirmwareUpdateManagerFirmwareUpdatePhase.Idle)
+                throw new InvalidStateException("Firmware update manager can only be activated when it is not already in use");
             try
             {
                 #region -- Pre-Checks
@@ -369,8 +371,6 @@ namespace Model
                     throw new ArgumentException(string.Format("Length of {0} must be {1}", nameof(hiid), 20));
                 if (firmwareUpdateData == null)
                     throw new ArgumentNullException(nameof(firmwareUpdateData));
-                if (progressHelper.FirmwareUpdateProgress.Phase != FirmwareUpdateManagerFirmwareUpdatePhase.Idle)
-                    throw new InvalidStateException("Firmware update manager can only be activated when it is not already in use");
 
                 var recoveryInfo = GetFirmwareUpdateRecoveryInfo();
                 if (recoveryInfo != null)
@@ -1171,10 +1171,17 @@ namespace Model
             var device = binding?.HIPlatform?.Device;
             if (device != null)
             {
-                await device.Disconnect();
-                await Task.Delay(delay);
-                // The timeout of -1 is passed straight to Connect.
-                await device.Connect(-1, true);
+                try
+                {
+                    await device.Disconnect();
+                    await Task.Delay(delay);
+                    // The timeout of -1 is passed straight to Connect.
+                    await device.Connect(-1, true);
+                }
+                catch (BLEDeviceException)
+                {
+                    // The wait that follows judges whether the instrument came back connected.
+                }
             }
         }
 
@@ -1231,11 +1238,13 @@ namespace Model
 
             DisconnectAndCleanup();
 
-            // After a failure, the recovery info is cleared and the manager returns to Idle, so no
-            // automatic recovery is offered for this attempt.
-            ResetFirmwareUpdateRecoveryInfo();
+            // After a failure of a started update, the recovery info is cleared and the manager
+            // returns to Idle, so no automatic recovery is offered for this attempt.
+            if (FirmwareUpdateManagerState != FirmwareUpdateManagerState.AwaitingRecovery)
+                ResetFirmwareUpdateRecoveryInfo();
             progressHelper.SetFirmwareUpdatePhase(FirmwareUpdateManagerFirmwareUpdatePhase.Idle, false);
-            FirmwareUpdateManagerState = FirmwareUpdateManagerState.Idle;
+            if (FirmwareUpdateManagerState != FirmwareUpdateManagerState.AwaitingRecovery)
+                FirmwareUpdateManagerState = FirmwareUpdateManagerState.Idle;
 
             if (exception is FirmwareUpdateException)
             {

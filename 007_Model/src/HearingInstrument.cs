@@ -532,7 +532,7 @@ namespace Model
 
 	    /// <summary>Determines whether or not the last fitted manual program was an AutoDAI program.</summary>
 	    [JsonIgnore]
-		public bool HasAutoDAIManualProgram { get { return ManualPrograms.Last(p => p.IsFitted).IsAutoDAIManualProgram; } }
+		public bool HasAutoDAIManualProgram { get { return ManualPrograms.LastOrDefault(p => p.IsFitted)?.IsAutoDAIManualProgram ?? false; } }
 
 	    /// <summary>Gets all programs that were fitted and were also auto programs.</summary>
 	    [JsonIgnore]

@@ -458,10 +458,12 @@ namespace Model
                         return false;
                     // A sound enhancer feature present on one side only counts as different, while
                     // a tinnitus manager feature on one side only does not; other features missing
-                    // on one side would reach the indexing below with a null descriptor.
+                    // on one side skip the comparison, so the method returns false.
                     if (AdvancedFeaturesGlobals.FeatureNamesSoundEnhancer.Contains(featureName) && (fl == null || fr == null))
                         return true;
                     if (AdvancedFeaturesGlobals.FeatureNamesTinnitusManager.Contains(featureName) && (fl == null || fr == null))
+                        return false;
+                    if (fl == null || fr == null)
                         return false;
 
                     var dfvl = programdfsl[fl.IndexInStandardFeatures];

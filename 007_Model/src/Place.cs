@@ -64,6 +64,8 @@ namespace Model
         }
         public static bool operator ==(Place x, Place y)
         {
+            if (ReferenceEquals(x, y)) return true;
+            if (ReferenceEquals(x, null) || ReferenceEquals(y, null)) return false;
             return (x.Name == y.Name)
                    && Math.Abs(x.Latitude - y.Latitude) <= Double.Epsilon
                    && Math.Abs(x.Longitude - y.Longitude) <= Double.Epsilon

@@ -307,11 +307,11 @@ namespace Model
             var s = NextToken(3);
             if (s != null)
             {
-                if (!Enum.TryParse(s, out formFactor))
+                if (!TryParseFormFactor(s, out formFactor))
                 {
                     // The fourth character is appended so four-letter form factor names can match
                     // as well.
-                    if (!Enum.TryParse(s + NextToken(1), out formFactor))
+                    if (!TryParseFormFactor(s + NextToken(1), out formFactor))
                     {
                         FormFactor = ProductInformationFormFactor.None;
                         // After both attempts fail, this rewinds the 3+1 characters just read. The
@@ -322,6 +322,12 @@ namespace Model
 
                 ParseBatterySize();
             }
+        }
+
+        private static bool TryParseFormFactor(string s, out ProductInformationFormFactor value)
+        {
+            // Only an exact member name counts, so numeric text is not taken as a form factor.
+            return Enum.TryParse(s, out value) && Enum.IsDefined(typeof(ProductInformationFormFactor), s);
         }
 
         private void ParseBatterySize()

@@ -528,6 +528,8 @@ namespace BLE.HI
         public async override Task<byte[]> GetData(Guid uuid)
         {
             GATTCharacteristic ch = serverDescription.LookupCharacteristicsByUUID(uuid);
+            if (ch == null)
+                throw new HIUnsupportedException(device);
             int handle = ch.Handle;
 
             if (IsHandleControlled(ch))
@@ -565,6 +567,8 @@ namespace BLE.HI
         public override Task SetData(Guid uuid, byte[] data)
         {
             GATTCharacteristic ch = serverDescription.LookupCharacteristicsByUUID(uuid);
+            if (ch == null)
+                throw new HIUnsupportedException(device);
             int handle = ch.Handle;
 
             if (IsHandleControlled(ch))

@@ -63,6 +63,7 @@ namespace Gandalf.Consent
             {
                 if (proceed)
                 {
+                    consentCloudHasResponseSignal.Reset();
                     ConsentInfo consentInfo = await mgr.GetLatestConsentAsync();
                     mgr.ConsentContextInstance = new ConsentContext(consentInfo);
 

@@ -115,7 +115,7 @@ namespace Gandalf.ROS.Common
             // A closed new request adds to the badge only when no update exists for it, so it is
             // not counted twice.
             foreach (RsrViewModel rsr in RsrCache.ActiveItems.Where(x => x.IsNew &&
-                                                                    x.RsrData.Status == RSRStatus.Closed))
+                                                                    x.RsrData?.Status == RSRStatus.Closed))
             {
                 if (!RftCache.HasRftForRsr(rsr)) newRsrsWithoutUpdates++;
             }

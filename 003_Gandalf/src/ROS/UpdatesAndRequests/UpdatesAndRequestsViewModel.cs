@@ -226,7 +226,7 @@ namespace Gandalf.ROS.UpdatesAndRequests
         {
             var tmpResults = new List<PageElementViewModel>();
 
-            var rsrs = RsrCache.ActiveItems.Where(x => x.IsClosed == filter.IsClosed).OrderByDescending(x => x.RsrData.ReceivedDate).ToList();
+            var rsrs = RsrCache.ActiveItems.Where(x => x.IsClosed == filter.IsClosed).OrderByDescending(x => x.RsrData?.ReceivedDate).ToList();
             foreach (var rsr in rsrs)
             {
                 // Closed RsrViewModels are never displayed if a RftViewModel with the same Rsr Request id exists 

@@ -304,8 +304,8 @@ namespace Gandalf.ViewModels
             foreach (HearingInstrument hi in hearingSystem.HearingInstruments)
             {
                 hi.SetSatisfyActivated(!ongoingSatisfy);
-                // Progress follows the new state. Turning satisfy on gives half of the UInt16
-                // range (65535 / 2 = 32767), and turning it off gives 0.
+                // Progress follows the new state. Turning satisfy on restarts it at 0, and turning
+                // it off gives 32767 (complete), so OngoingSatisfy follows the toggle.
                 hi.SetSatisfyProgress(ongoingSatisfy ? Convert.ToUInt16(UInt16.MaxValue / 2) : Convert.ToUInt16(0));
             }
         }

@@ -233,12 +233,12 @@ namespace Gandalf.Tests
             BitConverter.GetBytes(0x01020304u).CopyTo(maker, 15);
             BitConverter.GetBytes(0x05060708u).CopyTo(maker, 27);
             var lea = Enumerable.Reverse(Convert.FromHexString(GNConstants.LeaService.ToString("N")));
-            var data = new byte[] { 17, 0x07 }.Concat(lea)
+            var data = new byte[] { 17, 0x07 }.Concat(lea).Concat(new byte[] { 3, 0x03, 0xF0, 0xFD })
                 .Concat(new byte[] { 5, 0x09 }).Concat(Encoding.UTF8.GetBytes("Left"))
                 .Concat(new byte[] { 17, 0xFF }).Concat(maker.Take(16))
                 .Concat(new byte[] { 18, 0xFF, 0x89, 0 }).Concat(maker.Skip(16)).ToArray();
             var package = new BLEAdvertisementPackage(data);
-            Assert.Equal(new[] { GNConstants.LeaService }, package.Services);
+            Assert.Equal(new[] { GNConstants.LeaService, GNConstants.ASHAService }, package.Services);
             Assert.Equal("Left", package.CompleteLocalName);
             Assert.Equal("C1.2", package.HardwarePlatform);
             Assert.True(package.IsLeftSide);
@@ -249,6 +249,7 @@ namespace Gandalf.Tests
             var copy = BLEAdvertisementPackage.FromBytes(package.ToBytes());
             Assert.Equal(package.Services, copy.Services);
             Assert.Equal(package.ProductID, copy.ProductID);
+            Assert.Empty(new BLEAdvertisementPackage(new byte[] { 9, 0x09, 0x4C }).Services);
         }
 
         [Fact]

@@ -160,6 +160,8 @@ namespace Gandalf.Tests
                 Assert.Contains("page About", lines);
                 // The event's source goes as a dimension just before it.
                 Assert.Equal("dimension Watch SmartPhone", lines[Array.FindIndex(lines, l => l.StartsWith("event ProgramSelected")) - 1]);
+                app.Execute("watch bass 8");
+                Assert.Contains(File.ReadAllLines(log), l => l.StartsWith("event SoundEnhancerEdited Activity Bass ProgramIndex:1,"));
             }
         }
 

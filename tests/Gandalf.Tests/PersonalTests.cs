@@ -112,6 +112,11 @@ namespace Gandalf.Tests
                 app.Execute("network on");
                 Assert.Equal(Strings.ROSExceptionAlertTitleNoNetwork, Until<DialogViewModel>(app).TitleViewModel.Text);
                 Assert.Equal(RsrFlowState.Failed, Assert.Single(ROSCacheHelper.RsrRequestCache.Items).FlowState);
+                app.Execute("Buttons[0].Click");
+                foreach (var line in new[] { "network off", "Footer.ButtonList[2].Click", "network on" })
+                    app.Execute(line);
+                Until<DialogViewModel>(app);
+                Assert.Equal(RsrFlowState.Failed, Assert.Single(ROSCacheHelper.RsrRequestCache.Items).FlowState);
             }
         }
 

@@ -86,7 +86,7 @@ namespace Model
             bleManager.OnStateChanged += BleManager_OnStateChanged;
             // At start-up a powered-on adapter forces the handler to run, even though lastState
             // may already be PoweredOn.
-            BleManager_OnStateChanged(bleManager.State, force: (bleManager.State == BLEState.PoweredOn ? true : false));
+            BleManager_OnStateChanged(bleManager.State, force: bleManager.State == BLEState.PoweredOn);
 
             lastDemoState = hearingModel.DemoMode;
         }

@@ -121,7 +121,7 @@ namespace Model
 				{
 					// P1 to P5 (indices 0 to 4) are always available. P7 to P9 are available only
 					// when fitted.
-					availablePrograms[i] = ((i >= 0 && i <= (int)ProgramIndex.Fourth) || (i >= (int)ProgramIndex.StreamerA && i <= (int)ProgramIndex.StreamerC && (fittedPrograms[i])) ? true : false);
+					availablePrograms[i] = (i >= 0 && i <= (int)ProgramIndex.Fourth) || (i >= (int)ProgramIndex.StreamerA && i <= (int)ProgramIndex.StreamerC && (fittedPrograms[i]));
 				}
 				ApplyProgramIsAvailable(availablePrograms);
 

@@ -914,7 +914,7 @@ namespace Model
                 if (this.hiPlatform != null && this.hiPlatform.Device != null)
                 {
                     //Request the MTU
-                    uint MtuReceived = await this.hiPlatform.Device.RequestMTU((uint)mtu);
+                    uint MtuReceived = await this.hiPlatform.Device.RequestMTU(mtu);
 
                     // Each write carries the negotiated MTU minus the 3-byte ATT header. For
                     // example, a granted MTU of 185 gives 182-byte chunks. Without a device, 176

@@ -304,7 +304,7 @@ namespace Model
             }
             else
             {
-                return (ba1 == null && ba2 == null) ? true : false;
+                return ba1 == null && ba2 == null;
             }
         }
 

@@ -45,7 +45,7 @@ namespace BLE.HI
             // Out-of-range indexes and missing data both read as 0.
             if (Data != null && programIndex < Data.Length)
             {
-                return (byte)Data[programIndex];
+                return Data[programIndex];
             }
             return 0;
         }

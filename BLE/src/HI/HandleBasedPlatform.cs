@@ -392,7 +392,7 @@ namespace BLE.HI
                     {
                         byte[] raw = new byte[data.Length];
                         if (!dfuMode)
-                            raw[0] = (byte)operation;
+                            raw[0] = operation;
                         Array.Copy(decoded, 0, raw, offset, decoded.Length);
                         platformNotify.Data = raw;
                     }

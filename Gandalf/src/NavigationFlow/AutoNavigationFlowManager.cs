@@ -110,7 +110,7 @@ namespace Gandalf.NavigationFlow
             if (steps.ContainsKey(viewModeltype))
             {
                 CurrentStep = steps[viewModeltype];
-                CurrentStepChanged?.Invoke((object)this, new CurrentStepEventArgs(CurrentStep));
+                CurrentStepChanged?.Invoke(this, new CurrentStepEventArgs(CurrentStep));
             }
             else
             {
@@ -119,7 +119,7 @@ namespace Gandalf.NavigationFlow
                 int stepValue = steps.Count > 0 ? steps.Values.Max() + 1 : (_showFirstStepAsCompleted ? 1 : 0);
                 steps.Add(viewModeltype, stepValue);
                 CurrentStep = steps[viewModeltype];
-                CurrentStepChanged?.Invoke((object)this, new CurrentStepEventArgs(CurrentStep));
+                CurrentStepChanged?.Invoke(this, new CurrentStepEventArgs(CurrentStep));
             }
         }
 
@@ -155,7 +155,7 @@ namespace Gandalf.NavigationFlow
                     CurrentStep = null;
                 }
 
-                CurrentStepChanged?.Invoke((object)this, new CurrentStepEventArgs(CurrentStep));
+                CurrentStepChanged?.Invoke(this, new CurrentStepEventArgs(CurrentStep));
             }
          
         }

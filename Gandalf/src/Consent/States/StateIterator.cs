@@ -68,7 +68,7 @@ namespace Gandalf.Consent.States
             _consentSteps[_consentContext.CurrentStep] = stepState;
             _consentContext.CurrentStep.StepState = stepState;
 
-            _consentContext.CurrentStep.IsChecked = stepState == Model.ConsentStepState.Accepted ? true : false;
+            _consentContext.CurrentStep.IsChecked = stepState == Model.ConsentStepState.Accepted;
         }
 
         public void ResetConsentState()

@@ -240,7 +240,7 @@ namespace Gandalf.ViewModels.Favorites
 	    {
 			// Starts the switch on when a position is stored or the map is already dimmed. This
 			// assignment runs the full setter, including its dialogs.
-			MapSwitchState = HasPosition || DimmMap ? true : false;
+			MapSwitchState = HasPosition || DimmMap;
 	    }
 
 		public void StoreCurrentGeoLocation()

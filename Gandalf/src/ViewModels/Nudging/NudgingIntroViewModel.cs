@@ -113,7 +113,7 @@ namespace Gandalf.ViewModels.Nudging
             if (choice.SelectedValue == NudgingRestartChoice.StartFromTheBeginning)
             {
                 //Reset the level
-                persistenceManager.SetUserSetting("settings.nudging.level", (int)-1);
+                persistenceManager.SetUserSetting("settings.nudging.level", -1);
                 NudgingManager nudgingManager = Mvx.GetSingleton<NudgingManager>();
                 nudgingManager.ReloadItems(true);
             }

@@ -173,7 +173,7 @@ namespace Gandalf.ROS.RFU.States
 
             // Any mode other than Normal counts as needing a reboot. RebootNeeded and InNormalMode
             // are therefore always opposites after setup.
-            this.RebootNeeded = mode == FirmwareUpdateManagerHIMode.HIFoundInNormalMode ? false : true;
+            this.RebootNeeded = mode != FirmwareUpdateManagerHIMode.HIFoundInNormalMode;
             this.InNormalMode = mode == FirmwareUpdateManagerHIMode.HIFoundInNormalMode;
 
             this.Model.Evaluate(this, "InitCompleted");

@@ -24,8 +24,7 @@ namespace Gandalf
 		{
 			// The indexer throws KeyNotFoundException for an unknown id; nothing is ever removed,
 			// so an id stays valid until shutdown.
-			var result = parameters[paramterId];
-			return result;
+			return parameters[paramterId];
 		}
 
 		public void OnManagerSystemShutdown()

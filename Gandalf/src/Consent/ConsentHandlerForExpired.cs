@@ -162,9 +162,7 @@ namespace Gandalf.Consent
 
         ConsentResponse CreateConsentResponse()
         {
-            ConsentResponse response = new ConsentResponse(_consentManager.ConsentContextInstance);
-
-            return response;
+            return new ConsentResponse(_consentManager.ConsentContextInstance);
         }
 
         async Task<bool> ShowConsentUserDialog(ConsentState state)

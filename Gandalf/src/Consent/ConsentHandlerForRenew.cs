@@ -200,9 +200,7 @@ namespace Gandalf.Consent
         {
             // Requires _consentManager, which HandleConsentNeededAsync sets. This throws if it is
             // called before any flow has started.
-            ConsentResponse response = new ConsentResponse(_consentManager.ConsentContextInstance);
-
-            return response;
+            return new ConsentResponse(_consentManager.ConsentContextInstance);
         }
 
         #region User Dialog

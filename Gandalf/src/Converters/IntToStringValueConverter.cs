@@ -12,9 +12,7 @@ namespace Gandalf.Converters
     {
         protected override string Convert(int value, Type targetType, object parameter, CultureInfo culture)
         {
-            string result = value.ToString();
-
-            return result;
+            return value.ToString();
         }
     }
 }

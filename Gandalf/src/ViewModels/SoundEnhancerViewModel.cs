@@ -462,16 +462,14 @@ namespace Gandalf.ViewModels
 		{
 			var hi = hearingSystem.GetConnectedHearingInstrument ();
 			if (hi != null) {
-				var answer = GetCurrentFeatureValueIndexForFeature (featureName, hi.Side);
-				return answer;
+				return GetCurrentFeatureValueIndexForFeature (featureName, hi.Side);
 			}
 
 			// When nothing is connected, the paired instrument's side is used, still subject to
 			// the state checks in the overload.
 			var pairedPrimary = hearingSystem.GetPairedHearingInstrument();
 			if (pairedPrimary != null) {
-				var answer = GetCurrentFeatureValueIndexForFeature (featureName, pairedPrimary.Side);
-				return answer;
+				return GetCurrentFeatureValueIndexForFeature (featureName, pairedPrimary.Side);
 			}
 
 			return IndexForCurrentValueNotAvailable;
@@ -576,14 +574,12 @@ namespace Gandalf.ViewModels
 		{
 			var hi = hearingSystem.GetConnectedHearingInstrument ();
 			if (hi != null) {
-				var answer = GetCurrentFeatureValueNameForFeature (featureName, hi.Side);
-				return answer;
+				return GetCurrentFeatureValueNameForFeature (featureName, hi.Side);
 			}
 
 			var pairedPrimary = hearingSystem.GetPairedHearingInstrument();
 			if (pairedPrimary != null) {
-				var answer = GetCurrentFeatureValueNameForFeature (featureName, pairedPrimary.Side);
-				return answer;
+				return GetCurrentFeatureValueNameForFeature (featureName, pairedPrimary.Side);
 			}
 
 			return NotApplicable; 
@@ -597,14 +593,12 @@ namespace Gandalf.ViewModels
 
 			var hi = hearingSystem.GetConnectedHearingInstrument();
 			if (hi != null) {
-				var answer = GetDefaultFeatureValueNameForFeature (featureName, hi.Side);
-				return answer;
+				return GetDefaultFeatureValueNameForFeature (featureName, hi.Side);
 			}
 
 			var pairedPrimary = hearingSystem.GetPairedHearingInstrument();
 			if (pairedPrimary != null) {
-				var answer = GetDefaultFeatureValueNameForFeature (featureName, pairedPrimary.Side);
-				return answer;
+				return GetDefaultFeatureValueNameForFeature (featureName, pairedPrimary.Side);
 			}
 			return NotApplicable; 
 		}

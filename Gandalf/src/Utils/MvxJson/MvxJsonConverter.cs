@@ -78,9 +78,7 @@ namespace Gandalf.Utils.MvxJson
             // A JSON null gives a null reader value and throws here, so nullable enums fail on
             // null. An unknown name also throws.
             string val = reader.Value.ToString();
-            object def = Enum.Parse(objectType, val, false);
-
-            return def;
+            return Enum.Parse(objectType, val, false);
         }
     }
 

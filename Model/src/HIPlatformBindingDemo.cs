@@ -331,7 +331,7 @@ namespace Model
 						#region Exclude ImpulseNoiseReductionModeRecipe demo overwrites for 8 std features instruments
 						// On 8-feature instruments the impulse noise reduction slot does not
 						// exist.
-						if (featureName == "ImpulseNoiseReductionModeRecipe" && standardFeatures.NbOfStandardFeatures == 8)
+						if (featureName == "ImpulseNoiseReductionModeRecipe" && standardFeatures.NbOfStandardFeatures == StandardFeatures.NbOfStandardFeaturesP5P6)
 						{
 							continue;
 						}

@@ -41,12 +41,12 @@ namespace BLE.HI
                 if (Data.Length == 32)
                 {
                     nbOfProgramsWithStdFeatures = GNAllStdFeatures.NbOfProgramsWithStdFeaturesP5P6;
-                    nbOfStandardFeaturesPerProgram = 8;
+                    nbOfStandardFeaturesPerProgram = StandardFeaturesBLE.NbOfStandardFeaturesP5P6;
                 }
                 else if (Data.Length == 81)
                 {
                     nbOfProgramsWithStdFeatures = GNAllStdFeatures.NbOfProgramsWithStdFeaturesD1;
-                    nbOfStandardFeaturesPerProgram = 9;
+                    nbOfStandardFeaturesPerProgram = StandardFeaturesBLE.NbOfStandardFeaturesD1;
                 }
             }
             // Null data or any length other than 32 or 81 falls back to four default 8-feature
@@ -126,7 +126,7 @@ namespace BLE.HI
             // The layout sizes come from the currently stored data, not from the length of the
             // argument, so the stored layout decides how many entries are packed.
             var nbOfProgramsWithStdFeatures = IsP5P6 ? GNAllStdFeatures.NbOfProgramsWithStdFeaturesP5P6 : GNAllStdFeatures.NbOfProgramsWithStdFeaturesD1;
-            var nbOfStandardFeaturesPerProgram = IsP5P6 ? 8 : 9;
+            var nbOfStandardFeaturesPerProgram = IsP5P6 ? StandardFeaturesBLE.NbOfStandardFeaturesP5P6 : StandardFeaturesBLE.NbOfStandardFeaturesD1;
             if (allStdFeatures.Length != nbOfProgramsWithStdFeatures)
                 return;
 

@@ -85,7 +85,7 @@ namespace BLE.HI
             if (IsUseTimePerPresetSupported && (presetIndex < NB_OF_HI_PRESETS))
             {
                 // Preset i is read from word 1+i, e.g. preset 0 at byte 4 and preset 6 at byte 28.
-                uint coyoteTime = BitConverter.ToUInt32(Data, (1 + presetIndex) * 4); // Value in Coyote format, stored LSB first
+                uint coyoteTime = BitConverter.ToUInt32(Data, (USE_TIME_PER_PRESET_DWORD_OFFSET + presetIndex) * 4); // Value in Coyote format, stored LSB first
                 uint coyoteTimeCorrectlyOrdered = SwapWords(coyoteTime);
                 return CoyoteTime2Seconds(coyoteTimeCorrectlyOrdered);
             }
@@ -118,7 +118,7 @@ namespace BLE.HI
             else if (IsP6())
             {
                 // Word 2 at byte 8, the last word of the 12-byte area.
-                return BitConverter.ToUInt32(Data, 2 * 4);
+                return BitConverter.ToUInt32(Data, SATISFY_PROGRESS_DWORD_OFFSET_P6 * 4);
             }
             return 0;
         }

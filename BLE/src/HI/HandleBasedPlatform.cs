@@ -144,7 +144,7 @@ namespace BLE.HI
 				// Continuation request [GnCommandReadBlob, handle low byte, offset byte 0, offset
 				// byte 1]. Only the low byte of the handle goes on the wire, so handles above 255
 				// cannot be addressed.
-				byte[] data2 = new byte[] { 5, (byte)(onGoingBlobRequest.Handle & 0xff), offset[0], offset[1] };
+				byte[] data2 = new byte[] { GnCommandReadBlob, (byte)(onGoingBlobRequest.Handle & 0xff), offset[0], offset[1] };
 				gnCommand.Write(encoder.Encrypt(data2), false);
 			}
 		}

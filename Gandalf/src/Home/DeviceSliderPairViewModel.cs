@@ -163,7 +163,7 @@ namespace Gandalf.Home
             {
                 var previous = VolumeMapper.FromVolumeToUi(GetDeviceVolumeLeft());
                 // Uses the same 1 + value*254 mapping as ConvertFromFloatToVolume.
-                SetDeviceVolumeLeft((byte)(1 + value * VolumeSpan));
+                SetDeviceVolumeLeft((byte)(VolumeOffset + value * VolumeSpan));
                 VolumeTracker.VolumeChanged("Left", previous, current, (uint)owner.ProgramManager.GetCurrentSelectedProgramIndex(),
                                         (int)owner.ProgramManager.GetCurrentSelectedEnvironmentID(),
                                         owner.ProgramManager.GetCurrentSelectedProgram().DeviceType.ToString(),
@@ -174,7 +174,7 @@ namespace Gandalf.Home
             {
                 // In unsplit mode the left volume stands in for the previous shared volume.
                 var previous = VolumeMapper.FromVolumeToUi(GetDeviceVolumeLeft());
-                SetDeviceVolumeBoth((byte)(1 + value * VolumeSpan));
+                SetDeviceVolumeBoth((byte)(VolumeOffset + value * VolumeSpan));
                 VolumeTracker.VolumeChanged("Both", previous, current, (uint)owner.ProgramManager.GetCurrentSelectedProgramIndex(),
                                         (int)owner.ProgramManager.GetCurrentSelectedEnvironmentID(),
                                         owner.ProgramManager.GetCurrentSelectedProgram().DeviceType.ToString(),
@@ -202,7 +202,7 @@ namespace Gandalf.Home
             {
                 if (!TopSlider.Muted || !BottomSlider.Muted)
                 {
-                    SetDeviceVolumeBoth((byte)(1 + BottomSlider.Slider.Value * VolumeSpan));
+                    SetDeviceVolumeBoth((byte)(VolumeOffset + BottomSlider.Slider.Value * VolumeSpan));
                     TopSlider.Muted = BottomSlider.Muted = false;
                 }
 

@@ -539,7 +539,7 @@ namespace Gandalf.Location {
                 foreach (var region in fence.Regions)
                 {
                     var regPos = new LocationCoordinate { Longitude = region.Value.Longitude, Latitude = region.Value.Latitude };
-                    if (Distance.BetweenTwoLocationsInMeters(regPos, pos) < 50)
+                    if (Distance.BetweenTwoLocationsInMeters(regPos, pos) < Distance.RegionRadius)
                     {
                         result = new GeofenceResult { RegionId = region.Value.Id, Latitude = region.Value.Latitude, Longitude = region.Value.Longitude, Transition = GeofenceTransition.Entered };
                         break;

@@ -32,12 +32,12 @@ namespace Gandalf.ViewModels
 
         public int MinGainBandValue
         {
-            get { return -24; }
+            get { return GainInfo.GainBandMinValue; }
         }
 
         public int MaxGainBandValue
         {
-            get { return 24; }
+            get { return GainInfo.GainBandMaxValue; }
         }
 
         private static GainInfo DefaultGainInfo(IHearingInstrument hearingInstrument)

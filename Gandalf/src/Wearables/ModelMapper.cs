@@ -1063,7 +1063,7 @@ namespace Gandalf.Wearables
                             this.SmartAdjustmentsForProgramIndex(programInfo.Index, ref selectedSmartAdjustment);
 
                             var adjustment = this.smartManager.GetAdjustmentFromEnvironment((int)programInfo.Index);
-                            if (selectedIndexValue == -1 && selectedSmartAdjustment != -1)
+                            if (selectedIndexValue == -1 && selectedSmartAdjustment != smartAdjustmentDisabled)
                             {
                                 // Selection value -1 from the watch means clear the quick
                                 // adjustment; this branch runs only when one is currently

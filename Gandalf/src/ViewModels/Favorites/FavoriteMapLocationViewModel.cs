@@ -96,7 +96,7 @@ namespace Gandalf.ViewModels.Favorites
                                     // Any other favourite whose stored point lies within 150
                                     // metres of the current region counts as occupying the place.
                                     // Only the first match is taken.
-                                    if (Distance.BetweenTwoLocationsInMeters(favoriteCoordinate, currentCoordinate) < 150)
+                                    if (Distance.BetweenTwoLocationsInMeters(favoriteCoordinate, currentCoordinate) < Distance.RegionAvoidConflictingRadius)
                                     {
                                         occupyingFavorite = favorite;
                                         break;

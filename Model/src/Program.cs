@@ -840,7 +840,6 @@ namespace Model
                             // Off value.
                             if (microphoneConfiguration != ProductInformationMicrophoneConfiguration.None && microphoneConfiguration != ProductInformationMicrophoneConfiguration.Single)
                             {
-                                 // Relates to SFIT-41390
                                 if (OwnerHI.Info.IsD1 || standardFeatureValueName != "Off")
                                 {
                                     // Don't remove from Reach GUI list on Induction

@@ -16,7 +16,7 @@ namespace BLE.HI
 
 		public async Task SetProgramName(string name)
 		{
-			//workaround for SMRC-1351. Pads the name with a terminating null character until it is equal in character count and number of bytes.
+			// Pads the name with a terminating null character until it is equal in character count and number of bytes.
             var firmwareRevisionProperty = await platform.Get<DevInfoFWRevision>();
 			// The padding is added only on P451 firmware and only when the name contains
 			// multi-byte UTF-8 characters.

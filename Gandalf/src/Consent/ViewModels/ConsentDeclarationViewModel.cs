@@ -38,7 +38,7 @@ namespace Gandalf.Consent.ViewModels
 			// Get consent body message from current consent state.
 			this.declarationMessage = this.StateData.Consent.ConsentInfo.BodyHtml;
 
-			// Set buttons at begining MT-106
+			// Set buttons at begining
 			Buttons.Add(CreateCancelButton());
 			// The same cancel button is also put in the header, so cancelling is possible from
 			// both the button list and the header bar.

@@ -91,7 +91,6 @@ namespace Gandalf.Consent.ViewModels
 			};
 
             // Cloud availabillity
-            // Always register ref#111
             var cloudAvailability = CloudAvailabilityInfo.Unknown;
             var checkerData = Model.HearingInstrumentCheckerJSON.HearingInstrumentCheckerData;
 
@@ -124,7 +123,6 @@ namespace Gandalf.Consent.ViewModels
 			});
 
             #region Consent
-            // Register ref#111
             ConsentResult userConsent = (ConsentResult)_persistenceManager.GetUserSettingAsInt("settings.cloud.latestUserConsent");
 
             // Always show this, unless settings is set hidden

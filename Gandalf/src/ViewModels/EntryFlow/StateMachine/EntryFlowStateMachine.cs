@@ -470,7 +470,7 @@ namespace Gandalf.ViewModels.EntryFlow.StateMachine
 		{
 			if (state == EntryFlowStateEnum.Reboot)
 			{
-                // Bug 18029: Required user interaction. Go back to reboot instructions and wait for user to push reboot button.
+                // Required user interaction. Go back to reboot instructions and wait for user to push reboot button.
                 PerformTransition(state, EntryFlowStateEnum.RebootInstructions, EntryFlowEventEnum.Next, sourceModel);
 			}
             else if (state == EntryFlowStateEnum.RebootInstructions || state == EntryFlowStateEnum.Connecting)

@@ -635,27 +635,27 @@ namespace Gandalf
 
         bool IsFavoriteConsistentWithProgramsSoundEnhancementFeatures(Favorite favorite, IProgram programFavorite)
         {
-            // These flags are true when the value is empty, despite the "Set" in their names. Each
-            // check below runs only for a non-empty value.
-            bool isSpeechSet = string.IsNullOrWhiteSpace(favorite.SpeechValue);
-            bool isNoiseSet = string.IsNullOrWhiteSpace(favorite.NoiseValue);
-            bool isBeamWidthSet = string.IsNullOrWhiteSpace(favorite.BeamwidthValue);
-            bool isBandSplitSet = string.IsNullOrWhiteSpace(favorite.BandsplitValue);
-            bool isWindSet = string.IsNullOrWhiteSpace(favorite.WindValue);
+            // These flags are true when the value is empty. Each check below runs only for a
+            // non-empty value.
+            bool isSpeechEmpty = string.IsNullOrWhiteSpace(favorite.SpeechValue);
+            bool isNoiseEmpty = string.IsNullOrWhiteSpace(favorite.NoiseValue);
+            bool isBeamWidthEmpty = string.IsNullOrWhiteSpace(favorite.BeamwidthValue);
+            bool isBandSplitEmpty = string.IsNullOrWhiteSpace(favorite.BandsplitValue);
+            bool isWindEmpty = string.IsNullOrWhiteSpace(favorite.WindValue);
             // Speech is not part of this early exit. A favourite with only a speech value passes
             // straight through, without checking Speech.Focus.
-            if(isBeamWidthSet && isBandSplitSet && isNoiseSet && isWindSet) 
+            if(isBeamWidthEmpty && isBandSplitEmpty && isNoiseEmpty && isWindEmpty) 
                 return true;
 
-            if (!isSpeechSet && !CheckFeatureValueName(favorite.SpeechValue, "Speech.Focus", programFavorite)) 
+            if (!isSpeechEmpty && !CheckFeatureValueName(favorite.SpeechValue, "Speech.Focus", programFavorite)) 
                 return false;
 
-            if (!isNoiseSet && !CheckFeatureValueName(favorite.NoiseValue, "Pnr.Mode", programFavorite)) 
+            if (!isNoiseEmpty && !CheckFeatureValueName(favorite.NoiseValue, "Pnr.Mode", programFavorite)) 
                 return false;
 
             // Beamwidth and bandsplit are checked only as a pair. If just one of them is filled
             // in, neither is checked.
-            if (!isBeamWidthSet && !isBandSplitSet)
+            if (!isBeamWidthEmpty && !isBandSplitEmpty)
             {
                 if (!CheckFeatureValueName(favorite.BeamwidthValue, "Directionality.BeamwidthLevel", programFavorite)) 
                     return false;
@@ -663,7 +663,7 @@ namespace Gandalf
                     return false;
             }
 
-            if (!isWindSet && !CheckFeatureValueName(favorite.WindValue, "WindNoiseReduction", programFavorite)) 
+            if (!isWindEmpty && !CheckFeatureValueName(favorite.WindValue, "WindNoiseReduction", programFavorite)) 
                 return false;
 
             return true;

@@ -138,10 +138,10 @@ namespace Model
 
         public void UpdateWritingPhaseProgress(int nbOfBlocksWritten, int totalNbOfBlocksToWrite, int totalNbOfBytesWritten, int totalNbOfBytesToWrite)
         {
-            // Despite its name, this value is seconds per byte: elapsed seconds divided by the
-            // bytes written so far. Multiplying it by the bytes remaining gives the seconds left.
-            var writingSpeedInBytesPerSecond = (double)this.writingTimeStopWatch.ElapsedMilliseconds / 1000 / totalNbOfBytesWritten;
-            var writingEstimatedTimeToComplete = (int)Math.Round(writingSpeedInBytesPerSecond * (totalNbOfBytesToWrite - totalNbOfBytesWritten), 0);
+            // Seconds per byte: elapsed seconds divided by the bytes written so far. Multiplying it
+            // by the bytes remaining gives the seconds left.
+            var writingSecondsPerByte = (double)this.writingTimeStopWatch.ElapsedMilliseconds / 1000 / totalNbOfBytesWritten;
+            var writingEstimatedTimeToComplete = (int)Math.Round(writingSecondsPerByte * (totalNbOfBytesToWrite - totalNbOfBytesWritten), 0);
             var timeToComplete = writingEstimatedTimeToComplete + CompletingEstimatedDuration + RebootingEstimatedDuration;
 
             // The writing estimate shown is forced to fall by 1 to 5 seconds on every call. A

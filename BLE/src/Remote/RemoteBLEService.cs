@@ -55,20 +55,20 @@ namespace BLE.Remote
         }
 
         /// <summary>
-        /// The variable servicesToDiscover actually holds characteristic UUIDs not yet known. An
-        /// empty request always asks the host and returns every known characteristic.
+        /// Only characteristic UUIDs not yet known are asked for. An empty request always asks the
+        /// host and returns every known characteristic.
         /// </summary>
         public async Task<List<IBLECharacteristics>> DiscoverCharacteristics(List<Guid> characteristicsUUID = null)
         {
 
             characteristicsUUID = characteristicsUUID ?? new List<Guid>();
-            List<Guid> servicesToDiscover = new List<Guid>();
+            List<Guid> unknownCharacteristics = new List<Guid>();
             if(characteristicsUUID != null)
             {
-                foreach (Guid serviceUUID in characteristicsUUID)
+                foreach (Guid characteristicUUID in characteristicsUUID)
                 {
-                    if (GetCharacteristics(serviceUUID) == null)
-                        servicesToDiscover.Add(serviceUUID);
+                    if (GetCharacteristics(characteristicUUID) == null)
+                        unknownCharacteristics.Add(characteristicUUID);
                 }
             }
            
@@ -78,11 +78,11 @@ namespace BLE.Remote
             // shortcut path it is reset even though nothing is sent.
             discoverCharacteristicsHandle.Reset();
 
-            if (characteristicsUUID != null && characteristicsUUID.Count > 0 && servicesToDiscover.Count == 0)
+            if (characteristicsUUID != null && characteristicsUUID.Count > 0 && unknownCharacteristics.Count == 0)
             {
                 return MapRequestedToFoundCharacteristics(characteristicsUUID);
             }
-            manager.DiscoverCharacteristics(this, servicesToDiscover);
+            manager.DiscoverCharacteristics(this, unknownCharacteristics);
 
             return await Task.Run<List<IBLECharacteristics>>(() =>
             {

@@ -34,11 +34,10 @@ namespace Gandalf.Location
             // Haversine term: sin²(Δlat/2) + cos(lat1)·cos(lat2)·sin²(Δlon/2), all angles in
             // radians.
             var temp = Math.Pow(Math.Sin(latitudeDes / 2), 2) + Math.Cos(latitude1) * Math.Cos(latitude2) * Math.Pow(Math.Sin(longitudeDes / 2), 2);
-            // Central angle in radians, despite the name; multiplied by the radius below to give
-            // kilometers.
-            var lengthKm = 2 * Math.Asin(Math.Sqrt(temp));
+            // Central angle in radians; multiplied by the radius below to give kilometers.
+            var centralAngle = 2 * Math.Asin(Math.Sqrt(temp));
             // Earth radius taken as 6376.5 km; one degree of latitude gives about 111.29 km.
-            distance = 6376.5 * lengthKm;
+            distance = 6376.5 * centralAngle;
             // Kilometers to meters; the result is never negative because Asin of a square root
             // lies in [0, π/2].
             return distance * 1000;

@@ -1300,18 +1300,18 @@ namespace Gandalf.ViewModels
                 // is in an in-call mix-in, streaming, or in a legal auto-program. Otherwise it
                 // belongs to the right side. With one side connected, it belongs to that side. If
                 // neither side is connected, the right side is used.
-                IHearingInstrument temp = null;
+                IHearingInstrument centerInstrument = null;
                 if (leftSideConnected && rightSideConnected)
                 {
-                    temp = DookuMixInCaseInCallLeft || LeftSideConnectedAndStreamerPaired || LeftSideConnectedAndInLegalAutoprogram ? HiLeft : HiRight;
+                    centerInstrument = DookuMixInCaseInCallLeft || LeftSideConnectedAndStreamerPaired || LeftSideConnectedAndInLegalAutoprogram ? HiLeft : HiRight;
                 }
                 else
                 {
-                    temp = leftSideConnected ? HiLeft : HiRight;
+                    centerInstrument = leftSideConnected ? HiLeft : HiRight;
                 }
 
-                CenterStreamerLabel = GetStreamerLabel(temp);
-                CenterStreamerImage = GetStreamerImage(temp, temp.GetSelectedProgram());
+                CenterStreamerLabel = GetStreamerLabel(centerInstrument);
+                CenterStreamerImage = GetStreamerImage(centerInstrument, centerInstrument.GetSelectedProgram());
             }
             else
             {

@@ -618,7 +618,7 @@ namespace Gandalf.ViewModels
         /// A null value maps to Undefined, true maps to Checked, and false maps to NotChecked.
         /// Every non-null model update re-evaluates the error page.
         /// </summary>
-        private void SetoState(bool? value, ReadyCheckRadioButtonViewModel model)
+        private void SetRadioButtonState(bool? value, ReadyCheckRadioButtonViewModel model)
         {
             if (model == null)
                 return;

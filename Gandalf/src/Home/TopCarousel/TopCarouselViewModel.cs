@@ -253,11 +253,8 @@ namespace Gandalf.Home.TopCarousel
                 return;
             }
 
-            // The Left/Right names here are crossed: curSelectedRight holds the left selection and
-            // selectedLeft compares against it, so selectedLeft still means the program the left
-            // ear uses.
-            var curSelectedRight = this.ProgramManager.AvailableProgramInformationLeft;
-            var curSelectedLeft = this.ProgramManager.AvailableProgramInformationRight;
+            var curSelectedLeft = this.ProgramManager.AvailableProgramInformationLeft;
+            var curSelectedRight = this.ProgramManager.AvailableProgramInformationRight;
 
             foreach (var pi in this.ProgramManager.AvailableProgramDefinitions)
             {
@@ -268,18 +265,18 @@ namespace Gandalf.Home.TopCarousel
                 IProgram progLeft0 = hiLeft != null ? hiLeft.AllPrograms[(int)selected] : null;
                 IProgram progRight0 = hiRight != null ? hiRight.AllPrograms[(int)selected] : null;
 
-                var selectedLeft = pi == curSelectedRight;
-                var selectedRight = pi == curSelectedLeft;
+                var selectedLeft = pi == curSelectedLeft;
+                var selectedRight = pi == curSelectedRight;
 
                 cell.Selected = selectedLeft | selectedRight;
                 // A side letter shows only when exactly one ear uses this program and the other
                 // ear has a selection; if both ears use it, there is no letter.
-                if (selectedLeft && curSelectedLeft != null && !selectedRight)
+                if (selectedLeft && curSelectedRight != null && !selectedRight)
                 {
                     cell.SideVisible = true;
                     cell.SideLabel = Resources.Strings.ProgramItemTopLeftLetter;
                 }
-                else if (selectedRight && curSelectedRight != null && !selectedLeft)
+                else if (selectedRight && curSelectedLeft != null && !selectedLeft)
                 {
                     cell.SideVisible = true;
                     cell.SideLabel = Resources.Strings.ProgramItemTopRightLetter;

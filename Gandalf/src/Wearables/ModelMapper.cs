@@ -1050,10 +1050,8 @@ namespace Gandalf.Wearables
                         if (index != -1)
                         {
                             // Here index is the array position of the program entry, so it is
-                            // counted over the same definitions that GetPrograms emitted: no
-                            // favorites, and only those matched on the best-state instrument.
-                            var hiPrograms = this.hearingSystem.GetHearingInstrumentWithBestAvailableState().AllPrograms;
-                            var programInfo = programManager.AvailableProgramDefinitions.Where(item => item.Favorite == null).SelectMany(item => hiPrograms.Where(hiProgram => item.Index == (int)hiProgram.Index).Select(hiProgram => item)).ElementAt(index);
+                            // counted over the same definitions that GetPrograms emitted.
+                            var programInfo = WatchProgramDefinitions().ElementAt(index);
                             var selectedIndexValue = message.GetInt(ModelKey.ProgramSmartAdjustmentSelection);
                             
                             int selectedSmartAdjustment = smartAdjustmentDisabled;
@@ -1140,15 +1138,23 @@ namespace Gandalf.Wearables
 			}
 		}
 		
+		/// <summary>
+		/// The definitions in the order GetPrograms keys them: no favorites, and only those matched
+		/// on the best-state instrument.
+		/// </summary>
+		private IEnumerable<ProgramInformation> WatchProgramDefinitions()
+		{
+			var hiPrograms = this.hearingSystem.GetHearingInstrumentWithBestAvailableState().AllPrograms;
+			return programManager.AvailableProgramDefinitions.Where(item => item.Favorite == null && hiPrograms.Any(hiProgram => item.Index == (int)hiProgram.Index));
+		}
+
 		private int PositionOfProgram(IProgram program)
 		{
 			if (program != null)
 			{
-				// Positions are counted as GetPrograms keys them: no favorites, and only the
-				// definitions matched on the best-state instrument.
-				var hiPrograms = this.hearingSystem.GetHearingInstrumentWithBestAvailableState().AllPrograms;
+				// Positions are counted as GetPrograms keys them.
 				var index = 0;
-				foreach (var item in programManager.AvailableProgramDefinitions.Where(item => item.Favorite == null && hiPrograms.Any(hiProgram => item.Index == (int)hiProgram.Index)))
+				foreach (var item in WatchProgramDefinitions())
 				{
 					if (item.Index == (int)program.Index)
                     {

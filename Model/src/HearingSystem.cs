@@ -457,12 +457,9 @@ namespace Model
                     if (fl == null && fr == null)
                         return false;
                     // A sound enhancer feature present on one side only counts as different, while
-                    // a tinnitus manager feature on one side only does not; other features missing
-                    // on one side skip the comparison, so the method returns false.
+                    // any other feature on one side only, tinnitus manager ones included, does not.
                     if (AdvancedFeaturesGlobals.FeatureNamesSoundEnhancer.Contains(featureName) && (fl == null || fr == null))
                         return true;
-                    if (AdvancedFeaturesGlobals.FeatureNamesTinnitusManager.Contains(featureName) && (fl == null || fr == null))
-                        return false;
                     if (fl == null || fr == null)
                         return false;
 

@@ -232,8 +232,8 @@ namespace Gandalf.ViewModels.FineTuning
 				SelectedFeatureValueLabel.Text = string.Empty;
 			}
 			
-			// Volume control also needs the global checker data not to disable it; the later D1
-			// check adds the same flag under the same conditions plus featuresEnabled.
+			// Volume control also needs the global checker data not to disable it; Enabled already
+			// implies featuresEnabled.
 			if (isD1 && !Model.HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.TSGVolumeDisabled && this.Enabled)
 				visibilityChanges |= TSGControlVisible.VolumeControl;
 
@@ -337,9 +337,6 @@ namespace Gandalf.ViewModels.FineTuning
 
 			Noise.SetDefaultLeftValue(highPassDefault);
 			Noise.SetDefaultRightValue(lowPassDefault);
-
-			if (hearingInstrument.Info.IsD1 && featuresEnabled && !Model.HearingInstrumentCheckerJSON.HearingInstrumentCheckerData.TSGVolumeDisabled && this.Enabled)
-				visibilityChanges |= TSGControlVisible.VolumeControl;
 
 			VisibleControls = visibilityChanges;
 

@@ -107,11 +107,6 @@ namespace Gandalf.ViewModels
             // The extra action runs only after the next screen has been requested.
             action();
         }
-
-        async void GetParameterCache()
-        {
-            parameterCache = await global::Common.Singleton.Get<ParameterCache>();
-        }
     }
 
     /// <summary>

@@ -340,23 +340,13 @@ namespace Gandalf.ROS.Common
             {
                 // Set before the call so that a re-entrant tap during navigation returns false.
                 preventShowViewModel = true;
-                var baseResult = false;
                 try
                 {
-                    baseResult = base.ShowViewModel(viewModelType, parameterValuesObject, presentationBundle, requestedBy);
+                    return base.ShowViewModel(viewModelType, parameterValuesObject, presentationBundle, requestedBy);
                 }
                 finally
                 {
                     preventShowViewModel = false;
-                }
-                if (baseResult)
-                {
-                    preventShowViewModel = false;
-                    return true;
-                }
-                else
-                {
-                    return false;
                 }
             }
         }

@@ -9,6 +9,7 @@ using Gandalf.Managers.StartupManager;
 using Gandalf.Managers.StartupManager.Rules;
 using Gandalf.ViewModels;
 using Gandalf.ViewModels.EntryFlow;
+using Gandalf.ViewModels.EntryFlow.Elements;
 using Gandalf.ViewModels.Help;
 using Gandalf.ViewModels.WhatsNew;
 using Model;
@@ -103,6 +104,10 @@ namespace Gandalf.Tests
                 app.Execute("Buttons[0].Click");
                 app.Execute("Buttons[0].Click");
                 Assert.IsType<PairingFlowScanOverviewViewModel>(app.Current);
+                // A found instrument whose partner is not seen yet ranks by its own signal.
+                var left = new BleScanHIItem(ConnectionSide.Left);
+                left.AddRssi(-60);
+                Assert.Equal(-60f, new BleScanPairViewModel(left, new InCompleteBleScanHIItem(ConnectionSide.Right)).PairRssi);
                 app.Execute("Buttons[0].Click");
                 app.Execute("Buttons[1].Click");
                 Assert.IsType<MainViewModel>(Assert.Single(app.Session.Screens));
@@ -136,18 +141,25 @@ namespace Gandalf.Tests
             }
         }
 
+        /// <summary>Terms agreed, Welcome goes on to the reboot instructions, as for instruments that need a trusted bond.</summary>
+        static IConnectionManager ToRebootInstructions(AppHost app)
+        {
+            Settings.SetUserSetting("settings.useScanForDiscovery", false);
+            Terms(app, 1);
+            var connection = Singleton.Get<IConnectionManager>().Result;
+            Set(connection.HearingSystemDescriptor, "TrustedBondRequired", true);
+            Set(connection, "TrustedBondPhase", ConnectionManagerTrustedBondPhase.NotTrustedConnected);
+            app.Execute("Buttons[0].Click");
+            Assert.IsType<EntryFlowRebootInstructionsViewModel>(app.Current);
+            return connection;
+        }
+
         [Fact]
         public void TheEntryFlowGoesFromWelcomeThroughRebootAndConnectingToDone()
         {
             using (var app = new AppHost())
             {
-                Settings.SetUserSetting("settings.useScanForDiscovery", false);
-                Terms(app, 1);
-                var connection = Singleton.Get<IConnectionManager>().Result;
-                Set(connection.HearingSystemDescriptor, "TrustedBondRequired", true);
-                Set(connection, "TrustedBondPhase", ConnectionManagerTrustedBondPhase.NotTrustedConnected);
-                app.Execute("Buttons[0].Click");
-                Assert.IsType<EntryFlowRebootInstructionsViewModel>(app.Current);
+                ToRebootInstructions(app);
                 Fire(app, EntryFlowEventEnum.Next);
                 Assert.IsType<EntryFlowRebootViewModel>(app.Current);
                 Fire(app, EntryFlowEventEnum.Next);
@@ -166,6 +178,18 @@ namespace Gandalf.Tests
                 app.Execute("Buttons[0].Click");
                 Assert.IsType<MainViewModel>(app.Current);
                 Assert.True(Model.DemoMode);
+            }
+        }
+
+        [Fact]
+        public void InstrumentsForAnotherAppFailTheRebootInstructionsToCompatibility()
+        {
+            using (var app = new AppHost())
+            {
+                var connection = ToRebootInstructions(app);
+                Set(connection.HearingSystemDescriptor, "HearingSystemSupportedStatus", HearingSystemSupportedStatus.OnlySupportedByOtherApp);
+                Fire(app, EntryFlowEventEnum.Fail);
+                Assert.IsType<EntryFlowCompatabilityViewModel>(app.Current);
             }
         }
 

@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Reflection;
 using Cloud;
 using Common;
 using Gandalf.Classes;
@@ -133,11 +135,16 @@ namespace Gandalf.Tests
             }
         }
 
+        /// <summary>How many handlers the model's system change has: a page holding one is kept alive by the model.</summary>
+        static int SystemChangeHandlers() => ((Delegate)typeof(HearingModel).GetField("CurrentHearingSystemChanged", BindingFlags.NonPublic | BindingFlags.Instance)
+            .GetValue(Mvx.GetSingleton<IHearingModel>()))?.GetInvocationList().Length ?? 0;
+
         [Fact]
         public void TestPagesSimulateTheDemoSystem()
         {
             using (var app = Demo())
             {
+                var handlers = SystemChangeHandlers();
                 app.Execute("open TestPageViewModel");
                 app.Execute("TestPage1ViewModel.OnBatterySwitchLeftToggleCommand");
                 app.Execute("TestPage1ViewModel.OnIsRechargeableRightSwitchToggleCommand");
@@ -167,6 +174,9 @@ namespace Gandalf.Tests
                 Assert.Equal(8, System.HIRight.GainInfo.Bass);
                 Assert.NotEqual(pnr, System.HILeft.GetSelectedProgram().GetIndexOfCurrentFeatureValueForFeatureWithName("Pnr.Mode"));
                 Assert.Equal(1, System.HIRight.BatteryLevel);
+                // Closed, the pages let go of the model.
+                app.Execute("back");
+                Assert.Equal(handlers, SystemChangeHandlers());
             }
         }
     }

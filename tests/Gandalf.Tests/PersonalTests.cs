@@ -138,6 +138,13 @@ namespace Gandalf.Tests
                 app.Execute("PageElements[8].Action.Click");
                 var details = Until<ROS.RSRDetailsViewModel>(app);
                 Assert.Contains(details.PageElements, e => e is MessagePageElementViewModel m && m.Message.Text == Strings.ROSNewRSRHeaderAnswerToYourRequest);
+                // A request kept without its data is a blank card among the closed ones.
+                app.Execute("back");
+                var blank = new ROS.RsrViewModel();
+                ROSCacheHelper.RsrCache.Items.Add(blank);
+                app.Session.Invoke(() => inbox.ActiveItemFilter = UpdatesAndRequestsViewModel.ItemFilter.ClosedFilter);
+                Assert.Contains(inbox.PageElements, e => e is UpdateAndRequestPageElementViewModel c && c.Title == null);
+                ROSCacheHelper.RsrCache.Items.Remove(blank);
             }
         }
 
@@ -246,6 +253,18 @@ namespace Gandalf.Tests
                 Assert.True(asked.Wait(5000));
                 Assert.Equal(ConsentResult.NotSet, asked.Result);
                 Assert.IsType<MainViewModel>(Assert.Single(app.Session.Screens));
+                // Asked again, a retried save that fails too ends at the last error, with OK alone.
+                app.Session.Invoke(() => asked = consent.RequestConsentAsync(ConsentState.NotSet));
+                Until<ConsentLaunchViewModel>(app);
+                foreach (var line in new[] { "Footer.ButtonList[0].Click", "set IsScrollAtBottom true", "Footer.ButtonList[0].Click", "Footer.ButtonList[1].Click", "Footer.ButtonList[1].Click" })
+                    app.Execute(line);
+                Wait(() => app.Current is ConsentDialogViewModel d && d.Buttons.Count == 2);
+                app.Execute("Buttons[1].Click");
+                Wait(() => app.Current is ConsentDialogViewModel d && d.Buttons.Count == 1);
+                Assert.Equal(Strings.ConsentPopupErrorTitleGeneral2Body, Assert.IsType<ConsentDialogViewModel>(app.Current).MessageViewModel.Text);
+                // A consent given without a registration is sent as a new one, which the refused licence stops.
+                var given = consent.GiveConsentAsync(new Model.ConsentResponse(null) { ConsentResult = ConsentResult.WithoutRegistrationApproveServices });
+                Assert.IsType<Cloud.CloudException>(Assert.Throws<AggregateException>(() => given.Wait()).InnerException);
             }
         }
 

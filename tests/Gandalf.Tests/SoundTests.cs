@@ -160,6 +160,11 @@ namespace Gandalf.Tests
                 Assert.Equal("Moderate", Right.GetSelectedProgram().GetCurrentFeatureValueNameForFeatureWithName("Tsg.AmplitudeModulationAttenuation"));
                 app.Execute("TinnitusViewModel.Noise.SelectLeftFrequenceCommand TinnitusViewModel.Noise.Values[2]");
                 Assert.NotEqual("500Hz", Left.GetSelectedProgram().GetCurrentFeatureValueNameForFeatureWithName("Tsg.HighpassCutoffFrequency"));
+                // The filters' slider mappings run from the first frequency to the last.
+                var highpass = new Classes.HighpassSliderAdvancedFeaturesValueMapping();
+                var lowpass = new Classes.LowpassSliderAdvancedFeaturesValueMapping();
+                Assert.Equal((0f, 1f), (highpass.SliderValueFloatFromFeatureInteger(1), highpass.SliderValueFloatFromFeatureInteger(6)));
+                Assert.Equal((0f, 1f), (lowpass.SliderValueFloatFromFeatureInteger(1), lowpass.SliderValueFloatFromFeatureInteger(6)));
             }
         }
 
@@ -272,6 +277,18 @@ namespace Gandalf.Tests
                 app.Restart();
                 Assert.Equal(2, Mvx.GetSingleton<Nudging.NudgingManager>().nudgefunctionalinfo.Count(x => x.Shown));
                 Assert.False(Home(app).NudgingStatus);
+                // Reloaded without clearing, the tips keep what was shown.
+                app.Session.Invoke(() => Mvx.GetSingleton<Nudging.NudgingManager>().ReloadItems(false));
+                Assert.Equal(2, Mvx.GetSingleton<Nudging.NudgingManager>().nudgefunctionalinfo.Count(x => x.Shown));
+                // Back to the tips from an archive tip, the switch turned on after the tip was chosen.
+                app.Execute("Personal.Menu.MenuItemClick Personal.Menu.Groups[1].Items[1]");
+                app.Execute("OnItemClickedCommand Menu.Groups[1].Items[0]");
+                app.Execute("back");
+                app.Execute("set More.GuidingTipsSwitch.SwitchViewModel.SelectedValue true");
+                app.Execute("back");
+                app.Execute("Home.SetNudgeMessage");
+                app.Execute("Home.GetNudgeDialogButtons Home.NudgeMessage");
+                Assert.DoesNotContain("Exception", app.Execute("Home.NudgingDialogButtons[0].Click"));
             }
         }
     }

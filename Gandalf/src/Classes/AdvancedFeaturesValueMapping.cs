@@ -608,11 +608,11 @@ namespace Gandalf.Classes
 
 	public class HighpassSliderAdvancedFeaturesValueMapping : AdvancedFeaturesValueMapping
 	{
-		/// <summary>
-		/// The parameterless base constructor leaves ValueToFeatureMapping null, so the setter
-		/// throws here.
-		/// </summary>
-		public HighpassSliderAdvancedFeaturesValueMapping()
+		public HighpassSliderAdvancedFeaturesValueMapping() : base(
+			AdvancedFeaturesGlobals.FeatureNameHighpassCutoffFrequency,
+			CreateDictionary(),
+			AdvancedFeaturesGlobals.FeatureValueNamesHighpassCutoffFrequencyOrderedList,
+			AdvancedFeaturesGlobals.FeatureValueNamesHighpassCutoffFrequencyOrderedList)
 		{
 			FeatureMaximumValue = AdvancedFeaturesValueMapping.TsgHighPassMaximumValue;
 		}
@@ -638,7 +638,11 @@ namespace Gandalf.Classes
 
 	public class LowpassSliderAdvancedFeaturesValueMapping : AdvancedFeaturesValueMapping
 	{
-		public LowpassSliderAdvancedFeaturesValueMapping()
+		public LowpassSliderAdvancedFeaturesValueMapping() : base(
+			AdvancedFeaturesGlobals.FeatureNameLowpassCutoffFrequency,
+			CreateDictionary(),
+			AdvancedFeaturesGlobals.FeatureValueNamesLowpassCutoffFrequencyOrderedList,
+			AdvancedFeaturesGlobals.FeatureValueNamesLowpassCutoffFrequencyOrderedList)
 		{
 			FeatureMaximumValue = AdvancedFeaturesValueMapping.TsgLowPassMaximumValue;
 		}

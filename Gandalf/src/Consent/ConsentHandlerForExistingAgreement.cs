@@ -153,11 +153,11 @@ namespace Gandalf.Consent
         /// </summary>
         public void AbortConsentFlow(IConsentManager mgr)
         {
-            // Here the signal is set before the response is replaced. The waiting thread may
-            // therefore read ConsentResponse before it holds the new NotSet response.
-            consentCloudHasResponseSignal.Set();
+            // The response is replaced before the signal is set, so the waiting thread reads the
+            // new NotSet response.
             ConsentResponse = new ConsentResponse(mgr.ConsentContextInstance);
             SetConsentResult(ConsentResult.NotSet);
+            consentCloudHasResponseSignal.Set();
         }
     }
 }

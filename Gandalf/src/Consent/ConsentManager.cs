@@ -179,6 +179,9 @@ namespace Gandalf.Consent
                     await cm.SubmitConsent(result);
                     break;
                 case ConsentResult.ConsentedMissingAsConsentNotGiven:
+                // Without a registration the answer is a new consent, given or not
+                case ConsentResult.WithoutRegistrationApproveServices:
+                case ConsentResult.WithoutRegistrationDeclineServices:
                     await cm.SubmitConsent(result);
                     break;
                 case ConsentResult.ConsentedExistingAsConsentGiven:
@@ -222,13 +225,14 @@ namespace Gandalf.Consent
             persistenceManager.SetUserSetting("settings.consent.lastknownconsentstate", (int)state);
 
             ConsentResult result = ConsentResult.NotSet;
-            // Stored in the field, not a local, because PersistUserConsent and AbortConsentFlow
-            // use this same handler later in the flow.
-            handler = GetConsentHandlerForstate(state);
-
-            if (handler == null) return result;
             using (var releaser = await requestConsentLock.LockAsync())
             {
+                // Stored in the field, not a local, because PersistUserConsent and AbortConsentFlow
+                // use this same handler later in the flow; set under the lock, so a second request
+                // waits for the first flow before taking the field.
+                handler = GetConsentHandlerForstate(state);
+
+                if (handler == null) return result;
                 // The lock is held until the handler returns, which may mean waiting for the user
                 // to finish the screens.
                 result = await handler.HandleConsentNeededAsync(this, state);

@@ -376,9 +376,6 @@ namespace Gandalf.Nudging
                 ClearCache(NudgingMotivationalCache); 
             }
 
-            nudgefunctionalinfo.Clear();
-            nudgemotivationallinfo.Clear();
-
             nudgefunctionalinfo = LoadNudgingInfoList(NudgingFunctionalCache, Resources.Brand.nudgefunctionalinfo);
             nudgemotivationallinfo = LoadNudgingInfoList(NudgingMotivationalCache, Resources.Brand.nudgemotivationalinfo);
 

@@ -143,9 +143,11 @@ namespace Gandalf.Services
                     // after DefaultMonitoringInterval (20 s) otherwise.
                     await Task.Run(() => { _mre.WaitOne(DefaultMonitoringInterval); });
 
-                    foundPair = SortAndPairDevices();
-
+                    // The scan is stopped before the found devices are read, so no late
+                    // advertisement changes them while they are paired.
                     _bleManager.StopScanning();
+
+                    foundPair = SortAndPairDevices();
 
                     // Older devices carry no network IDs in their advertisements, so they must be
                     // connected to read side and IDs before they can be paired.

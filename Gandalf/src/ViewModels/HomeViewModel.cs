@@ -206,9 +206,9 @@ namespace Gandalf.ViewModels
             if (nudgeStateManager.StateChangedHandler != null)
             {
                 var mainModel = nudgeStateManager.StateChangedHandler.StateViewModel as MainViewModel;
-                // Tab 2 is where the tip list is reached. mainModel is not null-checked, so a
-                // state view model that is not a MainViewModel throws here.
-                mainModel.SelectedIndex = 2;
+                // Tab 2 is where the tip list is reached, when the state view model is the main one.
+                if (mainModel != null)
+                    mainModel.SelectedIndex = 2;
             }
         }
 

@@ -20,12 +20,12 @@ namespace Gandalf.ViewModels
 
         public async void ShowOnboardingDialog()
         {
+            // The button handlers use persistenceManager, so it is resolved before the dialog
+            // is opened; the "shown" flag is stored after it.
+            persistenceManager = await global::Common.Singleton.Get<IPersistenceManager>(); 
             DialogButtonViewModel yesPlease = DialogViewModelInitArguments.CreateDefaultButton(Strings.NudgingIntro1YesButton, new MvxCommand(OnBoardingYesPlease));
             DialogButtonViewModel noThanks = DialogViewModelInitArguments.CreateDefaultButton(Strings.ConsentPopupButtonNoThanks, new MvxCommand(OnBoardingNoThanks));
             DialogViewModel.ShowDialog(Strings.WelcomeTitle, Strings.HelpOnboardingScreenBodyShort, new DialogButtonViewModel[2] { noThanks, yesPlease });
-            // The "shown" flag is stored after the dialog is opened; the button handlers use
-            // persistenceManager, so they depend on this await having finished before a tap.
-            persistenceManager = await global::Common.Singleton.Get<IPersistenceManager>(); 
             persistenceManager.SetUserSetting("settings.nboarding.shown", true);
         }
 

@@ -12,7 +12,7 @@ namespace Gandalf.ViewModels
 	/// values on the selected program, and refreshes every bound property on any hearing system,
 	/// instrument or program change.
 	/// </summary>
-	public class TestAdvancedFeaturesViewModel : MvxViewModel
+	public class TestAdvancedFeaturesViewModel : MvxViewModel, IDisposable
 	{
 		public MvxCommand OnResetSoundEnhancerCommand { get; private set; }
 		public MvxCommand OnModifySoundEnhancerPNRCommand { get; private set; }
@@ -447,7 +447,7 @@ namespace Gandalf.ViewModels
 
 			hearingModel = Mvx.GetSingleton<IHearingModel>();
 			// Detach before attach so handlers never stay on the previous system.
-			hearingModel.CurrentHearingSystemChanged += (oldHearingSystem, newHearingSystem) =>
+			hearingModel.CurrentHearingSystemChanged += hearingSystemChanged = (oldHearingSystem, newHearingSystem) =>
 			{
 				DetachFromHearingSystem(oldHearingSystem);
 				AttachToHearingSystem(newHearingSystem);
@@ -458,6 +458,19 @@ namespace Gandalf.ViewModels
 		~TestAdvancedFeaturesViewModel()
 		{
 			DetachFromHearingSystem(hearingSystem);
+		}
+
+		CurrentHearingSystemChanged hearingSystemChanged;
+
+		/// <summary>
+		/// The page's view disposes it when the page is closed: the model's and the instruments'
+		/// handlers are released then, as they keep the finalizer from ever running.
+		/// </summary>
+		public void Dispose()
+		{
+			hearingModel.CurrentHearingSystemChanged -= hearingSystemChanged;
+			DetachFromHearingSystem(hearingSystem);
+			GC.SuppressFinalize(this);
 		}
 
 		private void HearingInstrumentPropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -16,7 +16,7 @@ namespace Gandalf.ViewModels
     /// system, and every edit is written to each connected instrument, not only the one that is
     /// displayed.
     /// </summary>
-    public class TestGainViewModel : MvxViewModel
+    public class TestGainViewModel : MvxViewModel, IDisposable
     {
         public MvxCommand OnResetGainCommand { get; private set; }
 
@@ -274,7 +274,7 @@ namespace Gandalf.ViewModels
             hearingModel = Mvx.GetSingleton<IHearingModel>();
             // On a system switch, the old instruments are unsubscribed before the new ones are
             // subscribed. Events from the old system would otherwise keep updating this screen.
-            hearingModel.CurrentHearingSystemChanged += (oldHearingSystem, newHearingSystem) =>
+            hearingModel.CurrentHearingSystemChanged += hearingSystemChanged = (oldHearingSystem, newHearingSystem) =>
             {
                 DetachFromHearingSystem(oldHearingSystem);
                 AttachToHearingSystem(newHearingSystem);
@@ -289,6 +289,19 @@ namespace Gandalf.ViewModels
         ~TestGainViewModel()
         {
             DetachFromHearingSystem(hearingSystem);
+        }
+
+        CurrentHearingSystemChanged hearingSystemChanged;
+
+        /// <summary>
+        /// The page's view disposes it when the page is closed: the model's and the instruments'
+        /// handlers are released then, as they keep the finalizer from ever running.
+        /// </summary>
+        public void Dispose()
+        {
+            hearingModel.CurrentHearingSystemChanged -= hearingSystemChanged;
+            DetachFromHearingSystem(hearingSystem);
+            GC.SuppressFinalize(this);
         }
 
         private void HearingInstrumentPropertyChanged(object sender, PropertyChangedEventArgs e)

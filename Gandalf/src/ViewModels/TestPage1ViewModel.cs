@@ -11,7 +11,7 @@ using Common;
 
 namespace Gandalf.ViewModels
 {
-    public class TestPage1ViewModel : MvxViewModel
+    public class TestPage1ViewModel : MvxViewModel, IDisposable
     {
         #region Private fields
         private IHearingModel hearingModel;
@@ -284,7 +284,7 @@ namespace Gandalf.ViewModels
             // are stopped while hiLeft and hiRight still point at the old instruments, and
             // restarted only after Attach has replaced them. Any other order would unsubscribe
             // from the wrong objects.
-            hearingModel.CurrentHearingSystemChanged += (IHearingSystem oldHearingSystem, IHearingSystem newHearingSystem) =>
+            hearingModel.CurrentHearingSystemChanged += hearingSystemChanged = (IHearingSystem oldHearingSystem, IHearingSystem newHearingSystem) =>
             {
                 StopSubscriptions();
 
@@ -312,6 +312,20 @@ namespace Gandalf.ViewModels
         {
             StopSubscriptions();
             DetachFromHearingSystem(hearingSystem);
+        }
+
+        CurrentHearingSystemChanged hearingSystemChanged;
+
+        /// <summary>
+        /// The page's view disposes it when the page is closed: the model's and the instruments'
+        /// handlers are released then, as they keep the finalizer from ever running.
+        /// </summary>
+        public void Dispose()
+        {
+            hearingModel.CurrentHearingSystemChanged -= hearingSystemChanged;
+            StopSubscriptions();
+            DetachFromHearingSystem(hearingSystem);
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>

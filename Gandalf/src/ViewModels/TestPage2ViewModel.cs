@@ -14,7 +14,7 @@ namespace Gandalf.ViewModels
 	/// rows. It supports per-ear or linked (E2E) selection and switching optional programs on or
 	/// off.
 	/// </summary>
-	public class TestPage2ViewModel : MvxViewModel
+	public class TestPage2ViewModel : MvxViewModel, IDisposable
 	{
 		private IHearingModel hearingModel;
 		private IHearingSystem hearingSystem;
@@ -336,7 +336,7 @@ namespace Gandalf.ViewModels
 			hearingModel = Mvx.GetSingleton<IHearingModel> ();
 			// Unhooks the old system's instruments before hooking the new ones, so events from the
 			// replaced instruments no longer refresh this screen.
-			hearingModel.CurrentHearingSystemChanged += (oldHearingSystem, newHearingSystem) => {
+			hearingModel.CurrentHearingSystemChanged += hearingSystemChanged = (oldHearingSystem, newHearingSystem) => {
 				DetachFromHearingSystem (oldHearingSystem);
 				AttachToHearingSystem (newHearingSystem);
 				ReCreateProgramsList ();
@@ -362,6 +362,19 @@ namespace Gandalf.ViewModels
 		{
 			// Unhooks from whichever system is current when the object is finalized.
 			DetachFromHearingSystem (hearingSystem);
+		}
+
+		CurrentHearingSystemChanged hearingSystemChanged;
+
+		/// <summary>
+		/// The page's view disposes it when the page is closed: the model's and the instruments'
+		/// handlers are released then, as they keep the finalizer from ever running.
+		/// </summary>
+		public void Dispose ()
+		{
+			hearingModel.CurrentHearingSystemChanged -= hearingSystemChanged;
+			DetachFromHearingSystem (hearingSystem);
+			GC.SuppressFinalize (this);
 		}
 
 		private void HearingInstrumentPropertyChanged (object sender, System.ComponentModel.PropertyChangedEventArgs e)

@@ -13,7 +13,7 @@ namespace Gandalf.ViewModels
     /// launching setup flows. Every toggle reads the current value and writes its negation, so two
     /// taps restore the original state.
     /// </summary>
-    public class TestPage3ViewModel : MvxViewModel
+    public class TestPage3ViewModel : MvxViewModel, IDisposable
     {
         IPersistenceManager persistenceManager;
         IHearingModel hearingModel;
@@ -180,7 +180,7 @@ namespace Gandalf.ViewModels
 
             // Detach comes before attach so the old system's instruments stop firing into this
             // page before the new ones are wired up.
-            hearingModel.CurrentHearingSystemChanged += (oldHearingSystem, newHearingSystem) =>
+            hearingModel.CurrentHearingSystemChanged += hearingSystemChanged = (oldHearingSystem, newHearingSystem) =>
             {
                 DetachFromHearingSystem(oldHearingSystem);
                 AttachToHearingSystem(newHearingSystem);
@@ -223,6 +223,19 @@ namespace Gandalf.ViewModels
         ~TestPage3ViewModel()
         {
             DetachFromHearingSystem(hearingSystem);
+        }
+
+        CurrentHearingSystemChanged hearingSystemChanged;
+
+        /// <summary>
+        /// The page's view disposes it when the page is closed: the model's and the instruments'
+        /// handlers are released then, as they keep the finalizer from ever running.
+        /// </summary>
+        public void Dispose()
+        {
+            hearingModel.CurrentHearingSystemChanged -= hearingSystemChanged;
+            DetachFromHearingSystem(hearingSystem);
+            GC.SuppressFinalize(this);
         }
 
         void HearingInstrumentPropertyChanged(System.Object sender, System.ComponentModel.PropertyChangedEventArgs e)

@@ -15,7 +15,7 @@ namespace Gandalf.ViewModels
 	/// Test page for simulated cloud availability, on demand usage data sending and custom brand
 	/// colour entry.
 	/// </summary>
-	public class TestPage4ViewModel : MvxViewModel
+	public class TestPage4ViewModel : MvxViewModel, IDisposable
 	{
 		IHearingModel hearingModel;
 		IHearingSystem hearingSystem;
@@ -93,7 +93,7 @@ namespace Gandalf.ViewModels
 			cloudManager = Mvx.GetSingleton<CloudManager>();
 
 			hearingModel = Mvx.GetSingleton<IHearingModel>();
-			hearingModel.CurrentHearingSystemChanged += (oldHearingSystem, newHearingSystem) =>
+			hearingModel.CurrentHearingSystemChanged += hearingSystemChanged = (oldHearingSystem, newHearingSystem) =>
 			{
 				DetachFromHearingSystem(oldHearingSystem);
 				AttachToHearingSystem(newHearingSystem);
@@ -243,6 +243,19 @@ namespace Gandalf.ViewModels
 		~TestPage4ViewModel()
 		{
 			DetachFromHearingSystem(hearingSystem);
+		}
+
+		CurrentHearingSystemChanged hearingSystemChanged;
+
+		/// <summary>
+		/// The page's view disposes it when the page is closed: the model's and the instruments'
+		/// handlers are released then, as they keep the finalizer from ever running.
+		/// </summary>
+		public void Dispose()
+		{
+			hearingModel.CurrentHearingSystemChanged -= hearingSystemChanged;
+			DetachFromHearingSystem(hearingSystem);
+			GC.SuppressFinalize(this);
 		}
 
 		private void HearingInstrumentPropertyChanged(object sender, PropertyChangedEventArgs e)

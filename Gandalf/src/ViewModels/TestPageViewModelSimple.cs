@@ -11,7 +11,7 @@ using Common;
 
 namespace Gandalf.ViewModels
 {
-    public class TestPageViewModelSimple: MvxViewModel
+    public class TestPageViewModelSimple: MvxViewModel, IDisposable
     {
         private IHearingModel hearingModel;
         private IHearingSystem hearingSystem;
@@ -164,7 +164,7 @@ namespace Gandalf.ViewModels
             OnIsBTBPairedSwitchLeftToggleCommand = new MvxCommand(() => ToggleIsBTBPaired(HearingInstrumentSide.Left));
             OnIsBTBPairedSwitchRightToggleCommand = new MvxCommand(() => ToggleIsBTBPaired(HearingInstrumentSide.Right));
             hearingModel = Mvx.GetSingleton<IHearingModel>();
-            hearingModel.CurrentHearingSystemChanged += (IHearingSystem oldHearingSystem, IHearingSystem newHearingSystem) =>
+            hearingModel.CurrentHearingSystemChanged += hearingSystemChanged = (IHearingSystem oldHearingSystem, IHearingSystem newHearingSystem) =>
             {
                 // Order matters: RSSI handlers are removed while hiLeft/hiRight still point at the
                 // old instruments, since AttachToHearingSystem overwrites those fields; swapping
@@ -189,6 +189,20 @@ namespace Gandalf.ViewModels
         {
             StopSubscriptions();
             DetachFromHearingSystem(hearingSystem);
+        }
+
+        CurrentHearingSystemChanged hearingSystemChanged;
+
+        /// <summary>
+        /// The page's view disposes it when the page is closed: the model's and the instruments'
+        /// handlers are released then, as they keep the finalizer from ever running.
+        /// </summary>
+        public void Dispose()
+        {
+            hearingModel.CurrentHearingSystemChanged -= hearingSystemChanged;
+            StopSubscriptions();
+            DetachFromHearingSystem(hearingSystem);
+            GC.SuppressFinalize(this);
         }
 
         private void HearingInstrumentPropertyChanged(object sender, PropertyChangedEventArgs e)

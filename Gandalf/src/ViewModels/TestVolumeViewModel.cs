@@ -27,7 +27,7 @@ using System.IO;
 
 namespace Gandalf.ViewModels
 {
-    public class TestVolumeViewModel : MvxViewModel
+    public class TestVolumeViewModel : MvxViewModel, IDisposable
     {
         private const string DeviceIdSettingKey = "test.volume.viewmodel.device.id";
         private const string RFUIdSettingKey = "test.volume.viewmodel.rfu.id";
@@ -387,7 +387,7 @@ namespace Gandalf.ViewModels
             hearingModel.PropertyChanged += HearingModelPropertyChanged;
 
             // To address a case of:  What happens if we are paired to two HIs, and the dongle is replaced?
-            hearingModel.CurrentHearingSystemChanged += (IHearingSystem oldHearingSystem, IHearingSystem newHearingSystem) =>
+            hearingModel.CurrentHearingSystemChanged += hearingSystemChanged = (IHearingSystem oldHearingSystem, IHearingSystem newHearingSystem) =>
                 {
                     StopSubscriptions();
                     DetachFromHearingSystem(oldHearingSystem);
@@ -405,6 +405,21 @@ namespace Gandalf.ViewModels
         {
             StopSubscriptions();
             DetachFromHearingSystem(hearingSystem);
+        }
+
+        CurrentHearingSystemChanged hearingSystemChanged;
+
+        /// <summary>
+        /// The page's view disposes it when the page is closed: the model's and the instruments'
+        /// handlers are released then, as they keep the finalizer from ever running.
+        /// </summary>
+        public void Dispose()
+        {
+            hearingModel.CurrentHearingSystemChanged -= hearingSystemChanged;
+            hearingModel.PropertyChanged -= HearingModelPropertyChanged;
+            StopSubscriptions();
+            DetachFromHearingSystem(hearingSystem);
+            GC.SuppressFinalize(this);
         }
         #endregion
 

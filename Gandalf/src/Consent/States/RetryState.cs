@@ -36,9 +36,12 @@ namespace Gandalf.Consent.States
             // Stored so the next state's dialog can pick its text.
             _consentContext.ConsentResult = result;
 
+            // As after the first save: the error results go to Failed, every other result is done.
             switch (result)
             {
-                case ConsentResult.Success:
+                case ConsentResult.CloudAccessError:
+                case ConsentResult.ServiceError:
+                case ConsentResult.ClientError:
                 case ConsentResult.NoCloudAccess:
                 case ConsentResult.NoNetworkConnection:
                     _consentContext.ChangeState(_consentContext.Failed);

@@ -142,8 +142,9 @@ namespace Gandalf.ROS.Common
         /// <returns></returns>
         public bool HasRftForRsr(RsrViewModel rsr)
         {
-            // RSR ids are compared ignoring case.
-            return Items.Any(x => x.RFXInfo != null && string.Equals(x.RFXInfo.RSRId, rsr.RsrData.Id, StringComparison.OrdinalIgnoreCase));
+            // RSR ids are compared ignoring case; a request without data has none, as in
+            // RsrCache.FindLinkedRsr.
+            return Items.Any(x => x.RFXInfo != null && rsr.RsrData != null && string.Equals(x.RFXInfo.RSRId, rsr.RsrData.Id, StringComparison.OrdinalIgnoreCase));
         }
 
         public IEnumerable<KeyValuePair<string, RftRollBackInfo>> GetRollBackInfos()

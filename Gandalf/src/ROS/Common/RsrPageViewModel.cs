@@ -145,14 +145,12 @@ namespace Gandalf.ROS.Common
         }
 
 		/// <summary>
-		/// addDemoModeElements can run twice: once on entry and again when the dialog is suppressed
-		/// or the user chooses to stay.
+		/// addDemoModeElements runs once: with the not-enabled notice, when the dialog is suppressed
+		/// or when the user chooses to stay.
 		/// </summary>
 		public void DefaultDemoModeFlow(Cloud.CloudAvailabilityInfo cloudAvailability, Action addDemoModeElements)
 		{
 			#region Demo Mode
-
-			addDemoModeElements.Invoke ();
 
 			// Resolves the persistence manager lazily when this runs without DefaultInitRSRFlow
 			// having set it first.
@@ -167,6 +165,7 @@ namespace Gandalf.ROS.Common
 			// If the clinic service is not available, the not-enabled notice is shown only once,
 			// because the setting is stored right after it.
 			if (showDemoModeDlgSetting != DoNotShowDemoModeCheckbox && cloudAvailability.IsRosAvailable != true) {
+				addDemoModeElements.Invoke ();
 				DialogViewModel.ShowDialog (Strings.ROSNewRsrDialogTitleRosNotEnabled,
 				                            Strings.ROSNewRsrDialogLabelRosNotEnabled, float.NaN);
 				persistenceMgr.SetUserSetting (ShowDemoModeDialogSetting, DoNotShowDemoModeCheckbox);

@@ -190,16 +190,16 @@ namespace Gandalf.ROS.UpdatesAndRequests {
         }
 
         /// <summary>
-        /// Builds a card from a cached RSR. Init runs before the null check, so a null RsrData
-        /// fails inside Init and the early return below is never reached with null.
+        /// Builds a card from a cached RSR. A cached RSR without data gives an empty card.
         /// </summary>
         public UpdateAndRequestPageElementViewModel(RsrViewModel rsrVM) {
             RSRResponseInfo rsrData = rsrVM.RsrData;
-            this.Init(rsrData);
 
             if (rsrData == null) {
                 return;
             }
+
+            this.Init(rsrData);
 
             // A new reply from the audiologist gets the badge and the received-mail icon. This
             // replaces the icon chosen by Init, which depends on IsNew.

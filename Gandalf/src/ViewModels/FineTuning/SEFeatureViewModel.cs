@@ -176,8 +176,9 @@ namespace Gandalf.ViewModels.FineTuning
 						this.values.CollectionChanged += this.ApplyStatesToSlider;
 						this.ApplyStatesToSlider(this.values, new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Reset));
 					}
+					// The field is already the new collection, so the change is announced here.
+					RaisePropertyChanged(() => Values);
 				}
-				SetProperty(ref this.values, value);
 			}
 		}
 

@@ -470,8 +470,8 @@ namespace Gandalf.ROS.RFU.States
 
             yield return MessagePageElementViewModel.CreateCaptionHeaderWithText(Resources.Strings.RFUInstallationFailedSubtitle);
             yield return MessagePageElementViewModel.CreateHeaderMessageWithText(message1);
-            // Both sides go through GetSuccessState, so any instrument that is not NotPaired is
-            // drawn as Error here as well.
+            // Both sides go through GetSuccessState, so any instrument that is used is drawn as
+            // Paired here as well.
             yield return CreateConnectionView(true, LeftSuccessState, RightSuccessState);
 
             yield return new DividerPageElementViewModel
@@ -647,8 +647,8 @@ namespace Gandalf.ROS.RFU.States
         }
 
         /// <summary>
-        /// Error returns null, which presumably means default styling. Every other state is tinted
-        /// with the Alert colour.
+        /// Paired returns null, the default styling. Every other state is tinted with the Alert
+        /// colour.
         /// </summary>
         private PelnoDor? ColorForConnectionState(HearingInstrumentState state)
         {
@@ -680,7 +680,7 @@ namespace Gandalf.ROS.RFU.States
         }
 
 	    /// <summary>
-	    /// Anything other than NotPaired or Error collapses to Paired.
+	    /// Anything other than NotUsed collapses to Paired.
 	    /// </summary>
 	    private HearingInstrumentState GetErrorState(IHearingInstrument hi)
 	    {
@@ -696,7 +696,7 @@ namespace Gandalf.ROS.RFU.States
 	    }
 		
         /// <summary>
-        /// Apart from NotPaired, every state maps to Error, including Paired.
+        /// Apart from NotUsed, every state maps to Paired.
         /// </summary>
         private HearingInstrumentState GetSuccessState(IHearingInstrument hi)
         {

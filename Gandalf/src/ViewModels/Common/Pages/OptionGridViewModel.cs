@@ -1,5 +1,4 @@
 using System;
-using System.Collections.ObjectModel;
 using System.Linq;
 using Gandalf.Managers;
 
@@ -19,11 +18,6 @@ namespace Gandalf.ViewModels.Common.Pages
         readonly SelectionManager selectionManager;
 
         #endregion
-
-        /// <summary>
-        /// Gets or sets our customized collection as a child elements.
-        /// </summary>
-        new public ObservableCollection<OptionGridItemViewModel<T>> ChildElements { get; private set; } = new ObservableCollection<OptionGridItemViewModel<T>>();
 
         #region - Constructors -
 

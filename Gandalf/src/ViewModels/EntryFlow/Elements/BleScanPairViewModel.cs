@@ -365,8 +365,8 @@ namespace Gandalf.ViewModels.EntryFlow.Elements
         }
 
         /// <summary>
-        /// Averages only the sides that report an Rssi. For example, -60 and -70 give -65, a single
-        /// -60 gives -60, and no readings at all give 0.
+        /// Averages only the sides that report an Rssi (a side with no samples yet reads NaN). For
+        /// example, -60 and -70 give -65, a single -60 gives -60, and no readings at all give 0.
         /// </summary>
         float CalculatedRssi()
         {
@@ -376,12 +376,12 @@ namespace Gandalf.ViewModels.EntryFlow.Elements
             var lrssi = LeftHearingInstrument?.Rssi;
             var rrssi = RightHearingInstrument?.Rssi;
 
-            if (lrssi != null)
+            if (lrssi != null && !float.IsNaN(lrssi.Value))
             {
                 total += lrssi.Value;
                 count++;
             }
-            if (rrssi != null)
+            if (rrssi != null && !float.IsNaN(rrssi.Value))
             {
                 total += rrssi.Value;
                 count++;

@@ -451,13 +451,14 @@ namespace Gandalf.ViewModels.EntryFlow.StateMachine
 
 		/// <summary>
 		/// This always reports the event as handled. Compatibility is shown only for the states and
-		/// support statuses listed. HearingSystemDescriptor is read without a null check here.
+		/// support statuses listed, those the reboot instructions fail for. HearingSystemDescriptor
+		/// is read without a null check, as both connection managers always give one.
 		/// </summary>
 		bool OnFailEvent(FlowStateEnum state, StateMachineViewModel sourceModel)
 		{
 			if(state == EntryFlowStateEnum.Connecting ||
 			   	state == EntryFlowStateEnum.PairScanning ||
-			   	(ConnectionManager.HearingSystemDescriptor.HearingSystemSupportedStatus == Model.HearingSystemSupportedStatus.NotSupported) ||
+			   	(ConnectionManager.HearingSystemDescriptor.HearingSystemSupportedStatus == Model.HearingSystemSupportedStatus.OnlySupportedByOtherApp) ||
 			    	(ConnectionManager.HearingSystemDescriptor.HearingSystemSupportedStatus == Model.HearingSystemSupportedStatus.NotSupported))
 			{
 				PerformTransition(state, EntryFlowStateEnum.Compatibility, EntryFlowEventEnum.Fail, sourceModel);

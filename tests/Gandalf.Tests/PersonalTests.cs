@@ -245,7 +245,8 @@ namespace Gandalf.Tests
                 System.Threading.Tasks.Task<ConsentResult> asked = null;
                 app.Session.Invoke(() => asked = consent.RequestConsentAsync(ConsentState.NotSet));
                 Until<ConsentLaunchViewModel>(app);
-                foreach (var line in new[] { "Footer.ButtonList[0].Click", "set IsScrollAtBottom true", "Footer.ButtonList[0].Click", "Footer.ButtonList[1].Click", "Footer.ButtonList[1].Click" })
+                var steps = new[] { "Footer.ButtonList[0].Click", "set IsScrollAtBottom true", "Footer.ButtonList[0].Click", "Footer.ButtonList[1].Click", "Footer.ButtonList[1].Click" };
+                foreach (var line in steps)
                     app.Execute(line);
                 Wait(() => app.Current is ConsentDialogViewModel d && d.Buttons.Count == 2);
                 Assert.Equal(Strings.ConsentPopupErrorTitle, ((ConsentDialogViewModel)app.Current).TitleViewModel.Text);
@@ -256,7 +257,7 @@ namespace Gandalf.Tests
                 // Asked again, a retried save that fails too ends at the last error, with OK alone.
                 app.Session.Invoke(() => asked = consent.RequestConsentAsync(ConsentState.NotSet));
                 Until<ConsentLaunchViewModel>(app);
-                foreach (var line in new[] { "Footer.ButtonList[0].Click", "set IsScrollAtBottom true", "Footer.ButtonList[0].Click", "Footer.ButtonList[1].Click", "Footer.ButtonList[1].Click" })
+                foreach (var line in steps)
                     app.Execute(line);
                 Wait(() => app.Current is ConsentDialogViewModel d && d.Buttons.Count == 2);
                 app.Execute("Buttons[1].Click");

@@ -144,7 +144,7 @@ namespace Gandalf.ROS.Common
         {
             // RSR ids are compared ignoring case; a request without data has none, as in
             // RsrCache.FindLinkedRsr.
-            return Items.Any(x => x.RFXInfo != null && rsr.RsrData != null && string.Equals(x.RFXInfo.RSRId, rsr.RsrData.Id, StringComparison.OrdinalIgnoreCase));
+            return rsr.RsrData != null && Items.Any(x => x.RFXInfo != null && string.Equals(x.RFXInfo.RSRId, rsr.RsrData.Id, StringComparison.OrdinalIgnoreCase));
         }
 
         public IEnumerable<KeyValuePair<string, RftRollBackInfo>> GetRollBackInfos()

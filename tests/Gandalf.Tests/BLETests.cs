@@ -32,24 +32,27 @@ namespace Gandalf.Tests
         class FakeDevice : IBLEDevice, IBLEService
         {
             readonly Dictionary<Guid, FakeCharacteristic> values = new Dictionary<Guid, FakeCharacteristic>();
-            public event DeviceStateChanged OnDeviceStateChanged { add { } remove { } }
+            public event DeviceStateChanged OnDeviceStateChanged;
             public event RSSINotify OnRSSIReceived { add { } remove { } }
             public event DeviceBondStateChanged OnDeviceBondStateChanged { add { } remove { } }
             public event DeviceNameChanged OnDeviceNameChanged { add { } remove { } }
             public string Name => "HI";
             public Guid UUID { get; } = Guid.NewGuid();
             public uint MTU => 176;
-            public BLEDeviceState State => BLEDeviceState.Connected;
+            public BLEDeviceState State { get; private set; } = BLEDeviceState.Connected;
+            public bool Unreadable;
             public BLEBondState BondedState => BLEBondState.Bonded;
             public List<IBLEService> Services => new List<IBLEService> { this };
             public IBLEDevice Device => this;
             public List<IBLECharacteristics> Characteristics => values.Values.ToList<IBLECharacteristics>();
             public Task<BLEDeviceState> Connect(int timeout = -1, bool autoConnect = true) => Task.FromResult(State);
             public Task<BLEDeviceState> Disconnect() => Task.FromResult(State);
-            public Task<List<IBLEService>> DiscoverServices(List<Guid> serviceUUIDs = null) => Task.FromResult(Services);
+            public Task<List<IBLEService>> DiscoverServices(List<Guid> serviceUUIDs = null) => Unreadable ? throw new BLEDeviceReadException(this) : Task.FromResult(Services);
             public Task<BLEBondState> CreateBond() => Task.FromResult(BondedState);
             public Task<uint> RequestMTU(uint request) => Task.FromResult(MTU);
             public Task<List<IBLECharacteristics>> DiscoverCharacteristics(List<Guid> uuids = null) => Task.FromResult(uuids.Select(Value).ToList<IBLECharacteristics>());
+
+            public void Raise(BLEDeviceState state) { State = state; OnDeviceStateChanged?.Invoke(this); }
 
             public FakeCharacteristic Value(Guid uuid)
             {
@@ -127,6 +130,19 @@ namespace Gandalf.Tests
 
             var bond = new TrustedBondInformation(3, new byte[] { 0xAB, 0x01 });
             Assert.True(bond == TrustedBondInformation.Deserialize(bond.Serialize()));
+        }
+
+        [Fact]
+        public async Task AReconnectThatCannotBeReinitializedReleasesItsWaitersAsADrop()
+        {
+            var (platform, device) = await Connect(new CharacteristicsBasedPlatform(), HIInterfaceType.Palpatine5);
+            await platform.Get<GNMicAttenuation>();
+            device.Raise(BLEDeviceState.Disconnected);
+            device.Unreadable = true;
+            device.Raise(BLEDeviceState.Connected);
+            var waiting = platform.WaitForConnect();
+            Assert.Same(waiting, await Task.WhenAny(waiting, Task.Delay(5000)));
+            Assert.Equal(HIPlatformConnectionState.Disconnected, platform.State);
         }
 
         [Theory]

@@ -195,7 +195,9 @@ namespace BLE.HI
                 }
                 catch (BLEDeviceException e)
                 {
-
+                    // A reconnect that cannot be re-initialized counts as a drop, so waiters are
+                    // released and the state leaves Connecting.
+                    Disconnected();
                 }
             }
             else if (device.State == BLEDeviceState.Disconnected)

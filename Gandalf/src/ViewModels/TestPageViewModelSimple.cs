@@ -46,7 +46,7 @@ namespace Gandalf.ViewModels
 
         /// <summary>
         /// Adjusting the device needs demo mode, a connected instrument and a selected program of
-        /// index I1, I2 or TC.
+        /// index First, Second or Third.
         /// </summary>
         public bool HasDeviceAdjustmentAllowedLeft { get { return DemoModeHIConnectedLeft && IsProgramWithConfigurableDevice(hiLeft.SelectedProgramIndex); } }
         public bool HasDeviceAdjustmentAllowedRight { get { return DemoModeHIConnectedRight && IsProgramWithConfigurableDevice(hiRight.SelectedProgramIndex); } }
@@ -55,7 +55,7 @@ namespace Gandalf.ViewModels
 
         /// <summary>
         /// The device connection switch is enabled only for a connected demo instrument whose
-        /// selected program is in the STREAMER category.
+        /// selected program is in the DeviceStreamer category.
         /// </summary>
         public bool DemoModeHIConnectedHasStreamerDeviceLeft { get { return DemoModeHIConnectedLeft && hiLeft.GetSelectedProgram().Category == ProgramCategory.DeviceStreamer; } }
         public bool DemoModeHIConnectedHasStreamerDeviceRight { get { return DemoModeHIConnectedRight && hiRight.GetSelectedProgram().Category == ProgramCategory.DeviceStreamer; } }
@@ -296,8 +296,8 @@ namespace Gandalf.ViewModels
             var hi = hearingSystem.GetHearingInstrumentForSide(side) as HearingInstrument;
             var hasDeviceBeforeSet = hi.HasDevice;
             var program = hi.GetSelectedProgram() as Program;
-            // I1 and TC toggle between NO_STREAM and STREAM, while I2 toggles between NO_STREAM
-            // and STANDARD; HasDevice is derived from the selected program's category.
+            // First and Second toggle between NoDevice and DeviceStreamer, while Third toggles between
+            // NoDevice and DeviceAudioInput; HasDevice is derived from the selected program's category.
             if (program.Index == ProgramIndex.First || program.Index == ProgramIndex.Second)
             {
                 program.SetCategory((program.Category == ProgramCategory.NoDevice) ? ProgramCategory.DeviceStreamer : ProgramCategory.NoDevice);
